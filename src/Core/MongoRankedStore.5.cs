@@ -1,0 +1,213 @@
+using MongoDB.Bson;
+using MongoDB.Driver;
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+
+namespace SwissRealtimeServer.Core;
+
+internal sealed partial class MongoRankedStore
+{
+    public async Task MarkAbandonPendingAsync(string playerId, RankedModeKind mode, string matchId, string reason, bool kicked = false)
+    {
+        // When disabled, or when the player or match id is blank, nothing is written.
+        if (!Enabled || string.IsNullOrWhiteSpace(playerId) || string.IsNullOrWhiteSpace(matchId)) return;
+        var rules = GetRules(mode);
+        var resolved = await ResolveStatsPlayerIdAsync(playerId);
+        var now = DateTime.UtcNow;
+        // Filtering on activeMatch.matchId means a player whose active match has moved on to
+        // another match is left unchanged.
+        await _stats.UpdateOneAsync(
+            Builders<BsonDocument>.Filter.And(Builders<BsonDocument>.Filter.Eq("playerId", resolved), Builders<BsonDocument>.Filter.Eq("activeMatch.matchId", matchId)),
+            Builders<BsonDocument>.Update.Set("activeMatch.status", kicked ? "Kicked" : "Disconnected").Set("activeMatch.abandonPending", true).Set("activeMatch.kicked", kicked).Set("activeMatch.disconnectReason", reason ?? string.Empty).Set("activeMatch.disconnectedAt", now).Set("activeMatch.lastSeenAt", now).Set("activeMatch.serverInstanceId", _serverInstanceId).Set("stats." + rules.Key("last_match_running"), 1).Set("updatedAt", now));
+        // The positional $ updates the first player entry matching either the raw or the resolved
+        // id, and only while the match is Running or Disconnected and not finalized. A
+        // Disconnected match is set back to Running, and version goes up by one on each hit.
+        await _matches.UpdateOneAsync(
+            Builders<BsonDocument>.Filter.And(Builders<BsonDocument>.Filter.Eq("matchId", matchId), Builders<BsonDocument>.Filter.In("status", new[] { "Running", "Disconnected" }), Builders<BsonDocument>.Filter.Ne("finalized", true), Builders<BsonDocument>.Filter.Or(Builders<BsonDocument>.Filter.Eq("players.playerId", playerId), Builders<BsonDocument>.Filter.Eq("players.playerId", resolved))),
+            Builders<BsonDocument>.Update.Set("players.$.inactive", true).Set("players.$.kicked", kicked).Set("players.$.abandonPending", true).Set("players.$.disconnectReason", reason ?? string.Empty).Set("players.$.disconnectedAt", now).Set("status", "Running").Set("matchState", "Running").Set("serverInstanceId", _serverInstanceId).Set("lastHeartbeatAt", now).Inc("version", 1L));
+    }
+
+    public async Task<int> ApplyAbandonAsync(string playerId, RankedModeKind mode, string matchId, string reason, bool kicked = false)
+    {
+        var rules = GetRules(mode);
+        // A kick doubles the ban, for example 600 seconds becomes 1200.
+        long banSeconds = kicked ? rules.BanDurationSeconds * 2 : rules.BanDurationSeconds;
+        long kickFlag = kicked ? RankedModeCodec.AlreadyBanned : RankedModeCodec.Abandon;
+        long nowSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        await PatchRankedClientAsync(playerId, rules, "match_abandon",
+            ("last_match_status", RankedModeCodec.FailedLaunch),
+            ("last_match_running", kickFlag),
+            ("banned_until", nowSeconds + banSeconds),
+            ("ban_duration_seconds", banSeconds));
+        await SaveStatsAsync(playerId, new Dictionary<string, BsonValue>
+        {
+            ["ranked_ban_code"] = RankedModeCodec.Abandon,
+            ["ranked_ban_duration"] = (int)banSeconds,
+            ["ranked_last_match_status"] = RankedModeCodec.FailedLaunch,
+            ["ranked_banned_match_no"] = reason,
+            ["ranked_banned_until"] = checked((int)nowSeconds + banSeconds),
+            ["ranked_last_match_running"] = kickFlag
+        });
+        // checked throws OverflowException when the ban length exceeds int range.
+        return checked((int)banSeconds);
+    }
+
+    /// <summary>
+    /// banned_until is now plus banSeconds in Unix seconds, and checked throws if the int sum
+    /// overflows.
+    /// </summary>
+    public Task MarkAbandonAsync(string playerId, int banSeconds, int reason) =>
+        SetStatsAsync(playerId, new Dictionary<string, BsonValue>
+        {
+            ["ranked_ban_code"] = 1,
+            ["ranked_ban_duration"] = banSeconds,
+            ["ranked_last_match_status"] = 4,
+            ["ranked_banned_match_no"] = reason,
+            ["ranked_banned_until"] = checked((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds() + banSeconds),
+            ["ranked_last_match_running"] = 0
+        });
+
+    private async Task<RankedPlayerResult> PrepareResultPlanAsync(string playerId, RankedModeRules rules, string matchId, RankedPlayerResult proposed)
+    {
+        await EnsureProfileAsync(playerId);
+        MongoRankedMatch? match = await LoadMatchAsync(matchId);
+        var stored = LoadStoredResult(match, playerId);
+        // A result already stored on the match record wins over the proposed one, so repeated
+        // calls reuse the first computed result.
+        return stored ?? proposed;
+    }
+
+    private async Task WriteResultStatsAsync(string playerId, RankedModeRules rules, string matchId, RankedPlayerResult proposed)
+    {
+        if (!Enabled) return;
+        var result = await PrepareResultPlanAsync(playerId, rules, matchId, proposed);
+        // One key per mode prefix, match and player, so the same player in two modes or matches
+        // never shares an entry.
+        var ledgerKey = $"result:{rules.StatPrefix}:{matchId}:{playerId}";
+        if (_ledger is not null)
+        {
+            var existing = await _ledger.Find(Builders<BsonDocument>.Filter.Eq("key", ledgerKey)).FirstOrDefaultAsync();
+            // A Done entry means this player's result for this mode and match was already written,
+            // so a retry returns without reapplying stats or bans.
+            if (existing is not null && string.Equals(existing.GetValue("status", string.Empty).ToString(), "Done", StringComparison.OrdinalIgnoreCase)) return;
+            // With IsUpsert false this changes nothing when no ledger entry exists for the key.
+            await _ledger.UpdateOneAsync(
+                Builders<BsonDocument>.Filter.Eq("key", ledgerKey),
+                Builders<BsonDocument>.Update.Set("status", "Applying").Set("applyStartedAt", DateTime.UtcNow),
+                new UpdateOptions { IsUpsert = false });
+        }
+        if (result.Abandoned || result.Kicked)
+            await ApplyAbandonAsync(playerId, rules.Mode, matchId, result.Kicked ? "vote-kick" : "absent-at-finalization", result.Kicked);
+        var stats = new Dictionary<string, BsonValue>
+        {
+            [rules.Key("current_mmr")] = result.NewMmr,
+            [rules.Key("rank")] = result.NewRank,
+            [rules.Key("best_rank")] = result.BestRank,
+            [rules.Key("played_matches")] = result.PlayedMatches,
+            [rules.WonMatchesKey] = result.WonMatches,
+            [rules.CalibrationMatchCountKey] = result.CalibrationMatchCount,
+            [rules.Key("calibration_won_match_count")] = result.CalibrationWonMatches,
+            [rules.Key("calibration_status")] = result.CalibrationMatchCount < rules.CalibrationMatches ? 0 : result.PlayedMatches <= rules.CalibrationMatches ? 1 : 2,
+            [rules.Key("client_key_contract")] = 1,
+            [rules.Key("last_match_status")] = result.LastMatchStatus,
+            [rules.Key("last_match_running")] = 0
+        };
+        await SetStatsAsync(playerId, stats);
+        await ClearActiveMatchAsync(playerId, matchId);
+        // Done is written only after the stats and active-match clearing succeed. A failure before
+        // this leaves the entry as Applying, so a later call runs the whole write again.
+        if (_ledger is not null)
+            await _ledger.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("key", ledgerKey), Builders<BsonDocument>.Update.Set("status", "Done").Set("result", ResultToBson(playerId, result, null)).Set("completedAt", DateTime.UtcNow), new UpdateOptions { IsUpsert = false });
+    }
+
+    private async Task EnsureProfileBootstrappedAsync(string playerId, string originalIdentity)
+    {
+        if (!Enabled || _profile is null || string.IsNullOrWhiteSpace(playerId)) return;
+        var profile = await _profile.Find(Builders<MongoRankedProfile>.Filter.Eq("playerId", playerId)).FirstOrDefaultAsync();
+        // Bootstrap runs once per player: a set BootstrappedAt skips everything below.
+        if (profile?.BootstrappedAt is not null) return;
+        // Every field of the old ranked_stats document is copied over as is.
+        var oldDoc = await RankedMongo.Collection<BsonDocument>("ranked_stats").Find(Builders<BsonDocument>.Filter.Eq("playerId", playerId)).FirstOrDefaultAsync();
+        if (oldDoc is not null)
+            await SaveStatsAsync(playerId, oldDoc.Names.ToDictionary(name => name, name => oldDoc.GetValue(name)));
+        var current = await LoadStatsAsync(playerId);
+        var mmr = (int)GetInt(current, "current_mmr", NewPlayerRankSWhole);
+        // Missing old fields fall back to the new-player MMR and rank defaults.
+        var profileDoc = new MongoRankedProfile { PlayerId = playerId, CurrentMmr = mmr, BestMmr = (int)GetInt(current, "best_mmr", mmr), Rank = (int)GetInt(current, "rank", RankedModeCodec.FinalRankS), BestRank = (int)GetInt(current, "best_rank", RankedModeCodec.FinalRankS), BootstrappedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
+        await _profile.UpdateOneAsync(Builders<MongoRankedProfile>.Filter.Eq("playerId", playerId), Builders<MongoRankedProfile>.Update.SetOnInsert("playerId", playerId).Set("currentMmr", profileDoc.CurrentMmr).Set("bestMmr", profileDoc.BestMmr).Set("rank", profileDoc.Rank).Set("bestRank", profileDoc.BestRank).Set("bootstrappedAt", profileDoc.BootstrappedAt).Set("updatedAt", profileDoc.UpdatedAt).Set("loginCount", GetInt(current, "login_count", 0)), new UpdateOptions { IsUpsert = true });
+        foreach (RankedModeKind mode in new[] { RankedModeKind.Initial, RankedModeKind.Advanced })
+        {
+            var rules = GetRules(mode);
+            long playedMatches = GetInt(current, rules.Key("played_matches"), 0);
+            // Here calibration status is only 1 or 2: 2 once played matches reach
+            // CalibrationMatches.
+            await _progress.UpdateOneAsync(Builders<MongoRankedPlayerModeProgress>.Filter.And(Builders<MongoRankedPlayerModeProgress>.Filter.Eq("playerId", playerId), Builders<MongoRankedPlayerModeProgress>.Filter.Eq("mode", rules.Key(string.Empty))),
+                Builders<MongoRankedPlayerModeProgress>.Update.SetOnInsert("playerId", playerId).SetOnInsert("mode", rules.Key(string.Empty)).Set("currentMmr", GetInt(current, rules.Key("current_mmr"), NewPlayerRankSWhole)).Set("bestMmr", GetInt(current, rules.Key("best_mmr"), NewPlayerRankSWhole)).Set("rank", GetInt(current, rules.Key("rank"), RankedModeCodec.FinalRankS)).Set("bestRank", GetInt(current, rules.Key("best_rank"), RankedModeCodec.FinalRankS)).Set("playedMatches", playedMatches).Set("wonMatches", GetInt(current, rules.Key("won_matches"), 0)).Set("drawMatches", GetInt(current, rules.Key("draw_matches"), 0)).Set("calibrationMatchCount", GetInt(current, rules.CalibrationMatchCountKey, 0)).Set("calibrationWonMatches", GetInt(current, rules.Key("calibration_won_match_count"), 0)).Set("calibrationStatus", playedMatches >= rules.CalibrationMatches ? 2 : 1).Set("lastMatchId", GetString(current, rules.Key("ranked_match_id"), string.Empty)).Set("lastMatchEndedAt", GetInt(current, rules.Key("last_match_finish_time_seconds"), 0)).Set("updatedAt", DateTime.UtcNow), new UpdateOptions { IsUpsert = true });
+            int s = rules.StatOffset;
+            var updates = new List<UpdateDefinition<BsonDocument>>();
+            // At most 16 slots are read, however large MaxPlayers is.
+            for (var slot = 0; slot < Math.Min(rules.MaxPlayers, 16); slot++)
+            {
+                // Each slot spans three stat indices, with the place at idx and the player id at
+                // idx+1. With StatOffset 0, slot 0 uses 1 and 2, and slot 2 uses 7 and 8.
+                int idx = 1 + s + checked(slot * 3);
+                string oldPid = GetString(current, RankedMemcachedLayout.StatKey("ranked_place_", idx + 1), string.Empty);
+                int place = (int)GetInt(current, RankedMemcachedLayout.StatKey("ranked_place_", idx), 0);
+                // Slots with no placement or no player id are skipped.
+                if (place <= 0 || string.IsNullOrWhiteSpace(oldPid)) continue;
+                if (!ResolveIdentityForBootstrap(oldPid, playerId)) continue;
+                updates.Add(Builders<BsonDocument>.Update.Set("players." + slot + ".placement", place).Set("players." + slot + ".scoreHeld", GetInt(current, RankedMemcachedLayout.StatKey("ranked_score_holded_", idx), 0)).Set("players." + slot + ".scoreLost", GetInt(current, RankedMemcachedLayout.StatKey("ranked_score_lost_", idx), 0)).Set("players." + slot + ".mmrBefore", GetInt(current, RankedMemcachedLayout.StatKey("ranked_mmr_before_", idx), 0)).Set("players." + slot + ".resultResolved", true));
+            }
+            // All resolved slots go out as one combined update on the match named by the stored
+            // ranked_match_id, and only when at least one slot matched.
+            if (updates.Count > 0)
+                await _matches.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("matchId", GetString(current, rules.Key("ranked_match_id"), string.Empty)), Builders<BsonDocument>.Update.Combine(updates));
+        }
+        // The bootstrap flag is written last, after the profile, progress and match updates.
+        await SetStatsAsync(playerId, new Dictionary<string, BsonValue> { ["ranked_profile_bootstrap_v3"] = true });
+    }
+
+    private async Task EnsureUdpMatchRecordAsync(UdpRankedMatchSnapshot snapshot)
+    {
+        if (!Enabled || _matches is null) return;
+        var existing = await _matches.Find(Builders<BsonDocument>.Filter.Eq("matchId", snapshot.MatchId)).FirstOrDefaultAsync();
+        // An existing record is never overwritten, so a match is only inserted the first time it
+        // is seen.
+        if (existing is not null) return;
+        var now = DateTime.UtcNow;
+        var match = new MongoRankedMatch
+        {
+            MatchId = snapshot.MatchId,
+            SourceMongoMatchId = snapshot.LegacyIdentity ?? string.Empty,
+            SourceLegacyBridgeId = snapshot.BridgeMatchId,
+            Mode = snapshot.Mode.ToString(),
+            PlayerCount = Math.Clamp(snapshot.Players.Count, 2, 16),
+            ExpectedPlayerCount = snapshot.Mode == RankedModeKind.Initial ? 6 : 12,
+            TeamMode = snapshot.Mode == RankedModeKind.Advanced,
+            MapId = snapshot.MapId == 0 ? 42 : snapshot.MapId,
+            Status = "Assigned",
+            MatchState = snapshot.State.ToString(),
+            AssignedJoinToken = snapshot.AssignedJoinToken,
+            AssignedSessionId = snapshot.AssignedSessionId,
+            CreatedAt = now,
+            AssignedAt = now,
+            UpdatedAt = now,
+            LastHeartbeatAt = now,
+            Version = 0,
+            Players = snapshot.Players.OrderBy(p => p.SlotIndex).Select((player, index) => new MongoRankedMatchPlayer
+            {
+                PlayerId = player.DatabasePlayerId,
+                NickName = player.NickName,
+                Slot = index,
+                LegacySlot = player.LegacySlot,
+                TeamId = player.LegacySlot >= 8 ? 2 : 1,
+                JoinTokenHash = HashText(player.AssignedJoinToken),
+                SessionId = player.ReconnectToken,
+                LeftDuringMatch = player.LeftMatch,
+                InactiveDuringMatch = player.LeftMatch,
+                IsAlive = !player.LeftMatch
+            }).ToList()
+        };
+        await _matches.InsertOneAsync(match.ToBsonDocument());
+    }
+}

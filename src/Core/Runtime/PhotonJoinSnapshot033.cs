@@ -1,0 +1,33 @@
+using System.Collections;
+using SwissRealtimeServer.Core.Udp;
+
+namespace SwissRealtimeServer.Core.Runtime;
+
+/// <summary>
+/// The Hashtables and arrays are held by reference, so this record does not stop their contents
+/// from changing after CapturedUtc.
+/// </summary>
+internal sealed record PhotonJoinSnapshot033(
+    string RoomName,
+    int ActorNumber,
+    UdpJoinLifecycle033 Lifecycle,
+    Hashtable GameProperties,
+    Hashtable ResponseActorProperties,
+    Hashtable SelfActorProperties,
+    int[] AllActors,
+    int[] ActiveActors,
+    PhotonUdpPeerSession[] PeersToNotify,
+    UdpCachedEvent[] CacheEvents,
+    int MasterClientId,
+    int RoomState,
+    byte Team,
+    DateTime CapturedUtc);
+
+internal class UdpObservationState
+{
+    public int Count;
+    public long LastSeenTicks;
+    public int LastTail = -1;
+}
+
+internal sealed record MatchFilterSpec(string Mode, string[] Levels, int? MaxState, int? SandboxFilter, int? TargetMmr, int? TeamSize, int? SearchBucket);
