@@ -4,6 +4,14 @@ using System.Threading.Channels;
 
 namespace SwissRealtimeServer.Protocol;
 
+[Flags]
+internal enum PhotonUdpCommandFlags : byte { None = 0, Reliable = 1 }
+
+internal static class PhotonUdpCommandType
+{
+    public const byte Acknowledge = 1;
+}
+
 /// <summary>
 /// Being a readonly record struct, two headers compare equal only when every field matches.
 /// </summary>

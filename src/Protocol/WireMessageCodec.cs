@@ -2,6 +2,10 @@ using System.Text;
 
 namespace SwissRealtimeServer.Protocol;
 
+// The numbers are chosen here once, after the UDP payload's message types (2 operation,
+// 3 response, 4 event); ping and pong follow them.
+internal enum FrameKind : byte { Operation = 2, OperationResponse = 3, Event = 4, Ping = 5, Pong = 6 }
+
 /// <summary>
 /// Every frame starts with one FrameKind byte, followed by fields in a fixed order. Adding,
 /// removing or reordering a field changes the wire format the client parses.
