@@ -1,0 +1,2 @@
+// Later tests share environment variables and ports, so collections run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
