@@ -5,7 +5,7 @@
 // Usage: node server.js [port]   (or env MONGO_STUB_PORT; default 2077). Listens on 127.0.0.1.
 import { congodb } from '@push.rocks/smartmongo';
 
-const { CongoServer, CommandRouter, UpdateEngine, QueryEngine } = congodb;
+const { CongoServer, CommandRouter, UpdateEngine, QueryEngine, MemoryStorageAdapter, ObjectId } = congodb;
 const FILTER = Symbol('filter');
 
 // Remember each update's filter on the update document itself (a symbol key, so the library's
@@ -65,6 +65,21 @@ function positionalIndex(doc, arrayPath, filter) {
   throw Object.assign(new Error('The positional operator did not find the match needed from the query.'),
     { code: 2, codeName: 'BadValue' });
 }
+
+// The library keys every document by its ObjectId's hex string and turns any other _id into an
+// ObjectId, refusing strings such as server_config's "anti_cheat". Let string and number _ids
+// stay as they are and key them by type and value.
+for (const T of [String, Number]) {
+  Object.defineProperty(T.prototype, 'toHexString', { value() { return typeof this.valueOf() + ':' + this; } });
+}
+const insertOne = MemoryStorageAdapter.prototype.insertOne;
+MemoryStorageAdapter.prototype.insertOne = async function (dbName, collName, doc) {
+  if (doc._id instanceof ObjectId || !['string', 'number'].includes(typeof doc._id)) return insertOne.call(this, dbName, collName, doc);
+  const collection = this.ensureCollection(dbName, collName);
+  if (collection.has(doc._id.toHexString())) throw new Error(`Duplicate key error: _id ${doc._id}`);
+  collection.set(doc._id.toHexString(), { ...doc });
+  return doc;
+};
 
 const port = Number(process.argv[2] || process.env.MONGO_STUB_PORT || 2077);
 const host = '127.0.0.1';
