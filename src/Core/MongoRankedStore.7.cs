@@ -5,16 +5,6 @@ namespace SwissRealtimeServer.Core
 {
     internal sealed partial class MongoRankedStore
     {
-        private readonly IMongoCollection<BsonDocument> _stats;
-        private readonly IMongoCollection<BsonDocument> _players;
-        private readonly IMongoCollection<BsonDocument> _avatars;
-        private readonly IMongoCollection<BsonDocument> _profilePlayers033;
-        private readonly IMongoCollection<BsonDocument> _profileAvatars033;
-        private readonly IMongoCollection<BsonDocument> _profileDefaultAvatars033;
-        private readonly IMongoCollection<BsonDocument> _generalStats;
-
-        public bool Enabled { get; }
-
         public async Task<byte[]> GetPlayerAvatarBytes033Async(string identity)
         {
             if (string.IsNullOrWhiteSpace(identity))

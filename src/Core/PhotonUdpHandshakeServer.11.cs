@@ -2,9 +2,6 @@ using System.Net.Sockets;
 using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography;
-using SwissRealtimeServer.Configuration;
-using SwissRealtimeServer.Matchmaking;
-using SwissRealtimeServer.Services;
 
 namespace SwissRealtimeServer.Core;
 

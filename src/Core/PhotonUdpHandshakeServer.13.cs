@@ -10,8 +10,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using SwissRealtimeServer.Core;
-using SwissRealtimeServer.Infrastructure;
-using SwissRealtimeServer.Models;
 using MongoDB.Bson;
 
 namespace SwissRealtimeServer.Core;
@@ -46,21 +44,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     private static readonly bool KnifeOwnershipRpcTrace033 = string.Equals(Environment.GetEnvironmentVariable("SWISS_KNIFE_RPC_TRACE"), "1", StringComparison.OrdinalIgnoreCase)
         || string.Equals(Environment.GetEnvironmentVariable("SWISS_KNIFE_RPC_TRACE"), "true", StringComparison.OrdinalIgnoreCase);
 
-    private sealed class UdpIngressWindow033
-    {
-        public long Second;
-        public int Packets;
-        public long Bytes;
-    }
-
     private readonly record struct SkinPropertyClaim033(
         SkinPropertyKind033 Kind,
         int ItemDefinitionId,
         int InventoryItemId,
         int? Team,
         string RawKey);
-
-    private readonly partial record struct ActorMatchStats(int Kills, int Headshots, int Deaths, int Assists, int Score);
 
     /// <summary>
     /// Every claimed knife needs a matching item with a positive quantity. An empty claim set

@@ -3,10 +3,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using MongoDB.Bson;
-using SwissRealtimeServer.Data.Models;
-using SwissRealtimeServer.Data.Repositories;
-using SwissRealtimeServer.Gameplay;
-using SwissRealtimeServer.Network;
 
 namespace SwissRealtimeServer.Core;
 

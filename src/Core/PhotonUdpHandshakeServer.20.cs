@@ -1,7 +1,6 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
 using SwissRealtimeServer.Core.Runtime;
-using SwissRealtimeServer.Core.Udp;
 
 namespace SwissRealtimeServer.Core;
 

@@ -3,8 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using SwissRealtimeServer.Config;
-using SwissRealtimeServer.Diagnostics;
 using SwissRealtimeServer.Protocol;
 
 namespace SwissRealtimeServer.Core;

@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
 using SwissRealtimeServer;
+using SwissRealtimeServer.Core.Runtime;
 using SwissRealtimeServer.Protocol;
 
 namespace SwissRealtimeServer.Core;

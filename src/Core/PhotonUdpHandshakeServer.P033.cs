@@ -1,5 +1,4 @@
-using SwissRealtimeServer.Logging;
-using SwissRealtimeServer.Models;
+using SwissRealtimeServer.Core.Runtime;
 using SwissRealtimeServer.Protocol;
 using System.Collections;
 using System.Collections.Concurrent;

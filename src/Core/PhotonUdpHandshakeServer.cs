@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using SwissRealtimeServer.Mongo;
 using SwissRealtimeServer.Protocol;
 using MongoDB.Bson;
 using MongoDB.Driver;

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Net;
 using System.Threading;
+using SwissRealtimeServer.Core.Runtime;
 using SwissRealtimeServer.Protocol;
 namespace SwissRealtimeServer.Core;
 
@@ -198,3 +199,5 @@ sealed class PhotonUdpPeerSession
         }
     }
 }
+
+internal enum UdpJoinLifecycle033 { None, FreshJoin, Reconnect, TransportReplace, CacheReplaying, Completed }

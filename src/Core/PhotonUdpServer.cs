@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using MongoDB.Driver;
-using SwissRealtimeServer.Models;
 
 namespace SwissRealtimeServer.Core;
 

@@ -497,3 +497,17 @@ internal static class RankedStateRules
     // Обратная совместимость для вызовов из других файлов сервера.
     public static bool IsPostMatch(int state) => IsNativePostMatch(state);
 }
+
+/// <summary>
+/// The value is stored as the match's modeId.
+/// </summary>
+internal enum RankedModeKind { Ranked5v5, Ranked2v2, RankedDuel }
+
+/// <summary>
+/// LastMatchStatus: 1 win, 2 loss, 3 draw, 4 abandon, 5 kick.
+/// </summary>
+internal sealed record RankedPlayerResult(
+    int NewMmr, int NewRank, int PlayedMatches, int WonMatches, int CalibrationMatchCount, int CalibrationWonMatches,
+    int OldMmr, int OldRank, int MmrDelta, int BestRank,
+    bool Won, bool Lost, bool Draw, bool Abandoned, bool Kicked,
+    int LastMatchStatus, int CalibrationMatchesLeft, int WinLossMmr, int RoundDifferenceMmr, int PersonalResultMmr);

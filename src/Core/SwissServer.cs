@@ -568,3 +568,5 @@ internal sealed class SwissServer
         return $"{value}<{value.GetType().Name}>";
     }
 }
+
+internal sealed record SessionToken(string UserId, string ApplicationId, string AppVersion, DateTime IssuedUtc);

@@ -1,5 +1,4 @@
 using System.Collections;
-using SwissRealtimeServer.Core.Udp;
 
 namespace SwissRealtimeServer.Core.Runtime;
 

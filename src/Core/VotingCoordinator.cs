@@ -1,0 +1,5 @@
+namespace SwissRealtimeServer.Core;
+
+internal sealed class VotingCoordinator
+{
+}
