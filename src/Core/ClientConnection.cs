@@ -236,7 +236,9 @@ namespace SwissRealtimeServer.Core
             var expectedUsers = Get<string[]>(op.Parameters, 238) ?? Array.Empty<string>();
             var lobbyName = Get<string>(op.Parameters, 213) ?? string.Empty;
             var lobbyType = GetByte(op.Parameters, 212, 0);
-            return _server.Rooms.TryCreate(roomName, ApplicationId, AppVersion, lobbyName, lobbyType, state, maxPlayers, isOpen, isVisible, cleanup, playerTtl, emptyTtl, expectedUsers, out room);
+            if (!_server.Rooms.TryCreate(roomName, ApplicationId, AppVersion, lobbyName, lobbyType, state, maxPlayers, isOpen, isVisible, cleanup, playerTtl, emptyTtl, expectedUsers, out room)) return false;
+            _server.Ranked.OnRoomCreated(room);
+            return true;
         }
 
         private async Task JoinRandomAsync(OperationFrame op, CancellationToken token)

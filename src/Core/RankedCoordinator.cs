@@ -331,7 +331,7 @@ namespace SwissRealtimeServer.Core
             room.Properties.Remove("GameFailedErrorMsg");
             room.Properties["RouteToGameStateId"]=(byte)22;
             _=_server.BroadcastRoomPropertiesAsync(room,patch,CancellationToken.None);
-            _ = _server.RankedStore.MarkRunningAsync(room);
+            _ = _server.RankedStore.UpsertUdpRunningMatchAsync(room);
         }
 
         private void ConsumePause(GameRoom room)
@@ -566,9 +566,9 @@ namespace SwissRealtimeServer.Core
         private static string[] Confirmed(GameRoom room)=>room.Players.Values.Where(p=>!p.IsInactive && GetBool(p.Properties,"conf_particip")).Select(p=>p.UserId).ToArray();
         private static string[] Unconfirmed(GameRoom room)=>room.Players.Values.Where(p=>!p.IsInactive && !GetBool(p.Properties,"conf_particip")).Select(p=>p.UserId).ToArray();
         private static void SetExternal(GameRoom room,float time,string[] confirmed,byte failure,string[] unconfirmed)=>room.Properties["RankedRoomExtParam"]=new Dictionary<object,object>{[(byte)1]=time,[(byte)2]=confirmed,[(byte)3]=failure,[(byte)4]=unconfirmed};
-        private static bool GetBool(Dictionary<object,object> p,object k,bool d=false){try{return p.TryGetValue(k,out var v)&&v!=null?Convert.ToBoolean(v):d;}catch{return d;}}
-        private static byte GetByte(Dictionary<object,object> p,object k,byte d=0){try{return p.TryGetValue(k,out var v)&&v!=null?Convert.ToByte(v):d;}catch{return d;}}
-        private static int GetInt(Dictionary<object,object> p,object k,int d=0){try{return p.TryGetValue(k,out var v)&&v!=null?Convert.ToInt32(v):d;}catch{return d;}}
+        internal static bool GetBool(Dictionary<object,object> p,object k,bool d=false){try{return p.TryGetValue(k,out var v)&&v!=null?Convert.ToBoolean(v):d;}catch{return d;}}
+        internal static byte GetByte(Dictionary<object,object> p,object k,byte d=0){try{return p.TryGetValue(k,out var v)&&v!=null?Convert.ToByte(v):d;}catch{return d;}}
+        internal static int GetInt(Dictionary<object,object> p,object k,int d=0){try{return p.TryGetValue(k,out var v)&&v!=null?Convert.ToInt32(v):d;}catch{return d;}}
         public static int RankByMmr(int mmr)=>mmr<300?0:mmr<400?1:mmr<500?2:mmr<600?3:mmr<700?4:mmr<800?5:mmr<900?6:mmr<1000?7:mmr<1100?8:mmr<1200?9:mmr<1300?10:mmr<1400?11:mmr<1500?12:mmr<1600?13:mmr<1700?14:mmr<1800?15:mmr<2100?16:17;
     }
 }

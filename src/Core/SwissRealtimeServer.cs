@@ -21,6 +21,7 @@ internal sealed class RoomPlayer
     public RankedStats RankedStats { get; set; } = RankedStats.Default;
 
     public int LastVoteRequestNumber { get; set; } = -1;
+    public DateTime LastVoteStartedUtc { get; set; } = DateTime.MinValue;
 }
 
 internal sealed class VoteRuntime

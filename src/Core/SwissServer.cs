@@ -506,6 +506,18 @@ internal sealed class SwissServer
 
     public int RoomsCount => Rooms.Rooms.Count;
 
+    /// <summary>
+    /// Records a fresh ranked join in the store. The match id stands for the room id too, and the
+    /// store writes its default game version.
+    /// </summary>
+    public async Task BeginRankedProbeSessionAsync(string playerId, RankedModeKind mode, string matchId, string region, string source)
+    {
+        await RankedStore.MarkUdpJoinedAsync(playerId, mode, matchId, matchId, region, string.Empty);
+        LogLine($"[RANKED-JOIN] {source}: {playerId} joined {matchId} ({mode}, {region})");
+    }
+
+    public void LogLine(string line) => Console.WriteLine(line);
+
     private static string GetRoomName(GameRoom room)
     {
         try
