@@ -281,7 +281,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (watchdogTrigger)
         {
-            _ = Task.Run(() => FinalizeUdpRankedRoomAsync(room, 0, "watchdog-state-201", false, null, CancellationToken.None), CancellationToken.None);
+            _ = Task.Run(() => FinalizeRankedMatchAsync(room, "watchdog-state-201", false, null, 0, CancellationToken.None), CancellationToken.None);
             return;
         }
         var pendingPenalties = new List<(UdpRankedParticipantRuntime Participant, string Reason, bool Kicked)>();
@@ -321,7 +321,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             try
             {
-                await CommitUdpParticipantPenaltyAsync(room, item.Participant, item.Reason, item.Kicked);
+                await FinalizeRankedParticipantExitAsync(room, item.Participant, item.Kicked, item.Reason);
             }
             catch (Exception)
             {
@@ -406,7 +406,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // tick.
         if (forfeitWinner.HasValue || allPlayersAbsentTimeout)
         {
-            await FinalizeUdpRankedRoomAsync(room, 0, forfeitReason, false, allPlayersAbsentTimeout ? (byte)0 : forfeitWinner, CancellationToken.None);
+            await FinalizeRankedMatchAsync(room, forfeitReason, false, allPlayersAbsentTimeout ? (byte)0 : forfeitWinner, 0, CancellationToken.None);
             return;
         }
         UdpRankedMatchSnapshot? heartbeatSnapshot = null;

@@ -8,7 +8,7 @@ namespace SwissRealtimeServer.Core;
 
 sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 {
-    private UdpRankedMatchSnapshot BuildRankedSnapshot(UdpGameRoom room, string finishReason, bool isGiveUp, byte? winningTeamOverride)
+    private UdpRankedMatchSnapshot BuildRankedSnapshot(UdpGameRoom room, string finishReason, bool isGiveUp = false, byte? winningTeamOverride = null)
     {
         // When the room has no ranked runtime, a temporary one is built for this snapshot only and
         // is not stored on the room, so participants added below do not outlive this call.
@@ -471,19 +471,19 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 [(byte)3] = voteTopic,
                 [(byte)4] = Interlocked.Increment(ref _nextVoteRequestSequence)
             };
-            await HandleUdpVoteRequestAsync(room, sender, request, channelId, token);
+            await HandleRankedVoteAsync(room, request, sender, channelId, token);
             return;
         }
         if (eventCode == 101)
         {
-            var acceptedVote = GetMapBoolValue(data, (byte)0);
-            var votingId = GetMapIntValue(data, (byte)1);
+            var acceptedVote = GetMapBoolValue(data, (byte)0, false);
+            var votingId = GetMapIntValue(data, (byte)1, 0);
             bool senderOwnsCurrentVote;
             lock (room.SyncRoot)
             {
                 // The sender is registered even when the answer is then rejected.
                 if (!room.RankedRuntime.Participants.TryGetValue(sender.UserId, out var participant))
-                    participant = RegisterUdpRankedParticipantLocked(room, sender);
+                    participant = RegisterUdpRankedParticipantLocked(room, sender, false);
                 // An answer counts only for the sender's own match team (0 or 1), while that
                 // team's vote is still running (Result 0) and the voting id matches.
                 senderOwnsCurrentVote = participant.MatchTeam <= 1
@@ -501,7 +501,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 [(byte)3] = string.Empty,
                 [(byte)4] = Interlocked.Increment(ref _nextVoteRequestSequence)
             };
-            await HandleUdpVoteRequestAsync(room, sender, answerRequest, channelId, token);
+            await HandleRankedVoteAsync(room, answerRequest, sender, channelId, token);
         }
     }
 

@@ -164,7 +164,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 await BroadcastUdpRoomPropertiesAsync(room, 0, new Hashtable { ["RouteToGameStateId"] = (byte)201 }, token);
                 ScheduleUdpGiveUpEndRequestRouteRetry(room);
             }
-            else if (vote.Type == 3) await ExecuteUdpPauseAsync(room, vote, token);
+            else if (vote.Type == 3) await ExecutePendingVotePauseAsync(room, vote, token);
         }
     }
 
@@ -364,7 +364,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             try
             {
                 // A failed penalty is ignored, so the session is still detached and removed.
-                await CommitUdpParticipantPenaltyAsync(room, participant, "vote-kick", true);
+                await FinalizeRankedParticipantExitAsync(room, participant, true, "vote-kick");
             }
             catch (Exception)
             {

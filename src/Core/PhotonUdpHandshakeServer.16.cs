@@ -27,7 +27,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         byte channelId,
         CancellationToken token)
     {
-        UdpRankedSnapshot snapshot;
+        UdpRankedMatchSnapshot snapshot;
         lock (room.SyncRoot)
         {
             if (room.IsDeleting || GetUdpRoomBool(room, "ranked_cancelled", false))
@@ -63,7 +63,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             try
             {
-                outcome = await _server.RankedStore.FinalizeUdpAsync(snapshot, _server.RankedOptions);
+                outcome = await _server.RankedStore.FinalizeAsync(snapshot, _server.RankedOptions);
                 if (outcome.Success && outcome.Persisted)
                 {
                     break;
@@ -185,7 +185,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         var winPlayers = snapshot.IsDraw
             ? Array.Empty<int>()
             : snapshot.Players
-                .Where(x => x.Team == snapshot.WinningTeam)
+                .Where(x => x.CurrentTeam == snapshot.WinningTeam)
                 .Select(x => x.ActorNumber)
                 .Distinct()
                 .OrderBy(x => x)
@@ -279,6 +279,45 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     }
 
     /// <summary>
+    /// Clients can reach the post-match states while no result was published, e.g. after the 202
+    /// publish failed and cleared FinalizationInProgress. After a short delay the finalization runs
+    /// again from the pending context. Casual rooms have no result to recover.
+    /// </summary>
+    private void SchedulePostMatchRecovery(UdpGameRoom room, byte channelId, int state)
+    {
+        if (!room.IsRanked)
+            return;
+
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await Task.Delay(1500);
+                bool isGiveUp;
+                byte? winningTeamOverride;
+                string finishReason;
+                lock (room.SyncRoot)
+                {
+                    var runtime = room.RankedRuntime;
+                    if (room.IsDeleting || runtime == null || runtime.FinalizationCompleted || runtime.FinalizationInProgress)
+                        return;
+                    isGiveUp = runtime.PendingGiveUp;
+                    winningTeamOverride = isGiveUp ? runtime.PendingWinningTeam : null;
+                    finishReason = isGiveUp && !string.IsNullOrWhiteSpace(runtime.PendingFinishReason)
+                        ? runtime.PendingFinishReason
+                        : $"post-match-recovery-{state}";
+                    runtime.AddEvent("PostMatchRecovery", string.Empty, $"state={state}");
+                }
+
+                await FinalizeRankedMatchAsync(room, finishReason, isGiveUp, winningTeamOverride, channelId, CancellationToken.None);
+            }
+            catch (Exception)
+            {
+            }
+        }, CancellationToken.None);
+    }
+
+    /// <summary>
     /// Answers a connect request with one session per client endpoint. It drops replayed challenges
     /// and sends or resends the connect acknowledgement.
     /// </summary>
@@ -300,13 +339,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
 
         // For example, 1500 becomes 1200 and 500 becomes 576.
-        connect.Mtu = Math.Clamp(connect.Mtu, 576, 1200);
+        connect = connect with { Mtu = Math.Clamp(connect.Mtu, 576, 1200) };
         var key = EndpointKey(remote);
         var created = false;
         var session = _sessions.GetOrAdd(key, _ =>
         {
             created = true;
-            return new PhotonUdpPeerSession(NextPeerId(), remote);
+            return new PhotonUdpPeerSession(AllocatePeerId(), remote, packet.Challenge, connect);
         });
 
         // Read before the lock. It is used below to remove the old transport key.

@@ -168,7 +168,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // Native PostMatch.OnEvent(66) checks the currency increase itself
             // and immediately calls user.GetSilver(Silver - priorSilver). It
             // cannot wait for a later HashTable/SRTP refresh.
-            var postMatchSilver = ComputePostMatchSilver(room, sender);
+            float postMatchSilver = ComputePostMatchSilver(room, sender);
             var postMatchGoldAward = ComputePostMatchBonus033(room, sender);
             float postMatchGold = postMatchGoldAward.Gold;
             var postMatchReward = postMatchGoldAward.ItemDefinitionId;
@@ -246,7 +246,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     // Cache code 7 removes events of actors that are no longer
                     // in the room, not a broadcast clear.
                     var liveActors = room.Players.Keys.ToHashSet();
-                    room.EventCache.RemoveAll(cached => cached.SenderActorId is null || !liveActors.Contains(cached.SenderActorId.Value));
+                    room.EventCache.RemoveAll(cached => cached.SenderActorId == 0 || !liveActors.Contains(cached.SenderActorId));
                 }
                 else
                 {
@@ -268,7 +268,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             break;
                         case 13:
                             room.EventCache.RemoveAll(cached => cached.SliceIndex033 == requestedSlice &&
-                                (cached.SenderActorId is null || cached.OwnerActorId is null));
+                                (cached.SenderActorId == 0 || cached.OwnerActorId is null));
                             break;
                     }
                     responseSlice = room.EventCacheSliceIndex033;
@@ -331,4 +331,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             }
         }
     }
+
+    /// <summary>
+    /// A peer takes relayed events only while it is an active actor and its transport key still
+    /// maps to this session, so a replaced or removed transport is skipped.
+    /// </summary>
+    private bool HasUdpRelayBinding(PhotonUdpPeerSession session)
+        => !session.IsInactive
+            && session.ActorNumber > 0
+            && _sessionsByTransport033.TryGetValue(TransportKey033(session.PeerId, session.Challenge), out var bound)
+            && ReferenceEquals(bound, session);
 }

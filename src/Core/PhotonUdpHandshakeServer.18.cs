@@ -403,7 +403,7 @@ namespace SwissRealtimeServer.Core
 
                     if (battlePassTarget != null)
                     {
-                        QueueBattlePassSnapshot(room, battlePassTarget, includeOwnCasualInventory: false, includeRoomSnapshot: false, "actor-props");
+                        QueueBattlePassSnapshot(room, battlePassTarget, completed: false, won: false, "actor-props");
                     }
                 }
             }
@@ -419,7 +419,7 @@ namespace SwissRealtimeServer.Core
 
                 if (announcements.Contains("vote_request"))
                 {
-                    await HandleUdpVoteRequestAsync(room, sender, announcements["vote_request"], channelId, token);
+                    await HandleRankedVoteAsync(room, announcements["vote_request"], sender, channelId, token);
                 }
             }
 
@@ -461,7 +461,7 @@ namespace SwissRealtimeServer.Core
                         ? "client-entered-GameFailed-208"
                         : "client-cancel-request";
                     await StopUdpVotesAsync(room, reason, token);
-                    await CancelAndCloseUdpRankedRoomAsync(room, reason, token);
+                    await CancelUdpRankedRoomAsync(room, reason, token);
                     return;
                 }
                 if (!announcements.Contains("C2")) return;
@@ -470,7 +470,7 @@ namespace SwissRealtimeServer.Core
                 {
                     await StopUdpVotesAsync(room, $"state-{state}", token);
                 }
-                await HandleUdpRankedStateRequestAsync(room, channelId, state, token, sender.ActorNumber);
+                await RunRankedTransitionGateAsync(room, channelId, state, sender.ActorNumber, token);
 
                 if (state >= 202 && state <= 207)
                 {

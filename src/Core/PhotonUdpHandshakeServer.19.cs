@@ -246,7 +246,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
                 // Runs detached with CancellationToken.None, so finalization continues if the
                 // request's token is cancelled; its result and exceptions are not observed here.
-                _ = Task.Run(() => FinalizeUdpPostMatchAsync(room, isGiveUp, winningTeamOverride, finishReason), CancellationToken.None);
+                _ = Task.Run(() => FinalizeRankedMatchAsync(room, finishReason, isGiveUp, winningTeamOverride, channelId, CancellationToken.None), CancellationToken.None);
             }
             return;
         }

@@ -329,7 +329,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         PhotonUdpPeerSession sender,
         string reason,
         int weight,
-        bool strongEvidence)
+        bool strongEvidence = false)
     {
     }
 

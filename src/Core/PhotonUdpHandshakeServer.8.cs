@@ -355,7 +355,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         string playerId = sender.UserId;
         SkinOwnershipSnapshot033? snapshot = await _server.RankedStore.GetSkinOwnershipSnapshot033Async(playerId, false, token).ConfigureAwait(false);
-        if (snapshot == null || snapshot.IsStale || !AttachmentInstancesCoverQuantity033(snapshot, ref claimedKnifeIds))
+        if (snapshot == null || snapshot.IsStale || !CandidateOwnsClaimedKnives033(snapshot, claimedKnifeIds))
         {
             SkinOwnershipSnapshot033? fresh = await _server.RankedStore.GetSkinOwnershipSnapshot033Async(playerId, true, token).ConfigureAwait(false);
             if (fresh != null) snapshot = fresh;
