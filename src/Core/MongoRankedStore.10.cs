@@ -165,26 +165,15 @@ internal sealed partial class MongoRankedStore
                 .GroupBy(x => x.PlayerId!, StringComparer.Ordinal)
                 .ToDictionary(x => x.Key, x => x.First(), StringComparer.Ordinal);
 
+            // The result fields come from ResultToBson, the names ResultFromBson reads, so a
+            // replayed finalization returns the same values.
             BsonArray results = new(calculated.Select(kv => new BsonDocument
             {
                 { "matchId", snapshot.MatchId },
                 { "playerId", kv.Key },
                 { "modeId", (int)snapshot.Mode },
-                { "oldMmr", kv.Value.OldMmr },
-                { "newMmr", kv.Value.NewMmr },
-                { "actualScore", kv.Value.ActualScore },
-                { "expectedScore", kv.Value.ExpectedScore },
-                { "delta", kv.Value.Delta },
-                { "won", kv.Value.Won },
-                { "lost", kv.Value.Lost },
-                { "draw", kv.Value.Draw },
-                { "abandoned", kv.Value.Abandoned },
-                { "kicked", kv.Value.Kicked },
-                { "status", kv.Value.Status },
-                { "calibration", kv.Value.Calibration },
-                { "remainingCalibrationMatches", kv.Value.RemainingCalibrationMatches },
                 { "createdUtc", DateTime.UtcNow }
-            }));
+            }.Merge(ResultToBson(kv.Key, kv.Value, snapshotPlayers.GetValueOrDefault(kv.Key)))));
 
             UpdateDefinition<BsonDocument> commit = Builders<BsonDocument>.Update
                 .Set("status", "Finished")

@@ -30,23 +30,20 @@ internal sealed partial class MongoRankedStore
     public async Task<int> ApplyAbandonAsync(string playerId, RankedModeKind mode, string matchId, string reason, bool kicked = false)
     {
         var rules = GetRules(mode);
-        // A kick doubles the ban, for example 600 seconds becomes 1200.
-        long banSeconds = kicked ? rules.BanDurationSeconds * 2 : rules.BanDurationSeconds;
-        long kickFlag = kicked ? RankedModeCodec.AlreadyBanned : RankedModeCodec.Abandon;
+        // The ban is the first configured duration, and a kick doubles it, for example 900
+        // seconds becomes 1800.
+        long banSeconds = kicked ? _banDurations[0] * 2L : _banDurations[0];
+        long kickFlag = kicked ? RankedStatisticsFlags.Kick : RankedStatisticsFlags.Abandon;
         long nowSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        await PatchRankedClientAsync(playerId, rules, "match_abandon",
-            ("last_match_status", RankedModeCodec.FailedLaunch),
-            ("last_match_running", kickFlag),
-            ("banned_until", nowSeconds + banSeconds),
-            ("ban_duration_seconds", banSeconds));
-        await SaveStatsAsync(playerId, new Dictionary<string, BsonValue>
+        // The same values MarkAbandonAsync writes, under the mode's own keys.
+        await SetStatsAsync(playerId, new Dictionary<string, BsonValue>
         {
-            ["ranked_ban_code"] = RankedModeCodec.Abandon,
-            ["ranked_ban_duration"] = (int)banSeconds,
-            ["ranked_last_match_status"] = RankedModeCodec.FailedLaunch,
-            ["ranked_banned_match_no"] = reason,
-            ["ranked_banned_until"] = checked((int)nowSeconds + banSeconds),
-            ["ranked_last_match_running"] = kickFlag
+            [rules.Key("ban_code")] = 1,
+            [rules.Key("ban_duration")] = (int)banSeconds,
+            [rules.Key("last_match_status")] = kickFlag,
+            [rules.Key("banned_match_no")] = reason,
+            [rules.Key("banned_until")] = checked((int)nowSeconds + banSeconds),
+            [rules.Key("last_match_running")] = 0
         });
         // checked throws OverflowException when the ban length exceeds int range.
         return checked((int)banSeconds);
@@ -69,9 +66,9 @@ internal sealed partial class MongoRankedStore
 
     private async Task<RankedPlayerResult> PrepareResultPlanAsync(string playerId, RankedModeRules rules, string matchId, RankedPlayerResult proposed)
     {
-        await EnsureProfileAsync(playerId);
-        MongoRankedMatch? match = await LoadMatchAsync(matchId);
-        var stored = LoadStoredResult(match, playerId);
+        await EnsureProfileBootstrappedAsync(await ResolveStatsPlayerIdAsync(playerId), playerId);
+        BsonDocument? match = Enabled ? await _matches.Find(Builders<BsonDocument>.Filter.Eq("matchId", matchId)).FirstOrDefaultAsync() : null;
+        var stored = match is null ? null : ReadResults(match).GetValueOrDefault(playerId);
         // A result already stored on the match record wins over the proposed one, so repeated
         // calls reuse the first computed result.
         return stored ?? proposed;
@@ -90,11 +87,12 @@ internal sealed partial class MongoRankedStore
             // A Done entry means this player's result for this mode and match was already written,
             // so a retry returns without reapplying stats or bans.
             if (existing is not null && string.Equals(existing.GetValue("status", string.Empty).ToString(), "Done", StringComparison.OrdinalIgnoreCase)) return;
-            // With IsUpsert false this changes nothing when no ledger entry exists for the key.
+            // The entry is created here with the result it applies, so recovery after a crash
+            // (RecoverInterruptedFinalizationsAsync) finds it by matchId, kind and playerId.
             await _ledger.UpdateOneAsync(
                 Builders<BsonDocument>.Filter.Eq("key", ledgerKey),
-                Builders<BsonDocument>.Update.Set("status", "Applying").Set("applyStartedAt", DateTime.UtcNow),
-                new UpdateOptions { IsUpsert = false });
+                Builders<BsonDocument>.Update.Set("matchId", matchId).Set("kind", "result").Set("playerId", playerId).Set("result", ResultToBson(playerId, result, null)).Set("status", "Applying").Set("applyStartedAt", DateTime.UtcNow),
+                new UpdateOptions { IsUpsert = true });
         }
         if (result.Abandoned || result.Kicked)
             await ApplyAbandonAsync(playerId, rules.Mode, matchId, result.Kicked ? "vote-kick" : "absent-at-finalization", result.Kicked);
@@ -122,27 +120,28 @@ internal sealed partial class MongoRankedStore
 
     private async Task EnsureProfileBootstrappedAsync(string playerId, string originalIdentity)
     {
-        if (!Enabled || _profile is null || string.IsNullOrWhiteSpace(playerId)) return;
-        var profile = await _profile.Find(Builders<MongoRankedProfile>.Filter.Eq("playerId", playerId)).FirstOrDefaultAsync();
-        // Bootstrap runs once per player: a set BootstrappedAt skips everything below.
-        if (profile?.BootstrappedAt is not null) return;
+        if (!Enabled || _stats is null || string.IsNullOrWhiteSpace(playerId)) return;
+        // The profile is the player's stats document.
+        var profile = await _stats.Find(Builders<BsonDocument>.Filter.Eq("playerId", playerId)).FirstOrDefaultAsync();
+        // Bootstrap runs once per player: the flag written last skips everything below.
+        if (profile?.GetValue("stats", new BsonDocument()) is BsonDocument profileStats && GetBool(profileStats, "ranked_profile_bootstrap_v3")) return;
         // Every field of the old ranked_stats document is copied over as is.
-        var oldDoc = await RankedMongo.Collection<BsonDocument>("ranked_stats").Find(Builders<BsonDocument>.Filter.Eq("playerId", playerId)).FirstOrDefaultAsync();
+        var oldDoc = await _stats.Database.GetCollection<BsonDocument>("ranked_stats").Find(Builders<BsonDocument>.Filter.Eq("playerId", playerId)).FirstOrDefaultAsync();
         if (oldDoc is not null)
-            await SaveStatsAsync(playerId, oldDoc.Names.ToDictionary(name => name, name => oldDoc.GetValue(name)));
-        var current = await LoadStatsAsync(playerId);
-        var mmr = (int)GetInt(current, "current_mmr", NewPlayerRankSWhole);
+            await SetStatsAsync(playerId, oldDoc.Names.ToDictionary(name => name, name => oldDoc.GetValue(name)));
+        var current = (await _stats.Find(Builders<BsonDocument>.Filter.Eq("playerId", playerId)).FirstOrDefaultAsync())?.GetValue("stats", new BsonDocument()) as BsonDocument ?? new BsonDocument();
+        var mmr = (int)GetInt(current, "current_mmr", RankedStats.Default.Mmr);
         // Missing old fields fall back to the new-player MMR and rank defaults.
-        var profileDoc = new MongoRankedProfile { PlayerId = playerId, CurrentMmr = mmr, BestMmr = (int)GetInt(current, "best_mmr", mmr), Rank = (int)GetInt(current, "rank", RankedModeCodec.FinalRankS), BestRank = (int)GetInt(current, "best_rank", RankedModeCodec.FinalRankS), BootstrappedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
-        await _profile.UpdateOneAsync(Builders<MongoRankedProfile>.Filter.Eq("playerId", playerId), Builders<MongoRankedProfile>.Update.SetOnInsert("playerId", playerId).Set("currentMmr", profileDoc.CurrentMmr).Set("bestMmr", profileDoc.BestMmr).Set("rank", profileDoc.Rank).Set("bestRank", profileDoc.BestRank).Set("bootstrappedAt", profileDoc.BootstrappedAt).Set("updatedAt", profileDoc.UpdatedAt).Set("loginCount", GetInt(current, "login_count", 0)), new UpdateOptions { IsUpsert = true });
-        foreach (RankedModeKind mode in new[] { RankedModeKind.Initial, RankedModeKind.Advanced })
+        await _stats.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("playerId", playerId), Builders<BsonDocument>.Update.SetOnInsert("playerId", playerId).Set("currentMmr", mmr).Set("bestMmr", GetInt(current, "best_mmr", mmr)).Set("rank", GetInt(current, "rank", RankedStats.Default.Rank)).Set("bestRank", GetInt(current, "best_rank", RankedStats.Default.Rank)).Set("bootstrappedAt", DateTime.UtcNow).Set("updatedAt", DateTime.UtcNow).Set("loginCount", GetInt(current, "login_count", 0)), new UpdateOptions { IsUpsert = true });
+        foreach (RankedModeKind mode in new[] { RankedModeKind.Ranked5v5, RankedModeKind.Ranked2v2, RankedModeKind.RankedDuel })
         {
             var rules = GetRules(mode);
             long playedMatches = GetInt(current, rules.Key("played_matches"), 0);
             // Here calibration status is only 1 or 2: 2 once played matches reach
-            // CalibrationMatches.
-            await _progress.UpdateOneAsync(Builders<MongoRankedPlayerModeProgress>.Filter.And(Builders<MongoRankedPlayerModeProgress>.Filter.Eq("playerId", playerId), Builders<MongoRankedPlayerModeProgress>.Filter.Eq("mode", rules.Key(string.Empty))),
-                Builders<MongoRankedPlayerModeProgress>.Update.SetOnInsert("playerId", playerId).SetOnInsert("mode", rules.Key(string.Empty)).Set("currentMmr", GetInt(current, rules.Key("current_mmr"), NewPlayerRankSWhole)).Set("bestMmr", GetInt(current, rules.Key("best_mmr"), NewPlayerRankSWhole)).Set("rank", GetInt(current, rules.Key("rank"), RankedModeCodec.FinalRankS)).Set("bestRank", GetInt(current, rules.Key("best_rank"), RankedModeCodec.FinalRankS)).Set("playedMatches", playedMatches).Set("wonMatches", GetInt(current, rules.Key("won_matches"), 0)).Set("drawMatches", GetInt(current, rules.Key("draw_matches"), 0)).Set("calibrationMatchCount", GetInt(current, rules.CalibrationMatchCountKey, 0)).Set("calibrationWonMatches", GetInt(current, rules.Key("calibration_won_match_count"), 0)).Set("calibrationStatus", playedMatches >= rules.CalibrationMatches ? 2 : 1).Set("lastMatchId", GetString(current, rules.Key("ranked_match_id"), string.Empty)).Set("lastMatchEndedAt", GetInt(current, rules.Key("last_match_finish_time_seconds"), 0)).Set("updatedAt", DateTime.UtcNow), new UpdateOptions { IsUpsert = true });
+            // CalibrationMatches. Each mode's progress is kept on the profile under modes.<name>.
+            var progress = "modes." + rules.Name + ".";
+            await _stats.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("playerId", playerId),
+                Builders<BsonDocument>.Update.Set(progress + "currentMmr", GetInt(current, rules.Key("current_mmr"), RankedStats.Default.Mmr)).Set(progress + "bestMmr", GetInt(current, rules.Key("best_mmr"), RankedStats.Default.Mmr)).Set(progress + "rank", GetInt(current, rules.Key("rank"), RankedStats.Default.Rank)).Set(progress + "bestRank", GetInt(current, rules.Key("best_rank"), RankedStats.Default.Rank)).Set(progress + "playedMatches", playedMatches).Set(progress + "wonMatches", GetInt(current, rules.Key("won_matches"), 0)).Set(progress + "drawMatches", GetInt(current, rules.Key("draw_matches"), 0)).Set(progress + "calibrationMatchCount", GetInt(current, rules.CalibrationMatchCountKey, 0)).Set(progress + "calibrationWonMatches", GetInt(current, rules.Key("calibration_won_match_count"), 0)).Set(progress + "calibrationStatus", playedMatches >= rules.CalibrationMatches ? 2 : 1).Set(progress + "lastMatchId", current.GetValue(rules.Key("ranked_match_id"), string.Empty).ToString()).Set(progress + "lastMatchEndedAt", GetInt(current, rules.Key("last_match_finish_time_seconds"), 0)).Set("updatedAt", DateTime.UtcNow));
             int s = rules.StatOffset;
             var updates = new List<UpdateDefinition<BsonDocument>>();
             // At most 16 slots are read, however large MaxPlayers is.
@@ -151,17 +150,18 @@ internal sealed partial class MongoRankedStore
                 // Each slot spans three stat indices, with the place at idx and the player id at
                 // idx+1. With StatOffset 0, slot 0 uses 1 and 2, and slot 2 uses 7 and 8.
                 int idx = 1 + s + checked(slot * 3);
-                string oldPid = GetString(current, RankedMemcachedLayout.StatKey("ranked_place_", idx + 1), string.Empty);
-                int place = (int)GetInt(current, RankedMemcachedLayout.StatKey("ranked_place_", idx), 0);
+                string oldPid = current.GetValue("ranked_place_" + (idx + 1), string.Empty).ToString();
+                int place = (int)GetInt(current, "ranked_place_" + idx, 0);
                 // Slots with no placement or no player id are skipped.
                 if (place <= 0 || string.IsNullOrWhiteSpace(oldPid)) continue;
-                if (!ResolveIdentityForBootstrap(oldPid, playerId)) continue;
-                updates.Add(Builders<BsonDocument>.Update.Set("players." + slot + ".placement", place).Set("players." + slot + ".scoreHeld", GetInt(current, RankedMemcachedLayout.StatKey("ranked_score_holded_", idx), 0)).Set("players." + slot + ".scoreLost", GetInt(current, RankedMemcachedLayout.StatKey("ranked_score_lost_", idx), 0)).Set("players." + slot + ".mmrBefore", GetInt(current, RankedMemcachedLayout.StatKey("ranked_mmr_before_", idx), 0)).Set("players." + slot + ".resultResolved", true));
+                // Only slots held by this player, under the profile id or the identity it came from.
+                if (!string.Equals(oldPid, playerId, StringComparison.Ordinal) && !string.Equals(oldPid, originalIdentity, StringComparison.Ordinal)) continue;
+                updates.Add(Builders<BsonDocument>.Update.Set("players." + slot + ".placement", place).Set("players." + slot + ".scoreHeld", GetInt(current, "ranked_score_holded_" + idx, 0)).Set("players." + slot + ".scoreLost", GetInt(current, "ranked_score_lost_" + idx, 0)).Set("players." + slot + ".mmrBefore", GetInt(current, "ranked_mmr_before_" + idx, 0)).Set("players." + slot + ".resultResolved", true));
             }
             // All resolved slots go out as one combined update on the match named by the stored
             // ranked_match_id, and only when at least one slot matched.
             if (updates.Count > 0)
-                await _matches.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("matchId", GetString(current, rules.Key("ranked_match_id"), string.Empty)), Builders<BsonDocument>.Update.Combine(updates));
+                await _matches.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("matchId", current.GetValue(rules.Key("ranked_match_id"), string.Empty).ToString()), Builders<BsonDocument>.Update.Combine(updates));
         }
         // The bootstrap flag is written last, after the profile, progress and match updates.
         await SetStatsAsync(playerId, new Dictionary<string, BsonValue> { ["ranked_profile_bootstrap_v3"] = true });
@@ -175,39 +175,48 @@ internal sealed partial class MongoRankedStore
         // is seen.
         if (existing is not null) return;
         var now = DateTime.UtcNow;
-        var match = new MongoRankedMatch
+        var rules = GetRules(snapshot.Mode);
+        // Blank ids are dropped and duplicate ids keep the first entry, as MarkUdpRunningAsync
+        // counts them.
+        var players = snapshot.Players
+            .Where(x => !string.IsNullOrWhiteSpace(x.PlayerId))
+            .GroupBy(x => x.PlayerId, StringComparer.Ordinal)
+            .Select(x => x.First())
+            .ToList();
+        // The shape MarkUdpRunningAsync and the FinalizeAsync claim accept: the mode's rules name,
+        // a live status, and a confirmed roster of exactly requiredPlayers with their match teams.
+        var match = new BsonDocument
         {
-            MatchId = snapshot.MatchId,
-            SourceMongoMatchId = snapshot.LegacyIdentity ?? string.Empty,
-            SourceLegacyBridgeId = snapshot.BridgeMatchId,
-            Mode = snapshot.Mode.ToString(),
-            PlayerCount = Math.Clamp(snapshot.Players.Count, 2, 16),
-            ExpectedPlayerCount = snapshot.Mode == RankedModeKind.Initial ? 6 : 12,
-            TeamMode = snapshot.Mode == RankedModeKind.Advanced,
-            MapId = snapshot.MapId == 0 ? 42 : snapshot.MapId,
-            Status = "Assigned",
-            MatchState = snapshot.State.ToString(),
-            AssignedJoinToken = snapshot.AssignedJoinToken,
-            AssignedSessionId = snapshot.AssignedSessionId,
-            CreatedAt = now,
-            AssignedAt = now,
-            UpdatedAt = now,
-            LastHeartbeatAt = now,
-            Version = 0,
-            Players = snapshot.Players.OrderBy(p => p.SlotIndex).Select((player, index) => new MongoRankedMatchPlayer
+            ["matchId"] = snapshot.MatchId,
+            ["roomId"] = string.IsNullOrWhiteSpace(snapshot.RoomId) ? snapshot.MatchId : snapshot.RoomId,
+            ["mode"] = rules.Name,
+            ["modeId"] = (int)snapshot.Mode,
+            ["map"] = snapshot.Map,
+            ["region"] = snapshot.Region,
+            ["requiredPlayers"] = players.Count,
+            ["status"] = "Running",
+            ["matchState"] = "Running",
+            ["finalized"] = false,
+            ["serverInstanceId"] = _serverInstanceId,
+            ["createdAt"] = now,
+            ["startedAt"] = snapshot.StartedUtc == default ? now : snapshot.StartedUtc,
+            ["lastHeartbeatAt"] = now,
+            ["version"] = 0L,
+            ["roster"] = new BsonArray(players.Select(player => new BsonDocument
             {
-                PlayerId = player.DatabasePlayerId,
-                NickName = player.NickName,
-                Slot = index,
-                LegacySlot = player.LegacySlot,
-                TeamId = player.LegacySlot >= 8 ? 2 : 1,
-                JoinTokenHash = HashText(player.AssignedJoinToken),
-                SessionId = player.ReconnectToken,
-                LeftDuringMatch = player.LeftMatch,
-                InactiveDuringMatch = player.LeftMatch,
-                IsAlive = !player.LeftMatch
-            }).ToList()
+                ["playerId"] = player.PlayerId,
+                ["matchTeam"] = (int)player.MatchTeam,
+                ["confirmed"] = true
+            })),
+            ["players"] = new BsonArray(players.Select(PlayerToBson))
         };
-        await _matches.InsertOneAsync(match.ToBsonDocument());
+        try
+        {
+            await _matches.InsertOneAsync(match);
+        }
+        catch (MongoWriteException ex) when (ex.WriteError?.Category == ServerErrorCategory.DuplicateKey)
+        {
+            // A concurrent caller inserted the record first; it is kept as it is.
+        }
     }
 }

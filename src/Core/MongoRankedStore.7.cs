@@ -76,7 +76,7 @@ namespace SwissRealtimeServer.Core
 
                         if (raw.IsBsonBinaryData || raw.IsBsonArray)
                         {
-                            var avatarBytes = ReadBinaryData(raw);
+                            var avatarBytes = ReadAvatarBinary(raw);
                             if (avatarBytes != null && avatarBytes.Length > 0)
                             {
                                 return avatarBytes;
@@ -101,7 +101,7 @@ namespace SwissRealtimeServer.Core
                         continue;
                     }
 
-                    var aliases = BuildAvatarIdAliases(avatarId);
+                    var aliases = CandidateIdentities(avatarId);
                     var avatarFilters = new List<FilterDefinition<BsonDocument>>();
                     // Every alias is matched against avatarId, id and key. _id is matched only for
                     // aliases that parse as an ObjectId.
@@ -123,7 +123,7 @@ namespace SwissRealtimeServer.Core
                             .Find(Builders<BsonDocument>.Filter.Or(avatarFilters))
                             .FirstOrDefaultAsync();
 
-                    var avatarBytesFromCollection = avatarDoc == null ? null : TryReadAvatarBytesFromDocument(avatarDoc);
+                    var avatarBytesFromCollection = avatarDoc == null ? null : ReadAvatarBinary(avatarDoc);
                     if (avatarBytesFromCollection != null && avatarBytesFromCollection.Length > 0)
                     {
                         return avatarBytesFromCollection;
@@ -146,7 +146,7 @@ namespace SwissRealtimeServer.Core
                             var defaultAvatarDoc = await _profileDefaultAvatars033
                                 .Find(Builders<BsonDocument>.Filter.Or(defaultAvatarFilters))
                                 .FirstOrDefaultAsync();
-                            var avatarBytesFromDefault = defaultAvatarDoc == null ? null : TryReadAvatarBytesFromDocument(defaultAvatarDoc);
+                            var avatarBytesFromDefault = defaultAvatarDoc == null ? null : ReadAvatarBinary(defaultAvatarDoc);
                             if (avatarBytesFromDefault != null && avatarBytesFromDefault.Length > 0)
                             {
                                 return avatarBytesFromDefault;
@@ -386,13 +386,13 @@ namespace SwissRealtimeServer.Core
                 level = 1;
                 // The table walk starts at level 1 and stops at the first level whose next
                 // threshold is above the XP, and never goes past 300.
-                while (level < 300 && currentXp >= GetOfficialLevelThreshold033(level + 1))
+                while (level < 300 && currentXp >= ComputeXpNeededForLevel(level + 1))
                 {
                     level += 1;
                 }
 
-                var levelThreshold = GetOfficialLevelThreshold033(level);
-                var nextThreshold = GetOfficialLevelThreshold033(level + 1);
+                var levelThreshold = ComputeXpNeededForLevel(level);
+                var nextThreshold = ComputeXpNeededForLevel(level + 1);
                 currentLevelXp = Math.Max(0, currentXp - levelThreshold);
                 // next_level_xp is the full XP span of the current level, not the XP still needed
                 // to reach the next one.

@@ -36,14 +36,14 @@ namespace SwissRealtimeServer.Core
             {
                 // Only blank ids are excluded, so kicked and abandoned players still count; no
                 // scores averages 0.
-                double[] scores = snapshot.Players.Where(x => x.MatchTeam == matchTeam && !string.IsNullOrWhiteSpace(x.PlayerId)).Select(PlayerPerformanceScore).ToArray();
+                double[] scores = snapshot.Players.Where(x => x.MatchTeam == matchTeam && !string.IsNullOrWhiteSpace(x.PlayerId)).Select(ComputeMatchPerformance).ToArray();
                 return scores.Length != 0 ? scores.Average() : 0d;
             }
 
             internal double PerformanceSpread(byte matchTeam)
             {
                 double avg = AveragePerformance(matchTeam);
-                double[] scores = snapshot.Players.Where(x => x.MatchTeam == matchTeam && !string.IsNullOrWhiteSpace(x.PlayerId)).Select(PlayerPerformanceScore).ToArray();
+                double[] scores = snapshot.Players.Where(x => x.MatchTeam == matchTeam && !string.IsNullOrWhiteSpace(x.PlayerId)).Select(ComputeMatchPerformance).ToArray();
                 // Twice the mean absolute deviation, floored at 4 below; scores 10 and 20 give
                 // average 15, deviation 5, spread 10.
                 double spread = scores.Length == 0 ? 4d : scores.Select(x => Math.Abs(x - avg)).DefaultIfEmpty(0d).Average() * 2d;

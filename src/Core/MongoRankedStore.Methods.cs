@@ -131,8 +131,9 @@ internal sealed partial class MongoRankedStore
     {
         var results = new Dictionary<string, RankedPlayerResult>(StringComparer.Ordinal);
 
-        var team0Rating = AverageRatingTeam(0);
-        var team1Rating = AverageRatingTeam(1);
+        var ratingContext = new TeamRatingContext { snapshot = snapshot, stats = stats };
+        var team0Rating = ratingContext.AverageTeamMmr(0);
+        var team1Rating = ratingContext.AverageTeamMmr(1);
 
         foreach (var player in snapshot.Players)
         {
@@ -166,13 +167,13 @@ internal sealed partial class MongoRankedStore
             var normalizedScoreDelta = Math.Clamp((double)(ownScore - enemyScore) / scoreDeltaMax, -1d, 1d);
             var scoreDelta = (int)Math.Round(k * 0.25d * normalizedScoreDelta, MidpointRounding.AwayFromZero);
 
-            var teamAverageCombat = AverageCombatScoreTeam(player.MatchTeam);
-            var teamCombatSpread = AverageCombatScoreSpreadTeam(player.MatchTeam);
-            var normalizedCombatDelta = Math.Clamp((CombatScore(player) - teamAverageCombat) / teamCombatSpread, -1d, 1d);
+            var teamAverageCombat = ratingContext.AveragePerformance(player.MatchTeam);
+            var teamCombatSpread = ratingContext.PerformanceSpread(player.MatchTeam);
+            var normalizedCombatDelta = Math.Clamp((ComputeMatchPerformance(player) - teamAverageCombat) / teamCombatSpread, -1d, 1d);
             // Combat weight is 12% of k during calibration and 10% after.
             var combatDelta = (int)Math.Round(k * (calibration ? 0.12d : 0.10d) * normalizedCombatDelta, MidpointRounding.AwayFromZero);
-            var ownPlayerCount = CountKnownTeam(player.MatchTeam);
-            var oppositePlayerCount = CountKnownTeam((byte)(player.MatchTeam == 0 ? 1 : 0));
+            var ownPlayerCount = ratingContext.ActivePlayerCount(player.MatchTeam);
+            var oppositePlayerCount = ratingContext.ActivePlayerCount((byte)(player.MatchTeam == 0 ? 1 : 0));
             var playerCountMultiplier = 1d;
             // Each extra player on one side moves the multiplier by 0.15, bounded to 0.65–1.30.
             // Winning with more players or losing with fewer lowers it. At 5v4, a win gives 0.85
@@ -264,18 +265,18 @@ internal sealed partial class MongoRankedStore
                 CalibrationWonMatches: calibrationWon,
                 OldMmr: playerStats.Mmr,
                 OldRank: playerStats.Rank,
-                Delta: total,
+                MmrDelta: total,
                 BestRank: bestRank,
-                IsWin: win,
-                IsLoss: loss,
-                IsDraw: snapshot.IsDraw,
+                Won: win,
+                Lost: loss,
+                Draw: snapshot.IsDraw,
                 Abandoned: player.Abandoned,
                 Kicked: player.Kicked,
-                ResultCode: resultCode,
-                MatchesUntilCalibration: Math.Max(0, rules.CalibrationMatches - calibrationMatches),
-                ResultDelta: resultDelta,
-                ScoreDelta: scoreDelta,
-                CombatDelta: combatDelta);
+                LastMatchStatus: resultCode,
+                CalibrationMatchesLeft: Math.Max(0, rules.CalibrationMatches - calibrationMatches),
+                WinLossMmr: resultDelta,
+                RoundDifferenceMmr: scoreDelta,
+                PersonalResultMmr: combatDelta);
         }
 
         return results;

@@ -288,8 +288,8 @@ internal sealed partial class MongoRankedStore
     }
 
     /// <summary>
-    /// Name and both prefixes always come from the defaults. Numeric values are clamped: a
-    /// calibration of 0 becomes 1, and a floor of -50 becomes 0.
+    /// Name, both prefixes and the seat layout always come from the defaults. Numeric values are
+    /// clamped: a calibration of 0 becomes 1, and a floor of -50 becomes 0.
     /// </summary>
     private void LoadModeRules(BsonDocument settings, RankedModeKind mode, string propertyName)
     {
@@ -317,6 +317,8 @@ internal sealed partial class MongoRankedStore
             Name = fallback.Name,
             StatPrefix = fallback.StatPrefix,
             CombatPrefix = fallback.CombatPrefix,
+            MaxPlayers = fallback.MaxPlayers,
+            StatOffset = fallback.StatOffset,
             CalibrationMatches = Math.Max(1, calibration),
             MmrLowerThreshold = Math.Max(0, floor),
             RequiredLevel = Math.Max(0, requiredLevel),

@@ -74,6 +74,12 @@ internal sealed class RankedModeRules
     public double LobbyMaxMmrDifference { get; init; } = 100000d;
     public int[] RankDistribution { get; init; } = { 250, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300, 1400, 1500, 1600, 1700, 1800, 1900 };
     /// <summary>
+    /// Seats of the mode and where its slots start among the shared legacy ranked_place_N stats:
+    /// each slot spans three indices, so 5v5 uses 1..30, 2v2 31..42 and Duel 43..48.
+    /// </summary>
+    public int MaxPlayers { get; init; } = 10;
+    public int StatOffset { get; init; }
+    /// <summary>
     /// Keys are built as StatPrefix plus an underscore, e.g. "ranked_2v2" with "won_match_count"
     /// gives "ranked_2v2_won_match_count". Changing StatPrefix therefore changes every stored stat
     /// key.
@@ -138,8 +144,8 @@ internal sealed class RankedModeRules
     /// </summary>
     public static RankedModeRules Defaults(RankedModeKind mode) => mode switch
     {
-        RankedModeKind.Ranked2v2 => new RankedModeRules { Mode = mode, Name = "Ranked2v2", StatPrefix = "ranked_2v2", CombatPrefix = "ranked2v2" },
-        RankedModeKind.RankedDuel => new RankedModeRules { Mode = mode, Name = "RankedDuel", StatPrefix = "ranked_duel", CombatPrefix = "rankedduel" },
+        RankedModeKind.Ranked2v2 => new RankedModeRules { Mode = mode, Name = "Ranked2v2", StatPrefix = "ranked_2v2", CombatPrefix = "ranked2v2", MaxPlayers = 4, StatOffset = 30 },
+        RankedModeKind.RankedDuel => new RankedModeRules { Mode = mode, Name = "RankedDuel", StatPrefix = "ranked_duel", CombatPrefix = "rankedduel", MaxPlayers = 2, StatOffset = 42 },
         _ => new RankedModeRules { Mode = mode, Name = "RankedDefuse", StatPrefix = "ranked", CombatPrefix = "rankeddefuse" }
     };
 }
