@@ -184,7 +184,7 @@ namespace SwissRealtimeServer.Core
             }
             else if (returnCode == 0 && request.OperationCode == 252)
             {
-                await HandleSetPropertiesAsync(session, request, channelId, token);
+                await HandleZeroTargetPropertiesAsync(session, request, channelId, token);
                 await MaybeCompleteRejoinSceneBarrierFromClientActivity033Async(session, channelId, request, token).ConfigureAwait(false);
             }
         }
@@ -506,6 +506,46 @@ namespace SwissRealtimeServer.Core
                 }
                 return true;
             }
+        }
+
+        /// <summary>
+        /// Operation 253. The raise-event guards run for the event codes they are written for: 200
+        /// RPC, 201 and 206 serialize, 202 instantiation, 204 destroy, 209 and 210 ownership, and the
+        /// knife-ownership check on skin RPCs. An event failing one is dropped; the rest go to
+        /// HandleNativeRequestAsync. Views of an accepted instantiation belong to the sender.
+        /// </summary>
+        private async Task HandleRaiseEventAsync(PhotonUdpPeerSession session, PhotonOperationRequest request, byte channelId, bool reliable, CancellationToken token)
+        {
+            if (session.RoomName == null || !_udpRooms.TryGetValue(session.RoomName, out var room) || !ConsumeSecurityBudget(session, true))
+                return;
+            var code = request.Parameters.TryGetValue((byte)244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
+            var cache = request.Parameters.TryGetValue((byte)247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
+            request.Parameters.TryGetValue((byte)245, out var content);
+            switch (code)
+            {
+                case 200 when content is null || !IsValidRpcPayload(content):
+                case 201 or 206 when content is null || !IsValidSerializePayload(content):
+                case 204 when content is null || !IsValidDestroyForSender(room, session, content):
+                case 209 or 210 when content is null || !IsValidOwnershipPayload(room, session, code, content):
+                case 202 when content is null:
+                    return;
+                case 202:
+                    if (!IsValidInstantiationPayload(room, session, content!, out var viewIds, out var ownershipSpoof))
+                    {
+                        if (ownershipSpoof)
+                            RegisterSecurityViolation(room, session, "instantiation-ownership-spoof", 5, true);
+                        return;
+                    }
+                    lock (room.SyncRoot)
+                    {
+                        foreach (var viewId in viewIds)
+                            room.ViewOwners[viewId] = session.ActorNumber;
+                    }
+                    break;
+            }
+            if (!await AllowKnifeOwnershipRpc033Async(room, session, code, cache, content, token).ConfigureAwait(false))
+                return;
+            await HandleNativeRequestAsync(session, request, channelId, reliable, token).ConfigureAwait(false);
         }
 
         private short GetReturnCode(PhotonUdpPeerSession session, PhotonOperationRequest request)

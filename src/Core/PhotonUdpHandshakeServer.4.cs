@@ -57,7 +57,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     var matchingType = GetByte(request.Parameters, 223);
                     var filter = GetString(request.Parameters, 245) ?? string.Empty;
                     var reservationKey = GetReservationKey(session);
-                    var expectedUsers = GetStringArray(request.Parameters, 238);
+                    var expectedUsers = ConvertToStringArray(request.Parameters.GetValueOrDefault((byte)238));
                     byte expectedMaxPlayers = 0;
                     if (request.Parameters.TryGetValue(248, out var expectedProps) &&
                         expectedProps is IDictionary expectedPropsDict)
@@ -480,7 +480,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                                                        explicitLobbyType &&
                                                        expectedMaxPlayers != 3 &&
                                                        looksRankedRoom &&
-                                                       (GetStringArray(request.Parameters, 238).Length != 0 || explicitMatchmakeType);
+                                                       (ConvertToStringArray(request.Parameters.GetValueOrDefault((byte)238)).Length != 0 || explicitMatchmakeType);
                         if (!(createOnly || expectedMaxPlayers == 1 || createsRankedHandoffRoom))
                         {
                             SetOperationError(session, 32758, "Game does not exist");
@@ -533,7 +533,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     }
 
                     var reservationKey = GetReservationKey(session);
-                    var expectedUsers = GetStringArray(request.Parameters, 238);
+                    var expectedUsers = ConvertToStringArray(request.Parameters.GetValueOrDefault((byte)238));
                     bool wasRejoin = false;
                     PhotonUdpPeerSession? replacedTransport = null;
                     UdpRankedParticipantRuntime? rankedParticipantForStats = null;
@@ -875,7 +875,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     if (room.IsRanked && !wasIdempotentEnter && !wasRejoin && !wasTransportReplacement &&
                         !string.IsNullOrWhiteSpace(session.UserId))
                     {
-                        string joinedMode, joinedMatchId, joinedRegion;
+                        RankedModeKind joinedMode; string joinedMatchId, joinedRegion;
                         lock (room.SyncRoot)
                         {
                             joinedMode = room.RankedRuntime?.Mode ??
@@ -910,5 +910,157 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             default:
                 return response;
         }
+    }
+
+    /// <summary>
+    /// Builds the room of a create request and registers it under roomName. The 248 game
+    /// properties give max players (the mode's default when absent), open, visible and cache
+    /// cleanup; their other entries become custom properties, with C1 resolved to a level and the
+    /// lobby-listed keys always holding the base ones. Parameters 213 and 212 give the lobby, 235
+    /// and 236 the player and empty-room TTLs. A joinable ranked handoff fixes the match id, the
+    /// roster, the match teams and the roster hash. When another request registered the name
+    /// first, that room is returned.
+    /// </summary>
+    private UdpGameRoom CreateUdpRoomFromCreateRequest(PhotonUdpPeerSession session, PhotonOperationRequest request, string roomName, RankedHandoffSnapshot? handoff)
+    {
+        var properties = request.Parameters.GetValueOrDefault((byte)248) as IDictionary ?? new Hashtable();
+        var mode = Convert.ToString(FindMapValue(properties, "C0")) ?? string.Empty;
+        var room = new UdpGameRoom(
+            roomName,
+            session.ApplicationId ?? string.Empty,
+            session.AppVersion ?? string.Empty,
+            GetString(request.Parameters, 213) ?? string.Empty,
+            GetByte(request.Parameters, 212),
+            (byte)Math.Clamp(GetMapInt(properties, (byte)255, GetDefaultMaxPlayers(mode)), 0, byte.MaxValue))
+        {
+            IsOpen = GetMapBool(properties, (byte)253, true),
+            IsVisible = GetMapBool(properties, (byte)254, true),
+            CleanupCacheOnLeave = GetMapBool(properties, (byte)249, true),
+            EmptyRoomTtl = GetParameterInt(request.Parameters, 236, 0),
+            IsRanked = IsRecognizedRankedRoomName(roomName) || IsRankedRoomDefinition(roomName, mode, properties) || handoff?.Found == true
+        };
+        room.PlayerTtl = GetParameterInt(request.Parameters, 235, room.PlayerTtl);
+        foreach (DictionaryEntry entry in properties)
+        {
+            // Byte keys from 245 up are held in the room's own fields, except the lobby list 250.
+            if (entry.Value is null || (entry.Key is byte key && key >= 245 && key != 250))
+                continue;
+            room.CustomProperties[entry.Key] = CloneWireValue(entry.Value);
+        }
+        var requestedLevel = FindMapValue(properties, "C1");
+        room.CustomProperties["C1"] = ResolveLevel(mode, requestedLevel is string { Length: > 0 } level ? [level] : ConvertToStringArray(requestedLevel));
+        room.CustomProperties[(byte)250] = ConvertToStringArray(FindMapValue(properties, (byte)250))
+            .Union(BaseLobbyPropertyKeys, StringComparer.Ordinal)
+            .ToArray();
+
+        if (handoff is { IsJoinable: true })
+        {
+            room.CustomProperties["ranked_match_id"] = handoff.MatchId;
+            room.RankedRosterHash = handoff.RosterHash;
+            room.RankedHandoffStatus = handoff.Status;
+            foreach (var player in handoff.Players.Values)
+            {
+                room.RankedAllowedUsers.Add(player.PlayerId);
+                if (player.MatchTeam <= 1)
+                    room.RankedMatchTeams[player.PlayerId] = player.MatchTeam;
+            }
+        }
+
+        // Returns at once for a casual room.
+        InitializeUdpRankedRuntime(room, mode.Length > 0 ? mode : handoff?.Mode ?? string.Empty);
+        return _udpRooms.GetOrAdd(roomName, room);
+    }
+
+    /// <summary>
+    /// Operation 254 leaves the room as a disconnect does, but the connection stays. Parameter 233
+    /// true keeps the seat inactive when the room has a PlayerTtl; otherwise the player and, with
+    /// CleanupCacheOnLeave, their cached events are removed. A ranked leave is marked as an explicit
+    /// leave, and a leave that does not keep the seat brings the terminal evaluation forward.
+    /// Presence is kept only for an inactive ranked seat.
+    /// </summary>
+    private async Task HandleLeaveOperationAsync(PhotonUdpPeerSession session, PhotonOperationRequest request)
+    {
+        var becomeInactive = GetParameterBool(request.Parameters, 233, false);
+        if (session.RoomName is not null && _udpRooms.TryGetValue(session.RoomName, out var room))
+        {
+            var actor = session.ActorNumber;
+            var left = false;
+            var inactive = false;
+            var emptyRoom = false;
+            int oldMaster;
+            lock (room.SyncRoot)
+            {
+                oldMaster = room.MasterClientId;
+                if (actor != 0 && room.Players.TryGetValue(actor, out var mapped) && ReferenceEquals(mapped, session))
+                {
+                    left = true;
+                    if (room.IsRanked && room.RankedRuntime != null && !string.IsNullOrWhiteSpace(session.UserId))
+                    {
+                        MarkUdpRankedDisconnectedLocked(room, session, "explicit-leave");
+                        if (!becomeInactive && room.RankedRuntime.Participants.TryGetValue(session.UserId, out var participant))
+                            AccelerateTerminalEvaluationAfterExplicitExitLocked(room, participant, "explicit-leave");
+                    }
+
+                    inactive = becomeInactive && room.PlayerTtl != 0;
+                    if (inactive)
+                    {
+                        session.IsInactive = true;
+                        session.InactiveSinceUtc = DateTime.UtcNow;
+                        session.BootstrapCompleted = false;
+                        session.BootstrapRoomName = null;
+                        session.BootstrapActorNumber = 0;
+                        if (oldMaster == actor && room.IsRanked)
+                            room.RankedPreferredMasterActor033 = actor;
+                    }
+                    else
+                    {
+                        room.Players.Remove(actor);
+                        if (room.CleanupCacheOnLeave)
+                            room.EventCache.RemoveAll(e => e.OwnerActorId == actor);
+                        session.ActorNumber = 0;
+                    }
+
+                    if (room.Players.Count == 0)
+                    {
+                        room.EmptySinceUtc ??= DateTime.UtcNow;
+                        emptyRoom = room.Reservations.Count == 0 && room.EmptyRoomTtl == 0 &&
+                                    !IsUdpRankedPostMatchRetentionActiveLocked(room, DateTime.UtcNow);
+                        room.IsDeleting |= emptyRoom;
+                    }
+                }
+            }
+
+            if (left)
+            {
+                var newMaster = await ResolveFinalMasterWithTelemetryAsync(room, "leave", CancellationToken.None);
+                _ = BroadcastLeaveAsync(room, actor, inactive, CancellationToken.None, oldMaster == newMaster ? null : newMaster);
+                if ((!room.IsRanked || !inactive) && !string.IsNullOrWhiteSpace(session.UserId))
+                    BoltPresenceBridge.Clear(session.UserId, room.Name);
+                if (emptyRoom)
+                    _ = TryRemoveUdpRoom(room.Name);
+            }
+        }
+
+        // An inactive seat keeps the actor number for the rejoin; the session itself is out of the
+        // room.
+        session.RoomName = null;
+    }
+
+    /// <summary>
+    /// The new connection already holds the actor, so the replaced transport is dropped without
+    /// any room change: its room reference was cleared at the takeover.
+    /// </summary>
+    private Task FinishRankedTransportReplacementAsync(UdpGameRoom room, PhotonUdpPeerSession session, PhotonUdpPeerSession replaced)
+    {
+        lock (room.SyncRoot)
+        {
+            room.RankedRuntime?.AddEvent(
+                "TransportReplaced",
+                session.UserId ?? string.Empty,
+                $"actor={session.ActorNumber};old={EndpointKey(replaced.EndPoint)};new={EndpointKey(session.EndPoint)}");
+        }
+
+        RemoveSession(replaced.EndPoint, "transport-replaced", replaced);
+        return Task.CompletedTask;
     }
 }

@@ -137,7 +137,7 @@ namespace SwissRealtimeServer.Core
                 return;
             }
 
-            await HandleUdpRankedStateRequestAsync(room, channelId, state, token, masterActorId);
+            await RunRankedTransitionGateAsync(room, channelId, state, masterActorId, token);
         }
 
         private void StartRankedLifecycleIfReady(UdpGameRoom room, byte channelId, CancellationToken serverToken)

@@ -173,6 +173,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     }
 
     /// <summary>
+    /// The text as it stands between the quotes of a JSON string, without the quotes.
+    /// </summary>
+    private static string EscapeJsonString(string? value) => JsonSerializer.Serialize(value ?? string.Empty)[1..^1];
+
+    /// <summary>
     /// "2v2" is tested first. Anything not matching 2v2 or duel, including unknown text, counts as
     /// 5v5.
     /// </summary>

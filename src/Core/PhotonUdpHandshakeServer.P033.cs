@@ -199,15 +199,15 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             [Param.ActorProperties] = snapshot.SelfActorProperties,
             [Param.ActorList] = snapshot.ActiveActors
         };
-        // Only the joiner's own Join event is sent with allowBootstrapReplayInProgress set.
+        // Only the joiner's own Join event is sent with bootstrapBypass set.
         await SendEventAsync(
             joined,
             channelId,
             PhotonUdpEventCode.Join,
             selfEvent,
-            sendReliable: true,
+            reliable: true,
             token,
-            allowBootstrapReplayInProgress: true).ConfigureAwait(false);
+            bootstrapBypass: true).ConfigureAwait(false);
         foreach (var recipient in snapshot.PeersToNotify)
         {
             // The snapshot may be stale by now, so each recipient is checked again under the room
@@ -247,9 +247,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 channelId,
                 PhotonUdpEventCode.Join,
                 joinEvent,
-                sendReliable: true,
+                reliable: true,
                 token,
-            allowBootstrapReplayInProgress: false).ConfigureAwait(false);
+            bootstrapBypass: false).ConfigureAwait(false);
         }
 
         await ReplayRoomCacheAsync(
@@ -580,6 +580,10 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             : defaultValue;
     }
 
+    private const string UdpProbeReplyNone = "none";
+    private const string UdpProbeReplyEcho = "echo";
+    private const string UdpProbeReplyEchoZeroTail = "echo-zero-tail";
+
     private static string ReadProbeReplyMode()
     {
         var value = Environment.GetEnvironmentVariable("SWISS_UDP_PROBE_REPLY");
@@ -593,6 +597,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             ? value
             : UdpProbeReplyNone;
     }
+
+    /// <summary>
+    /// True for an app version in the Photon form, the game version and the client library version
+    /// joined by '_', e.g. "0.33.0_1.96".
+    /// </summary>
+    private static bool IsPhotonVersion(string? appVersion)
+        => appVersion?.IndexOf('_') > 0;
 
     private static string GetCapturePath()
     {
@@ -625,7 +636,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return true;
         }
         return PhotonUdpProtocol.TryReadPacketHeader(datagram, out var header, out _) &&
-            header.PeerId != PhotonUdpProtocol.UnconnectedPeerId &&
+            header.PeerId != PhotonUdpProtocol.UnassignedPeerId &&
             _sessionsByTransport033.ContainsKey(TransportKey033(header.PeerId, header.Challenge));
     }
 

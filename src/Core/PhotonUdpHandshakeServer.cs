@@ -500,7 +500,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // Cancellation runs outside the room lock because it awaits.
         if (cancelledState || connectTimedOut)
         {
-            await CancelAndCloseUdpRankedRoomAsync(room, reason, token);
+            await CancelUdpRankedRoomAsync(room, reason, token);
             return;
         }
 
@@ -549,6 +549,37 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         return RankedStateRules.IsPreStart(state);
     }
 
+    private static int GetActivePlayerCount(UdpGameRoom room) => room.Players.Values.Count(p => !p.IsInactive);
+
+    /// <summary>
+    /// The caller holds room.SyncRoot. PlayerCount counts active players. A master that is gone or
+    /// inactive passes to the lowest active actor, or to 0 when nobody is active.
+    /// </summary>
+    private static void UpdateRoomCountersAndMaster(UdpGameRoom room)
+    {
+        room.PlayerCount = GetActivePlayerCount(room);
+        if (room.Players.TryGetValue(room.MasterClientId, out var master) && !master.IsInactive)
+            return;
+        room.MasterClientId = room.Players.Where(p => !p.Value.IsInactive).Select(p => p.Key).DefaultIfEmpty(0).Min();
+    }
+
+    /// <summary>
+    /// The caller holds room.SyncRoot. A reservation ends at its expiry time.
+    /// </summary>
+    private static void CleanupExpiredReservations(UdpGameRoom room)
+    {
+        var now = DateTime.UtcNow;
+        foreach (var expired in room.Reservations.Where(pair => pair.Value <= now).Select(pair => pair.Key).ToArray())
+            room.Reservations.Remove(expired);
+    }
+
+    /// <summary>
+    /// The user id, so the reservation made on the matchmaking connection is found again from the
+    /// game connection; a session without one is keyed by its endpoint.
+    /// </summary>
+    private static string GetReservationKey(PhotonUdpPeerSession session)
+        => string.IsNullOrWhiteSpace(session.UserId) ? EndpointKey(session.EndPoint) : session.UserId;
+
     private static int GetUdpRoomState(UdpGameRoom room)
     {
         // A missing or unconvertible state reads as 0.
@@ -570,7 +601,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     private async Task HandleDatagramAsync(IPEndPoint remote, byte[] datagram, CancellationToken token)
     {
         var classification = PhotonUdpDatagramClassifier.Classify(datagram);
-        if (classification.Kind != PhotonUdpDatagramKind.PacketShaped)
+        if (classification.Kind != PhotonUdpDatagramKind.LegacyPhoton)
         {
             await HandleNonLegacyDatagramAsync(remote, datagram, classification, token);
             return;
@@ -605,7 +636,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             switch (command.Type)
             {
                 case 2:
-                    await HandleConnectAsync(remote, packet, command, commandPayload, token);
+                    await HandleConnectCommandAsync(remote, packet, commandPayload, command, token);
                     break;
                 case 1:
                     HandleAck(remote, packet, command, commandPayload);
