@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
 using SwissRealtimeServer;
+using SwissRealtimeServer.Core.Runtime;
 using SwissRealtimeServer.Protocol;
 
 namespace SwissRealtimeServer.Core;
@@ -170,6 +171,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return true;
         }
     }
+
+    /// <summary>
+    /// The text as it stands between the quotes of a JSON string, without the quotes.
+    /// </summary>
+    private static string EscapeJsonString(string? value) => JsonSerializer.Serialize(value ?? string.Empty)[1..^1];
 
     /// <summary>
     /// "2v2" is tested first. Anything not matching 2v2 or duel, including unknown text, counts as
