@@ -33,6 +33,8 @@ internal sealed class UdpTestClient : IAsyncDisposable
     public List<(byte Channel, int Sequence)> ReliableArrivals { get; } = new();
     /// <summary>When false, reliable commands go unacknowledged (to see retransmission).</summary>
     public bool Acknowledge { get; set; } = true;
+    /// <summary>The message-type byte of every payload delivered (bit 7 set when it came encrypted).</summary>
+    public List<byte> MessageTypes { get; } = new();
 
     /// <summary>Connects and, unless told otherwise, sends the init request.</summary>
     public static async Task<UdpTestClient> ConnectAsync(int port, bool init = true)
@@ -185,6 +187,7 @@ internal sealed class UdpTestClient : IAsyncDisposable
     private void Deliver(byte[] payload)
     {
         if (payload.Length < 2 || payload[0] != 0xF3) { _inbox.Writer.TryWrite(payload); return; }
+        MessageTypes.Add(payload[1]);
         var body = payload[2..];
         if ((payload[1] & 0x80) != 0 && Key is not null) body = PhotonPayloadCrypto.Decrypt(body, Key);
         switch (payload[1] & 0x7F)
