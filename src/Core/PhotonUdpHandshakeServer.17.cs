@@ -240,13 +240,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             lock (room.SyncRoot)
             {
                 if (cacheOperation == 6)
-                    room.EventCache.RemoveAll(cached => cached.SenderActorId == sender.ActorNumber);
+                    room.EventCache.RemoveAll(cached => cached.SenderActorId == sender.ActorNumber && (code == 0 || cached.EventCode == code) &&
+                        PhotonCacheRemovalContentMatches033(content, cached.Parameters.GetValueOrDefault((byte)245)));
                 else if (cacheOperation == 7)
                 {
                     // Cache code 7 removes events of actors that are no longer
                     // in the room, not a broadcast clear.
                     var liveActors = room.Players.Keys.ToHashSet();
-                    room.EventCache.RemoveAll(cached => cached.SenderActorId == 0 || !liveActors.Contains(cached.SenderActorId));
+                    room.EventCache.RemoveAll(cached => cached.SenderActorId != 0 && !liveActors.Contains(cached.SenderActorId));
                 }
                 else
                 {
@@ -294,6 +295,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             {
                 recipients = room.Players.Values
                     .Where(p => p is not null && HasUdpRelayBinding(p))
+                    .Where(p => targetActors is { Length: > 0 }
+                        ? targetActors.Contains(p.ActorNumber)
+                        : receiverGroup switch { 2 => p.ActorNumber == room.MasterClientId, 1 => true, _ => p.ActorNumber != sender.ActorNumber })
                     .ToArray();
 
                 // Cache codes 4 and 5 buffer untargeted, ungrouped events for

@@ -511,8 +511,9 @@ namespace SwissRealtimeServer.Core
         /// <summary>
         /// Operation 253. The raise-event guards run for the event codes they are written for: 200
         /// RPC, 201 and 206 serialize, 202 instantiation, 204 destroy, 209 and 210 ownership, and the
-        /// knife-ownership check on skin RPCs. An event failing one is dropped; the rest go to
-        /// HandleNativeRequestAsync. Views of an accepted instantiation belong to the sender.
+        /// knife-ownership check on skin RPCs, but not to cache removals and slice operations. An
+        /// event failing one is dropped; the rest go to HandleNativeRequestAsync. Views of an
+        /// accepted instantiation belong to the sender.
         /// </summary>
         private async Task HandleRaiseEventAsync(PhotonUdpPeerSession session, PhotonOperationRequest request, byte channelId, bool reliable, CancellationToken token)
         {
@@ -521,7 +522,8 @@ namespace SwissRealtimeServer.Core
             var code = request.Parameters.TryGetValue((byte)244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
             var cache = request.Parameters.TryGetValue((byte)247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
             request.Parameters.TryGetValue((byte)245, out var content);
-            switch (code)
+            // A cache removal or slice operation carries a filter, not an event payload.
+            switch (cache is 6 or 7 or (>= 10 and <= 13) ? (byte)0 : code)
             {
                 case 200 when content is null || !IsValidRpcPayload(content):
                 case 201 or 206 when content is null || !IsValidSerializePayload(content):
