@@ -47,8 +47,7 @@ internal sealed partial class MongoRankedStore
 
         // This only applies while the profile's activeMatch is this match, has no penalty applied,
         // and has no lastSeenAt later than now. A write carrying an older timestamp therefore
-        // cannot overwrite a newer one. Both the mode-keyed and the ranked_ last-match fields are
-        // set.
+        // cannot overwrite a newer one. The last-match fields are set under the mode's own keys.
         await _stats.UpdateOneAsync(
             Builders<BsonDocument>.Filter.And(
                 Builders<BsonDocument>.Filter.Eq("playerId", profileId),
@@ -69,8 +68,6 @@ internal sealed partial class MongoRankedStore
                 .Unset("activeMatch.disconnectedAt")
                 .Set($"stats.{rules.Key("last_match_status")}", 0)
                 .Set($"stats.{rules.Key("last_match_running")}", 1)
-                .Set("stats.ranked_last_match_status", 0)
-                .Set("stats.ranked_last_match_running", 1)
                 .Set("updatedAt", now));
 
         // The status and finalized checks are repeated here, so a match cancelled after the read
