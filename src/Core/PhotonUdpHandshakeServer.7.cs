@@ -331,13 +331,49 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         int weight,
         bool strongEvidence = false)
     {
+        var policy = SecurityPolicy;
+        if (!policy.Enabled || !policy.MatchEnabled) return;
+        int score;
+        lock (sender.SyncRoot)
+        {
+            if (sender.SecurityBanStarted) return;
+            // The score, strong-evidence hits and reason hits start over once the window has passed.
+            var now = DateTime.UtcNow;
+            if ((now - sender.SecurityScoreWindowUtc).TotalSeconds > policy.ScoreWindowSeconds)
+            {
+                sender.SecurityScoreWindowUtc = now;
+                sender.SecurityViolationScore = 0;
+                sender.SecurityStrongEvidenceHits = 0;
+                sender.SecurityReasonHits.Clear();
+            }
+            sender.SecurityLastScoreUpdateUtc = now;
+            sender.SecurityViolationScore += Math.Max(0, weight);
+            if (strongEvidence) sender.SecurityStrongEvidenceHits++;
+            sender.SecurityReasonHits[reason] = sender.SecurityReasonHits.GetValueOrDefault(reason) + 1;
+            sender.SecurityLastReason = reason;
+            if (sender.SecurityViolationScore < policy.ViolationBanScore
+                && sender.SecurityStrongEvidenceHits < Math.Max(1, policy.StrongEvidenceBanHits))
+                return;
+            sender.SecurityBanStarted = true;
+            score = sender.SecurityViolationScore;
+        }
+        // Callers hold room or player locks, so the ban runs on its own.
+        _ = Task.Run(() => EnforceSecurityBanAsync(room, sender, reason, score));
     }
 
     internal async Task<int> EnforceExternalSanctionAsync(string userId, string reason, string source)
     {
         if (string.IsNullOrWhiteSpace(userId)) return 0;
+        var removalReason = "anti-cheat:" + SanitizeSecurityReason(reason);
+        var removed = 0;
+        foreach (var session in _sessions.Values.Where(s => string.Equals(s.UserId, userId, StringComparison.Ordinal)).ToArray())
+        {
+            lock (session.SyncRoot) session.SecurityBanStarted = true;
+            RemoveSession(CloneEndpoint(session.EndPoint), removalReason, session);
+            removed++;
+        }
         await Task.CompletedTask;
-        return 0;
+        return removed;
     }
 
     private static string SanitizeSecurityReason(string? reason)

@@ -367,7 +367,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             bool ownsKnife = snapshot.Items.Values.Any(item =>
                 item.Quantity > 0
-                && item.IsCatalogSkin == false
+                && item.IsCatalogSkin != false
                 && item.WeaponId == knifeWeaponId);
 
             if (!ownsKnife)

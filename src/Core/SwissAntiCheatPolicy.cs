@@ -13,6 +13,9 @@ internal sealed record SwissAntiCheatPolicy
     public bool MatchEnabled { get; init; } = true;
     public bool SkinOwnershipGuardEnabled { get; init; }
     public int SkinOwnershipMismatchWeight { get; init; } = 100;
+    public int ViolationBanScore { get; init; } = 100;
+    public int StrongEvidenceBanHits { get; init; } = 1;
+    public int ScoreWindowSeconds { get; init; } = 300;
     public int CacheSeconds { get; init; } = 30;
     public int BanCode { get; init; } = 1;
     public int BanSeconds { get; init; } = 86400;
@@ -26,6 +29,9 @@ internal sealed record SwissAntiCheatPolicy
             MatchEnabled = Bool("matchEnabled", fallback.MatchEnabled),
             SkinOwnershipGuardEnabled = Bool("skinOwnershipGuardEnabled", fallback.SkinOwnershipGuardEnabled),
             SkinOwnershipMismatchWeight = Int("skinOwnershipMismatchWeight", fallback.SkinOwnershipMismatchWeight),
+            ViolationBanScore = Int("violationBanScore", fallback.ViolationBanScore),
+            StrongEvidenceBanHits = Int("strongEvidenceBanHits", fallback.StrongEvidenceBanHits),
+            ScoreWindowSeconds = Int("scoreWindowSeconds", fallback.ScoreWindowSeconds),
             CacheSeconds = Int("cacheSeconds", fallback.CacheSeconds),
             BanCode = Int("banCode", fallback.BanCode),
             BanSeconds = Int("banSeconds", fallback.BanSeconds),

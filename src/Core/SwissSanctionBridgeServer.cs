@@ -89,7 +89,7 @@ internal sealed class SwissSanctionBridgeServer : IAsyncDisposable
         var ip = Dec(fields[offset + 1]);
         var playFabId = Dec(fields[offset + 2]);
         var userId = Dec(fields[offset + 3]);
-        var removed = await _udp.EnforceExternalSanctionAsync(ip, playFabId, userId);
+        var removed = await _udp.EnforceExternalSanctionAsync(userId, "account-sanction", $"bolt:{playFabId}:{ip}");
         // Acknowledge only after enforcement has completed.
         await writer.WriteLineAsync("OK|" + removed.ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
