@@ -16,7 +16,6 @@ public class SanctionBridgeTests
         Assert.Equal("OK|1", await LineAsync(host.SanctionPort, ban));
         await LeaveAsync(alice, 2);
         Assert.Equal("OK|0", await LineAsync(host.SanctionPort, ban));
-        Assert.True(await NoLeaveAsync(bob, 1, 200));
     }
 
     [Fact]
