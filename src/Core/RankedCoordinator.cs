@@ -74,7 +74,7 @@ namespace SwissRealtimeServer.Core
                 if(!player.Properties.ContainsKey("money"))
                     player.Properties["money"]=Math.Clamp(GetByte(player.Properties,"team")==2 ? GetInt(room.Properties,"CtMaxMoney",10000) : GetInt(room.Properties,"TrMaxMoney",10000),0,10000);
                 room.Properties["C6"]=Math.Max(0, RequiredPlayers(room)-room.ActivePlayerCount);
-                _=LoadAndValidatePlayerAsync(room,player);
+                _=LoadAndValidatePlayerAsync(room,player,rejoin);
                 if(rejoin && (room.Ranked.MatchApproved || IsPreApprovalRunningState(GetState(room))))
                 {
                     player.Properties["restore_request"]=(byte)2;
@@ -235,6 +235,7 @@ namespace SwissRealtimeServer.Core
                             inactive.Properties["disconnect_cause"]=(byte)2;
                     TryFinalizeTeamForfeit(room);
                 }
+                else if(st==201)ApproveMatchEnd016(room);
             }
             if(roomPatch!=null)
                 await _server.BroadcastRoomPropertiesAsync(room,roomPatch,token);
@@ -243,13 +244,14 @@ namespace SwissRealtimeServer.Core
                     await _server.BroadcastPlayerPropertiesAsync(room,playerPatch.Key,playerPatch.Value,token);
         }
 
-        private async Task LoadAndValidatePlayerAsync(GameRoom room,RoomPlayer player)
+        private async Task LoadAndValidatePlayerAsync(GameRoom room,RoomPlayer player,bool rejoin)
         {
             try
             {
                 var mode=RankedModeRules.Detect(Convert.ToString(room.Properties.GetValueOrDefault("C0")),room.Name);
                 var queue=await _server.RankedStore.GetQueueStatusAsync(player.UserId,mode);
-                if(!queue.Allowed)
+                // A rejoin returns to this room's own running match, which the store lists as unfinished.
+                if(!queue.Allowed && !rejoin)
                 {
                     lock(room.SyncRoot)
                     {
@@ -456,8 +458,7 @@ namespace SwissRealtimeServer.Core
                 player.Properties["rank_assigment_result_prop"]=result;
                 player.Properties["result_rank"]=result;
                 player.Properties["target_mmr"]=newMmr;
-                results[player.UserId]=new RankedPlayerResult(newMmr,newRank,played,wins,calCount,calWins,500,0,0,0,false,false,false,false,false,0,0,0,0,0);
-                player.RankedStats=new RankedStats(newMmr,newRank,played,wins,calCount,calWins,0,-1,0,0,0,0,0,0);
+                results[player.UserId]=new RankedPlayerResult(newMmr,newRank,played,wins,calCount,calWins,oldMmr,oldRank,newMmr-oldMmr,Math.Max(stats.BestRank,newRank),won,!draw&&!won,draw,false,false,draw?3:won?1:2,Math.Max(0,10-calCount),0,0,0);
                 playerPublishTasks.Add(_server.BroadcastPlayerPropertiesAsync(room,player.ActorId,new Dictionary<object,object>{["rank_assigment_result_prop"]=player.Properties["rank_assigment_result_prop"],["result_rank"]=player.Properties["result_rank"],["target_mmr"]=newMmr},CancellationToken.None));
             }
             var roomPatch=new Dictionary<object,object>{
@@ -480,6 +481,10 @@ namespace SwissRealtimeServer.Core
                     room.Properties["ranked_finalized"]=true;
                     room.Properties["ranked_finalization_started"]=false;
                     room.Properties["RouteToGameStateId"]=(byte)202;
+                    // Stats move on only once stored, so a retry after a store failure starts from the same values.
+                    foreach(var player in room.Players.Values)
+                        if(persistedResults.TryGetValue(player.UserId,out var r))
+                            player.RankedStats=new RankedStats(r.NewMmr,r.NewRank,r.PlayedMatches,r.WonMatches,r.CalibrationMatchCount,r.CalibrationWonMatches,0,-1,0,0,0,0,0,0);
                     oldMaster=room.MasterClientId;
                     SwissServer.EnsureMaster(room);
                     newMaster=room.MasterClientId;
@@ -509,9 +514,10 @@ namespace SwissRealtimeServer.Core
             room.Properties["C2"]=(byte)1;
             room.IsOpen=true;
             room.IsVisible=true;
+            // Named before the reset below clears every confirmation.
+            SetExternal(room,0,Array.Empty<string>(),1,Unconfirmed(room));
             foreach(var p in room.Players.Values)p.Properties["conf_particip"]=false;
             room.Properties["C6"]=Math.Max(0, RequiredPlayers(room)-room.ActivePlayerCount);
-            SetExternal(room,0,Array.Empty<string>(),1,Unconfirmed(room));
         }
 
         private void BroadcastResetToFilling(GameRoom room,string reason)
