@@ -428,6 +428,7 @@ namespace SwissRealtimeServer.Core
             var currentRoom = Room;
             var keepRankedActiveUserReservation = !requestedInactive
                 && currentRoom is not null
+                && _server.Ranked.IsRanked(currentRoom)
                 && _server.Ranked.ShouldKeepInactive(currentRoom)
                 && GetRoomState(currentRoom) < 201;
             await RemoveFromRoomAsync(requestedInactive || keepRankedActiveUserReservation, token).ConfigureAwait(false);
