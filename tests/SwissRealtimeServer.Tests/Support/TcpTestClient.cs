@@ -12,7 +12,7 @@ namespace SwissRealtimeServer.Tests.Support;
 /// </summary>
 internal sealed class TcpTestClient : IAsyncDisposable
 {
-    private readonly TcpClient _tcp = new();
+    private readonly TcpClient _tcp = new() { NoDelay = true };
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private readonly Channel<object> _inbox = Channel.CreateUnbounded<object>();
     private readonly List<object> _held = new();
