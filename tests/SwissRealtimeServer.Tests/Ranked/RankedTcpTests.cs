@@ -59,6 +59,8 @@ public class RankedTcpTests
         var clients = new List<TcpTestClient>();
         for (var i = 0; i < players; i++) clients.Add(await EnterAsync(host.Port, room, users[i], i == 0 ? players : 0));
         var match = new Match(host, clients, users, room);
+        // Every player's stats are loaded, as clients see before they confirm.
+        for (var i = 1; i <= players; i++) await PatchAsync(clients[0], i, p => p.ContainsKey("target_mmr"));
         await PatchAsync(clients[0], 0, p => Equals(p.GetValueOrDefault("C2"), (byte)2));
         for (var i = 0; i < players; i++) await SetActorAsync(clients[i], i + 1, new() { ["conf_particip"] = true });
         await PatchAsync(clients[0], 0, p => Equals(p.GetValueOrDefault("C2"), (byte)10));
@@ -92,7 +94,6 @@ public class RankedTcpTests
             }
 
             // A player who drops out rejoins the running match: the seat and stats come back.
-            await PatchAsync(m.Clients[0], 2, p => p.ContainsKey("target_mmr"));
             await m.Clients[1].DisposeAsync();
             await m.Clients[0].EventAsync(254, e => Equals(e.Parameters[233], true));
             m.Clients[1] = await EnterAsync(m.Host.Port, m.Room, m.Users[1], 0, joinMode: 3);
