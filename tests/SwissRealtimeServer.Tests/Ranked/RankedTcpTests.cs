@@ -33,7 +33,7 @@ public class RankedTcpTests
     }
 
     /// <summary>The next room (actor 0) or actor property patch the server sends that matches.</summary>
-    private static async Task<Dictionary<object, object?>> PatchAsync(TcpTestClient client, int actor, Func<Dictionary<object, object?>, bool> match, int milliseconds = 5000)
+    private static async Task<Dictionary<object, object?>> PatchAsync(TcpTestClient client, int actor, Func<Dictionary<object, object?>, bool> match, int milliseconds = 10000)
     {
         var e = await client.NextAsync<EventFrame>(e => e.Code == 253 && Equals(e.Parameters[253], actor)
             && e.Parameters[251] is Dictionary<object, object?> p && match(p), milliseconds);

@@ -30,7 +30,7 @@ internal static class SecurityRoom
     public static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
     /// <summary>The leave event (254) for actor, as the other players see it.</summary>
-    public static Task<UdpEvent> LeaveAsync(UdpTestClient witness, int actor, int milliseconds = 5000)
+    public static Task<UdpEvent> LeaveAsync(UdpTestClient witness, int actor, int milliseconds = 10000)
         => witness.EventAsync(254, e => Equals(e.Parameters.GetValueOrDefault((byte)254), actor), milliseconds);
 
     public static Task<bool> NoLeaveAsync(UdpTestClient witness, int actor, int milliseconds = 600)

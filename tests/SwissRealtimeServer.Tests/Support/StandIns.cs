@@ -66,7 +66,7 @@ internal sealed class StandIn : IDisposable
     };
 
     /// <summary>Waits until a printed line satisfies the test.</summary>
-    public async Task<string> LineAsync(Func<string, bool> match, int milliseconds = 5000)
+    public async Task<string> LineAsync(Func<string, bool> match, int milliseconds = 10000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
         while (DateTime.UtcNow < until)

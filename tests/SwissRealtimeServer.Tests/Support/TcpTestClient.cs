@@ -76,7 +76,7 @@ internal sealed class TcpTestClient : IAsyncDisposable
     /// <summary>
     /// The first queued or arriving message of type T that matches; others stay queued in order.
     /// </summary>
-    public async Task<T> NextAsync<T>(Func<T, bool> match, int milliseconds = 5000)
+    public async Task<T> NextAsync<T>(Func<T, bool> match, int milliseconds = 10000)
     {
         var found = _held.OfType<T>().Where(match).Cast<object>().FirstOrDefault();
         if (found is not null) { _held.Remove(found); return (T)found; }

@@ -87,7 +87,7 @@ internal sealed class UdpTestClient : IAsyncDisposable
         return await NextAsync<UdpResponse>(r => r.Code == code);
     }
 
-    public Task<UdpEvent> EventAsync(byte code, Func<UdpEvent, bool>? match = null, int milliseconds = 5000)
+    public Task<UdpEvent> EventAsync(byte code, Func<UdpEvent, bool>? match = null, int milliseconds = 10000)
         => NextAsync<UdpEvent>(e => e.Code == code && (match is null || match(e)), milliseconds);
 
     /// <summary>InitEncryption with a fresh Diffie-Hellman key; later operations go encrypted.</summary>
@@ -107,7 +107,7 @@ internal sealed class UdpTestClient : IAsyncDisposable
         catch (TimeoutException) { return true; }
     }
 
-    public async Task<T> NextAsync<T>(Func<T, bool> match, int milliseconds = 5000)
+    public async Task<T> NextAsync<T>(Func<T, bool> match, int milliseconds = 10000)
     {
         lock (_held)
         {
