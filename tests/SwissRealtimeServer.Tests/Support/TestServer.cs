@@ -21,6 +21,9 @@ internal sealed class TestServer : IAsyncDisposable
     {
         var host = new TestServer { Port = FreePort(), SanctionPort = FreePort() };
         Environment.SetEnvironmentVariable("BOLT_TO_SWISS_SANCTION_PORT", host.SanctionPort.ToString());
+        // Without a companion stand-in the bridge points at a closed port, not at 2233.
+        if (Environment.GetEnvironmentVariable("BOLT_PRESENCE_BRIDGE_PORT") is null)
+            Environment.SetEnvironmentVariable("BOLT_PRESENCE_BRIDGE_PORT", FreePort().ToString());
         host.Server = new SwissServer(IPAddress.Loopback, host.Port, "127.0.0.1:" + host.Port,
             ranked ?? new RankedRuntimeOptions(), mongo ?? new MongoRankedOptions { Enabled = false });
         host._run = Task.Run(() => host.Server.RunAsync(host._cts.Token));
