@@ -51,8 +51,7 @@ internal sealed partial class MongoRankedStore
     /// ResultToBson stores as xpReward, then recomputes the level.
     /// </summary>
     private Task ApplyGeneralProgressionAsync(string matchId, string playerId, RankedPlayerResult result, UdpRankedPlayerSnapshot? player) =>
-        AddMatchXpAsync(matchId, playerId, "ranked-xp",
-            ComputeMatchXp033(player?.Kills ?? 0, player?.Deaths ?? 0, player?.Assists ?? 0, ReadSnapshotInt033(player!, "headshots"), player?.Score ?? 0, result.Won),
+        AddMatchXpAsync(matchId, playerId, "ranked-xp", ResultToBson(playerId, result, player)["xpReward"].ToInt32(),
             new BsonDocument { ["won"] = result.Won, ["lastMatchStatus"] = result.LastMatchStatus });
 
     /// <summary>

@@ -252,7 +252,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// against leaves 2 pending, and 1 + 2 is not below 3, so the vote stays open; one more
     /// "against" leaves 1 pending, 2 &lt; 3, so it fails (2).
     /// </summary>
-    private static byte? DetermineUdpVoteResult(VoteRuntime vote)
+    internal static byte? DetermineUdpVoteResult(VoteRuntime vote)
     {
         if (vote.VotedFor.Count >= vote.RequiredFor) return 1;
         // Clamped at zero so a stale EligibleCount can never make pending ballots negative.

@@ -235,12 +235,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                (properties.Contains("RankedExpectedPlayers") || properties.Contains("ranked_match_id"));
     }
 
-    private static bool RoomMatchesSpec(UdpGameRoom room, MatchFilterSpec spec)
+    private static bool RoomMatchesSpec(UdpGameRoom room, MatchFilterSpec spec) => RoomMatchesSpec(room.CustomProperties, room.IsRanked, spec);
+
+    internal static bool RoomMatchesSpec(IDictionary properties, bool isRanked, MatchFilterSpec spec)
     {
-        string roomMode = Convert.ToString(room.CustomProperties["C0"]) ?? string.Empty;
-        string roomLevel = Convert.ToString(room.CustomProperties["C1"]) ?? string.Empty;
-        int roomState = Convert.ToInt32(room.CustomProperties["C2"] ?? 0);
-        int roomSandbox = Convert.ToInt32(room.CustomProperties["C3"] ?? 0);
+        string roomMode = Convert.ToString(properties["C0"]) ?? string.Empty;
+        string roomLevel = Convert.ToString(properties["C1"]) ?? string.Empty;
+        int roomState = Convert.ToInt32(properties["C2"] ?? 0);
+        int roomSandbox = Convert.ToInt32(properties["C3"] ?? 0);
 
         // Mode and level compare ordinally, so case matters. MaxState is inclusive. The sandbox
         // filter is not applied to ranked rooms.
@@ -259,7 +261,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return false;
         }
 
-        if (!room.IsRanked && spec.SandboxFilter.HasValue && roomSandbox != spec.SandboxFilter.Value)
+        if (!isRanked && spec.SandboxFilter.HasValue && roomSandbox != spec.SandboxFilter.Value)
         {
             return false;
         }
@@ -273,7 +275,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// C2&lt;=1 gives mode Defuse, levels Rust and Zone9, MaxState 1. Quoted values cannot contain
     /// quotes.
     /// </summary>
-    private static MatchFilterSpec ParseMatchFilter(string filter)
+    internal static MatchFilterSpec ParseMatchFilter(string filter)
     {
         string mode = System.Text.RegularExpressions.Regex.Match(filter, "C0\\s*=\\s*[\"'](?<v>[^\"']+)[\"']", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Groups["v"].Value;
 

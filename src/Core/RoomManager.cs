@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Globalization;
-using System.Text;
 namespace SwissRealtimeServer.Core;
 
 /// <summary>
@@ -54,11 +52,13 @@ internal sealed class RoomManager
     /// <summary>
     /// Looks for an open, visible room in the same lobby that has a seat for the user and the
     /// users expected with them, whose max players equals a nonzero requested value, and whose
-    /// custom properties pass the SQL-style filter. The fullest such room is chosen, so rooms fill
-    /// up before new ones are used.
+    /// custom properties pass the lobby filter, read as the UDP server reads it (mode C0, levels
+    /// C1, max state C2, sandbox C3). The fullest such room is chosen, so rooms fill up before new
+    /// ones are used.
     /// </summary>
     public GameRoom? FindRandom(string applicationId, string appVersion, string userId, string lobbyName, byte lobbyType, string? sqlFilter, byte maxPlayers, string[] expectedUsers)
     {
+        var spec = string.IsNullOrWhiteSpace(sqlFilter) ? null : PhotonUdpHandshakeServer.ParseMatchFilter(sqlFilter);
         GameRoom? best = null;
         var bestCount = -1;
         foreach (var room in _rooms.Values)
@@ -70,7 +70,7 @@ internal sealed class RoomManager
                 if (!room.IsOpen || !room.IsVisible) continue;
                 if (maxPlayers != 0 && room.MaxPlayers != maxPlayers) continue;
                 if (!HasCapacity(room, userId, expectedUsers)) continue;
-                if (!string.IsNullOrWhiteSpace(sqlFilter) && !LobbyFilter.Matches(sqlFilter, room.Properties)) continue;
+                if (spec is not null && !PhotonUdpHandshakeServer.RoomMatchesSpec(room.Properties, room.Ranked is not null, spec)) continue;
                 if (room.OccupiedPlayerCount > bestCount)
                 {
                     best = room;
@@ -117,187 +117,6 @@ internal sealed class RoomManager
                 .Distinct(StringComparer.Ordinal)
                 .Count();
             return occupied + reserved + 1 <= room.MaxPlayers;
-        }
-    }
-
-    /// <summary>
-    /// The lobby's SQL-style filter over custom room properties, e.g. "C0 = 'RankedDefuse' AND
-    /// (C1 &gt;= 5 OR C2 LIKE 'de_%')". Supports AND, OR, NOT, parentheses, =, ==, &lt;&gt;, !=,
-    /// &lt;, &lt;=, &gt;, &gt;=, LIKE with % and _, IS [NOT] NULL, quoted strings, numbers and
-    /// TRUE/FALSE. Values compare as numbers when both sides are numeric, otherwise as ordinal
-    /// strings; a missing property is NULL and matches no comparison. A filter that does not
-    /// parse matches no room.
-    /// </summary>
-    private sealed class LobbyFilter
-    {
-        private readonly List<string> _tokens;
-        private readonly Dictionary<object, object> _properties;
-        private int _position;
-
-        private LobbyFilter(List<string> tokens, Dictionary<object, object> properties)
-        {
-            _tokens = tokens;
-            _properties = properties;
-        }
-
-        public static bool Matches(string filter, Dictionary<object, object> properties)
-        {
-            try
-            {
-                var parser = new LobbyFilter(Tokenize(filter), properties);
-                var result = parser.ParseOr();
-                return parser._position == parser._tokens.Count && result;
-            }
-            catch (FormatException)
-            {
-                return false;
-            }
-        }
-
-        private static List<string> Tokenize(string text)
-        {
-            var tokens = new List<string>();
-            var i = 0;
-            while (i < text.Length)
-            {
-                var c = text[i];
-                if (char.IsWhiteSpace(c)) { i++; continue; }
-                if (c is '\'' or '"')
-                {
-                    // A quote is escaped by doubling it, as in SQL. The token keeps its opening quote.
-                    var sb = new StringBuilder().Append('\'');
-                    i++;
-                    while (true)
-                    {
-                        if (i >= text.Length) throw new FormatException("unterminated string");
-                        if (text[i] == c)
-                        {
-                            if (i + 1 < text.Length && text[i + 1] == c) { sb.Append(c); i += 2; continue; }
-                            i++;
-                            break;
-                        }
-                        sb.Append(text[i++]);
-                    }
-                    tokens.Add(sb.ToString());
-                    continue;
-                }
-                if ("()".Contains(c)) { tokens.Add(c.ToString()); i++; continue; }
-                if ("=<>!".Contains(c))
-                {
-                    var op = i + 1 < text.Length && "=<>".Contains(text[i + 1]) ? text.Substring(i, 2) : c.ToString();
-                    tokens.Add(op);
-                    i += op.Length;
-                    continue;
-                }
-                var start = i;
-                while (i < text.Length && !char.IsWhiteSpace(text[i]) && !"()=<>!'\"".Contains(text[i])) i++;
-                tokens.Add(text[start..i]);
-            }
-            return tokens;
-        }
-
-        private string? Peek => _position < _tokens.Count ? _tokens[_position] : null;
-
-        private bool Accept(string keyword)
-        {
-            if (!string.Equals(Peek, keyword, StringComparison.OrdinalIgnoreCase)) return false;
-            _position++;
-            return true;
-        }
-
-        private string Next() => _position < _tokens.Count ? _tokens[_position++] : throw new FormatException("unexpected end");
-
-        private bool ParseOr()
-        {
-            var result = ParseAnd();
-            while (Accept("OR")) result |= ParseAnd();
-            return result;
-        }
-
-        private bool ParseAnd()
-        {
-            var result = ParseNot();
-            while (Accept("AND")) result &= ParseNot();
-            return result;
-        }
-
-        private bool ParseNot()
-        {
-            if (Accept("NOT")) return !ParseNot();
-            if (Accept("("))
-            {
-                var inner = ParseOr();
-                if (!Accept(")")) throw new FormatException("missing )");
-                return inner;
-            }
-            return ParseComparison();
-        }
-
-        private bool ParseComparison()
-        {
-            var left = ParseOperand();
-            if (Accept("IS"))
-            {
-                var negate = Accept("NOT");
-                if (!Accept("NULL")) throw new FormatException("IS without NULL");
-                return (left is null) != negate;
-            }
-            var notLike = Accept("NOT");
-            if (Accept("LIKE"))
-            {
-                var pattern = ParseOperand();
-                if (left is null || pattern is null) return false;
-                return Like(Convert.ToString(left, CultureInfo.InvariantCulture) ?? string.Empty, Convert.ToString(pattern, CultureInfo.InvariantCulture) ?? string.Empty) != notLike;
-            }
-            if (notLike) throw new FormatException("NOT without LIKE");
-            var op = Next();
-            var right = ParseOperand();
-            if (left is null || right is null) return false;
-            var order = Compare(left, right);
-            return op switch
-            {
-                "=" or "==" => order == 0,
-                "<>" or "!=" => order != 0,
-                "<" => order < 0,
-                "<=" => order <= 0,
-                ">" => order > 0,
-                ">=" => order >= 0,
-                _ => throw new FormatException("unknown operator " + op)
-            };
-        }
-
-        private object? ParseOperand()
-        {
-            var token = Next();
-            if (token.StartsWith('\'')) return token[1..];
-            if (token is "(" or ")" or "=" or "==" or "<>" or "!=" or "<" or "<=" or ">" or ">=") throw new FormatException("operand expected");
-            if (string.Equals(token, "NULL", StringComparison.OrdinalIgnoreCase)) return null;
-            if (string.Equals(token, "TRUE", StringComparison.OrdinalIgnoreCase)) return true;
-            if (string.Equals(token, "FALSE", StringComparison.OrdinalIgnoreCase)) return false;
-            if (double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)) return number;
-            return _properties.TryGetValue(token, out var value) ? value : null;
-        }
-
-        private static int Compare(object left, object right)
-        {
-            if (TryNumber(left, out var a) && TryNumber(right, out var b)) return a.CompareTo(b);
-            return string.CompareOrdinal(Convert.ToString(left, CultureInfo.InvariantCulture), Convert.ToString(right, CultureInfo.InvariantCulture));
-        }
-
-        private static bool TryNumber(object value, out double number)
-        {
-            number = 0;
-            if (value is string) return false;
-            try { number = Convert.ToDouble(value, CultureInfo.InvariantCulture); return true; } catch { return false; }
-        }
-
-        /// <summary>
-        /// % matches any run of characters and _ exactly one; case is ignored as in SQL's LIKE.
-        /// </summary>
-        private static bool Like(string text, string pattern)
-        {
-            var regex = "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$";
-            return System.Text.RegularExpressions.Regex.IsMatch(text, regex, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
         }
     }
 }

@@ -137,14 +137,12 @@ internal static class SelfTest
         Check("RoomManager random match filter", () =>
         {
             var rooms = new RoomManager();
-            rooms.TryCreate("small", "app", "1", "lobby", 2, new() { ["C0"] = "RankedDefuse", ["C1"] = 3 }, 10, true, true, true, 0, 0, Array.Empty<string>(), out _);
-            rooms.TryCreate("big", "app", "1", "lobby", 2, new() { ["C0"] = "RankedDefuse", ["C1"] = 8, ["C2"] = "de_dust" }, 10, true, true, true, 0, 0, Array.Empty<string>(), out _);
-            rooms.TryCreate("closed", "app", "1", "lobby", 2, new() { ["C0"] = "RankedDefuse", ["C1"] = 9 }, 10, false, true, true, 0, 0, Array.Empty<string>(), out _);
-            return rooms.FindRandom("app", "1", "u", "lobby", 2, "C0 = 'RankedDefuse' AND C1 >= 5", 0, Array.Empty<string>())?.Name == "big"
-                && rooms.FindRandom("app", "1", "u", "lobby", 2, "C1 < 5 OR (C2 LIKE 'DE_%' AND NOT C1 = 8)", 0, Array.Empty<string>())?.Name == "small"
-                && rooms.FindRandom("app", "1", "u", "lobby", 2, "C2 IS NULL", 0, Array.Empty<string>())?.Name == "small"
+            rooms.TryCreate("rust", "app", "1", "lobby", 2, new() { ["C0"] = "Defuse", ["C1"] = "Rust", ["C2"] = 0 }, 10, true, true, true, 0, 0, Array.Empty<string>(), out _);
+            rooms.TryCreate("zone", "app", "1", "lobby", 2, new() { ["C0"] = "Defuse", ["C1"] = "Zone9", ["C2"] = 3 }, 10, true, true, true, 0, 0, Array.Empty<string>(), out _);
+            rooms.TryCreate("closed", "app", "1", "lobby", 2, new() { ["C0"] = "Defuse", ["C1"] = "Rust", ["C2"] = 0 }, 10, false, true, true, 0, 0, Array.Empty<string>(), out _);
+            return rooms.FindRandom("app", "1", "u", "lobby", 2, "C0 = 'Defuse' AND C1 IN ('Zone9', 'Dust')", 0, Array.Empty<string>())?.Name == "zone"
+                && rooms.FindRandom("app", "1", "u", "lobby", 2, "C0 = 'Defuse' AND C2 <= 1", 0, Array.Empty<string>())?.Name == "rust"
                 && rooms.FindRandom("app", "1", "u", "lobby", 2, "C0 = 'Casual'", 0, Array.Empty<string>()) is null
-                && rooms.FindRandom("app", "1", "u", "lobby", 2, "C0 = ", 0, Array.Empty<string>()) is null
                 && rooms.FindRandom("app", "1", "u", "lobby", 2, null, 12, Array.Empty<string>()) is null
                 && rooms.FindRandom("app", "1", "u", "other", 2, null, 0, Array.Empty<string>()) is null;
         });

@@ -94,7 +94,7 @@ internal sealed class VotingCoordinator
             if (voteFor) vote.VotedFor.Add(player.UserId);
             else vote.VotedAgainst.Add(player.UserId);
             Recalculate(room, vote);
-            var decision = DateTime.UtcNow >= vote.EarliestDecisionUtc ? DetermineResult(vote) : null;
+            var decision = DateTime.UtcNow >= vote.EarliestDecisionUtc ? PhotonUdpHandshakeServer.DetermineUdpVoteResult(vote) : null;
             if (decision.HasValue) Finish(vote, decision.Value);
         }
         _ = _server.BroadcastRoomPropertiesAsync(room, StoreVoteProperty(room, vote), CancellationToken.None);
@@ -119,7 +119,7 @@ internal sealed class VotingCoordinator
                 {
                     // Recounted every tick, so players who left or switched team stop counting.
                     Recalculate(room, vote);
-                    var earlyDecision = DateTime.UtcNow >= vote.EarliestDecisionUtc ? DetermineResult(vote) : null;
+                    var earlyDecision = DateTime.UtcNow >= vote.EarliestDecisionUtc ? PhotonUdpHandshakeServer.DetermineUdpVoteResult(vote) : null;
                     if (earlyDecision.HasValue || DateTime.UtcNow >= vote.EndsUtc)
                     {
                         // Without an early decision this is the timeout: 1 passed, 2 failed.
@@ -221,18 +221,6 @@ internal sealed class VotingCoordinator
         // Example: 5 eligible at 0.6 gives 3. With 0 eligible at least 1 is still required.
         var fraction = vote.Type == 1 ? _server.RankedOptions.KickRequiredFraction : _server.RankedOptions.GiveUpRequiredFraction;
         vote.RequiredFor = Math.Max(1, (int)Math.Ceiling(ids.Count * Math.Clamp(fraction, 0.50, 1)));
-    }
-
-    /// <summary>
-    /// Decides only when the outcome is fixed: passed (1) once enough voted for, failed (2) once
-    /// the pending ballots can no longer reach the requirement.
-    /// </summary>
-    private static byte? DetermineResult(VoteRuntime vote)
-    {
-        if (vote.VotedFor.Count >= vote.RequiredFor) return 1;
-        var pendingBallots = Math.Max(0, vote.EligibleCount - vote.VotedFor.Count - vote.VotedAgainst.Count);
-        if (vote.VotedFor.Count + pendingBallots < vote.RequiredFor) return 2;
-        return null;
     }
 
     /// <summary>

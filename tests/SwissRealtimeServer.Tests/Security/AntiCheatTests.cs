@@ -8,19 +8,12 @@ using static SwissRealtimeServer.Tests.Security.SecurityRoom;
 
 namespace SwissRealtimeServer.Tests.Security;
 
-public sealed class MongoStandInFixture : IDisposable
-{
-    internal StandIn Mongo { get; } = StandIn.Mongo();
-    public void Dispose() => Mongo.Dispose();
-}
-
 public class AntiCheatTests(MongoStandInFixture fixture) : IClassFixture<MongoStandInFixture>
 {
     /// <summary>A fresh database holding the anti_cheat policy and the given documents.</summary>
     private MongoRankedOptions Store(string policy, params (string Collection, string Json)[] documents)
     {
-        var options = fixture.Mongo.StoreOptions();
-        options.Database = "sec" + Guid.NewGuid().ToString("N")[..8];
+        var options = fixture.NewDatabase();
         var database = new MongoClient(options.ConnectionString).GetDatabase(options.Database);
         var doc = BsonDocument.Parse(policy);
         doc["_id"] = "anti_cheat";

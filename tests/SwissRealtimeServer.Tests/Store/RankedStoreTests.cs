@@ -5,24 +5,11 @@ using SwissRealtimeServer.Tests.Support;
 
 namespace SwissRealtimeServer.Tests.Store;
 
-/// <summary>One MongoDB stand-in for the class; each test gets a database of its own.</summary>
-public sealed class MongoStandInFixture : IDisposable
-{
-    internal StandIn Mongo { get; } = StandIn.Mongo();
-    public void Dispose() => Mongo.Dispose();
-}
-
 public class RankedStoreTests(MongoStandInFixture fixture) : IClassFixture<MongoStandInFixture>
 {
     private static readonly FilterDefinitionBuilder<BsonDocument> F = Builders<BsonDocument>.Filter;
 
-    private readonly MongoRankedOptions _options = Fresh(fixture.Mongo.StoreOptions());
-
-    private static MongoRankedOptions Fresh(MongoRankedOptions options)
-    {
-        options.Database = options.SettingsDatabase = options.PlayerDatabase = "t" + Guid.NewGuid().ToString("N");
-        return options;
-    }
+    private readonly MongoRankedOptions _options = fixture.NewDatabase();
 
     private IMongoDatabase Database() => new MongoClient(_options.ConnectionString).GetDatabase(_options.Database);
 

@@ -98,3 +98,18 @@ internal sealed class StandIn : IDisposable
         _process.Dispose();
     }
 }
+
+/// <summary>One MongoDB stand-in for a test class; each test takes a database of its own.</summary>
+public sealed class MongoStandInFixture : IDisposable
+{
+    internal StandIn Mongo { get; } = StandIn.Mongo();
+
+    internal MongoRankedOptions NewDatabase()
+    {
+        var options = Mongo.StoreOptions();
+        options.Database = options.SettingsDatabase = options.PlayerDatabase = "t" + Guid.NewGuid().ToString("N")[..12];
+        return options;
+    }
+
+    public void Dispose() => Mongo.Dispose();
+}

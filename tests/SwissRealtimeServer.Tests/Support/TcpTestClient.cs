@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Channels;
 using SwissRealtimeServer.Protocol;
 
 namespace SwissRealtimeServer.Tests.Support;
@@ -10,12 +9,10 @@ namespace SwissRealtimeServer.Tests.Support;
 /// A TCP client speaking FrameIO framing and the WireMessageCodec layout: it sends operations and
 /// pings, and queues every response, event and pong the server sends.
 /// </summary>
-internal sealed class TcpTestClient : IAsyncDisposable
+internal sealed class TcpTestClient : Inbox, IAsyncDisposable
 {
     private readonly TcpClient _tcp = new() { NoDelay = true };
     private readonly SemaphoreSlim _writeLock = new(1, 1);
-    private readonly Channel<object> _inbox = Channel.CreateUnbounded<object>();
-    private readonly List<object> _held = new();
     private Task _reader = Task.CompletedTask;
     private byte _sequence;
 
@@ -66,33 +63,6 @@ internal sealed class TcpTestClient : IAsyncDisposable
         return await NextAsync<(long, long)>(_ => true);
     }
 
-    /// <summary>True when nothing matching arrives within the wait.</summary>
-    public async Task<bool> NoneAsync<T>(Func<T, bool> match, int milliseconds = 300)
-    {
-        try { await NextAsync(match, milliseconds); return false; }
-        catch (TimeoutException) { return true; }
-    }
-
-    /// <summary>
-    /// The first queued or arriving message of type T that matches; others stay queued in order.
-    /// </summary>
-    public async Task<T> NextAsync<T>(Func<T, bool> match, int milliseconds = 10000)
-    {
-        var found = _held.OfType<T>().Where(match).Cast<object>().FirstOrDefault();
-        if (found is not null) { _held.Remove(found); return (T)found; }
-        using var timeout = new CancellationTokenSource(milliseconds);
-        try
-        {
-            while (true)
-            {
-                var item = await _inbox.Reader.ReadAsync(timeout.Token);
-                if (item is T typed && match(typed)) return typed;
-                _held.Add(item);
-            }
-        }
-        catch (OperationCanceledException) { throw new TimeoutException($"no {typeof(T).Name} arrived"); }
-    }
-
     private async Task ReadLoopAsync()
     {
         try
@@ -107,11 +77,11 @@ internal sealed class TcpTestClient : IAsyncDisposable
                     FrameKind.Pong => (reader.ReadInt64(), reader.ReadInt64()),
                     var other => throw new InvalidDataException("unexpected frame kind " + other),
                 };
-                _inbox.Writer.TryWrite(item);
+                Post(item);
             }
         }
         catch (Exception) { }
-        _inbox.Writer.TryComplete();
+        Complete();
     }
 
     public async ValueTask DisposeAsync()

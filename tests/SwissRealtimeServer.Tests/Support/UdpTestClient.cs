@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Channels;
 using SwissRealtimeServer.Protocol;
 
 namespace SwissRealtimeServer.Tests.Support;
@@ -14,11 +13,9 @@ internal sealed record UdpEvent(byte Code, Dictionary<byte, object?> Parameters)
 /// reliable commands (plain, or encrypted after InitEncryption), and an ACK for every reliable
 /// command the server sends. Responses and events are queued in the order they are delivered.
 /// </summary>
-internal sealed class UdpTestClient : IAsyncDisposable
+internal sealed class UdpTestClient : Inbox, IAsyncDisposable
 {
     private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
-    private readonly Channel<object> _inbox = Channel.CreateUnbounded<object>();
-    private readonly List<object> _held = new();
     private readonly HashSet<(byte, int)> _delivered = new();
     private readonly Dictionary<int, SortedDictionary<int, byte[]>> _fragments = new();
     private readonly int[] _reliableSequence = new int[256];
@@ -101,32 +98,6 @@ internal sealed class UdpTestClient : IAsyncDisposable
         Key = dh.DeriveSharedKeyHash(response.AsSpan(14));
     }
 
-    public async Task<bool> NoneAsync<T>(Func<T, bool> match, int milliseconds = 300)
-    {
-        try { await NextAsync(match, milliseconds); return false; }
-        catch (TimeoutException) { return true; }
-    }
-
-    public async Task<T> NextAsync<T>(Func<T, bool> match, int milliseconds = 10000)
-    {
-        lock (_held)
-        {
-            var found = _held.OfType<T>().Where(match).Cast<object>().FirstOrDefault();
-            if (found is not null) { _held.Remove(found); return (T)found; }
-        }
-        using var timeout = new CancellationTokenSource(milliseconds);
-        try
-        {
-            while (true)
-            {
-                var item = await _inbox.Reader.ReadAsync(timeout.Token);
-                if (item is T typed && match(typed)) return typed;
-                lock (_held) _held.Add(item);
-            }
-        }
-        catch (OperationCanceledException) { throw new TimeoutException($"no {typeof(T).Name} arrived"); }
-    }
-
     private async Task ReadLoopAsync()
     {
         while (!_stop.IsCancellationRequested)
@@ -136,12 +107,12 @@ internal sealed class UdpTestClient : IAsyncDisposable
             catch (Exception) { break; }
             try { await HandleDatagramAsync(received.Buffer); } catch (Exception) { }
         }
-        _inbox.Writer.TryComplete();
+        Complete();
     }
 
     private async Task HandleDatagramAsync(byte[] datagram)
     {
-        if (!PhotonUdpProtocol.TryReadPacketHeader(datagram, out var header, out _)) { _inbox.Writer.TryWrite(datagram); return; }
+        if (!PhotonUdpProtocol.TryReadPacketHeader(datagram, out var header, out _)) { Post(datagram); return; }
         var offset = PhotonUdpProtocol.PacketHeaderSize;
         for (var i = 0; i < header.CommandCount; i++)
         {
@@ -159,9 +130,9 @@ internal sealed class UdpTestClient : IAsyncDisposable
             }
             switch (command.Type)
             {
-                case 1: _inbox.Writer.TryWrite(("ack", BinaryPrimitives.ReadInt32BigEndian(body))); break;
-                case 3: _inbox.Writer.TryWrite("verify-connect"); break;
-                case 4: _inbox.Writer.TryWrite("disconnect"); break;
+                case 1: Post(("ack", BinaryPrimitives.ReadInt32BigEndian(body))); break;
+                case 3: Post("verify-connect"); break;
+                case 4: Post("disconnect"); break;
                 case 6: Deliver(body); break;
                 case 7: Deliver(body[4..]); break;
                 case 8: Reassemble(body); break;
@@ -186,19 +157,19 @@ internal sealed class UdpTestClient : IAsyncDisposable
 
     private void Deliver(byte[] payload)
     {
-        if (payload.Length < 2 || payload[0] != 0xF3) { _inbox.Writer.TryWrite(payload); return; }
+        if (payload.Length < 2 || payload[0] != 0xF3) { Post(payload); return; }
         MessageTypes.Add(payload[1]);
         var body = payload[2..];
         if ((payload[1] & 0x80) != 0 && Key is not null) body = PhotonPayloadCrypto.Decrypt(body, Key);
         switch (payload[1] & 0x7F)
         {
-            case 1: _inbox.Writer.TryWrite("init"); break;
-            case 3: _inbox.Writer.TryWrite(ReadResponse(body)); break;
+            case 1: Post("init"); break;
+            case 3: Post(ReadResponse(body)); break;
             case 4:
                 Assert.True(PhotonProtocol16Codec.TryDeserializeOperationRequest(body, out var ev, out var error), error);
-                _inbox.Writer.TryWrite(new UdpEvent(ev.OperationCode, ev.Parameters!));
+                Post(new UdpEvent(ev.OperationCode, ev.Parameters!));
                 break;
-            default: _inbox.Writer.TryWrite(payload); break;
+            default: Post(payload); break;
         }
     }
 

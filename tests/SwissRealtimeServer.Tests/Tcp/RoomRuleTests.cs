@@ -32,24 +32,20 @@ public class RoomRuleTests
     }
 
     [Theory]
-    [InlineData("C0 = 'RankedDefuse' AND (C1 >= 5 OR C2 LIKE 'de_%')", true)]
-    [InlineData("C0 == 'RankedDefuse' AND C1 > 5", false)]
-    [InlineData("NOT C1 = 5 OR C2 LIKE 'DE_DUST'", true)]
-    [InlineData("C2 NOT LIKE 'de%'", false)]
-    [InlineData("C1 <> 4 AND C1 != 6 AND C1 < 10 AND C1 <= 5", true)]
-    [InlineData("C1 = '5'", true)]
-    [InlineData("C1 > 'A'", false)]
-    [InlineData("C3 IS NULL AND C0 IS NOT NULL", true)]
-    [InlineData("C3 = 1 OR C3 <> 1", false)]
-    [InlineData("C4 = TRUE AND C0 = 'It''s'", false)]
-    [InlineData("C4 = TRUE", true)]
-    [InlineData("C0 = 'RankedDefuse' AND", false)]
-    [InlineData("(C1 = 5", false)]
-    [InlineData("C1 = 5 C2", false)]
-    public void FindRandomAppliesTheLobbyFilter(string filter, bool matches)
+    [InlineData("C0 = 'Defuse'", false, true)]
+    [InlineData("C0 = 'defuse'", false, false)]
+    [InlineData("C0 = 'Defuse' AND C1 IN ('Zone9', 'Rust')", false, true)]
+    [InlineData("C1 IN ('Zone9')", false, false)]
+    [InlineData("C2 <= 1", false, true)]
+    [InlineData("C2 <= 0", false, false)]
+    [InlineData("C3 = 2", false, true)]
+    [InlineData("C3 = 1", false, false)]
+    [InlineData("C3 = 1", true, true)]
+    public void FindRandomAppliesTheLobbyFilterAsTheUdpServerReadsIt(string filter, bool ranked, bool matches)
     {
         var rooms = new RoomManager();
-        Create(rooms, "r", state: new() { ["C0"] = "RankedDefuse", ["C1"] = 5, ["C2"] = "de_dust", ["C4"] = true });
+        var room = Create(rooms, "r", state: new() { ["C0"] = "Defuse", ["C1"] = "Rust", ["C2"] = (byte)1, ["C3"] = 2 });
+        if (ranked) room.Ranked = new RankedRoomState();
         Assert.Equal(matches, rooms.FindRandom("app", "1", "joiner", "", 0, filter, 0, []) is not null);
     }
 

@@ -147,16 +147,16 @@ public class TcpJobTests
         await using var host = await TestServer.StartAsync();
         var lobby = new Dictionary<byte, object?> { [213] = "lob" };
         await using var a = await LoginAsync(host, "alice");
-        await EnterAsync(a, 227, "r1", Map(((byte)255, (byte)4), ("C0", "X"), ("C1", 5)), more: lobby);
+        await EnterAsync(a, 227, "r1", Map(((byte)255, (byte)4), ("C0", "X"), ("C1", "Rust")), more: lobby);
         await using var b = await LoginAsync(host, "bob");
-        await EnterAsync(b, 227, "r2", Map(((byte)255, (byte)4), ("C0", "X"), ("C1", 2)), more: lobby);
+        await EnterAsync(b, 227, "r2", Map(((byte)255, (byte)4), ("C0", "X"), ("C1", "Zone9")), more: lobby);
         await using var c = await LoginAsync(host, "carol");
         await EnterAsync(c, 226, "r2");
         await using var d = await LoginAsync(host, "dave");
 
         var fullest = await d.RequestAsync(225, new() { [213] = "lob", [245] = "C0 = 'X'" });
         Assert.Equal((0, "r2", $"127.0.0.1:{host.Port}"), ((int)fullest.ReturnCode, fullest.Parameters[255], fullest.Parameters[230]));
-        Assert.Equal("r1", (await d.RequestAsync(225, new() { [213] = "lob", [245] = "C1 >= 5" })).Parameters[255]);
+        Assert.Equal("r1", (await d.RequestAsync(225, new() { [213] = "lob", [245] = "C0 = 'X' AND C1 IN ('Rust')" })).Parameters[255]);
         Assert.Equal(32760, (await d.RequestAsync(225, new() { [245] = "C0 = 'X'" })).ReturnCode);
         Assert.Equal(32760, (await d.RequestAsync(225, new() { [213] = "lob", [248] = Map(((byte)255, (byte)5)) })).ReturnCode);
         Assert.Equal(32760, (await d.RequestAsync(225, new() { [213] = "lob", [245] = "C0 = 'Y'" })).ReturnCode);

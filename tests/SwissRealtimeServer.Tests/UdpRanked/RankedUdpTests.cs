@@ -7,13 +7,6 @@ using SwissRealtimeServer.Tests.Support;
 
 namespace SwissRealtimeServer.Tests.UdpRanked;
 
-/// <summary>One MongoDB stand-in for the class; every test seeds its own database on it.</summary>
-public sealed class MongoStandInFixture : IDisposable
-{
-    internal StandIn Mongo { get; } = StandIn.Mongo();
-    public void Dispose() => Mongo.Dispose();
-}
-
 /// <summary>
 /// Ranked UDP matches (job 25) and UDP votes (job 26) on the MongoDB stand-in, seeded as a user's
 /// matchmaker leaves it: a Ready ranked_matches document with its roster, ranked_profiles for the
@@ -23,13 +16,6 @@ public class RankedUdpTests(MongoStandInFixture fixture) : IClassFixture<MongoSt
 {
     private const string Unreserved = "RANKED_ALLOW_UNRESERVED_ROOMS";
     private static readonly RankedRuntimeOptions Ranked = new() { InitialConnectGraceMs = 1000, VoteKickMinActiveTeamSize = 2, VoteCooldownSeconds = 1, VoteResultSeconds = 1 };
-
-    private MongoRankedOptions NewDatabase()
-    {
-        var options = fixture.Mongo.StoreOptions();
-        options.Database = options.SettingsDatabase = options.PlayerDatabase = "t" + Guid.NewGuid().ToString("N")[..12];
-        return options;
-    }
 
     private static IMongoCollection<BsonDocument> Collection(MongoRankedOptions options, string name)
         => new MongoClient(options.ConnectionString).GetDatabase(options.Database).GetCollection<BsonDocument>(name);
@@ -169,7 +155,7 @@ public class RankedUdpTests(MongoStandInFixture fixture) : IClassFixture<MongoSt
     [Fact]
     public async Task UnreservedRoomRunsAndFinalizesWithoutHandoff()
     {
-        var o = NewDatabase();
+        var o = fixture.NewDatabase();
         await SeedAsync(o, "", "RankedDuel", null);
         Environment.SetEnvironmentVariable(Unreserved, "1");
         try
@@ -274,7 +260,7 @@ public class RankedUdpTests(MongoStandInFixture fixture) : IClassFixture<MongoSt
 
     private async Task<(MongoRankedOptions, MongoRankedStore)> StoreAsync(string id)
     {
-        var o = NewDatabase();
+        var o = fixture.NewDatabase();
         await SeedAsync(o, id, "RankedDuel", "Ready", "a", "b");
         return (o, new MongoRankedStore(o));
     }
@@ -337,7 +323,7 @@ public class RankedUdpTests(MongoStandInFixture fixture) : IClassFixture<MongoSt
 
     private async Task<(MongoRankedOptions, TestServer)> StartAsync(string id, string mode, params string[] players)
     {
-        var o = NewDatabase();
+        var o = fixture.NewDatabase();
         await SeedAsync(o, id, mode, "Ready", players);
         return (o, await TestServer.StartAsync(o, Ranked));
     }
