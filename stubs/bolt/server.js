@@ -5,7 +5,6 @@
 // The bridge opens one connection per command; a connection that sends more lines gets one
 // reply per line. Every line received is printed with its fields decoded.
 // Env: BOLT_PRESENCE_BRIDGE_PORT (default 2233), BOLT_PRESENCE_BRIDGE_SECRET (optional).
-// Extra, not used by the bridge: "DUMP" answers OK|<json of the whole state>.
 'use strict';
 const net = require('net');
 
@@ -81,8 +80,6 @@ function handle(cmd, f) {
     case 'SANCTION':
       state.sanctions.push({ ...f });
       return 'OK|1';
-    case 'DUMP':
-      return 'OK|' + JSON.stringify(state);
     default:
       return 'OK';
   }
@@ -93,8 +90,6 @@ function reply(line) {
   if (secret) {
     if (parts[0] !== secret) return { reply: 'ERR|auth', shown: '(bad or missing secret)' };
     parts = parts.slice(1);
-  } else if (!FIELDS[parts[0]] && FIELDS[parts[1]]) {
-    parts = parts.slice(1); // a secret we were not told to expect: skip it
   }
   const [cmd, ...raw] = parts;
   const names = FIELDS[cmd] || [];
