@@ -13,7 +13,7 @@ class Program { static async Task Main(string[] args) {
  try{await s.RunAsync(cts.Token);}catch(OperationCanceledException){}
 }}
 class ServerOptions{public string BindAddress{get;set;}="0.0.0.0";public string AdvertisedAddress{get;set;}="auto";public int Port{get;set;}=5055;public RankedRuntimeOptions Ranked{get;set;}=new RankedRuntimeOptions();public MongoRankedOptions MongoRanked{get;set;}=new MongoRankedOptions();
- public static ServerOptions Load(string path){if(!File.Exists(path)){var d=new ServerOptions();File.WriteAllText(path,System.Text.Json.JsonSerializer.Serialize(d,new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));return d;} var o=System.Text.Json.JsonSerializer.Deserialize<ServerOptions>(File.ReadAllText(path),new System.Text.Json.JsonSerializerOptions{PropertyNameCaseInsensitive=true})??new ServerOptions();
+ public static ServerOptions Load(string path){if(!File.Exists(path))File.WriteAllText(path,System.Text.Json.JsonSerializer.Serialize(new ServerOptions(),new System.Text.Json.JsonSerializerOptions{WriteIndented=true})); var o=System.Text.Json.JsonSerializer.Deserialize<ServerOptions>(File.ReadAllText(path),new System.Text.Json.JsonSerializerOptions{PropertyNameCaseInsensitive=true})??new ServerOptions();
    var photon=Environment.GetEnvironmentVariable("PRIVIVIK_PUBLIC_HOST");var swiss=Environment.GetEnvironmentVariable("SWISS_ADVERTISED_HOST");
    if(!string.IsNullOrWhiteSpace(swiss))o.AdvertisedAddress=swiss.Trim(); else if(!string.IsNullOrWhiteSpace(photon))o.AdvertisedAddress=photon.Trim(); else o.AdvertisedAddress=ResolveAdvertisedAddress(o.AdvertisedAddress);
    return o;

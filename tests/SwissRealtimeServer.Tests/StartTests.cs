@@ -23,6 +23,19 @@ public class StartTests
     }
 
     [Fact]
+    public void MissingConfigIsWrittenAndAdvertisesTheOverriddenHost()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "swiss-config-" + Guid.NewGuid().ToString("N") + ".json");
+        Environment.SetEnvironmentVariable("SWISS_ADVERTISED_HOST", "127.0.0.1");
+        try
+        {
+            Assert.Equal("127.0.0.1", ServerOptions.Load(path).AdvertisedAddress);
+            Assert.Contains("\"AdvertisedAddress\": \"auto\"", File.ReadAllText(path));
+        }
+        finally { Environment.SetEnvironmentVariable("SWISS_ADVERTISED_HOST", null); File.Delete(path); }
+    }
+
+    [Fact]
     public void SelfTestExitsZero()
     {
         var program = Path.Combine(AppContext.BaseDirectory, "SwissRealtimeServer.dll");
