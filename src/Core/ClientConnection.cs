@@ -365,8 +365,11 @@ namespace SwissRealtimeServer.Core
             }
 
             _server.Ranked.OnPlayerJoined(room, player, wasRejoin);
-            gameProperties = room.BuildGameProperties();
-            playerProperties = room.BuildActorProperties();
+            lock (room.SyncRoot)
+            {
+                gameProperties = room.BuildGameProperties();
+                playerProperties = room.BuildActorProperties();
+            }
             BoltPresenceBridge.Set(player.UserId, room.Name, "eur", AppVersion ?? "0.33.0_1.96", null);
             await SendResponseAsync(op.Code, 0, string.Empty, new()
             {
@@ -505,8 +508,13 @@ namespace SwissRealtimeServer.Core
                 await SendResponseAsync(op.Code, -3, "Target actor was not found", new(), token).ConfigureAwait(false);
                 return;
             }
+            if (expectedMismatch)
+            {
+                await SendResponseAsync(op.Code, -2, "Expected property values do not match", new(), token).ConfigureAwait(false);
+                return;
+            }
             await SendOkAsync(op.Code, token).ConfigureAwait(false);
-            if (expectedMismatch || changed.Count == 0) return;
+            if (changed.Count == 0) return;
             await BroadcastAsync(targets, new EventFrame(253, Player.ActorId, new()
             {
                 [253] = targetActor,

@@ -43,7 +43,8 @@ internal sealed class SwissSanctionBridgeServer : IAsyncDisposable
                 // The connection is accepted before a slot is taken, so when every slot is busy
                 // the accepted socket waits here. The slot is released only after the client is
                 // disposed.
-                await _clients.WaitAsync(token);
+                try { await _clients.WaitAsync(token); }
+                catch (OperationCanceledException) { client.Dispose(); throw; }
                 _ = Task.Run(async () =>
                 {
                     try { await HandleAsync(client, token); }

@@ -79,7 +79,8 @@ internal static class ValueCodec
     {
         // Case order matters. Because of array covariance, a string[] also matches object?[] and
         // Array, so the typed array cases must stay above those two, and object?[] must stay above
-        // Array.
+        // Array. A uint[], ushort[] or sbyte[] also passes the int[], short[] or byte[] test, so
+        // those cases check the exact type and the others take the Array fallback.
         switch (value)
         {
             case null:
@@ -133,7 +134,7 @@ internal static class ValueCodec
                 bw.Write((byte)Tag.String);
                 bw.Write(s);
                 break;
-            case byte[] bytes:
+            case byte[] bytes when bytes.GetType() == typeof(byte[]):
                 bw.Write((byte)Tag.ByteArray);
                 bw.Write(bytes.Length);
                 bw.Write(bytes);
@@ -146,7 +147,7 @@ internal static class ValueCodec
                 foreach (var s in values)
                     bw.Write(s ?? string.Empty);
                 break;
-            case int[] values:
+            case int[] values when values.GetType() == typeof(int[]):
                 bw.Write((byte)Tag.Int32Array);
                 bw.Write(values.Length);
                 foreach (var i in values)
@@ -158,7 +159,7 @@ internal static class ValueCodec
                 foreach (var b in values)
                     bw.Write(b);
                 break;
-            case short[] values:
+            case short[] values when values.GetType() == typeof(short[]):
                 bw.Write((byte)Tag.Int16Array);
                 bw.Write(values.Length);
                 foreach (var h in values)

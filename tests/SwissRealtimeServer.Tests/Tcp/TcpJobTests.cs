@@ -283,7 +283,7 @@ public class TcpJobTests
         await b.NextAsync<EventFrame>(e => Changed(e, 0, "C1", 6));
         Assert.True(await a.NoneAsync<EventFrame>(e => e.Code == 253, 20));
 
-        Assert.Equal(0, (await a.RequestAsync(252, new() { [251] = Map(("C1", 9)), [231] = Map(("C1", 5)) })).ReturnCode);
+        Assert.Equal(-2, (await a.RequestAsync(252, new() { [251] = Map(("C1", 9)), [231] = Map(("C1", 5)) })).ReturnCode);
         await SettleAsync(b);
         Assert.True(await b.NoneAsync<EventFrame>(e => e.Code == 253, 20));
         Assert.Equal(0, (await a.RequestAsync(252, new() { [251] = Map(("C1", 7)), [231] = Map(("C1", 6)) })).ReturnCode);
