@@ -613,10 +613,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
 
         // A packet with peer id 0xffff skips session lookup. Any other peer id refreshes the
-        // session's last-seen time and may rebind its endpoint.
+        // session's last-seen time and may rebind its endpoint; only a matched session can be
+        // disconnected by it.
+        PhotonUdpPeerSession? matchedSession = null;
         if (packet.PeerId != 0xffff)
         {
-            TryResolveSessionForPacket033(remote, packet, allowEndpointRebind: true, out _);
+            TryResolveSessionForPacket033(remote, packet, allowEndpointRebind: true, out matchedSession);
         }
 
         // The first command header is read at byte 12, right after the packet header.
@@ -647,7 +649,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     HandleAck2033(remote, packet, command, commandPayload);
                     break;
                 case 4:
-                    RemoveSession(remote, "client disconnect", null);
+                    if (matchedSession is not null)
+                        RemoveSession(remote, "client disconnect", matchedSession);
                     break;
                 case 5:
                 case 12:

@@ -76,6 +76,14 @@ public class UdpTransportTests
         Assert.True(Resent());
         client.Acknowledge = true;
 
+        // A late disconnect from an earlier connection on this endpoint (another challenge) is ignored.
+        var stale = Control(client, 4, 0);
+        stale[11] ^= 1;
+        await client.SendRawAsync(stale);
+        await Task.Delay(300); // another challenge is handled by another ingress worker
+        await SendAtAsync(client, client.NextSequence(0), Auth("kept"));
+        Assert.Equal("kept", await UserAsync(client));
+
         await client.SendRawAsync(Control(client, 4, 0));
         var gone = client.NextSequence(0);
         await SendAtAsync(client, gone, Auth("gone"));
