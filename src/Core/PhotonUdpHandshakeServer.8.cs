@@ -35,16 +35,25 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 }
                 foreach (PhotonUdpPeerSession recipient in recipients)
                 {
-                    ActorMatchStats stats = ReadActorMatchStats(recipient);
-                    IsUdpWinner(room, recipient);
-                    int earnedXp = ComputeMatchXp(room, recipient);
-                    if (!room.IsRanked && !string.IsNullOrWhiteSpace(recipient.UserId))
+                    // A failure for one recipient is logged and the others still get theirs; a
+                    // player whose progression was not stored is not told XP was earned.
+                    try
                     {
-                        try { await _server.RankedStore.ApplyCasualProgressionAsync(room.Name, recipient.UserId, stats.Kills, stats.Deaths, stats.Assists, stats.Score, earnedXp); } catch (Exception) { }
+                        ActorMatchStats stats = ReadActorMatchStats(recipient);
+                        IsUdpWinner(room, recipient);
+                        int earnedXp = ComputeMatchXp(room, recipient);
+                        if (!room.IsRanked && !string.IsNullOrWhiteSpace(recipient.UserId))
+                        {
+                            await _server.RankedStore.ApplyCasualProgressionAsync(room.Name, recipient.UserId, stats.Kills, stats.Deaths, stats.Assists, stats.Score, earnedXp);
+                        }
+                        object[] customData = [earnedXp, 0];
+                        Dictionary<byte, object> p = new() { [254] = recipient.ActorNumber, [245] = customData };
+                        await SendEventAsync(recipient, channelId, 76, p, reliable: true, CancellationToken.None, bootstrapBypass: false);
                     }
-                    object[] customData = [earnedXp, 0];
-                    Dictionary<byte, object> p = new() { [254] = recipient.ActorNumber, [245] = customData };
-                    await SendEventAsync(recipient, channelId, 76, p, reliable: true, CancellationToken.None, bootstrapBypass: false);
+                    catch (Exception ex)
+                    {
+                        _server.LogLine($"[XP] match xp for {recipient.UserId} in {room.Name} failed: {ex.GetType().Name}");
+                    }
                 }
             }
             catch (Exception) { }

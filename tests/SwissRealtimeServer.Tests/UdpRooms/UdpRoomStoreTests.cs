@@ -88,6 +88,8 @@ public class UdpRoomStoreTests(StandInServer standIns) : IClassFixture<StandInSe
     [Fact]
     public async Task PostMatchRewardsAreStoredOnceAndCasualProgressionFollowsTheEndState()
     {
+        // The master's stored XP is no number, so storing its match XP fails.
+        await standIns.Database.GetCollection<BsonDocument>("stats").InsertOneAsync(new BsonDocument { ["playerId"] = "pm-u1", ["stats"] = new BsonDocument("xp_reworked", "none") });
         var clients = await RoomAsync(Port, "pm", 2);
         var (master, winner) = (clients[0], clients[1]);
         await RaiseAsync(winner, 21, new Hashtable { [(byte)0] = (byte)1 });
@@ -109,7 +111,7 @@ public class UdpRoomStoreTests(StandInServer standIns) : IClassFixture<StandInSe
 
         await master.RequestAsync(252, new() { [251] = new Hashtable { ["C2"] = 204 } });
         var xp = (object[])(await winner.EventAsync(76)).Parameters[245]!;
-        await master.EventAsync(76);
+        Assert.True(await master.NoneAsync<UdpEvent>(e => e.Code == 76, 1000)); // not stored, so not announced
         var stats = await standIns.Database.GetCollection<BsonDocument>("stats").Find(new BsonDocument("playerId", "pm-u2")).SingleAsync();
         Assert.Equal(xp[0], stats["stats"]["xp_reworked"].ToInt32());
         await DisposeAllAsync(clients);
