@@ -259,13 +259,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             token,
             snapshot.CacheEvents).ConfigureAwait(false);
 
-        // Bootstrap is marked complete before the barrier is flushed; the pending snapshot is
-        // cleared only after the flush, so a failure before that point leaves it for the retry.
+        // Bootstrap is marked complete and the pending snapshot cleared only after the barrier is
+        // flushed, so a failure before that point leaves both for the retry.
         lock (joined.SyncRoot)
         {
             joined.BootstrapRoomName = snapshot.RoomName;
             joined.BootstrapActorNumber = snapshot.ActorNumber;
-            joined.BootstrapCompleted = true;
             joined.RejoinAwaitingClientReady033 = false;
             joined.RejoinBarrierCompleting033 = false;
             joined.RejoinBarrierArmedUtc033 = null;
@@ -273,6 +272,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
 
         await FlushBootstrapBarrier033Async(joined, token).ConfigureAwait(false);
+        lock (joined.SyncRoot)
+            joined.BootstrapCompleted = true;
         ClearPendingPhotonJoinSnapshot033(joined);
 
         if (room.IsRanked)
