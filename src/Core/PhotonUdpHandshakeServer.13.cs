@@ -363,11 +363,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             try
             {
-                // A failed penalty is ignored, so the session is still detached and removed.
+                // A failed penalty is logged, and the session is still detached and removed.
                 await FinalizeRankedParticipantExitAsync(room, participant, true, "vote-kick");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _server.LogLine($"[RANKED] vote-kick penalty for {participant.PlayerId} in {room.Name} failed: {ex.GetType().Name}");
             }
         }
         target.RoomName = null;

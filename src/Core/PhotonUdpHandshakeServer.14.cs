@@ -77,13 +77,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             }
         }
 
-        // A store failure must not prevent the broadcast or the deletion.
+        // A store failure is logged and must not prevent the broadcast or the deletion.
         try
         {
             await _server.RankedStore.CancelUdpMatchAsync(matchId, mode, reason, missing);
         }
-        catch
+        catch (Exception ex)
         {
+            _server.LogLine($"[RANKED] cancel of {matchId} not stored: {ex.GetType().Name}");
         }
 
         try

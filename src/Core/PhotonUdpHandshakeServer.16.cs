@@ -79,8 +79,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             if (attempt < 8)
             {
                 // Integer division gives waits of 1s after attempts 1–2, 2s after 3–5 and 3s after
-                // 6–7. Attempt 8 has no wait.
-                await Task.Delay(TimeSpan.FromSeconds(Math.Min(3, 1 + attempt / 3)), token);
+                // 6–7. Attempt 8 has no wait. A cancelled wait ends the attempts and the fallback
+                // outcome is used.
+                try { await Task.Delay(TimeSpan.FromSeconds(Math.Min(3, 1 + attempt / 3)), token); } catch (OperationCanceledException) { }
             }
         }
 

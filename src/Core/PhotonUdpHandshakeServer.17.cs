@@ -175,6 +175,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             var paramList = new List<float>();
             var paramKeys = new List<int>();
             var itemList = new List<int>();
+            bool silverCredited = false, goldCredited = false;
             if (!string.IsNullOrWhiteSpace(sender.UserId))
             {
                 try
@@ -184,6 +185,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     // result is not a withdrawal and is clamped to zero.
                     var silver = await _server.RankedStore.ApplyCasualCurrencyRewardAsync(room.Name, sender.UserId, 101, postMatchSilver).ConfigureAwait(false);
                     postMatchSilver = (float)Math.Max(0d, silver.Amount);
+                    silverCredited = true;
                     if (silver.Applied)
                         await BoltPresenceBridge.CurrencyAsync(sender.UserId, 101, silver.OldValue, silver.NewValue).ConfigureAwait(false);
 
@@ -191,6 +193,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     {
                         var gold = await _server.RankedStore.ApplyCasualCurrencyRewardAsync(room.Name, sender.UserId, 102, postMatchGold).ConfigureAwait(false);
                         postMatchGold = (float)Math.Clamp(gold.Amount, 0d, 50d);
+                        goldCredited = true;
                         if (gold.Applied)
                             await BoltPresenceBridge.CurrencyAsync(sender.UserId, 102, gold.OldValue, gold.NewValue).ConfigureAwait(false);
                     }
@@ -200,9 +203,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 }
                 catch (Exception)
                 {
-                    // Persistence must not replace the in-game result screen.
-                    postMatchSilver = 0f;
-                    postMatchGold = 0f;
+                    // Persistence must not replace the in-game result screen. Currency already
+                    // credited before the failure is still reported.
+                    if (!silverCredited)
+                        postMatchSilver = 0f;
+                    if (!goldCredited)
+                        postMatchGold = 0f;
                     postMatchReward = 0;
                 }
             }

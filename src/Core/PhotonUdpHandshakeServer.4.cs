@@ -137,6 +137,15 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         lock (match.SyncRoot)
                         {
                             CleanupExpiredReservations(match);
+                            // Checked again under the lock: the room may have filled up or closed
+                            // since it was chosen.
+                            if (match.IsDeleting || !match.IsOpen || (match.MaxPlayers != 0 && match.Players.Count + 1 +
+                                match.Reservations.Count(pair => !string.Equals(pair.Key, reservationKey, StringComparison.Ordinal)) +
+                                expectedUsers.Count(userId => !match.ExpectedUsers.Contains(userId)) > match.MaxPlayers))
+                            {
+                                SetOperationError(session, 32760, "No random match found");
+                                return response;
+                            }
                             match.Reservations[reservationKey] = DateTime.UtcNow.AddSeconds(12);
                             foreach (var userId in expectedUsers.Where(userId => !string.IsNullOrWhiteSpace(userId)))
                             {
