@@ -123,7 +123,12 @@ internal sealed partial class MongoRankedStore
             Builders<BsonDocument>.Filter.Eq("finalized", true),
             Builders<BsonDocument>.Filter.In(
                 "cancelReason",
-                new[] { "group-member-disconnected", "handoff-expired" })
+                new[] { "group-member-disconnected", "handoff-expired" }),
+            Builders<BsonDocument>.Filter.Or(
+                Builders<BsonDocument>.Filter.Exists("finalizationId", false),
+                Builders<BsonDocument>.Filter.Eq("finalizationId", string.Empty)),
+            // No first element: playerResults is missing, not an array, or empty.
+            Builders<BsonDocument>.Filter.Exists("playerResults.0", false)
         ];
         // Documents without a version get no optimistic check and no version field added.
         if (hasVersion)

@@ -1,3 +1,4 @@
+using System.Reflection;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using SwissRealtimeServer.Core;
@@ -116,6 +117,26 @@ public class RankedStoreTests(MongoStandInFixture fixture) : IClassFixture<Mongo
         Assert.Equal(-3, refused.ReturnCode);
         Assert.StartsWith("{\"Code\":3,\"Message\":\"ranked-ban-active\",\"BanSeconds\":", refused.DebugMessage);
         Assert.Equal(32760, (await JoinRankedQueueAsync(host.Port, "pBan", "RankedDuel")).ReturnCode);
+    }
+
+    [Fact]
+    public async Task RepairLeavesACancelledMatchThatWasFinalizedAfterItsRead()
+    {
+        var matches = Database().GetCollection<BsonDocument>("ranked_matches");
+        var read = new BsonDocument
+        {
+            ["matchId"] = "RankedDuel_cut", ["mode"] = "RankedDuel", ["status"] = "Cancelled", ["finalized"] = true, ["cancelReason"] = "handoff-expired", ["requiredPlayers"] = 2,
+            ["roster"] = new BsonArray { new BsonDocument { ["playerId"] = "a", ["matchTeam"] = 0 }, new BsonDocument { ["playerId"] = "b", ["matchTeam"] = 1 } }
+        };
+        await matches.InsertOneAsync(read.DeepClone().AsBsonDocument);
+        var store = new MongoRankedStore(_options);
+        // A finalization writes its token and results between the store's read and its repair.
+        await matches.UpdateOneAsync(F.Eq("matchId", "RankedDuel_cut"), Builders<BsonDocument>.Update.Set("finalizationId", "f1").Set("playerResults", new BsonArray { new BsonDocument("playerId", "a") }));
+        var snapshot = new UdpRankedMatchSnapshot { Mode = RankedModeKind.RankedDuel, MatchId = "RankedDuel_cut", Players = [new() { PlayerId = "a", MatchTeam = 0 }, new() { PlayerId = "b", MatchTeam = 1 }] };
+        var repair = typeof(MongoRankedStore).GetMethod("TryRepairBoltTransportCancellationAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        Assert.False(await (Task<bool>)repair.Invoke(store, [read, snapshot, store.GetRules(RankedModeKind.RankedDuel), DateTime.UtcNow])!);
+        Assert.Equal("Cancelled", (await OneAsync(Database(), "ranked_matches", "matchId", "RankedDuel_cut"))["status"].AsString);
     }
 
     [Fact]
