@@ -83,7 +83,7 @@ internal sealed partial class MongoRankedStore
 
             var database = readinessDatabase;
             var settingsDatabase = client.GetDatabase(string.IsNullOrWhiteSpace(options.SettingsDatabase) ? options.Database : options.SettingsDatabase);
-            var playerDatabase = client.GetDatabase(string.IsNullOrWhiteSpace(options.PlayerDatabase) ? options.SettingsDatabase : options.PlayerDatabase);
+            var playerDatabase = client.GetDatabase(string.IsNullOrWhiteSpace(options.PlayerDatabase) ? settingsDatabase.DatabaseNamespace.DatabaseName : options.PlayerDatabase);
 
             _stats = database.GetCollection<BsonDocument>(options.ProfilesCollection);
             _matches = database.GetCollection<BsonDocument>(options.MatchesCollection);

@@ -79,6 +79,8 @@ public class RankedStoreTests(MongoStandInFixture fixture) : IClassFixture<Mongo
             Profile("pBan", new BsonDocument { ["ranked_2v2_ban_code"] = 3, ["ranked_2v2_banned_until"] = Now + 3600 })
         });
 
+        // Blank settings and player database names fall back to Database, where the rules are.
+        _options.SettingsDatabase = _options.PlayerDatabase = "";
         await using var host = await TestServer.StartAsync(_options);
         var store = host.Server.RankedStore;
 
