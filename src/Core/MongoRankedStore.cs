@@ -74,6 +74,8 @@ internal sealed partial class MongoRankedStore
                 catch (Exception ex)
                 {
                     lastError = ex;
+                    client = null;
+                    readinessDatabase = null;
                     Thread.Sleep(1000);
                 }
             }
@@ -109,8 +111,9 @@ internal sealed partial class MongoRankedStore
             RecoverInterruptedFinalizationsAsync().GetAwaiter().GetResult();
             RecoverOrphanedMatchesAsync().GetAwaiter().GetResult();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Console.WriteLine($"[RANKED-STORE] Mongo ranked store disabled: {ex.Message}");
             _stats = null;
             _matches = null;
             _ledger = null;
