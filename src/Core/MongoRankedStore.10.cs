@@ -252,16 +252,23 @@ internal sealed partial class MongoRankedStore
         {
             // Filtered by this attempt's id so a later claimant's row is left alone. The row stays
             // Finalizing with a non-empty finalizationId, so a retry can only claim it once
-            // finalizationStartedAt is two minutes old.
-            await _matches.UpdateOneAsync(
-                Builders<BsonDocument>.Filter.And(
-                    Builders<BsonDocument>.Filter.Eq("matchId", snapshot.MatchId),
-                    Builders<BsonDocument>.Filter.Eq("finalizationId", finalizationId)),
-                Builders<BsonDocument>.Update
-                    .Set("status", "Finalizing")
-                    .Set("finalizationError", ex.ToString())
-                    .Set("finalizationFailedAt", DateTime.UtcNow)
-                    .Set("lastHeartbeatAt", DateTime.UtcNow));
+            // finalizationStartedAt is two minutes old. A failed marker write is dropped, so the
+            // failure outcome below still reports the original error.
+            try
+            {
+                await _matches.UpdateOneAsync(
+                    Builders<BsonDocument>.Filter.And(
+                        Builders<BsonDocument>.Filter.Eq("matchId", snapshot.MatchId),
+                        Builders<BsonDocument>.Filter.Eq("finalizationId", finalizationId)),
+                    Builders<BsonDocument>.Update
+                        .Set("status", "Finalizing")
+                        .Set("finalizationError", ex.ToString())
+                        .Set("finalizationFailedAt", DateTime.UtcNow)
+                        .Set("lastHeartbeatAt", DateTime.UtcNow));
+            }
+            catch
+            {
+            }
 
             return new RankedFinalizeOutcome
             {
