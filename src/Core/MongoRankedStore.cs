@@ -74,6 +74,8 @@ internal sealed partial class MongoRankedStore
                 catch (Exception ex)
                 {
                     lastError = ex;
+                    client = null;
+                    readinessDatabase = null;
                     Thread.Sleep(1000);
                 }
             }
@@ -83,7 +85,7 @@ internal sealed partial class MongoRankedStore
 
             var database = readinessDatabase;
             var settingsDatabase = client.GetDatabase(string.IsNullOrWhiteSpace(options.SettingsDatabase) ? options.Database : options.SettingsDatabase);
-            var playerDatabase = client.GetDatabase(string.IsNullOrWhiteSpace(options.PlayerDatabase) ? options.SettingsDatabase : options.PlayerDatabase);
+            var playerDatabase = client.GetDatabase(string.IsNullOrWhiteSpace(options.PlayerDatabase) ? settingsDatabase.DatabaseNamespace.DatabaseName : options.PlayerDatabase);
 
             _stats = database.GetCollection<BsonDocument>(options.ProfilesCollection);
             _matches = database.GetCollection<BsonDocument>(options.MatchesCollection);
@@ -109,8 +111,9 @@ internal sealed partial class MongoRankedStore
             RecoverInterruptedFinalizationsAsync().GetAwaiter().GetResult();
             RecoverOrphanedMatchesAsync().GetAwaiter().GetResult();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Console.WriteLine($"[RANKED-STORE] Mongo ranked store disabled: {ex.Message}");
             _stats = null;
             _matches = null;
             _ledger = null;
