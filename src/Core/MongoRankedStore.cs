@@ -31,7 +31,7 @@ internal sealed partial class MongoRankedStore
     /// A new id is generated on every process start, as 32 hex digits without hyphens.
     /// </summary>
     private readonly string _serverInstanceId = Guid.NewGuid().ToString("N");
-    private readonly SkinOwnershipAuthority033? _skinOwnership033;
+    private readonly SkinOwnershipAuthority? _skinOwnership033;
 
     private int[] _banDurations = new[] { 900, 3600, 43200, 86400 };
     private SwissAntiCheatPolicy _antiCheatPolicy = SwissAntiCheatPolicy.Default;
@@ -103,7 +103,7 @@ internal sealed partial class MongoRankedStore
             _progressionSettings = database.GetCollection<BsonDocument>("progression_settings");
             _inventory = database.GetCollection<BsonDocument>("player_inventory");
             _serverConfig = database.GetCollection<BsonDocument>("server_config");
-            _skinOwnership033 = new SkinOwnershipAuthority033(database);
+            _skinOwnership033 = new SkinOwnershipAuthority(database);
             EnsureIndexes();
             LoadRulesFromGameSettings();
             // Both recovery steps run synchronously inside the try, so a failure in either
@@ -135,10 +135,10 @@ internal sealed partial class MongoRankedStore
     /// <summary>
     /// A disabled store or a blank id returns null without calling the authority.
     /// </summary>
-    public Task<SkinOwnershipSnapshot033?> GetSkinOwnershipSnapshot033Async(string playerId, bool forceRefresh = false, CancellationToken token = default)
+    public Task<SkinOwnershipSnapshot?> GetSkinOwnershipSnapshot033Async(string playerId, bool forceRefresh = false, CancellationToken token = default)
     {
         if (_skinOwnership033 is null || string.IsNullOrWhiteSpace(playerId))
-            return Task.FromResult<SkinOwnershipSnapshot033?>(null);
+            return Task.FromResult<SkinOwnershipSnapshot?>(null);
 
         return _skinOwnership033.GetSnapshotAsync(playerId, forceRefresh, token);
     }

@@ -16,7 +16,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// clears its barrier state. The Completing flag lets only one completion run at a time for
     /// each session.
     /// </summary>
-    private async Task CompleteRejoinSceneBarrier033Async(
+    private async Task CompleteRejoinSceneBarrierAsync(
         UdpGameRoom room,
         PhotonUdpPeerSession session,
         byte channelId,
@@ -29,12 +29,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             // A call arriving while another completion is running, or after the barrier is already
             // cleared, returns without sending.
-            if (!session.RejoinAwaitingClientReady033 || session.RejoinBarrierCompleting033)
+            if (!session.RejoinAwaitingClientReady || session.RejoinBarrierCompleting)
                 return;
 
-            session.RejoinBarrierCompleting033 = true;
+            session.RejoinBarrierCompleting = true;
             actorNumber = session.ActorNumber;
-            armedUtc = session.RejoinBarrierArmedUtc033;
+            armedUtc = session.RejoinBarrierArmedUtc;
         }
 
         try
@@ -87,24 +87,24 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             {
                 // Barrier state may have been cleared elsewhere during the awaits. In that case
                 // nothing is reset here, and the finally block still releases the Completing flag.
-                if (!session.RejoinAwaitingClientReady033)
+                if (!session.RejoinAwaitingClientReady)
                     return;
 
-                var deferredCount = session.DeferredBootstrapEvents033.Count;
-                var droppedUnreliable = session.BootstrapDroppedUnreliable033;
+                var deferredCount = session.DeferredBootstrapEvents.Count;
+                var droppedUnreliable = session.BootstrapDroppedUnreliable;
                 // Deferred events are discarded, not replayed; the snapshots just sent take their
                 // place.
-                session.DeferredBootstrapEvents033.Clear();
-                session.BootstrapReplayInProgress033 = false;
-                session.BootstrapBarrierOverflow033 = false;
-                session.BootstrapDroppedUnreliable033 = 0;
-                session.RejoinAwaitingClientReady033 = false;
+                session.DeferredBootstrapEvents.Clear();
+                session.BootstrapReplayInProgress = false;
+                session.BootstrapBarrierOverflow = false;
+                session.BootstrapDroppedUnreliable = 0;
+                session.RejoinAwaitingClientReady = false;
                 session.RankedRejoinSnapshotPending = false;
                 var elapsedMs = armedUtc.HasValue
                     ? (DateTime.UtcNow - armedUtc.Value).TotalMilliseconds
                     : -1.0;
-                session.RejoinBarrierArmedUtc033 = null;
-                session.RejoinBarrierCompleting033 = false;
+                session.RejoinBarrierArmedUtc = null;
+                session.RejoinBarrierCompleting = false;
             }
 
             if (roomPatch.ContainsKey("C2")) _ = roomPatch["C2"];
@@ -118,8 +118,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // later attempt is never locked out.
             lock (session.SyncRoot)
             {
-                if (session.RejoinBarrierCompleting033)
-                    session.RejoinBarrierCompleting033 = false;
+                if (session.RejoinBarrierCompleting)
+                    session.RejoinBarrierCompleting = false;
             }
         }
     }

@@ -179,7 +179,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         };
     }
 
-    private int MergeMissingNativeFinalStatistics033Locked(UdpGameRoom room, int senderActor, Hashtable accepted)
+    private int MergeMissingNativeFinalStatisticsLocked(UdpGameRoom room, int senderActor, Hashtable accepted)
     {
         return 0;
     }
@@ -253,7 +253,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         };
     }
 
-    private static Hashtable BuildRankAssignmentResult033(
+    private static Hashtable BuildRankAssignmentResult(
         RankedPlayerResult result,
         UdpRankedMatchSnapshot snapshot,
         IReadOnlyDictionary<string, RankedPlayerResult> allResults,
@@ -311,7 +311,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         };
     }
 
-    private static Hashtable BuildRankedPlayerMatchResult033(RankedPlayerResult result, UdpRankedPlayerSnapshot currentPlayer)
+    private static Hashtable BuildRankedPlayerMatchResult(RankedPlayerResult result, UdpRankedPlayerSnapshot currentPlayer)
     {
         // Required is at least 1. Status 0 means still calibrating, 1 means calibration just
         // finished, and 2 means past it. Example: 3 played and 7 left gives required 10 and status

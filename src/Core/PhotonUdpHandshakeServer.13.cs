@@ -30,22 +30,22 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     private static readonly bool VerbosePacketTrace = string.Equals(Environment.GetEnvironmentVariable("SWISS_UDP_PACKET_TRACE"), "1", StringComparison.OrdinalIgnoreCase)
         || string.Equals(Environment.GetEnvironmentVariable("SWISS_UDP_PACKET_TRACE"), "true", StringComparison.OrdinalIgnoreCase);
     private static readonly string[] BaseLobbyPropertyKeys = ["C0", "C1", "C2", "C3", "C4", "game_type", "GameVersion", "TrTeamCount", "CtTeamCount", "TrMaxMoney", "CtMaxMoney"];
-    private static readonly int[] PostMatchLowTierSkinPool033 = [
+    private static readonly int[] PostMatchLowTierSkinPool = [
         12002, 12003, 44007, 15001, 41101, 44901, 41201, 41502, 41601, 41703, 51701, 63401, 65201, 66201, 45302,
         240159, 71104, 71607, 71702, 73610, 81107, 81108, 81214, 81215, 93600, 94400, 95100, 103200, 103500,
         144400, 146300, 146400, 151600, 151700, 156300, 165200, 170004, 170006, 170007, 170010, 220001, 220002,
         220003, 220004, 240005, 240006, 240083, 240084, 240085, 240086, 240103, 240104, 240116, 240117, 240118,
         240119, 240134, 240135, 240145, 240146
     ];
-    private static readonly int[] PostMatchStandardCasePool033 = [304, 305, 307, 308, 309, 311, 319, 329, 347, 351, 359];
+    private static readonly int[] PostMatchStandardCasePool = [304, 305, 307, 308, 309, 311, 319, 329, 347, 351, 359];
 
     // ── Knife ownership RPC shortcuts ──
-    private static readonly HashSet<int> KnifeOwnershipRpcShortcuts033 = LoadKnifeOwnershipRpcShortcuts033();
-    private static readonly bool KnifeOwnershipRpcTrace033 = string.Equals(Environment.GetEnvironmentVariable("SWISS_KNIFE_RPC_TRACE"), "1", StringComparison.OrdinalIgnoreCase)
+    private static readonly HashSet<int> KnifeOwnershipRpcShortcuts = LoadKnifeOwnershipRpcShortcuts();
+    private static readonly bool KnifeOwnershipRpcTrace = string.Equals(Environment.GetEnvironmentVariable("SWISS_KNIFE_RPC_TRACE"), "1", StringComparison.OrdinalIgnoreCase)
         || string.Equals(Environment.GetEnvironmentVariable("SWISS_KNIFE_RPC_TRACE"), "true", StringComparison.OrdinalIgnoreCase);
 
-    private readonly record struct SkinPropertyClaim033(
-        SkinPropertyKind033 Kind,
+    private readonly record struct SkinPropertyClaim(
+        SkinPropertyKind Kind,
         int ItemDefinitionId,
         int InventoryItemId,
         int? Team,
@@ -55,7 +55,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// Every claimed knife needs a matching item with a positive quantity. An empty claim set
     /// always returns true.
     /// </summary>
-    private static bool CandidateOwnsClaimedKnives033(SkinOwnershipSnapshot033 candidate, HashSet<int> claimedKnifeIds)
+    private static bool CandidateOwnsClaimedKnives(SkinOwnershipSnapshot candidate, HashSet<int> claimedKnifeIds)
     {
         foreach (var knifeWeaponId in claimedKnifeIds)
         {

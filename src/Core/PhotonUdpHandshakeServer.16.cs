@@ -124,8 +124,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     continue;
                 }
 
-                var assignment = BuildRankAssignmentResult033(result, snapshot, outcome.Results, player);
-                var playerResult = BuildRankedPlayerMatchResult033(result, player);
+                var assignment = BuildRankAssignmentResult(result, snapshot, outcome.Results, player);
+                var playerResult = BuildRankedPlayerMatchResult(result, player);
                 // Locks are taken room first, then peer.
                 lock (peer.SyncRoot)
                 {
@@ -357,19 +357,19 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // that was already retired is a replay and is dropped.
             if (!created && packet.Challenge != session.Challenge)
             {
-                if (session.RetiredChallenges033.Contains(packet.Challenge))
+                if (session.RetiredChallenges.Contains(packet.Challenge))
                 {
                     return;
                 }
 
-                session.RetiredChallenges033.Add(session.Challenge);
+                session.RetiredChallenges.Add(session.Challenge);
                 // The retired list is trimmed to 16 entries.
-                while (session.RetiredChallenges033.Count > 16)
+                while (session.RetiredChallenges.Count > 16)
                 {
-                    session.RetiredChallenges033.Remove(session.RetiredChallenges033.First());
+                    session.RetiredChallenges.Remove(session.RetiredChallenges.First());
                 }
 
-                ResetTransportEpoch033(session);
+                ResetTransportEpoch(session);
             }
 
             session.LastSeenUtc = DateTime.UtcNow;
@@ -383,10 +383,10 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // Removing by key and value deletes the old entry only if it still maps to this session.
         if (!created && previousChallenge != packet.Challenge)
         {
-            ((ICollection<KeyValuePair<ulong, PhotonUdpPeerSession>>)_sessionsByTransport033).Remove(
-                new KeyValuePair<ulong, PhotonUdpPeerSession>(TransportKey033(session.PeerId, previousChallenge), session));
+            ((ICollection<KeyValuePair<ulong, PhotonUdpPeerSession>>)_sessionsByTransport).Remove(
+                new KeyValuePair<ulong, PhotonUdpPeerSession>(TransportKey(session.PeerId, previousChallenge), session));
         }
-        _sessionsByTransport033[TransportKey033(session.PeerId, session.Challenge)] = session;
+        _sessionsByTransport[TransportKey(session.PeerId, session.Challenge)] = session;
 
         byte[] packetBytes;
         lock (session.SyncRoot)
@@ -414,7 +414,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 session.VerifyReliableSequence = reliableSequence;
                 session.LastVerifyPacket = packetBytes;
                 session.LastVerifySentUtc = DateTime.UtcNow;
-                TrackReliablePacketLocked033(session, 255, reliableSequence, packetBytes, "verify-connect");
+                TrackReliablePacketLocked(session, 255, reliableSequence, packetBytes, "verify-connect");
             }
         }
 

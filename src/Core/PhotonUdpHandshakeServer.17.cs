@@ -42,7 +42,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // leaves the purchase spinner visible for the full reliable resend cycle.
         if (code is 30 or 31 or 32)
         {
-            await HandleUdpMoneyEvent033Async(room, sender, code, content, channelId, token).ConfigureAwait(false);
+            await HandleUdpMoneyEventAsync(room, sender, code, content, channelId, token).ConfigureAwait(false);
             return;
         }
 
@@ -169,7 +169,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // and immediately calls user.GetSilver(Silver - priorSilver). It
             // cannot wait for a later HashTable/SRTP refresh.
             float postMatchSilver = ComputePostMatchSilver(room, sender);
-            var postMatchGoldAward = ComputePostMatchBonus033(room, sender);
+            var postMatchGoldAward = ComputePostMatchBonus(room, sender);
             float postMatchGold = postMatchGoldAward.Gold;
             var postMatchReward = postMatchGoldAward.ItemDefinitionId;
             var paramList = new List<float>();
@@ -247,7 +247,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             {
                 if (cacheOperation == 6)
                     room.EventCache.RemoveAll(cached => cached.SenderActorId == sender.ActorNumber && (code == 0 || cached.EventCode == code) &&
-                        PhotonCacheRemovalContentMatches033(content, cached.Parameters.GetValueOrDefault((byte)245)));
+                        PhotonCacheRemovalContentMatches(content, cached.Parameters.GetValueOrDefault((byte)245)));
                 else if (cacheOperation == 7)
                 {
                     // Cache code 7 removes events of actors that are no longer
@@ -259,26 +259,26 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 {
                     var requestedSlice = request.Parameters.TryGetValue((byte)205, out var sliceObj) && sliceObj is not null
                         ? Convert.ToInt32(sliceObj)
-                        : room.EventCacheSliceIndex033;
+                        : room.EventCacheSliceIndex;
                     switch (cacheOperation)
                     {
                         case 10:
-                            room.EventCacheSliceIndex033++;
+                            room.EventCacheSliceIndex++;
                             respondWithCacheSlice = true;
                             break;
                         case 11:
-                            room.EventCacheSliceIndex033 = Math.Max(0, requestedSlice);
+                            room.EventCacheSliceIndex = Math.Max(0, requestedSlice);
                             respondWithCacheSlice = true;
                             break;
                         case 12:
-                            room.EventCache.RemoveAll(cached => cached.SliceIndex033 == requestedSlice);
+                            room.EventCache.RemoveAll(cached => cached.SliceIndex == requestedSlice);
                             break;
                         case 13:
-                            room.EventCache.RemoveAll(cached => cached.SliceIndex033 == requestedSlice &&
+                            room.EventCache.RemoveAll(cached => cached.SliceIndex == requestedSlice &&
                                 (cached.SenderActorId == 0 || cached.OwnerActorId is null));
                             break;
                     }
-                    responseSlice = room.EventCacheSliceIndex033;
+                    responseSlice = room.EventCacheSliceIndex;
                 }
             }
 
@@ -312,22 +312,22 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 {
                     if (!((targetActors is not null && targetActors.Length != 0) || receiverGroup == 2) && interestGroup == 0)
                     {
-                        var senderCacheIdentity033 = cacheOperation == 5 ? 0 : sender.ActorNumber;
-                        var senderCachedCount = room.EventCache.Count(cached => cached.SenderActorId == senderCacheIdentity033);
+                        var senderCacheIdentity = cacheOperation == 5 ? 0 : sender.ActorNumber;
+                        var senderCachedCount = room.EventCache.Count(cached => cached.SenderActorId == senderCacheIdentity);
                         var cachedRoomBytes = room.EventCache.Sum(cached => (long)cached.ApproxBytes);
-                        var estimatedBytes = EstimateCachedEventBytes033(relay);
-                        if (senderCachedCount < IngressShardCapacity033 &&
+                        var estimatedBytes = EstimateCachedEventBytes(relay);
+                        if (senderCachedCount < IngressShardCapacity &&
                             room.EventCache.Count < 16384 &&
                             cachedRoomBytes + estimatedBytes <= 16777216L)
                         {
                             room.EventCache.Add(new UdpCachedEvent
                             {
                                 EventCode = code,
-                                SenderActorId = senderCacheIdentity033,
+                                SenderActorId = senderCacheIdentity,
                                 ChannelId = channelId,
                                 Parameters = CloneEventParameters(relay),
                                 OwnerActorId = cacheOperation != 5 ? sender.ActorNumber : null,
-                                SliceIndex033 = room.EventCacheSliceIndex033,
+                                SliceIndex = room.EventCacheSliceIndex,
                                 ApproxBytes = estimatedBytes
                             });
                         }
@@ -349,6 +349,6 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     private bool HasUdpRelayBinding(PhotonUdpPeerSession session)
         => !session.IsInactive
             && session.ActorNumber > 0
-            && _sessionsByTransport033.TryGetValue(TransportKey033(session.PeerId, session.Challenge), out var bound)
+            && _sessionsByTransport.TryGetValue(TransportKey(session.PeerId, session.Challenge), out var bound)
             && ReferenceEquals(bound, session);
 }

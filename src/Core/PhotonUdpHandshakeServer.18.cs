@@ -43,7 +43,7 @@ namespace SwissRealtimeServer.Core
                 lock (room.SyncRoot) room.Players.TryGetValue(target, out targetPeer);
                 if (targetPeer != null)
                 {
-                    raw = await FilterSkinBoundProperties033Async(room, sender, targetPeer, raw, token).ConfigureAwait(false);
+                    raw = await FilterSkinBoundPropertiesAsync(room, sender, targetPeer, raw, token).ConfigureAwait(false);
                 }
             }
             var announcements = new Hashtable();
@@ -95,7 +95,7 @@ namespace SwissRealtimeServer.Core
                                 {
                                     if (e.Value is not string readyState
                                         || readyState.Length == 0
-                                        || readyState.Length > IngressShardCount033)
+                                        || readyState.Length > IngressShardCount)
                                     {
                                         continue;
                                     }
@@ -188,7 +188,7 @@ namespace SwissRealtimeServer.Core
                                         {
                                             int creditedMoney = Math.Clamp(
                                                 prevMoney + 300 * creditedKills, 0,
-                                                MoneyHardMax033);
+                                                MoneyHardMax);
                                             targetPeer.CustomActorProperties["money"] = creditedMoney;
                                             announcements["money"] = creditedMoney;
                                         }
@@ -279,8 +279,8 @@ namespace SwissRealtimeServer.Core
                                     try { newC2Suspicion = Convert.ToInt32(value); } catch { }
                                     if (newC2Suspicion == 40 && oldC2Suspicion != 40)
                                     {
-                                        room.CasualBombPlantedObservedUtc033 = DateTime.UtcNow;
-                                        room.CasualBombPlantedRound033 = GetUdpRoomInt(room, "Round", 0);
+                                        room.CasualBombPlantedObservedUtc = DateTime.UtcNow;
+                                        room.CasualBombPlantedRound = GetUdpRoomInt(room, "Round", 0);
                                     }
                                 }
                             }
@@ -373,8 +373,8 @@ namespace SwissRealtimeServer.Core
             {
                 foreach (System.Collections.DictionaryEntry e in announcements)
                 {
-                    if (!TryParseSkinBoundProperty033(e.Key, out var boundProperty)
-                        || boundProperty.Kind != SkinPropertyKind033.StatTrack || e.Value == null) continue;
+                    if (!TryParseSkinBoundProperty(e.Key, out var boundProperty)
+                        || boundProperty.Kind != SkinPropertyKind.StatTrack || e.Value == null) continue;
                     try
                     {
                         long count = Convert.ToInt64(e.Value, System.Globalization.CultureInfo.InvariantCulture);

@@ -16,9 +16,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// Returns the session to a fresh transport state so the handshake runs again. Reliable
     /// sequences restart at 1 on both sides and outgoing unreliable sequences at 0.
     /// </summary>
-    private static void ResetTransportEpoch033(PhotonUdpPeerSession session)
+    private static void ResetTransportEpoch(PhotonUdpPeerSession session)
     {
-        session.PendingReliable033.Clear();
+        session.PendingReliable.Clear();
         session.VerifyReliableSequence = 0;
         session.VerifyAcknowledged = false;
         session.LastVerifyPacket = null;
@@ -42,34 +42,34 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         session.LastHandledClientOperationSequence = 0;
         session.LastEncryptedOperationResponseReliableSequence = 0;
         session.LastEncryptedOperationResponsePacket = null;
-        session.OperationResponseCache033.Clear();
-        session.JoinCacheSliceIndex033 = 0;
-        session.BootstrapReplayInProgress033 = false;
-        session.PendingJoinSnapshot033 = null;
+        session.OperationResponseCache.Clear();
+        session.JoinCacheSliceIndex = 0;
+        session.BootstrapReplayInProgress = false;
+        session.PendingJoinSnapshot = null;
         session.BootstrapStartedUtcV2 = null;
-        session.DeferredBootstrapEvents033.Clear();
-        session.BootstrapBarrierOverflow033 = false;
-        session.BootstrapDroppedUnreliable033 = 0;
-        session.RejoinAwaitingClientReady033 = false;
-        session.RejoinBarrierCompleting033 = false;
-        session.RejoinBarrierArmedUtc033 = null;
-        session.RejoinBarrierChannel033 = 0;
-        session.CasualActiveJoinPending033 = false;
-        session.CasualActiveJoinSceneReadySignal033 = null;
-        session.CasualActiveJoinPreassignedTeam033 = 0;
-        session.CasualActiveJoinStartedUtc033 = null;
-        session.CasualActiveJoinUiAckSent033 = false;
-        session.CasualActiveJoinPeerTeamPublished033 = false;
-        session.CasualActiveJoinReadyObserved033 = false;
-        session.CasualActiveJoinTransitionSent033 = false;
-        session.CasualActiveJoinInitialState033 = 0;
-        session.JoinLifecycle033 = UdpJoinLifecycle033.None;
-        session.ReliableBackpressureOverflow033 = false;
+        session.DeferredBootstrapEvents.Clear();
+        session.BootstrapBarrierOverflow = false;
+        session.BootstrapDroppedUnreliable = 0;
+        session.RejoinAwaitingClientReady = false;
+        session.RejoinBarrierCompleting = false;
+        session.RejoinBarrierArmedUtc = null;
+        session.RejoinBarrierChannel = 0;
+        session.CasualActiveJoinPending = false;
+        session.CasualActiveJoinSceneReadySignal = null;
+        session.CasualActiveJoinPreassignedTeam = 0;
+        session.CasualActiveJoinStartedUtc = null;
+        session.CasualActiveJoinUiAckSent = false;
+        session.CasualActiveJoinPeerTeamPublished = false;
+        session.CasualActiveJoinReadyObserved = false;
+        session.CasualActiveJoinTransitionSent = false;
+        session.CasualActiveJoinInitialState = 0;
+        session.JoinLifecycle = UdpJoinLifecycle.None;
+        session.ReliableBackpressureOverflow = false;
         session.FragmentAssemblies.Clear();
-        session.SeenIncomingReliableNoResponse033.Clear();
-        session.SeenIncomingReliableNoResponseOrder033.Clear();
-        Array.Fill(session.HighestIncomingUnreliableSequence033, int.MinValue);
-        Array.Clear(session.IncomingUnreliableBitmap033, 0, session.IncomingUnreliableBitmap033.Length);
+        session.SeenIncomingReliableNoResponse.Clear();
+        session.SeenIncomingReliableNoResponseOrder.Clear();
+        Array.Fill(session.HighestIncomingUnreliableSequence, int.MinValue);
+        Array.Clear(session.IncomingUnreliableBitmap, 0, session.IncomingUnreliableBitmap.Length);
         Array.Clear(session.IncomingUnreliableEpochInitializedV2, 0, session.IncomingUnreliableEpochInitializedV2.Length);
         Array.Clear(session.IncomingUnreliableReliableReferenceV2, 0, session.IncomingUnreliableReliableReferenceV2.Length);
         Array.Fill(session.HighestIncomingUnreliableSequenceV2, int.MinValue);
@@ -77,14 +77,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         Array.Clear(session.LastDispatchedIncomingReliableSequenceByChannelV2, 0,
             session.LastDispatchedIncomingReliableSequenceByChannelV2.Length);
         foreach (var buffer in session.IncomingUnreliableBuffersV2) buffer.Clear();
-        session.InboundReliableWindowExceeded033 = false;
+        session.InboundReliableWindowExceeded = false;
         for (var channel = 0; channel < session.NextOutgoingReliableSequenceByChannel.Length; channel++)
         {
             session.NextOutgoingReliableSequenceByChannel[channel] = 1;
             session.NextOutgoingUnreliableSequenceByChannel[channel] = 0;
-            session.NextIncomingReliableSequenceByChannel033[channel] = 1;
-            session.IncomingReliableBuffers033[channel].Clear();
-            session.IncomingReliableGapSinceUtc033[channel] = null;
+            session.NextIncomingReliableSequenceByChannel[channel] = 1;
+            session.IncomingReliableBuffers[channel].Clear();
+            session.IncomingReliableGapSinceUtc[channel] = null;
         }
 
         session.NextOutgoingReliableSequence = 1;
@@ -118,11 +118,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         lock (session.SyncRoot)
         {
             session.LastSeenUtc = DateTime.UtcNow;
-            ApplySingleAckLocked033(session, command.ChannelId, acknowledgedReliableSequence, true);
+            ApplySingleAckLocked(session, command.ChannelId, acknowledgedReliableSequence, true);
         }
     }
 
-    private void HandleAck2033(IPEndPoint remote, PhotonUdpPacketHeader packet,
+    private void HandleAck2(IPEndPoint remote, PhotonUdpPacketHeader packet,
         PhotonUdpCommandHeader command, ReadOnlySpan<byte> commandBytes)
     {
         // Type 19 only refreshes liveness.
@@ -154,17 +154,17 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // A cumulative ack clears every pending command on this channel at or before
                 // completeSequence, wrap-around included. Only the exact match may feed the RTT
                 // estimate, because the earlier ones were acked by implication.
-                var prefixAcked = session.PendingReliable033.Values
+                var prefixAcked = session.PendingReliable.Values
                     .Where(p => p.ChannelId == command.ChannelId
-                                && (p.Sequence == completeSequence || SerialGreaterThan033(completeSequence, p.Sequence)))
+                                && (p.Sequence == completeSequence || SerialGreaterThan(completeSequence, p.Sequence)))
                     .ToArray();
                 foreach (var pending in prefixAcked)
-                    if (ApplySingleAckLocked033(session, command.ChannelId, pending.Sequence, pending.Sequence == completeSequence))
+                    if (ApplySingleAckLocked(session, command.ChannelId, pending.Sequence, pending.Sequence == completeSequence))
                         cumulativeAcked++;
                 // Selective acks start one past the cumulative point, and commandBytes[2] picks
                 // the 32-sequence block. With completeSequence 100 and block 1, the base is 133,
                 // so bit 0 acks 133 and bit 31 acks 164.
-                var selectiveBase = SerialAdd033(completeSequence, 1 + sentTimeDelta * 32);
+                var selectiveBase = SerialAdd(completeSequence, 1 + sentTimeDelta * 32);
                 for (var bit = 0; bit < 32; bit++)
                 {
                     if ((receivedMask & (1u << bit)) == 0)
@@ -172,46 +172,46 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         continue;
                     }
 
-                    var acknowledgedSequence = SerialAdd033(selectiveBase, bit);
-                    if (ApplySingleAckLocked033(session, command.ChannelId, acknowledgedSequence, false))
+                    var acknowledgedSequence = SerialAdd(selectiveBase, bit);
+                    if (ApplySingleAckLocked(session, command.ChannelId, acknowledgedSequence, false))
                         cumulativeAcked++;
                 }
             }
         }
     }
 
-    private static bool ApplySingleAckLocked033(
+    private static bool ApplySingleAckLocked(
         PhotonUdpPeerSession session,
         byte channelId,
         int sequence,
         bool updateRtt)
     {
-        var key = ReliableKey033(channelId, sequence);
-        var hadPending = session.PendingReliable033.TryGetValue(key,
+        var key = ReliableKey(channelId, sequence);
+        var hadPending = session.PendingReliable.TryGetValue(key,
             out var pending);
         // RTT is sampled only from commands sent once, since an ack for a retransmitted command
         // cannot be matched to a particular send. Samples are floored at 1 ms.
         if (hadPending && updateRtt && pending is not null && pending.Attempts == 1)
         {
             var sample = Math.Max(1d, (DateTime.UtcNow - pending.LastSentUtc).TotalMilliseconds);
-            if (session.SrttMs033 <= 0)
+            if (session.SrttMs <= 0)
             {
-                session.SrttMs033 = sample;
-                session.RttVarMs033 = sample / 2;
+                session.SrttMs = sample;
+                session.RttVarMs = sample / 2;
             }
             else
             {
-                session.RttVarMs033 = 0.75 * session.RttVarMs033 +
-                                      0.25 * Math.Abs(session.SrttMs033 - sample);
-                session.SrttMs033 = 0.875 * session.SrttMs033 + 0.125 * sample;
+                session.RttVarMs = 0.75 * session.RttVarMs +
+                                      0.25 * Math.Abs(session.SrttMs - sample);
+                session.SrttMs = 0.875 * session.SrttMs + 0.125 * sample;
             }
 
             // The RTO is SRTT plus four times RTTVAR, clamped to 150–1200 ms. A first sample of
             // 200 ms gives SRTT 200, RTTVAR 100 and RTO 600.
-            session.RtoMs033 = Math.Clamp(session.SrttMs033 + 4 * session.RttVarMs033, 150d, 1200d);
+            session.RtoMs = Math.Clamp(session.SrttMs + 4 * session.RttVarMs, 150d, 1200d);
         }
 
-        session.PendingReliable033.Remove(key);
+        session.PendingReliable.Remove(key);
         // Verify is tracked on channel 255 and init on channel 0. The encryption response matches
         // on any channel.
         if (channelId == 255 && sequence == session.VerifyReliableSequence)
@@ -254,7 +254,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             session.LastSeenUtc = DateTime.UtcNow;
             session.LastClientSentTime = packet.SentTime;
-            if (SerialGreaterThan033(command.ReliableSequenceNumber, session.LastClientReliableSequence))
+            if (SerialGreaterThan(command.ReliableSequenceNumber, session.LastClientReliableSequence))
                 session.LastClientReliableSequence = command.ReliableSequenceNumber;
         }
 
@@ -282,7 +282,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     unreliablePayload, out var acceptedUnreliable))
                 return;
             if (acceptedUnreliable is not null)
-                await ProcessPhotonPayload033Async(session, remote, command.ChannelId,
+                await ProcessPhotonPayloadAsync(session, remote, command.ChannelId,
                     acceptedUnreliable.ReliableReference, false, acceptedUnreliable.Payload, token).ConfigureAwait(false);
             return;
         }
@@ -295,9 +295,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 return;
             commandPayloadBytes = fragmentPayload!;
         }
-        var deliverable = EnqueueIncomingReliable033(session, command.ChannelId, startSequence,
+        var deliverable = EnqueueIncomingReliable(session, command.ChannelId, startSequence,
             sequenceSpan, commandPayloadBytes);
-        if (session.InboundReliableWindowExceeded033)
+        if (session.InboundReliableWindowExceeded)
         {
             RemoveSession(remote, "reliable-rx-window", session);
             return;
@@ -306,16 +306,16 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return;
         foreach (var item in deliverable)
         {
-            await ProcessPhotonPayload033Async(session, remote, item.ChannelId, item.StartSequence, true,
+            await ProcessPhotonPayloadAsync(session, remote, item.ChannelId, item.StartSequence, true,
                 item.Payload, token).ConfigureAwait(false);
             // Delivery is marked through the last sequence the item occupies, so a fragmented
             // message at 10 with span 3 marks through 12. Only then are unreliable commands that
             // referenced those sequences released, so they never run before the reliable command
             // they follow.
             var drainedUnreliable = MarkReliableDeliveredAndDrainUnreliableV2(
-                session, item.ChannelId, SerialAdd033(item.StartSequence, Math.Max(1, item.SequenceSpan) - 1));
+                session, item.ChannelId, SerialAdd(item.StartSequence, Math.Max(1, item.SequenceSpan) - 1));
             foreach (var drained in drainedUnreliable)
-                await ProcessPhotonPayload033Async(session, remote, drained.ChannelId,
+                await ProcessPhotonPayloadAsync(session, remote, drained.ChannelId,
                     drained.ReliableReference, false, drained.Payload, token).ConfigureAwait(false);
         }
     }
@@ -325,7 +325,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// 1..2^31−1. Thus int.MinValue is newer than int.MaxValue (delta 1), and equal values are
     /// never greater.
     /// </summary>
-    internal static bool SerialGreaterThan033(int a, int b)
+    internal static bool SerialGreaterThan(int a, int b)
     {
         var delta = unchecked((uint)a - (uint)b);
         return delta != 0 && delta < 2147483648u;
@@ -334,27 +334,27 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// <summary>
     /// Unsigned forward distance with wrap-around: from −1 to 1 is 2.
     /// </summary>
-    internal static uint SerialForwardDistance033(int from, int to) => unchecked((uint)to - (uint)from);
+    internal static uint SerialForwardDistance(int from, int to) => unchecked((uint)to - (uint)from);
 
     /// <summary>
     /// Negative deltas are clamped to 0, so the result never moves backwards, and overflow wraps.
     /// </summary>
-    internal static int SerialAdd033(int value, int delta) => unchecked(value + Math.Max(0, delta));
+    internal static int SerialAdd(int value, int delta) => unchecked(value + Math.Max(0, delta));
 
-    internal static List<InboundReliablePayload033> EnqueueIncomingReliable033(
+    internal static List<InboundReliablePayload> EnqueueIncomingReliable(
         PhotonUdpPeerSession session,
         byte channelId,
         int startSequence,
         int sequenceSpan,
         byte[] payload)
     {
-        var result = new List<InboundReliablePayload033>();
+        var result = new List<InboundReliablePayload>();
         sequenceSpan = Math.Max(1, sequenceSpan);
         lock (session.SyncRoot)
         {
-            var expected = session.NextIncomingReliableSequenceByChannel033[channelId];
-            var pending = session.IncomingReliableBuffers033[channelId];
-            var distance = SerialForwardDistance033(expected, startSequence);
+            var expected = session.NextIncomingReliableSequenceByChannel[channelId];
+            var pending = session.IncomingReliableBuffers[channelId];
+            var distance = SerialForwardDistance(expected, startSequence);
             // A distance of 2^31 or more means the sequence is behind the expected one, so it was
             // already delivered. It is dropped without setting the overflow flag.
             if (distance >= 2147483648u)
@@ -367,40 +367,40 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 if (distance > 2048u ||
                     pending.Count >= 1024)
                 {
-                    session.InboundReliableWindowExceeded033 = true;
+                    session.InboundReliableWindowExceeded = true;
                     return result;
                 }
 
-                var incoming = new InboundReliablePayload033(channelId, startSequence, sequenceSpan, payload.ToArray());
+                var incoming = new InboundReliablePayload(channelId, startSequence, sequenceSpan, payload.ToArray());
                 if (pending.TryGetValue(startSequence, out var duplicate))
                 {
                     // A resend must match the buffered copy exactly. If the span or bytes differ,
                     // the session is flagged instead of one version being chosen.
                     if (duplicate.SequenceSpan != incoming.SequenceSpan ||
                         !duplicate.Payload.AsSpan().SequenceEqual(incoming.Payload))
-                        session.InboundReliableWindowExceeded033 = true;
+                        session.InboundReliableWindowExceeded = true;
                     return result;
                 }
 
                 pending.Add(startSequence, incoming);
-                session.IncomingReliableGapSinceUtc033[channelId] ??= DateTime.UtcNow;
+                session.IncomingReliableGapSinceUtc[channelId] ??= DateTime.UtcNow;
                 return result;
             }
 
-            result.Add(new InboundReliablePayload033(channelId, startSequence, sequenceSpan, payload.ToArray()));
+            result.Add(new InboundReliablePayload(channelId, startSequence, sequenceSpan, payload.ToArray()));
             // Fragmented messages use one sequence per fragment, so expected advances by the span.
             // For example, start 10 with span 3 makes 13 the next expected sequence.
-            expected = SerialAdd033(startSequence, sequenceSpan);
+            expected = SerialAdd(startSequence, sequenceSpan);
             while (pending.Remove(expected, out var queued))
             {
                 result.Add(queued);
-                expected = SerialAdd033(queued.StartSequence, Math.Max(1, queued.SequenceSpan));
+                expected = SerialAdd(queued.StartSequence, Math.Max(1, queued.SequenceSpan));
             }
 
-            session.NextIncomingReliableSequenceByChannel033[channelId] = expected;
+            session.NextIncomingReliableSequenceByChannel[channelId] = expected;
             // The gap timer is cleared once nothing is buffered. It restarts from now if later
             // commands are still waiting behind a new gap.
-            session.IncomingReliableGapSinceUtc033[channelId] =
+            session.IncomingReliableGapSinceUtc[channelId] =
                 pending.Count == 0 ? null : DateTime.UtcNow;
         }
 
@@ -413,7 +413,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         int reliableReference,
         int unreliableSequence,
         byte[] payload,
-        out InboundUnreliablePayload033? immediate)
+        out InboundUnreliablePayload? immediate)
     {
         immediate = null;
         lock (session.SyncRoot)
@@ -421,13 +421,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             var deliveredThrough = session.LastDispatchedIncomingReliableSequenceByChannelV2[channelId];
             // An unreliable command referencing a reliable sequence not yet dispatched is held
             // back. Returning false with a null immediate means it was queued or dropped.
-            if (SerialGreaterThan033(reliableReference, deliveredThrough))
+            if (SerialGreaterThan(reliableReference, deliveredThrough))
             {
                 var buffer = session.IncomingUnreliableBuffersV2[channelId];
-                if (buffer.Count >= IngressShardCapacity033)
+                if (buffer.Count >= IngressShardCapacity)
                 {
                     // A flood cannot make the server retain unbounded state.
-                    session.InboundReliableWindowExceeded033 = true;
+                    session.InboundReliableWindowExceeded = true;
                     return false;
                 }
 
@@ -436,19 +436,19 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // 0x0000000300000007. TryAdd ignores duplicates of the same pair.
                 var key = (ulong)(uint)reliableReference << 32 | (uint)unreliableSequence;
                 buffer.TryAdd(key,
-                    new InboundUnreliablePayload033(channelId, reliableReference, unreliableSequence, payload.ToArray()));
+                    new InboundUnreliablePayload(channelId, reliableReference, unreliableSequence, payload.ToArray()));
                 return false;
             }
 
             if (!TryAcceptIncomingUnreliableEpochV2(session, channelId, reliableReference, unreliableSequence))
                 return false;
-            immediate = new InboundUnreliablePayload033(channelId, reliableReference,
+            immediate = new InboundUnreliablePayload(channelId, reliableReference,
                 unreliableSequence, payload.ToArray());
             return true;
         }
     }
 
-    private static InboundUnreliablePayload033[] MarkReliableDeliveredAndDrainUnreliableV2(
+    private static InboundUnreliablePayload[] MarkReliableDeliveredAndDrainUnreliableV2(
         PhotonUdpPeerSession session, byte channelId, int deliveredThrough)
     {
         lock (session.SyncRoot)
@@ -456,22 +456,22 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             var previous = session.LastDispatchedIncomingReliableSequenceByChannelV2[channelId];
             // The dispatched mark only moves forward. A stale call cannot reopen earlier
             // references.
-            if (SerialGreaterThan033(deliveredThrough, previous) || deliveredThrough == previous)
+            if (SerialGreaterThan(deliveredThrough, previous) || deliveredThrough == previous)
                 session.LastDispatchedIncomingReliableSequenceByChannelV2[channelId] = deliveredThrough;
             var buffer = session.IncomingUnreliableBuffersV2[channelId];
             if (buffer.Count == 0)
-                return Array.Empty<InboundUnreliablePayload033>();
+                return Array.Empty<InboundUnreliablePayload>();
 
             var nowDelivered = session.LastDispatchedIncomingReliableSequenceByChannelV2[channelId];
 
             // Released commands are ordered by how far their reference lies past the previous
             // mark, then by unsigned unreliable sequence. This keeps them in order across
             // wrap-around.
-            var ready = buffer.Values.Where(x => !SerialGreaterThan033(x.ReliableReference, nowDelivered))
-                .OrderBy(x => SerialForwardDistance033(previous, x.ReliableReference))
+            var ready = buffer.Values.Where(x => !SerialGreaterThan(x.ReliableReference, nowDelivered))
+                .OrderBy(x => SerialForwardDistance(previous, x.ReliableReference))
                 .ThenBy(x => unchecked((uint)x.UnreliableSequence))
                 .ToArray();
-            var accepted = new List<InboundUnreliablePayload033>(ready.Length);
+            var accepted = new List<InboundUnreliablePayload>(ready.Length);
             foreach (var item in ready)
             {
                 var compoundKey = (ulong)(uint)item.ReliableReference << 32 | (uint)item.UnreliableSequence;
@@ -487,7 +487,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
     }
 
-    private async Task ProcessPhotonPayload033Async(
+    private async Task ProcessPhotonPayloadAsync(
         PhotonUdpPeerSession session,
         IPEndPoint remote,
         byte channelId,

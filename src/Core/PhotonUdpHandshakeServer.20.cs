@@ -142,7 +142,7 @@ internal sealed partial class PhotonUdpHandshakeServer
         }
     }
 
-    private enum SkinPropertyKind033
+    private enum SkinPropertyKind
     {
         Pattern = 0,
         StatTrack = 1

@@ -174,10 +174,10 @@ namespace SwissRealtimeServer.Core
                 // this session cannot broadcast the same switch again.
                 lock (session.SyncRoot)
                 {
-                    masterOld = session.RankedRejoinMasterRestoreFrom033;
-                    masterNew = session.RankedRejoinMasterRestoreTo033;
-                    session.RankedRejoinMasterRestoreFrom033 = 0;
-                    session.RankedRejoinMasterRestoreTo033 = 0;
+                    masterOld = session.RankedRejoinMasterRestoreFrom;
+                    masterNew = session.RankedRejoinMasterRestoreTo;
+                    session.RankedRejoinMasterRestoreFrom = 0;
+                    session.RankedRejoinMasterRestoreTo = 0;
                 }
                 if (masterOld > 0 && masterNew > 0 && masterOld != masterNew && session.RoomName is string masterRoomName && _udpRooms.TryGetValue(masterRoomName, out var masterRoom))
                     await BroadcastMasterSwitchAsync(masterRoom, masterOld, masterNew, token);
@@ -185,7 +185,7 @@ namespace SwissRealtimeServer.Core
             else if (returnCode == 0 && request.OperationCode == 252)
             {
                 await HandleZeroTargetPropertiesAsync(session, request, channelId, token);
-                await MaybeCompleteRejoinSceneBarrierFromClientActivity033Async(session, channelId, request, token).ConfigureAwait(false);
+                await MaybeCompleteRejoinSceneBarrierFromClientActivityAsync(session, channelId, request, token).ConfigureAwait(false);
             }
         }
         private async Task HandleEncryptedOperationRequestAsync(PhotonUdpPeerSession session, IPEndPoint remote, byte channelId, int clientReliableSequence, bool requestWasReliable, byte[] photonPayload, CancellationToken token)
@@ -227,7 +227,7 @@ namespace SwissRealtimeServer.Core
                 {
                     // Raise-event gets no response to cache, so a reliable resend is caught by its
                     // sequence number instead.
-                    if (requestWasReliable && !TryMarkIncomingReliableNoResponse033(session, channelId, clientReliableSequence))
+                    if (requestWasReliable && !TryMarkIncomingReliableNoResponse(session, channelId, clientReliableSequence))
                         return;
                     await HandleRaiseEventAsync(session, request, channelId, requestWasReliable, token);
                     return;
@@ -235,17 +235,17 @@ namespace SwissRealtimeServer.Core
                 byte[][]? cachedPackets = null;
                 // Replies are cached per channel, client sequence and operation code, so a resent
                 // request gets back the same packets instead of running the operation twice.
-                var requestCacheKey033 = OperationRequestCacheKey033(channelId, clientReliableSequence, request.OperationCode);
+                var requestCacheKey = OperationRequestCacheKey(channelId, clientReliableSequence, request.OperationCode);
                 lock (session.SyncRoot)
                 {
-                    if (session.OperationResponseCache033.TryGetValue(requestCacheKey033, out var cached))
+                    if (session.OperationResponseCache.TryGetValue(requestCacheKey, out var cached))
                         cachedPackets = cached.Packets;
                 }
                 if (cachedPackets != null)
                 {
                     // The replay holds the outbound gate so its packets do not interleave with
                     // other sends on this session.
-                    await session.OutboundApplicationGate033.WaitAsync(token).ConfigureAwait(false);
+                    await session.OutboundApplicationGate.WaitAsync(token).ConfigureAwait(false);
                     try
                     {
                         foreach (var packet in cachedPackets)
@@ -254,7 +254,7 @@ namespace SwissRealtimeServer.Core
                     }
                     finally
                     {
-                        session.OutboundApplicationGate033.Release();
+                        session.OutboundApplicationGate.Release();
                     }
                 }
                 // Taken after the cache check, so a replayed resend never waits behind a join in
@@ -291,14 +291,14 @@ namespace SwissRealtimeServer.Core
                     session.LastEncryptedOperationResponseReliableSequence = responseSequence;
                     session.LastEncryptedOperationResponsePacket = responseSend.Packets.Length > 0 ? responseSend.Packets[0] : null;
                     session.LastOperationCode = request.OperationCode;
-                    session.OperationResponseCache033[requestCacheKey033] = new CachedOperationResponse033(responseSequence, responseSend.Packets, DateTime.UtcNow);
+                    session.OperationResponseCache[requestCacheKey] = new CachedOperationResponse(responseSequence, responseSend.Packets, DateTime.UtcNow);
                     // The cache holds at most 512 replies. Once past that, the oldest by creation
                     // time are dropped first.
-                    if (session.OperationResponseCache033.Count > 512)
+                    if (session.OperationResponseCache.Count > 512)
                     {
-                        var toRemove = session.OperationResponseCache033.OrderBy(kv => kv.Value.CreatedUtc).Take(IngressShardCount033).Select(kv => kv.Key).ToArray();
-                        foreach (var key033 in toRemove)
-                            session.OperationResponseCache033.Remove(key033);
+                        var toRemove = session.OperationResponseCache.OrderBy(kv => kv.Value.CreatedUtc).Take(IngressShardCount).Select(kv => kv.Key).ToArray();
+                        foreach (var evictedKey in toRemove)
+                            session.OperationResponseCache.Remove(evictedKey);
                     }
                 }
                 // Runs while the entry gate is still held, so a second join by the same player
@@ -324,7 +324,7 @@ namespace SwissRealtimeServer.Core
 
             if (request.OperationCode == 253)
             {
-                if (requestWasReliable && !TryMarkIncomingReliableNoResponse033(session, channelId, clientReliableSequence))
+                if (requestWasReliable && !TryMarkIncomingReliableNoResponse(session, channelId, clientReliableSequence))
                     return;
                 await HandleRaiseEventAsync(session, request, channelId, requestWasReliable, token);
                 return;
@@ -360,7 +360,7 @@ namespace SwissRealtimeServer.Core
         /// The fields do not overlap, so the XOR acts as a plain OR. Channel 1, sequence 5,
         /// operation 226 gives 0x01000000000005E2.
         /// </summary>
-        private static long OperationRequestCacheKey033(byte channelId, int sequence, byte operationCode) =>
+        private static long OperationRequestCacheKey(byte channelId, int sequence, byte operationCode) =>
             ((long)channelId << 56) ^ ((long)(uint)sequence << 8) ^ operationCode;
         private static bool TryAcceptIncomingUnreliableEpochV2(
             PhotonUdpPeerSession session,
@@ -381,7 +381,7 @@ namespace SwissRealtimeServer.Core
                     session.IncomingUnreliableEpochInitializedV2[channelId] = true;
                     epoch = reliableReference;
                 }
-                else if (SerialGreaterThan033(reliableReference, epoch))
+                else if (SerialGreaterThan(reliableReference, epoch))
                 {
                     epoch = reliableReference;
                     highest = int.MinValue;
@@ -400,20 +400,20 @@ namespace SwissRealtimeServer.Core
                     return true;
                 }
 
-                if (SerialGreaterThan033(unreliableSequence, highest))
+                if (SerialGreaterThan(unreliableSequence, highest))
                 {
-                    var distance = SerialForwardDistance033(highest, unreliableSequence);
+                    var distance = SerialForwardDistance(highest, unreliableSequence);
                     // Clamped because a ulong shift uses only the low six bits of its count, so a
                     // shift of 64 or more would not push the old bits out.
                     var shift = distance >= 64 ? 64 : (int)distance;
-                    bitmap = shift >= IngressShardCount033 ? 1UL : ((bitmap << shift) | 1UL);
+                    bitmap = shift >= IngressShardCount ? 1UL : ((bitmap << shift) | 1UL);
                     session.IncomingUnreliableReliableReferenceV2[channelId] = epoch;
                     session.HighestIncomingUnreliableSequenceV2[channelId] = unreliableSequence;
                     session.IncomingUnreliableBitmapV2[channelId] = bitmap;
                     return true;
                 }
 
-                var delta = SerialForwardDistance033(unreliableSequence, highest);
+                var delta = SerialForwardDistance(unreliableSequence, highest);
                 if (delta >= 64U)
                     return false;
 
@@ -426,35 +426,35 @@ namespace SwissRealtimeServer.Core
             }
         }
 
-        private static bool TryAcceptIncomingUnreliable033(PhotonUdpPeerSession session, byte channelId, int sequence)
+        private static bool TryAcceptIncomingUnreliable(PhotonUdpPeerSession session, byte channelId, int sequence)
         {
             lock (session.SyncRoot)
             {
-                var highest = session.HighestIncomingUnreliableSequence033[channelId];
-                var bitmap = session.IncomingUnreliableBitmap033[channelId];
+                var highest = session.HighestIncomingUnreliableSequence[channelId];
+                var bitmap = session.IncomingUnreliableBitmap[channelId];
                 if (highest == int.MinValue)
                 {
-                    session.HighestIncomingUnreliableSequence033[channelId] = sequence;
-                    session.IncomingUnreliableBitmap033[channelId] = 1UL;
+                    session.HighestIncomingUnreliableSequence[channelId] = sequence;
+                    session.IncomingUnreliableBitmap[channelId] = 1UL;
                     return true;
                 }
-                if (SerialGreaterThan033(sequence, highest))
+                if (SerialGreaterThan(sequence, highest))
                 {
-                    var distance = SerialForwardDistance033(highest, sequence);
+                    var distance = SerialForwardDistance(highest, sequence);
                     // The clamp keeps the cast to int from overflowing on very large distances.
                     var shift = distance > int.MaxValue ? 64 : (int)distance;
-                    bitmap = shift >= IngressShardCount033 ? 1UL : ((bitmap << shift) | 1UL);
-                    session.HighestIncomingUnreliableSequence033[channelId] = sequence;
-                    session.IncomingUnreliableBitmap033[channelId] = bitmap;
+                    bitmap = shift >= IngressShardCount ? 1UL : ((bitmap << shift) | 1UL);
+                    session.HighestIncomingUnreliableSequence[channelId] = sequence;
+                    session.IncomingUnreliableBitmap[channelId] = bitmap;
                     return true;
                 }
-                var delta = SerialForwardDistance033(sequence, highest);
+                var delta = SerialForwardDistance(sequence, highest);
                 if (delta >= 64)
                     return false;
                 var bit = 1UL << (int)delta;
                 if ((bitmap & bit) != 0)
                     return false;
-                session.IncomingUnreliableBitmap033[channelId] = bitmap | bit;
+                session.IncomingUnreliableBitmap[channelId] = bitmap | bit;
                 return false;
             }
         }
@@ -463,7 +463,7 @@ namespace SwissRealtimeServer.Core
         /// A rough size estimate, not an exact serialised length. Two parameters, a 10-char string
         /// and a 100-byte array, give 64 + 36 + 116 = 216.
         /// </summary>
-        private static int EstimateCachedEventBytes033(Dictionary<byte, object?> parameters)
+        private static int EstimateCachedEventBytes(Dictionary<byte, object?> parameters)
         {
             const int overheadLimit = 1024 * 1024;
             var total = 64;
@@ -487,22 +487,22 @@ namespace SwissRealtimeServer.Core
             return total;
         }
 
-        private static bool TryMarkIncomingReliableNoResponse033(PhotonUdpPeerSession session, byte channelId, int reliableSequence)
+        private static bool TryMarkIncomingReliableNoResponse(PhotonUdpPeerSession session, byte channelId, int reliableSequence)
         {
             // Channel in the upper 32 bits and the sequence as unsigned below it. Channel 2,
             // sequence 7 gives 0x0000000200000007.
             var key = ((long)channelId << 32) | (uint)reliableSequence;
             lock (session.SyncRoot)
             {
-                if (!session.SeenIncomingReliableNoResponse033.Add(key))
+                if (!session.SeenIncomingReliableNoResponse.Add(key))
                     return false;
-                session.SeenIncomingReliableNoResponseOrder033.Enqueue(key);
+                session.SeenIncomingReliableNoResponseOrder.Enqueue(key);
                 // The FIFO bounds the seen-set. Once the oldest key is evicted, an old resend with
                 // that key would be accepted again.
-                while (session.SeenIncomingReliableNoResponseOrder033.Count > IngressShardCapacity033)
+                while (session.SeenIncomingReliableNoResponseOrder.Count > IngressShardCapacity)
                 {
-                    var oldest = session.SeenIncomingReliableNoResponseOrder033.Dequeue();
-                    session.SeenIncomingReliableNoResponse033.Remove(oldest);
+                    var oldest = session.SeenIncomingReliableNoResponseOrder.Dequeue();
+                    session.SeenIncomingReliableNoResponse.Remove(oldest);
                 }
                 return true;
             }
@@ -545,7 +545,7 @@ namespace SwissRealtimeServer.Core
                     }
                     break;
             }
-            if (!await AllowKnifeOwnershipRpc033Async(room, session, code, cache, content, token).ConfigureAwait(false))
+            if (!await AllowKnifeOwnershipRpcAsync(room, session, code, cache, content, token).ConfigureAwait(false))
                 return;
             await HandleNativeRequestAsync(session, request, channelId, reliable, token).ConfigureAwait(false);
         }

@@ -442,7 +442,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         catch { joinCacheSliceIndex = 0; }
                     }
                     lock (session.SyncRoot)
-                        session.JoinCacheSliceIndex033 = joinCacheSliceIndex;
+                        session.JoinCacheSliceIndex = joinCacheSliceIndex;
                     var createOnly = request.OperationCode == 227;
                     var existingRoomFound = _udpRooms.TryGetValue(dispatchRoomName, out var room);
                     if (looksRankedRoom && !liveRankedRejoin && handoff == null && !existingRoomFound)
@@ -523,12 +523,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             // A missing, empty or oversized name under key 255 is not forwarded.
                             if (entry.Key is byte b && b == 255 &&
                                 (entry.Value is not string candidateName ||
-                                 candidateName.Length == 0 || candidateName.Length > IngressShardCount033))
+                                 candidateName.Length == 0 || candidateName.Length > IngressShardCount))
                                 continue;
                             incomingActorProperties[entry.Key] = CloneWireValue(entry.Value);
                         }
                     }
-                    incomingActorProperties = await FilterSkinBoundProperties033Async(
+                    incomingActorProperties = await FilterSkinBoundPropertiesAsync(
                         room!, session, session, incomingActorProperties, token).ConfigureAwait(false);
 
                     // Without a usable avatar in the join, the player's stored avatar is used.
@@ -600,7 +600,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             if (wasRejoin)
                             {
                                 // Keep properties already set on the session; only add missing ones.
-                                ArmPhotonJoinTransaction033(session);
+                                ArmPhotonJoinTransaction(session);
                                 foreach (DictionaryEntry entry in incomingActorProperties)
                                 {
                                     if (!session.CustomActorProperties.ContainsKey(entry.Key))
@@ -650,7 +650,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             session.ActorNumber = actor;
                             session.IsInactive = false;
                             session.InactiveSinceUtc = null;
-                            ArmPhotonJoinTransaction033(session);
+                            ArmPhotonJoinTransaction(session);
                             room.Players[actor] = session;
                             reconnecting.RoomName = null;
                             reconnecting.ActorNumber = 0;
@@ -683,7 +683,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                                 session.ActorNumber = actor;
                                 session.IsInactive = false;
                                 session.InactiveSinceUtc = null;
-                                ArmPhotonJoinTransaction033(session);
+                                ArmPhotonJoinTransaction(session);
                                 room.Players[actor] = session;
                                 existingInactive.RoomName = null;
                                 existingInactive.ActorNumber = 0;
@@ -730,7 +730,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                                 session.ActorNumber = actor;
                                 session.IsInactive = false;
                                 session.InactiveSinceUtc = null;
-                                ArmPhotonJoinTransaction033(session);
+                                ArmPhotonJoinTransaction(session);
                                 room.Players[actor] = session;
                             }
                         }
@@ -760,38 +760,38 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             activeJoinState < 200;
                         lock (session.SyncRoot)
                         {
-                            session.JoinLifecycle033 = wasTransportReplacement
-                                ? UdpJoinLifecycle033.TransportReplace
-                                : wasRejoin ? UdpJoinLifecycle033.Reconnect : UdpJoinLifecycle033.FreshJoin;
-                            session.CasualActiveJoinPending033 = activeJoinFlowStarted;
-                            session.CasualActiveJoinPreassignedTeam033 = 0;
-                            session.CasualActiveJoinStartedUtc033 = activeJoinFlowStarted
+                            session.JoinLifecycle = wasTransportReplacement
+                                ? UdpJoinLifecycle.TransportReplace
+                                : wasRejoin ? UdpJoinLifecycle.Reconnect : UdpJoinLifecycle.FreshJoin;
+                            session.CasualActiveJoinPending = activeJoinFlowStarted;
+                            session.CasualActiveJoinPreassignedTeam = 0;
+                            session.CasualActiveJoinStartedUtc = activeJoinFlowStarted
                                 ? DateTime.UtcNow
                                 : null;
-                            session.CasualActiveJoinSceneReadySignal033 = null;
-                            session.CasualActiveJoinUiAckSent033 = false;
-                            session.CasualActiveJoinPeerTeamPublished033 = false;
-                            session.CasualActiveJoinReadyObserved033 = false;
-                            session.CasualActiveJoinTransitionSent033 = false;
-                            session.CasualActiveJoinInitialState033 = activeJoinState;
+                            session.CasualActiveJoinSceneReadySignal = null;
+                            session.CasualActiveJoinUiAckSent = false;
+                            session.CasualActiveJoinPeerTeamPublished = false;
+                            session.CasualActiveJoinReadyObserved = false;
+                            session.CasualActiveJoinTransitionSent = false;
+                            session.CasualActiveJoinInitialState = activeJoinState;
                         }
                         if (room.IsRanked && (wasRejoin || wasTransportReplacement) &&
-                            room.RankedPreferredMasterActor033 == actor &&
+                            room.RankedPreferredMasterActor == actor &&
                             actor > 0 &&
                             room.Players.TryGetValue(actor, out var preferredMasterSession) &&
                             !preferredMasterSession.IsInactive)
                         {
                             var restoreFrom = room.MasterClientId;
                             room.MasterClientId = actor;
-                            room.RankedPreferredMasterActor033 = 0;
+                            room.RankedPreferredMasterActor = 0;
                             if (room.RankedRuntime != null && restoreFrom != actor)
                                 room.RankedRuntime.MasterEpoch = room.RankedRuntime.MasterEpoch + 1;
                             room.CustomProperties["master_epoch"] =
                                 room.RankedRuntime?.MasterEpoch ?? 0;
                             lock (session.SyncRoot)
                             {
-                                session.RankedRejoinMasterRestoreFrom033 = restoreFrom;
-                                session.RankedRejoinMasterRestoreTo033 = actor;
+                                session.RankedRejoinMasterRestoreFrom = restoreFrom;
+                                session.RankedRejoinMasterRestoreTo = actor;
                             }
                         }
                         RecordUdpMasterTransitionLocked(
@@ -801,17 +801,17 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             int capturedSliceIndex;
                             lock (session.SyncRoot)
                             {
-                                capturedSliceIndex = session.JoinCacheSliceIndex033;
-                                session.RejoinAwaitingClientReady033 = false;
-                                session.RejoinBarrierCompleting033 = false;
-                                session.RejoinBarrierArmedUtc033 = null;
-                                session.RejoinBarrierChannel033 = channelId;
+                                capturedSliceIndex = session.JoinCacheSliceIndex;
+                                session.RejoinAwaitingClientReady = false;
+                                session.RejoinBarrierCompleting = false;
+                                session.RejoinBarrierArmedUtc = null;
+                                session.RejoinBarrierChannel = channelId;
                                 session.RankedRejoinSnapshotPending = room.IsRanked &&
                                                                       (wasRejoin || wasTransportReplacement);
                             }
-                            var capturedSnapshot = CapturePhotonJoinSnapshotLocked033(
+                            var capturedSnapshot = CapturePhotonJoinSnapshotLocked(
                                 room, session, wasRejoin || wasTransportReplacement, capturedSliceIndex);
-                            StorePendingPhotonJoinSnapshot033(session, capturedSnapshot);
+                            StorePendingPhotonJoinSnapshot(session, capturedSnapshot);
                         }
                         rankedParticipantForStats = rankedParticipant;
                     }
@@ -848,13 +848,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             room, session, replacedTransport), CancellationToken.None);
                     }
 
-                    var appliesActive033 = IsPhotonVersion(room.AppVersion);
-                    var joinSnapshot = GetPendingPhotonJoinSnapshot033(session);
+                    var appliesActive = IsPhotonVersion(room.AppVersion);
+                    var joinSnapshot = GetPendingPhotonJoinSnapshot(session);
                     var actorsInJoinResponse = joinSnapshot?.ResponseActorProperties
-                        ?? BuildAllActorProperties(room, appliesActive033);
+                        ?? BuildAllActorProperties(room, appliesActive);
                     var gameProperties = joinSnapshot?.GameProperties
                         ?? BuildGameProperties(room);
-                    if (appliesActive033)
+                    if (appliesActive)
                         LogRoomProperties("outgoing-join", room.Name, gameProperties);
 
                     int[] currentActors;
@@ -1019,7 +1019,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         session.BootstrapRoomName = null;
                         session.BootstrapActorNumber = 0;
                         if (oldMaster == actor && room.IsRanked)
-                            room.RankedPreferredMasterActor033 = actor;
+                            room.RankedPreferredMasterActor = actor;
                     }
                     else
                     {

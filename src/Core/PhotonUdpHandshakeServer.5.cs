@@ -102,7 +102,7 @@ namespace SwissRealtimeServer.Core
 
         private Task SendRoomBootstrapAsync(PhotonUdpPeerSession joined, byte channelId, CancellationToken token)
         {
-            return SendPhotonJoinTransactionPrefix033Async(joined, channelId, token);
+            return SendPhotonJoinTransactionPrefixAsync(joined, channelId, token);
         }
 
         private async Task ResumeUdpRankedExternalGateIfReadyAsync(UdpGameRoom room, byte channelId, CancellationToken token)
@@ -208,7 +208,7 @@ namespace SwissRealtimeServer.Core
         }
 
 
-        private static bool UsesRanked016StateContract(UdpGameRoom room)
+        private static bool UsesRankedStateContract(UdpGameRoom room)
         {
             return room.AppVersion.StartsWith("0.16.", StringComparison.OrdinalIgnoreCase);
         }
@@ -302,9 +302,9 @@ namespace SwissRealtimeServer.Core
                     // Initialize the player's money from their team's cap only when the
                     // field is absent; never overwrite a value already set by the server.
                     var teamCap = currentTeam == 2
-                        ? GetUdpRoomInt(room, "CtMaxMoney", MoneyHardMax033)
-                        : GetUdpRoomInt(room, "TrMaxMoney", MoneyHardMax033);
-                    player.CustomActorProperties["money"] = Math.Clamp(teamCap, 0, MoneyHardMax033);
+                        ? GetUdpRoomInt(room, "CtMaxMoney", MoneyHardMax)
+                        : GetUdpRoomInt(room, "TrMaxMoney", MoneyHardMax);
+                    player.CustomActorProperties["money"] = Math.Clamp(teamCap, 0, MoneyHardMax);
                 }
             }
         }
@@ -420,7 +420,7 @@ namespace SwissRealtimeServer.Core
             return false;
         }
 
-        private static bool TryParseMoneyRequest033(object? content, out int transactionId, out int amount)
+        private static bool TryParseMoneyRequest(object? content, out int transactionId, out int amount)
         {
             transactionId = 0;
             amount = 0;
@@ -440,7 +440,7 @@ namespace SwissRealtimeServer.Core
                 }
                 else return false;
 
-                return transactionId >= 0 && amount >= 0 && amount <= MoneyHardMax033;
+                return transactionId >= 0 && amount >= 0 && amount <= MoneyHardMax;
             }
             catch
             {
@@ -450,18 +450,18 @@ namespace SwissRealtimeServer.Core
             }
         }
 
-        private static int GetUdpMoneyCap033(UdpGameRoom room, PhotonUdpPeerSession player)
+        private static int GetUdpMoneyCap(UdpGameRoom room, PhotonUdpPeerSession player)
         {
             var team = GetUdpActorByte(player, "team", 0);
             var teamCap = team == 2
-                ? GetUdpRoomInt(room, "CtMaxMoney", MoneyHardMax033)
+                ? GetUdpRoomInt(room, "CtMaxMoney", MoneyHardMax)
                 : team == 1
-                    ? GetUdpRoomInt(room, "TrMaxMoney", MoneyHardMax033)
-                    : Math.Max(GetUdpRoomInt(room, "TrMaxMoney", MoneyHardMax033), GetUdpRoomInt(room, "CtMaxMoney", MoneyHardMax033));
-            return Math.Clamp(teamCap <= 0 ? MoneyHardMax033 : teamCap, 1, MoneyHardMax033);
+                    ? GetUdpRoomInt(room, "TrMaxMoney", MoneyHardMax)
+                    : Math.Max(GetUdpRoomInt(room, "TrMaxMoney", MoneyHardMax), GetUdpRoomInt(room, "CtMaxMoney", MoneyHardMax));
+            return Math.Clamp(teamCap <= 0 ? MoneyHardMax : teamCap, 1, MoneyHardMax);
         }
 
-        private async Task HandleUdpMoneyEvent033Async(
+        private async Task HandleUdpMoneyEventAsync(
             UdpGameRoom room,
             PhotonUdpPeerSession sender,
             byte code,
@@ -469,7 +469,7 @@ namespace SwissRealtimeServer.Core
             byte channelId,
             CancellationToken token)
         {
-            if (!TryParseMoneyRequest033(content, out var transactionId, out var requestedAmount))
+            if (!TryParseMoneyRequest(content, out var transactionId, out var requestedAmount))
                 return;
 
             // Event 30 (purchase) and event 31 (refund) are cached per transaction id,
@@ -477,19 +477,19 @@ namespace SwissRealtimeServer.Core
             var key = ((long)code << 32) | (uint)transactionId;
             bool cachedReplay = false;
             bool shouldBroadcastMoney = false;
-            UdpMoneyTransactionResult033 result;
+            UdpMoneyTransactionResult result;
             lock (sender.SyncRoot)
             {
-                if ((code == 30 || code == 31) && sender.MoneyTransactions033.TryGetValue(key, out result))
+                if ((code == 30 || code == 31) && sender.MoneyTransactions.TryGetValue(key, out result))
                 {
                     cachedReplay = true;
                 }
                 else
                 {
                     int currentMoney;
-                    try { currentMoney = sender.CustomActorProperties.ContainsKey("money") ? Math.Clamp(Convert.ToInt32(sender.CustomActorProperties["money"]), 0, MoneyHardMax033) : 0; }
+                    try { currentMoney = sender.CustomActorProperties.ContainsKey("money") ? Math.Clamp(Convert.ToInt32(sender.CustomActorProperties["money"]), 0, MoneyHardMax) : 0; }
                     catch { currentMoney = 0; }
-                    var moneyCap = GetUdpMoneyCap033(room, sender);
+                    var moneyCap = GetUdpMoneyCap(room, sender);
                     bool success = true;
                     int finalMoney = currentMoney;
                     int effectiveAmount = requestedAmount;
@@ -524,7 +524,7 @@ namespace SwissRealtimeServer.Core
                         shouldBroadcastMoney = true;
                     }
 
-                    result = new UdpMoneyTransactionResult033(
+                    result = new UdpMoneyTransactionResult(
                         code,
                         transactionId,
                         requestedAmount,
@@ -536,15 +536,15 @@ namespace SwissRealtimeServer.Core
 
                     if (code == 30 || code == 31)
                     {
-                        sender.MoneyTransactions033[key] = result;
-                        if (sender.MoneyTransactions033.Count > MoneyTransactionCacheLimit033)
+                        sender.MoneyTransactions[key] = result;
+                        if (sender.MoneyTransactions.Count > MoneyTransactionCacheLimit)
                         {
-                            foreach (var oldKey in sender.MoneyTransactions033
+                            foreach (var oldKey in sender.MoneyTransactions
                                 .OrderBy(static x => x.Value.CreatedUtc)
-                                .Take(sender.MoneyTransactions033.Count - MoneyTransactionCacheLimit033)
+                                .Take(sender.MoneyTransactions.Count - MoneyTransactionCacheLimit)
                                 .Select(static x => x.Key)
                                 .ToArray())
-                                sender.MoneyTransactions033.Remove(oldKey);
+                                sender.MoneyTransactions.Remove(oldKey);
                         }
                     }
                 }

@@ -9,7 +9,7 @@ namespace SwissRealtimeServer.Core;
 
 internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 {
-    private void CompleteNativeRankedFinalStatistics033Locked(UdpGameRoom room, Hashtable accepted)
+    private void CompleteNativeRankedFinalStatisticsLocked(UdpGameRoom room, Hashtable accepted)
     {
         var runtime = room.RankedRuntime;
         var winningTeam = runtime?.PendingWinningTeam ?? (byte)0;
@@ -269,7 +269,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (value is Array array)
         {
-            if (array.Length > IngressShardCapacity033) return false;
+            if (array.Length > IngressShardCapacity) return false;
             foreach (var item in array)
             {
                 if (!ClientWireValueWithinLimits(item, depth + 1)) return false;
@@ -290,7 +290,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (value is System.Collections.ICollection collection)
         {
-            if (collection.Count > IngressShardCapacity033) return false;
+            if (collection.Count > IngressShardCapacity) return false;
             foreach (var item in collection)
             {
                 if (!ClientWireValueWithinLimits(item, depth + 1)) return false;
@@ -418,11 +418,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         RemoveSession(endpoint, "anti-cheat:" + reason, null);
     }
 
-    private static bool IsSkinBoundPropertyPrefix033(string key)
+    private static bool IsSkinBoundPropertyPrefix(string key)
         => key.StartsWith("pattern_", StringComparison.Ordinal)
            || key.StartsWith("stattrack_value_", StringComparison.Ordinal);
 
-    private static bool TryParseSelectedSkinProperty033(object? rawKey, object? rawValue, out int slotId, out int definitionId)
+    private static bool TryParseSelectedSkinProperty(object? rawKey, object? rawValue, out int slotId, out int definitionId)
     {
         slotId = 0;
         definitionId = 0;
@@ -438,9 +438,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         catch { return false; }
     }
 
-    private static bool TryParseSkinBoundProperty033(
+    private static bool TryParseSkinBoundProperty(
         object? rawKey,
-        out SkinPropertyClaim033 claim)
+        out SkinPropertyClaim claim)
     {
         claim = default;
         if (rawKey is not string key || key.Length == 0 || key.Length > 128) return false;
@@ -452,7 +452,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 !int.TryParse(parts[2], out var skinId) || skinId <= 0 ||
                 !int.TryParse(parts[3], out var paint) || paint < 0 || paint > 3)
                 return false;
-            claim = new SkinPropertyClaim033(SkinPropertyKind033.Pattern, slot, skinId, paint, key);
+            claim = new SkinPropertyClaim(SkinPropertyKind.Pattern, slot, skinId, paint, key);
             return true;
         }
         if (key.StartsWith("stattrack_value_", StringComparison.Ordinal))
@@ -464,14 +464,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 !int.TryParse(payload.AsSpan(0, separator), out var slot) || slot <= 0 ||
                 !int.TryParse(payload.AsSpan(separator + 1), out var skinId) || skinId <= 0)
                 return false;
-            claim = new SkinPropertyClaim033(SkinPropertyKind033.StatTrack, slot, skinId, null, key);
+            claim = new SkinPropertyClaim(SkinPropertyKind.StatTrack, slot, skinId, null, key);
             return true;
         }
         return false;
     }
 
-    private static bool IsValidSkinBoundPropertyValue033(
-        SkinPropertyClaim033 claim,
+    private static bool IsValidSkinBoundPropertyValue(
+        SkinPropertyClaim claim,
         object? value)
     {
         if (value is null) return true;
@@ -486,7 +486,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
     }
 
-    private Task<Hashtable> FilterSkinBoundProperties033Async(
+    private Task<Hashtable> FilterSkinBoundPropertiesAsync(
         UdpGameRoom room,
         PhotonUdpPeerSession offender,
         PhotonUdpPeerSession owner,
@@ -558,7 +558,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
     private static bool IsValidSerializePayload(object content)
     {
-        if (content is not IDictionary dictionary || dictionary.Count is < 1 or > 2 + IngressShardCount033)
+        if (content is not IDictionary dictionary || dictionary.Count is < 1 or > 2 + IngressShardCount)
         {
             return false;
         }
@@ -580,7 +580,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             shardStart = 2;
         }
         var shardCount = dictionary.Count - shardStart;
-        if (shardCount is < 0 or > IngressShardCount033)
+        if (shardCount is < 0 or > IngressShardCount)
         {
             return false;
         }
@@ -588,7 +588,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         for (var shard = 0; shard < shardCount; shard++)
         {
             var key = checked((byte)(10 + shard));
-            if (!dictionary.Contains(key) || dictionary[key] is not object[] payload || payload.Length > IngressShardCount033)
+            if (!dictionary.Contains(key) || dictionary[key] is not object[] payload || payload.Length > IngressShardCount)
             {
                 return false;
             }
@@ -667,7 +667,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (dictionary.Contains((byte)5)
             && dictionary[(byte)5] is System.Collections.ICollection data
-            && data.Count > IngressShardCount033)
+            && data.Count > IngressShardCount)
         {
             return false;
         }

@@ -159,7 +159,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     // ------------------------------------------------------------------
     // SERVER-AUTHORITATIVE POST-MATCH REWARD ROLLS
     // ------------------------------------------------------------------
-    private static uint StableRewardHash033(string text)
+    private static uint StableRewardHash(string text)
     {
         unchecked
         {
@@ -175,12 +175,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
     }
 
-    private PostMatchBonus033 ComputePostMatchBonus033(UdpGameRoom room, PhotonUdpPeerSession player)
+    private PostMatchBonus ComputePostMatchBonus(UdpGameRoom room, PhotonUdpPeerSession player)
     {
         ActorMatchStats stats = ReadActorMatchStats(player);
         bool didWin = IsUdpWinner(room, player);
 
-        uint seed = StableRewardHash033($"{room.Name}|{player.UserId}|{stats.Kills}|{stats.Assists}|{stats.Headshots}|{stats.Score}");
+        uint seed = StableRewardHash($"{room.Name}|{player.UserId}|{stats.Kills}|{stats.Assists}|{stats.Headshots}|{stats.Score}");
         int gemChancePercent = Math.Clamp(12 + Math.Min(20, Math.Max(0, stats.Kills) / 2) + (didWin ? 8 : 0), 12, 40);
         int gems = 0;
         if ((uint)(seed % 100U) < (uint)gemChancePercent)
@@ -195,7 +195,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         uint chestRoll = (seed >> 16) % 100U;
         if (chestRoll < (uint)loyaltyChestChance)
         {
-            caseId = PostMatchStandardCasePool033[(int)((seed >> 3) % (uint)PostMatchStandardCasePool033.Length)];
+            caseId = PostMatchStandardCasePool[(int)((seed >> 3) % (uint)PostMatchStandardCasePool.Length)];
             kind = "case";
         }
         else
@@ -203,12 +203,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             int lowTierSkinChance = Math.Clamp(16 + Math.Min(18, Math.Max(0, stats.Kills) / 2) + (didWin ? 6 : 0), 16, 40);
             if (chestRoll < (uint)(loyaltyChestChance + lowTierSkinChance))
             {
-                caseId = PostMatchLowTierSkinPool033[(int)((seed >> 5) % (uint)PostMatchLowTierSkinPool033.Length)];
+                caseId = PostMatchLowTierSkinPool[(int)((seed >> 5) % (uint)PostMatchLowTierSkinPool.Length)];
                 kind = "skin";
             }
         }
 
-        return new PostMatchBonus033(gems, caseId, kind);
+        return new PostMatchBonus(gems, caseId, kind);
     }
 
     // Silver: base 50, plus kill, assist and win bonuses, capped at 200.
@@ -259,12 +259,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     // ------------------------------------------------------------------
     // ANTI-ABUSE SERVER GATE
     // ------------------------------------------------------------------
-    private static bool IsSpecialKnifeWeaponId033(int weaponId)
+    private static bool IsSpecialKnifeWeaponId(int weaponId)
     {
         return weaponId is 71 or 72 or 73 or 75 or 77 or 78 or 79 or 80 or 81 or 82 or 83 or 85 or 86 or 88;
     }
 
-    private static bool TryReadIntegralInt033(object? value, out int result)
+    private static bool TryReadIntegralInt(object? value, out int result)
     {
         result = 0;
         try
@@ -288,7 +288,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
     }
 
-    private static bool TryGetPunRpcArgs033(object? content, out int shortcut, out object?[] args)
+    private static bool TryGetPunRpcArgs(object? content, out int shortcut, out object?[] args)
     {
         shortcut = -1;
         args = Array.Empty<object?>();
@@ -299,7 +299,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         object? shortcutValue = null;
         if (dict.Contains((byte)5)) shortcutValue = dict[(byte)5];
         else if (dict.Contains(5)) shortcutValue = dict[5];
-        if (shortcutValue != null && TryReadIntegralInt033(shortcutValue, out int parsedShortcut))
+        if (shortcutValue != null && TryReadIntegralInt(shortcutValue, out int parsedShortcut))
             shortcut = parsedShortcut;
 
         object? argsValue = null;
@@ -325,7 +325,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         return false;
     }
 
-    private static HashSet<int> LoadKnifeOwnershipRpcShortcuts033()
+    private static HashSet<int> LoadKnifeOwnershipRpcShortcuts()
     {
         string raw = Environment.GetEnvironmentVariable("SWISS_KNIFE_OWNERSHIP_RPC_SHORTCUTS") ?? string.Empty;
         var result = new HashSet<int>();
@@ -337,7 +337,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         return result;
     }
 
-    private async Task<bool> AllowKnifeOwnershipRpc033Async(UdpGameRoom room, PhotonUdpPeerSession sender, byte eventCode, byte cache, object? content, CancellationToken token)
+    private async Task<bool> AllowKnifeOwnershipRpcAsync(UdpGameRoom room, PhotonUdpPeerSession sender, byte eventCode, byte cache, object? content, CancellationToken token)
     {
         SwissAntiCheatPolicy policy = SecurityPolicy;
         if (!policy.Enabled || !policy.MatchEnabled || !policy.SkinOwnershipGuardEnabled)
@@ -346,27 +346,27 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         if (eventCode != 200 || cache is not (4 or 5))
             return true; // Not a skin change RPC.
 
-        if (!TryGetPunRpcArgs033(content, out int shortcut, out object?[] args) || args.Length == 0)
+        if (!TryGetPunRpcArgs(content, out int shortcut, out object?[] args) || args.Length == 0)
             return true;
 
         var claimedKnifeIds = new HashSet<int>();
         foreach (object? raw in args)
         {
-            if (TryReadIntegralInt033(raw, out int value) && IsSpecialKnifeWeaponId033(value))
+            if (TryReadIntegralInt(raw, out int value) && IsSpecialKnifeWeaponId(value))
                 claimedKnifeIds.Add(value);
         }
 
         if (claimedKnifeIds.Count == 0)
             return true;
 
-        if (!KnifeOwnershipRpcShortcuts033.Contains(shortcut))
+        if (!KnifeOwnershipRpcShortcuts.Contains(shortcut))
             return true;
 
         string playerId = sender.UserId;
-        SkinOwnershipSnapshot033? snapshot = await _server.RankedStore.GetSkinOwnershipSnapshot033Async(playerId, false, token).ConfigureAwait(false);
-        if (snapshot == null || snapshot.IsStale || !CandidateOwnsClaimedKnives033(snapshot, claimedKnifeIds))
+        SkinOwnershipSnapshot? snapshot = await _server.RankedStore.GetSkinOwnershipSnapshot033Async(playerId, false, token).ConfigureAwait(false);
+        if (snapshot == null || snapshot.IsStale || !CandidateOwnsClaimedKnives(snapshot, claimedKnifeIds))
         {
-            SkinOwnershipSnapshot033? fresh = await _server.RankedStore.GetSkinOwnershipSnapshot033Async(playerId, true, token).ConfigureAwait(false);
+            SkinOwnershipSnapshot? fresh = await _server.RankedStore.GetSkinOwnershipSnapshot033Async(playerId, true, token).ConfigureAwait(false);
             if (fresh != null) snapshot = fresh;
         }
 
@@ -389,7 +389,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         return true;
     }
 
-    private static bool PhotonCacheRemovalContentMatches033(object? removalContent, object? cachedContent)
+    private static bool PhotonCacheRemovalContentMatches(object? removalContent, object? cachedContent)
     {
         if (removalContent == null)
             return true;
@@ -420,7 +420,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         return true;
     }
 
-    private static string DescribeCacheRemovalContent033(object? content)
+    private static string DescribeCacheRemovalContent(object? content)
     {
         if (content == null)
             return "null-wildcard";
@@ -429,12 +429,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         return content.GetType().Name;
     }
 
-    private async Task<int> ReplayRoomCacheAsync(UdpGameRoom room, PhotonUdpPeerSession joined, byte fallbackChannelId, CancellationToken token, UdpCachedEvent[]? frozenSnapshot033 = null)
+    private async Task<int> ReplayRoomCacheAsync(UdpGameRoom room, PhotonUdpPeerSession joined, byte fallbackChannelId, CancellationToken token, UdpCachedEvent[]? frozenSnapshot = null)
     {
         UdpCachedEvent[] cached;
-        if (frozenSnapshot033 != null)
+        if (frozenSnapshot != null)
         {
-            cached = frozenSnapshot033;
+            cached = frozenSnapshot;
         }
         else
         {
@@ -444,15 +444,15 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             }
         }
 
-        int replayed033 = 0;
+        int replayed = 0;
         foreach (UdpCachedEvent e in cached)
         {
             Dictionary<byte, object> parameters = CloneEventParameters(e.Parameters);
             parameters[254] = e.SenderActorId;
             await SendEventAsync(joined, e.ChannelId == 255 ? fallbackChannelId : e.ChannelId, e.EventCode, parameters, token, true);
-            replayed033++;
+            replayed++;
             // Yield briefly every 64 replayed events.
-            if ((replayed033 & 63) == 0)
+            if ((replayed & 63) == 0)
                 await Task.Delay(1, token).ConfigureAwait(false);
         }
 
@@ -570,14 +570,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             lock (recipient.SyncRoot)
             {
-                if (recipient.BootstrapReplayInProgress033)
+                if (recipient.BootstrapReplayInProgress)
                 {
-                    if (recipient.DeferredBootstrapEvents033.Count >= 8192)
+                    if (recipient.DeferredBootstrapEvents.Count >= 8192)
                     {
-                        recipient.BootstrapBarrierOverflow033 = true;
+                        recipient.BootstrapBarrierOverflow = true;
                         return;
                     }
-                    recipient.DeferredBootstrapEvents033.Enqueue(new DeferredBootstrapEvent033(channelId, eventCode, CloneEventParameters(parameters), reliable));
+                    recipient.DeferredBootstrapEvents.Enqueue(new DeferredBootstrapEvent(channelId, eventCode, CloneEventParameters(parameters), reliable));
                     return;
                 }
             }
@@ -601,7 +601,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
         else
         {
-            await recipient.OutboundApplicationGate033.WaitAsync(token).ConfigureAwait(false);
+            await recipient.OutboundApplicationGate.WaitAsync(token).ConfigureAwait(false);
             try
             {
                 byte[] packet;
@@ -615,40 +615,40 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             }
             finally
             {
-                recipient.OutboundApplicationGate033.Release();
+                recipient.OutboundApplicationGate.Release();
             }
         }
     }
 
-    private async Task FlushBootstrapBarrier033Async(PhotonUdpPeerSession session, CancellationToken token)
+    private async Task FlushBootstrapBarrierAsync(PhotonUdpPeerSession session, CancellationToken token)
     {
         while (true)
         {
-            DeferredBootstrapEvent033[] pending;
+            DeferredBootstrapEvent[] pending;
             bool overflowed;
             lock (session.SyncRoot)
             {
-                overflowed = session.BootstrapBarrierOverflow033;
+                overflowed = session.BootstrapBarrierOverflow;
                 if (overflowed)
                 {
-                    session.DeferredBootstrapEvents033.Clear();
-                    session.BootstrapReplayInProgress033 = false;
+                    session.DeferredBootstrapEvents.Clear();
+                    session.BootstrapReplayInProgress = false;
                     session.BootstrapStartedUtcV2 = null;
-                    session.BootstrapBarrierOverflow033 = false;
-                    session.BootstrapDroppedUnreliable033 = 0;
-                    pending = Array.Empty<DeferredBootstrapEvent033>();
+                    session.BootstrapBarrierOverflow = false;
+                    session.BootstrapDroppedUnreliable = 0;
+                    pending = Array.Empty<DeferredBootstrapEvent>();
                 }
-                else if (session.DeferredBootstrapEvents033.Count == 0)
+                else if (session.DeferredBootstrapEvents.Count == 0)
                 {
-                    session.BootstrapReplayInProgress033 = false;
+                    session.BootstrapReplayInProgress = false;
                     session.BootstrapStartedUtcV2 = null;
-                    session.BootstrapDroppedUnreliable033 = 0;
-                    pending = Array.Empty<DeferredBootstrapEvent033>();
+                    session.BootstrapDroppedUnreliable = 0;
+                    pending = Array.Empty<DeferredBootstrapEvent>();
                 }
                 else
                 {
-                    pending = session.DeferredBootstrapEvents033.ToArray();
-                    session.DeferredBootstrapEvents033.Clear();
+                    pending = session.DeferredBootstrapEvents.ToArray();
+                    session.DeferredBootstrapEvents.Clear();
                 }
             }
 
@@ -661,7 +661,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             if (pending.Length == 0)
                 return;
 
-            foreach (DeferredBootstrapEvent033 deferred in pending)
+            foreach (DeferredBootstrapEvent deferred in pending)
             {
                 await SendEventAsync(session, deferred.ChannelId, deferred.EventCode, deferred.Parameters, deferred.Reliable, token, true).ConfigureAwait(false);
             }
@@ -670,7 +670,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
     private Task<ReliableSendResult> SendReliablePayloadAsync(PhotonUdpPeerSession session, IPEndPoint endpoint, byte channelId, byte[] payload, CancellationToken token, string purpose)
     {
-        return SendPhotonApplicationPayload033Async(session, endpoint, channelId, payload, token, purpose);
+        return SendPhotonApplicationPayloadAsync(session, endpoint, channelId, payload, token, purpose);
     }
 
     private static Hashtable ToHashtable(IDictionary source)

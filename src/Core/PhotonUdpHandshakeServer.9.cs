@@ -427,7 +427,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 session.LastEncryptionResponsePayload = responsePayload;
                 session.LastEncryptionResponsePacket = packet;
                 session.LastEncryptionResponseSentUtc = DateTime.UtcNow;
-                TrackReliablePacketLocked033(session, channelId, reliableSeq, packet, "init-encryption");
+                TrackReliablePacketLocked(session, channelId, reliableSeq, packet, "init-encryption");
             }
         }
 
@@ -465,7 +465,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 session.LastInitResponsePacket = packet;
                 session.InitRequestPayload = requestPayload;
                 session.LastInitResponseSentUtc = DateTime.UtcNow;
-                TrackReliablePacketLocked033(session, 0, reliableSeq, packet, "photon-init");
+                TrackReliablePacketLocked(session, 0, reliableSeq, packet, "photon-init");
             }
         }
 
@@ -523,8 +523,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         // Pair-based removal, so the transport index entry goes only if it still points at this
         // session.
-        var transportKvp = new KeyValuePair<ulong, PhotonUdpPeerSession>(TransportKey033(session.PeerId, session.Challenge), session);
-        _sessionsByTransport033.TryRemove(transportKvp);
+        var transportKvp = new KeyValuePair<ulong, PhotonUdpPeerSession>(TransportKey(session.PeerId, session.Challenge), session);
+        _sessionsByTransport.TryRemove(transportKvp);
 
         bool explicitAntiCheatCleanup = reason.StartsWith("anti-cheat:", StringComparison.OrdinalIgnoreCase);
         if (session.RoomName is not null && _udpRooms.TryGetValue(session.RoomName, out var room))
@@ -620,7 +620,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // plain disconnect that left the player inactive.
                 if (!explicitAntiCheatCleanup && notifyInactive && oldMasterClientId == actor && actor > 0 && room.IsRanked)
                 {
-                    room.RankedPreferredMasterActor033 = actor;
+                    room.RankedPreferredMasterActor = actor;
                 }
 
                 // The master is recomputed under the lock, before old and new are compared for the
@@ -725,7 +725,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// A 20-second fallback: if the client has not signalled scene-ready by then, the barrier is
     /// completed anyway. It uses CancellationToken.None, and any exception is swallowed.
     /// </summary>
-    private async Task RejoinBarrierTimeoutWatchdog033Async(
+    private async Task RejoinBarrierTimeoutWatchdogAsync(
         UdpGameRoom room,
         PhotonUdpPeerSession session,
         byte channelId)
@@ -736,7 +736,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             bool stillAwaiting;
             lock (session.SyncRoot)
             {
-                stillAwaiting = session.RejoinAwaitingClientReady033;
+                stillAwaiting = session.RejoinAwaitingClientReady;
             }
 
             if (!stillAwaiting)
@@ -744,7 +744,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 return;
             }
 
-            await CompleteRejoinSceneBarrier033Async(room, session, channelId, "timeout-20s", CancellationToken.None).ConfigureAwait(false);
+            await CompleteRejoinSceneBarrierAsync(room, session, channelId, "timeout-20s", CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception)
         {
@@ -757,7 +757,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// actor. The properties must hold this actor's own PlayTime or MatchDuration key; actor 3
     /// needs "3_PlayTime" or "3_MatchDuration".
     /// </summary>
-    private static bool TryGetRejoinSceneReadySignal033(PhotonUdpPeerSession session, PhotonOperationRequest request, out string signal)
+    private static bool TryGetRejoinSceneReadySignal(PhotonUdpPeerSession session, PhotonOperationRequest request, out string signal)
     {
         signal = string.Empty;
         if (request.OperationCode != 252 || session.ActorNumber <= 0)
@@ -800,7 +800,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         return true;
     }
 
-    private async Task MaybeCompleteRejoinSceneBarrierFromClientActivity033Async(
+    private async Task MaybeCompleteRejoinSceneBarrierFromClientActivityAsync(
         PhotonUdpPeerSession session,
         byte channelId,
         PhotonOperationRequest request,
@@ -820,7 +820,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // The flag is read under the session lock, the same guard the timeout watchdog uses.
         lock (session.SyncRoot)
         {
-            awaiting = session.RejoinAwaitingClientReady033;
+            awaiting = session.RejoinAwaitingClientReady;
         }
 
         if (!awaiting)
@@ -828,12 +828,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return;
         }
 
-        if (!TryGetRejoinSceneReadySignal033(session, request, out var signal))
+        if (!TryGetRejoinSceneReadySignal(session, request, out var signal))
         {
             return;
         }
 
-        await CompleteRejoinSceneBarrier033Async(room, session, channelId, "scene-ready:" + signal, token).ConfigureAwait(false);
+        await CompleteRejoinSceneBarrierAsync(room, session, channelId, "scene-ready:" + signal, token).ConfigureAwait(false);
     }
 
 }

@@ -15,13 +15,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     private const byte PostMatchRewardRequestEvent = 66;
     private const byte PostMatchXpEvent = 76;
     private const byte PostMatchRewardResponseEvent = 77;
-    private const byte SpendMoneyEvent033 = 30;
-    private const byte AddMoneyEvent033 = 31;
-    private const byte SetMoneyEvent033 = 32;
-    private const int MoneyHardMax033 = 10_000;
-    private const int MoneyTransactionCacheLimit033 = 256;
+    private const byte SpendMoneyEvent = 30;
+    private const byte AddMoneyEvent = 31;
+    private const byte SetMoneyEvent = 32;
+    private const int MoneyHardMax = 10_000;
+    private const int MoneyTransactionCacheLimit = 256;
 
-    private const int ActiveTeamHardCap033 = 5;
+    private const int ActiveTeamHardCap = 5;
     private const string NotAllPlayersConnectedErrorJson = """{"Code":1,"Message":"Not all players connected","RpcExceptionCode":0}""";
 
     private readonly SwissServer _server;
@@ -31,17 +31,17 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// Resets all per-join bootstrap state and discards any pending snapshot, so the next capture
     /// starts from scratch.
     /// </summary>
-    private static void ArmPhotonJoinTransaction033(
+    private static void ArmPhotonJoinTransaction(
         PhotonUdpPeerSession session)
     {
         lock (session.SyncRoot)
         {
-            session.BootstrapReplayInProgress033 = true;
+            session.BootstrapReplayInProgress = true;
             session.BootstrapStartedUtcV2 = DateTime.UtcNow;
-            session.DeferredBootstrapEvents033.Clear();
-            session.BootstrapBarrierOverflow033 = false;
-            session.BootstrapDroppedUnreliable033 = 0;
-            session.PendingJoinSnapshot033 = null;
+            session.DeferredBootstrapEvents.Clear();
+            session.BootstrapBarrierOverflow = false;
+            session.BootstrapDroppedUnreliable = 0;
+            session.PendingJoinSnapshot = null;
         }
     }
 
@@ -49,7 +49,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// Caller must hold room.SyncRoot, so every list in the snapshot reflects the room at one
     /// instant.
     /// </summary>
-    private PhotonJoinSnapshot033 CapturePhotonJoinSnapshotLocked033(
+    private PhotonJoinSnapshot CapturePhotonJoinSnapshotLocked(
         UdpGameRoom room,
         PhotonUdpPeerSession joined,
         bool isRejoining,
@@ -86,12 +86,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             .Where(x => !x.IsInactive && !ReferenceEquals(x, joined))
             .ToArray();
         var cacheEvents = room.EventCache
-            .Where(e => e.SliceIndex033 >= minCacheSlice)
+            .Where(e => e.SliceIndex >= minCacheSlice)
             .ToArray();
-        return new PhotonJoinSnapshot033(
+        return new PhotonJoinSnapshot(
             room.Name,
             joined.ActorNumber,
-            joined.JoinLifecycle033,
+            joined.JoinLifecycle,
             gameProperties,
             otherActorProperties,
             selfActorProperties,
@@ -105,40 +105,40 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             DateTime.UtcNow);
     }
 
-    private static PhotonJoinSnapshot033?
-        GetPendingPhotonJoinSnapshot033(PhotonUdpPeerSession session)
+    private static PhotonJoinSnapshot?
+        GetPendingPhotonJoinSnapshot(PhotonUdpPeerSession session)
     {
         lock (session.SyncRoot)
         {
-            return session.PendingJoinSnapshot033;
+            return session.PendingJoinSnapshot;
         }
     }
 
-    private static void StorePendingPhotonJoinSnapshot033(
+    private static void StorePendingPhotonJoinSnapshot(
         PhotonUdpPeerSession session,
-        PhotonJoinSnapshot033 snapshot)
+        PhotonJoinSnapshot snapshot)
     {
         lock (session.SyncRoot)
         {
-            session.PendingJoinSnapshot033 = snapshot;
+            session.PendingJoinSnapshot = snapshot;
         }
     }
 
-    private static void ClearPendingPhotonJoinSnapshot033(
+    private static void ClearPendingPhotonJoinSnapshot(
         PhotonUdpPeerSession session)
     {
         lock (session.SyncRoot)
         {
-            session.PendingJoinSnapshot033 = null;
+            session.PendingJoinSnapshot = null;
         }
     }
 
-    private static bool IsPhotonLiveRecipient033(PhotonUdpPeerSession session)
+    private static bool IsPhotonLiveRecipient(PhotonUdpPeerSession session)
     {
         return !session.IsInactive;
     }
 
-    private async Task SendPhotonJoinTransactionPrefix033Async(
+    private async Task SendPhotonJoinTransactionPrefixAsync(
         PhotonUdpPeerSession joined,
         byte channelId,
         CancellationToken token)
@@ -166,31 +166,31 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         // A snapshot still pending from an attempt that did not finish is reused, so a retry
         // resends the same view instead of re-arming and clearing deferred events.
-        var snapshot = GetPendingPhotonJoinSnapshot033(joined);
+        var snapshot = GetPendingPhotonJoinSnapshot(joined);
         if (snapshot is null)
         {
-            ArmPhotonJoinTransaction033(joined);
+            ArmPhotonJoinTransaction(joined);
             int minCacheSlice;
             // The session lock is released before the room lock is taken; the two are never held
             // together here.
             lock (joined.SyncRoot)
             {
-                minCacheSlice = joined.JoinCacheSliceIndex033;
+                minCacheSlice = joined.JoinCacheSliceIndex;
             }
 
             lock (room.SyncRoot)
             {
-                snapshot = CapturePhotonJoinSnapshotLocked033(
+                snapshot = CapturePhotonJoinSnapshotLocked(
                     room,
                     joined,
-                    isRejoining: joined.JoinLifecycle033 ==
-                        UdpJoinLifecycle033.CacheReplaying ||
-                        joined.JoinLifecycle033 ==
-                        UdpJoinLifecycle033.Completed,
+                    isRejoining: joined.JoinLifecycle ==
+                        UdpJoinLifecycle.CacheReplaying ||
+                        joined.JoinLifecycle ==
+                        UdpJoinLifecycle.Completed,
                     minCacheSlice);
             }
 
-            StorePendingPhotonJoinSnapshot033(joined, snapshot);
+            StorePendingPhotonJoinSnapshot(joined, snapshot);
         }
 
         var selfEvent = new Dictionary<byte, object?>
@@ -265,16 +265,16 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             joined.BootstrapRoomName = snapshot.RoomName;
             joined.BootstrapActorNumber = snapshot.ActorNumber;
-            joined.RejoinAwaitingClientReady033 = false;
-            joined.RejoinBarrierCompleting033 = false;
-            joined.RejoinBarrierArmedUtc033 = null;
+            joined.RejoinAwaitingClientReady = false;
+            joined.RejoinBarrierCompleting = false;
+            joined.RejoinBarrierArmedUtc = null;
             joined.RankedRejoinSnapshotPending = false;
         }
 
-        await FlushBootstrapBarrier033Async(joined, token).ConfigureAwait(false);
+        await FlushBootstrapBarrierAsync(joined, token).ConfigureAwait(false);
         lock (joined.SyncRoot)
             joined.BootstrapCompleted = true;
-        ClearPendingPhotonJoinSnapshot033(joined);
+        ClearPendingPhotonJoinSnapshot(joined);
 
         if (room.IsRanked)
         {
@@ -287,7 +287,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     }
 
     private async Task<ReliableSendResult>
-        SendPhotonApplicationPayload033Async(
+        SendPhotonApplicationPayloadAsync(
             PhotonUdpPeerSession session,
             IPEndPoint endpoint,
             byte channelId,
@@ -297,7 +297,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     {
         // One application payload at a time per session, so fragment runs are never interleaved;
         // the finally releases the gate even when a send throws or is cancelled.
-        await session.OutboundApplicationGate033
+        await session.OutboundApplicationGate
             .WaitAsync(token)
             .ConfigureAwait(false);
         try
@@ -333,7 +333,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         channelId,
                         sequence,
                         payload);
-                    TrackReliablePacketLocked033(
+                    TrackReliablePacketLocked(
                         session,
                         channelId,
                         sequence,
@@ -386,7 +386,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // single-packet path.
                 lock (session.SyncRoot)
                 {
-                    TrackReliablePacketLocked033(
+                    TrackReliablePacketLocked(
                         session,
                         channelId,
                         sequence,
@@ -401,7 +401,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
         finally
         {
-            _ = session.OutboundApplicationGate033.Release();
+            _ = session.OutboundApplicationGate.Release();
         }
     }
 
@@ -620,7 +620,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             : Path.GetFullPath(configured.Trim());
     }
 
-    private static ulong TransportKey033(ushort peerId, int challenge)
+    private static ulong TransportKey(ushort peerId, int challenge)
     {
         // The peer id fills the upper 32 bits and the challenge, reinterpreted as uint, the lower
         // 32; e.g. peerId 3 with challenge -1 gives 0x3_FFFFFFFF. Without the uint cast a negative
@@ -628,7 +628,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         return (ulong)peerId << 32 | unchecked((uint)challenge);
     }
 
-    private bool IsKnownTransport033(IPEndPoint remote, ReadOnlySpan<byte> datagram)
+    private bool IsKnownTransport(IPEndPoint remote, ReadOnlySpan<byte> datagram)
     {
         // A datagram is known if its endpoint has a session, or if its header carries a connected
         // peer id and challenge already registered, which covers a peer whose endpoint changed.
@@ -638,13 +638,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
         return PhotonUdpProtocol.TryReadPacketHeader(datagram, out var header, out _) &&
             header.PeerId != PhotonUdpProtocol.UnassignedPeerId &&
-            _sessionsByTransport033.ContainsKey(TransportKey033(header.PeerId, header.Challenge));
+            _sessionsByTransport.ContainsKey(TransportKey(header.PeerId, header.Challenge));
     }
 
     /// <summary>
     /// Per-address one-second counters, guarded by locking the instance.
     /// </summary>
-    private sealed class UdpIngressWindow033
+    private sealed class UdpIngressWindow
     {
         public long Second;
         public int Packets;
@@ -654,10 +654,10 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// <summary>
     /// Keyed by address only, so all ports of one address share a window.
     /// </summary>
-    private readonly ConcurrentDictionary<string, UdpIngressWindow033> _ingressWindows033 =
+    private readonly ConcurrentDictionary<string, UdpIngressWindow> _ingressWindows =
         new(StringComparer.Ordinal);
 
-    private bool AllowIngress033(
+    private bool AllowIngress(
         IPEndPoint remote,
         ReadOnlySpan<byte> datagram)
     {
@@ -672,9 +672,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // Fixed windows per wall-clock second: counters reset on the first packet of a new second,
         // so a burst straddling a boundary can reach up to twice a limit.
         var second = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var state = _ingressWindows033.GetOrAdd(
+        var state = _ingressWindows.GetOrAdd(
             address,
-            _ => new UdpIngressWindow033 { Second = second });
+            _ => new UdpIngressWindow { Second = second });
         lock (state)
         {
             if (state.Second != second)
@@ -687,7 +687,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // Counters grow before the check, so dropped datagrams still use up the window.
             state.Packets++;
             state.Bytes += length;
-            var known = IsKnownTransport033(remote, datagram);
+            var known = IsKnownTransport(remote, datagram);
             // A known transport may send 1400 packets or 4 MiB per second; an unknown one only 180
             // packets or 512 KiB.
             var packetLimit = known ? 1400 : 180;
@@ -699,10 +699,10 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return true;
         }
     }
-    private const int IngressShardCount033 = 64;
-    private const int IngressShardCapacity033 = 4096;
-    private readonly Channel<UdpInboundDatagram033>[] _ingressShards033 =
-        new Channel<UdpInboundDatagram033>[IngressShardCount033];
+    private const int IngressShardCount = 64;
+    private const int IngressShardCapacity = 4096;
+    private readonly Channel<UdpInboundDatagram>[] _ingressShards =
+        new Channel<UdpInboundDatagram>[IngressShardCount];
     private int _nextPeerId;
 
     /// <summary>
@@ -722,7 +722,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     private readonly ConcurrentDictionary<string, UdpAuthIdentity> _authTokens = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, UdpGameRoom> _udpRooms = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, PhotonUdpPeerSession> _sessions = new(StringComparer.Ordinal);
-    private readonly ConcurrentDictionary<ulong, PhotonUdpPeerSession> _sessionsByTransport033 = new();
+    private readonly ConcurrentDictionary<ulong, PhotonUdpPeerSession> _sessionsByTransport = new();
     private readonly ConcurrentDictionary<string, DateTime> _noSessionLogUtc = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _rankedEntryGates = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _rankedRunningGates = new(StringComparer.Ordinal);
@@ -740,11 +740,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         _udp.Client.DontFragment = false;
         // One bounded channel per shard; SingleWriter promises a single writer per shard, and Wait
         // makes a writer wait rather than drop when 4096 items are queued.
-        for (var shard = 0; shard < _ingressShards033.Length; shard++)
+        for (var shard = 0; shard < _ingressShards.Length; shard++)
         {
-            _ingressShards033[shard] =
-                Channel.CreateBounded<UdpInboundDatagram033>(
-                    new BoundedChannelOptions(IngressShardCapacity033)
+            _ingressShards[shard] =
+                Channel.CreateBounded<UdpInboundDatagram>(
+                    new BoundedChannelOptions(IngressShardCapacity)
                     {
                         SingleReader = true,
                         SingleWriter = true,

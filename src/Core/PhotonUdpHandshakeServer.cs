@@ -23,8 +23,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         var loopToken = loopCts.Token;
         var rankedWatchdogTask = RunUdpRankedWatchdogAsync(loopToken);
         var reliableRetransmitTask = RunReliableRetransmitLoopAsync(loopToken);
-        var ingressWorkers033 = _ingressShards033
-            .Select((channel, index) => RunIngressShard033Async(index, channel.Reader, loopToken))
+        var ingressWorkers = _ingressShards
+            .Select((channel, index) => RunIngressShardAsync(index, channel.Reader, loopToken))
             .ToArray();
 
         using var cleanupTimer = new PeriodicTimer(TimeSpan.FromSeconds(15));
@@ -184,14 +184,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 }
 
                 // Filtered datagrams are dropped before they take up any queue space.
-                if (!AllowIngress033(receive.RemoteEndPoint, receive.Buffer))
+                if (!AllowIngress(receive.RemoteEndPoint, receive.Buffer))
                     continue;
 
                 // Each datagram goes to a single shard, so datagrams for one peer are processed in
                 // arrival order by one worker.
-                var shard = SelectIngressShard033(receive.RemoteEndPoint, receive.Buffer);
-                var queued = new UdpInboundDatagram033(CloneEndpoint(receive.RemoteEndPoint), receive.Buffer);
-                _ingressShards033[shard].Writer.TryWrite(queued);
+                var shard = SelectIngressShard(receive.RemoteEndPoint, receive.Buffer);
+                var queued = new UdpInboundDatagram(CloneEndpoint(receive.RemoteEndPoint), receive.Buffer);
+                _ingressShards[shard].Writer.TryWrite(queued);
             }
         }
         finally
@@ -202,34 +202,34 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             try { await rankedWatchdogTask; } catch (OperationCanceledException) when (loopToken.IsCancellationRequested) { }
             try { await cleanupTask; } catch (OperationCanceledException) when (loopToken.IsCancellationRequested) { }
             try { await reliableRetransmitTask; } catch (OperationCanceledException) when (loopToken.IsCancellationRequested) { }
-            foreach (var channel in _ingressShards033)
+            foreach (var channel in _ingressShards)
                 channel.Writer.TryComplete();
-            try { await Task.WhenAll(ingressWorkers033); } catch (OperationCanceledException) when (loopToken.IsCancellationRequested) { }
+            try { await Task.WhenAll(ingressWorkers); } catch (OperationCanceledException) when (loopToken.IsCancellationRequested) { }
         }
     }
 
     // Enet-style deterministic datagram routing. Fully handshaken/encrypted traffic
     // uses peerID+challenge so unrelated NATs/local endpoints do not contend on
     // one receive loop. The per-datagram AEAD envelope remains the authority.
-    internal static int SelectIngressShard033(IPEndPoint remote, ReadOnlySpan<byte> datagram)
+    internal static int SelectIngressShard(IPEndPoint remote, ReadOnlySpan<byte> datagram)
     {
         if (PhotonUdpProtocol.TryReadPacketHeader(datagram, out var packet, out _) && packet.PeerId != 0xffff)
         {
             // FNV-1a over the peer id and then the challenge. Shard choice depends only on those
             // header fields, so a session whose port changes keeps feeding the same worker.
             var key = unchecked(((2166136261u ^ (uint)packet.PeerId) * 16777619u) ^ (uint)packet.Challenge);
-            // The hash is unsigned, so the modulo always falls in 0..IngressShardCount033-1.
-            return (int)(unchecked(key * 16777619u) % IngressShardCount033);
+            // The hash is unsigned, so the modulo always falls in 0..IngressShardCount-1.
+            return (int)(unchecked(key * 16777619u) % IngressShardCount);
         }
 
         // Peer id 0xffff, or an unreadable header, falls back to hashing the endpoint text.
         // Masking with int.MaxValue clears the sign bit so the modulo is never negative. String
         // hashes are randomized per process, so this mapping holds only for the life of the
         // process.
-        return (EndpointKey(remote).GetHashCode(StringComparison.Ordinal) & int.MaxValue) % IngressShardCount033;
+        return (EndpointKey(remote).GetHashCode(StringComparison.Ordinal) & int.MaxValue) % IngressShardCount;
     }
 
-    private async Task RunIngressShard033Async(int shardIndex, ChannelReader<UdpInboundDatagram033> reader, CancellationToken token)
+    private async Task RunIngressShardAsync(int shardIndex, ChannelReader<UdpInboundDatagram> reader, CancellationToken token)
     {
         try
         {
@@ -268,17 +268,17 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // de-duplicated by reference to avoid resending twice in one tick.
                 foreach (PhotonUdpPeerSession session in _sessions.Values.Distinct(ReferenceEqualityComparer.Instance).ToArray())
                 {
-                    List<PendingReliablePacket033> resend = new();
+                    List<PendingReliablePacket> resend = new();
                     var disconnect = false;
                     IPEndPoint endpoint;
                     lock (session.SyncRoot)
                     {
                         endpoint = CloneEndpoint(session.EndPoint);
-                        if (session.ReliableBackpressureOverflow033)
+                        if (session.ReliableBackpressureOverflow)
                         {
                             disconnect = true;
                         }
-                        if (!disconnect && session.BootstrapReplayInProgress033 && !session.RejoinAwaitingClientReady033)
+                        if (!disconnect && session.BootstrapReplayInProgress && !session.RejoinAwaitingClientReady)
                         {
                             var bootstrap = session.BootstrapStartedUtcV2;
                             if (bootstrap.HasValue && now - bootstrap.Value > TimeSpan.FromSeconds(20))
@@ -289,12 +289,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
                         // The incoming gap limit is 16 RTOs clamped to 15–30 s. An RTO of 500 ms
                         // gives 8000 ms, raised to 15000. An RTO of 1500 ms gives 24000 ms.
-                        var gapLimitMs = Math.Clamp(session.RtoMs033 * 16.0, 15000, 30000);
-                        for (var gapIndex = 0; !disconnect && gapIndex < session.IncomingReliableGapSinceUtc033.Length; gapIndex++)
+                        var gapLimitMs = Math.Clamp(session.RtoMs * 16.0, 15000, 30000);
+                        for (var gapIndex = 0; !disconnect && gapIndex < session.IncomingReliableGapSinceUtc.Length; gapIndex++)
                         {
-                            var gapSince = session.IncomingReliableGapSinceUtc033[gapIndex];
+                            var gapSince = session.IncomingReliableGapSinceUtc[gapIndex];
                             if (gapSince is not null &&
-                                session.IncomingReliableBuffers033[gapIndex].Count > 0 &&
+                                session.IncomingReliableBuffers[gapIndex].Count > 0 &&
                                 now - gapSince.Value > TimeSpan.FromMilliseconds(gapLimitMs))
                             {
                                 disconnect = true;
@@ -304,14 +304,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
                         if (!disconnect)
                         {
-                        foreach (var item in session.PendingReliable033.ToArray())
+                        foreach (var item in session.PendingReliable.ToArray())
                         {
                             var key = item.Key;
                             var pending = item.Value;
                             // Each backoff starts from an RTO clamped to 150–1200 ms and grows by
                             // 1.6 per attempt after the first, capped at 2400 ms. With an RTO of
                             // 200 ms and 3 attempts the wait is 200 × 1.6² = 512 ms.
-                            var rto = Math.Clamp(session.RtoMs033, 150, 1200);
+                            var rto = Math.Clamp(session.RtoMs, 150, 1200);
                             var deadlineMs = Math.Min(2400, rto * Math.Pow(1.6, Math.Max(0, pending.Attempts - 1)));
                             if (now - pending.LastSentUtc < TimeSpan.FromMilliseconds(deadlineMs))
                                 continue;
@@ -319,7 +319,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             // and the whole session is removed.
                             if (pending.Attempts >= 20 || now - pending.FirstSentUtc > TimeSpan.FromSeconds(30))
                             {
-                                session.PendingReliable033.Remove(key);
+                                session.PendingReliable.Remove(key);
                                 disconnect = true;
                                 break;
                             }
@@ -327,7 +327,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             // The record is immutable, so the updated copy must be written back
                             // into the dictionary for the next tick to see the new attempt count.
                             var retained = pending with { LastSentUtc = now, Attempts = pending.Attempts + 1 };
-                            session.PendingReliable033[key] = retained;
+                            session.PendingReliable[key] = retained;
                             resend.Add(retained);
                         }
                         }
@@ -346,7 +346,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
                     // The outbound gate keeps resends from interleaving with application sends on
                     // the same session.
-                    await session.OutboundApplicationGate033.WaitAsync(token).ConfigureAwait(false);
+                    await session.OutboundApplicationGate.WaitAsync(token).ConfigureAwait(false);
                     try
                     {
                         foreach (var pending in resend)
@@ -356,7 +356,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     }
                     finally
                     {
-                        session.OutboundApplicationGate033.Release();
+                        session.OutboundApplicationGate.Release();
                     }
                 }
             }
@@ -371,18 +371,18 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// negative sequence from sign-extending over the channel bits. Channel 1, sequence 5 gives
     /// 0x1_0000_0005.
     /// </summary>
-    private static long ReliableKey033(byte channelId, int sequence) => ((long)channelId << 32) | (uint)sequence;
+    private static long ReliableKey(byte channelId, int sequence) => ((long)channelId << 32) | (uint)sequence;
 
-    private static void TrackReliablePacketLocked033(PhotonUdpPeerSession session, byte channelId, int sequence, byte[] packet, string purpose)
+    private static void TrackReliablePacketLocked(PhotonUdpPeerSession session, byte channelId, int sequence, byte[] packet, string purpose)
     {
         // Reaching 2048 pending packets only sets the flag. The packet is still tracked, and the
         // retransmit loop disconnects the session on its next tick.
-        if (session.PendingReliable033.Count >= 2048 && !session.ReliableBackpressureOverflow033)
+        if (session.PendingReliable.Count >= 2048 && !session.ReliableBackpressureOverflow)
         {
-            session.ReliableBackpressureOverflow033 = true;
+            session.ReliableBackpressureOverflow = true;
         }
         var now = DateTime.UtcNow;
-        session.PendingReliable033[ReliableKey033(channelId, sequence)] = new PendingReliablePacket033(channelId, sequence, packet, now, now, 1, purpose);
+        session.PendingReliable[ReliableKey(channelId, sequence)] = new PendingReliablePacket(channelId, sequence, packet, now, now, 1, purpose);
     }
 
     private async Task RunUdpRankedWatchdogAsync(CancellationToken token)
@@ -618,7 +618,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         PhotonUdpPeerSession? matchedSession = null;
         if (packet.PeerId != 0xffff)
         {
-            TryResolveSessionForPacket033(remote, packet, allowEndpointRebind: true, out matchedSession);
+            TryResolveSessionForPacket(remote, packet, allowEndpointRebind: true, out matchedSession);
         }
 
         // The first command header is read at byte 12, right after the packet header.
@@ -646,7 +646,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 case 17:
                 case 18:
                 case 19:
-                    HandleAck2033(remote, packet, command, commandPayload);
+                    HandleAck2(remote, packet, command, commandPayload);
                     break;
                 case 4:
                     if (matchedSession is not null)
@@ -670,7 +670,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
     }
 
-    private bool TryResolveSessionForPacket033(IPEndPoint remote, PhotonUdpPacketHeader packet, bool allowEndpointRebind, out PhotonUdpPeerSession? session)
+    private bool TryResolveSessionForPacket(IPEndPoint remote, PhotonUdpPacketHeader packet, bool allowEndpointRebind, out PhotonUdpPeerSession? session)
     {
         session = null;
         var remoteKey = EndpointKey(remote);
@@ -685,7 +685,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return true;
         }
         if (!allowEndpointRebind || packet.PeerId == 0xffff) return false;
-        if (!_sessionsByTransport033.TryGetValue(TransportKey033(packet.PeerId, packet.Challenge), out var owner)) return false;
+        if (!_sessionsByTransport.TryGetValue(TransportKey(packet.PeerId, packet.Challenge), out var owner)) return false;
 
         lock (owner.SyncRoot)
         {

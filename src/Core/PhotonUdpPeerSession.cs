@@ -6,10 +6,10 @@ using SwissRealtimeServer.Protocol;
 namespace SwissRealtimeServer.Core;
 
 /// <summary>
-/// A reliable packet held in PendingReliable033. Record equality compares Packet by array
+/// A reliable packet held in PendingReliable. Record equality compares Packet by array
 /// reference, so two copies of the same bytes are not equal.
 /// </summary>
-internal sealed record PendingReliablePacket033(
+internal sealed record PendingReliablePacket(
     byte ChannelId,
     int Sequence,
     byte[] Packet,
@@ -18,13 +18,13 @@ internal sealed record PendingReliablePacket033(
     int Attempts,
     string Purpose);
 
-internal sealed record InboundReliablePayload033(
+internal sealed record InboundReliablePayload(
     byte ChannelId,
     int StartSequence,
     int SequenceSpan,
     byte[] Payload);
 
-internal sealed record InboundUnreliablePayload033(
+internal sealed record InboundUnreliablePayload(
     byte ChannelId,
     int ReliableReference,
     int UnreliableSequence,
@@ -75,37 +75,37 @@ sealed class PhotonUdpPeerSession
     public string BootstrapRoomName { get; set; }
     public int BootstrapActorNumber { get; set; }
     public bool BootstrapCompleted { get; set; }
-    public int JoinCacheSliceIndex033 { get; set; }
-    public bool BootstrapReplayInProgress033 { get; set; }
-    public PhotonJoinSnapshot033 PendingJoinSnapshot033 { get; set; }
+    public int JoinCacheSliceIndex { get; set; }
+    public bool BootstrapReplayInProgress { get; set; }
+    public PhotonJoinSnapshot PendingJoinSnapshot { get; set; }
     public DateTime? BootstrapStartedUtcV2 { get; set; }
-    public bool BootstrapBarrierOverflow033 { get; set; }
-    public int BootstrapDroppedUnreliable033 { get; set; }
-    public bool RejoinAwaitingClientReady033 { get; set; }
-    public bool RejoinBarrierCompleting033 { get; set; }
-    public DateTime? RejoinBarrierArmedUtc033 { get; set; }
-    public byte RejoinBarrierChannel033 { get; set; }
-    public bool CasualActiveJoinPending033 { get; set; }
-    public string CasualActiveJoinSceneReadySignal033 { get; set; }
-    public byte CasualActiveJoinPreassignedTeam033 { get; set; }
-    public DateTime? CasualActiveJoinStartedUtc033 { get; set; }
-    public bool CasualActiveJoinUiAckSent033 { get; set; }
-    public bool CasualActiveJoinPeerTeamPublished033 { get; set; }
-    public bool CasualActiveJoinReadyObserved033 { get; set; }
-    public bool CasualActiveJoinTransitionSent033 { get; set; }
-    public int CasualActiveJoinInitialState033 { get; set; }
-    public bool ReliableBackpressureOverflow033 { get; set; }
+    public bool BootstrapBarrierOverflow { get; set; }
+    public int BootstrapDroppedUnreliable { get; set; }
+    public bool RejoinAwaitingClientReady { get; set; }
+    public bool RejoinBarrierCompleting { get; set; }
+    public DateTime? RejoinBarrierArmedUtc { get; set; }
+    public byte RejoinBarrierChannel { get; set; }
+    public bool CasualActiveJoinPending { get; set; }
+    public string CasualActiveJoinSceneReadySignal { get; set; }
+    public byte CasualActiveJoinPreassignedTeam { get; set; }
+    public DateTime? CasualActiveJoinStartedUtc { get; set; }
+    public bool CasualActiveJoinUiAckSent { get; set; }
+    public bool CasualActiveJoinPeerTeamPublished { get; set; }
+    public bool CasualActiveJoinReadyObserved { get; set; }
+    public bool CasualActiveJoinTransitionSent { get; set; }
+    public int CasualActiveJoinInitialState { get; set; }
+    public bool ReliableBackpressureOverflow { get; set; }
     public bool RankedRejoinSnapshotPending { get; set; }
-    public int RankedRejoinMasterRestoreFrom033 { get; set; }
-    public int RankedRejoinMasterRestoreTo033 { get; set; }
+    public int RankedRejoinMasterRestoreFrom { get; set; }
+    public int RankedRejoinMasterRestoreTo { get; set; }
     public short OperationReturnCode { get; set; }
     public string OperationDebugMessage { get; set; }
     public byte LastOperationCode { get; set; }
     public int LastHandledClientOperationSequence { get; set; }
     public int LastEncryptedOperationResponseReliableSequence { get; set; }
     public byte[] LastEncryptedOperationResponsePacket { get; set; }
-    public bool InboundReliableWindowExceeded033 { get; set; }
-    public UdpJoinLifecycle033 JoinLifecycle033 { get; set; }
+    public bool InboundReliableWindowExceeded { get; set; }
+    public UdpJoinLifecycle JoinLifecycle { get; set; }
     public int SecurityRaiseEvents { get; set; }
     public int SecurityPropertyWrites { get; set; }
     public int SecurityViolationScore { get; set; }
@@ -141,34 +141,34 @@ sealed class PhotonUdpPeerSession
     /// int.MinValue marks a channel where no unreliable packet has arrived yet, so any real
     /// sequence is higher. The V2 array below uses the same sentinel.
     /// </summary>
-    public int[] HighestIncomingUnreliableSequence033 { get; } = Enumerable.Repeat(int.MinValue, 256).ToArray();
-    public ulong[] IncomingUnreliableBitmap033 { get; } = new ulong[256];
+    public int[] HighestIncomingUnreliableSequence { get; } = Enumerable.Repeat(int.MinValue, 256).ToArray();
+    public ulong[] IncomingUnreliableBitmap { get; } = new ulong[256];
     public bool[] IncomingUnreliableEpochInitializedV2 { get; } = new bool[256];
     public int[] IncomingUnreliableReliableReferenceV2 { get; } = new int[256];
     public int[] HighestIncomingUnreliableSequenceV2 { get; } = Enumerable.Repeat(int.MinValue, 256).ToArray();
     public ulong[] IncomingUnreliableBitmapV2 { get; } = new ulong[256];
-    public Dictionary<long, PendingReliablePacket033> PendingReliable033 { get; } = new();
+    public Dictionary<long, PendingReliablePacket> PendingReliable { get; } = new();
     /// <summary>
     /// Initial and maximum count are both one, so only one holder passes the gate at a time.
     /// </summary>
-    public SemaphoreSlim OutboundApplicationGate033 { get; } = new(1, 1);
+    public SemaphoreSlim OutboundApplicationGate { get; } = new(1, 1);
     /// <summary>
     /// Initial timing estimates in milliseconds. RTO starts at SRTT plus four times RTTVAR: 250 + 4
     /// × 125 = 750.
     /// </summary>
-    public double SrttMs033 { get; set; } = 250;
-    public double RttVarMs033 { get; set; } = 125;
-    public double RtoMs033 { get; set; } = 750;
-    public HashSet<int> RetiredChallenges033 { get; } = new();
+    public double SrttMs { get; set; } = 250;
+    public double RttVarMs { get; set; } = 125;
+    public double RtoMs { get; set; } = 750;
+    public HashSet<int> RetiredChallenges { get; } = new();
     /// <summary>
     /// Each channel expects inbound reliable sequence 1 first, matching outbound reliable
     /// numbering, which also starts at 1.
     /// </summary>
-    public int[] NextIncomingReliableSequenceByChannel033 { get; } = Enumerable.Range(0, 256).Select(_ => 1).ToArray();
-    public Dictionary<int, InboundReliablePayload033>[] IncomingReliableBuffers033 { get; } = Enumerable.Range(0, 256).Select(_ => new Dictionary<int, InboundReliablePayload033>()).ToArray();
-    public DateTime?[] IncomingReliableGapSinceUtc033 { get; } = new DateTime?[256];
+    public int[] NextIncomingReliableSequenceByChannel { get; } = Enumerable.Range(0, 256).Select(_ => 1).ToArray();
+    public Dictionary<int, InboundReliablePayload>[] IncomingReliableBuffers { get; } = Enumerable.Range(0, 256).Select(_ => new Dictionary<int, InboundReliablePayload>()).ToArray();
+    public DateTime?[] IncomingReliableGapSinceUtc { get; } = new DateTime?[256];
     public int[] LastDispatchedIncomingReliableSequenceByChannelV2 { get; } = new int[256];
-    public Dictionary<ulong, InboundUnreliablePayload033>[] IncomingUnreliableBuffersV2 { get; } = Enumerable.Range(0, 256).Select(_ => new Dictionary<ulong, InboundUnreliablePayload033>()).ToArray();
+    public Dictionary<ulong, InboundUnreliablePayload>[] IncomingUnreliableBuffersV2 { get; } = Enumerable.Range(0, 256).Select(_ => new Dictionary<ulong, InboundUnreliablePayload>()).ToArray();
     /// <summary>
     /// Ordinal comparer, so fragment keys must match exactly, case included.
     /// </summary>
@@ -177,12 +177,12 @@ sealed class PhotonUdpPeerSession
     /// The set answers membership checks, and the queue keeps the insertion order that the set does
     /// not.
     /// </summary>
-    public HashSet<long> SeenIncomingReliableNoResponse033 { get; } = new();
-    public Queue<long> SeenIncomingReliableNoResponseOrder033 { get; } = new();
-    public Queue<DeferredBootstrapEvent033> DeferredBootstrapEvents033 { get; } = new();
+    public HashSet<long> SeenIncomingReliableNoResponse { get; } = new();
+    public Queue<long> SeenIncomingReliableNoResponseOrder { get; } = new();
+    public Queue<DeferredBootstrapEvent> DeferredBootstrapEvents { get; } = new();
     public Hashtable CustomActorProperties { get; } = new();
-    public Dictionary<long, UdpMoneyTransactionResult033> MoneyTransactions033 { get; } = new();
-    public Dictionary<long, CachedOperationResponse033> OperationResponseCache033 { get; } = new();
+    public Dictionary<long, UdpMoneyTransactionResult> MoneyTransactions { get; } = new();
+    public Dictionary<long, CachedOperationResponse> OperationResponseCache { get; } = new();
 
     public PhotonUdpPeerSession(ushort peerId, IPEndPoint endPoint, int challenge, PhotonUdpConnectData connect)
     {
@@ -200,4 +200,4 @@ sealed class PhotonUdpPeerSession
     }
 }
 
-internal enum UdpJoinLifecycle033 { None, FreshJoin, Reconnect, TransportReplace, CacheReplaying, Completed }
+internal enum UdpJoinLifecycle { None, FreshJoin, Reconnect, TransportReplace, CacheReplaying, Completed }

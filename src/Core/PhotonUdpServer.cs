@@ -56,7 +56,7 @@ internal sealed class UdpGameRoom
     public int PlayerCount;
     public int LastActorId;
     public int MasterClientId;
-    public int RankedPreferredMasterActor033;
+    public int RankedPreferredMasterActor;
     public bool IsRanked;
     public UdpRankedRuntime? RankedRuntime;
     public bool LifecycleStarted;
@@ -70,9 +70,9 @@ internal sealed class UdpGameRoom
     public int EmptyRoomTtl;
     public DateTime LastRankedWatchdogLogUtc = DateTime.MinValue;
     public List<UdpCachedEvent> EventCache { get; } = [];
-    public int EventCacheSliceIndex033;
-    public DateTime? CasualBombPlantedObservedUtc033;
-    public int CasualBombPlantedRound033;
+    public int EventCacheSliceIndex;
+    public DateTime? CasualBombPlantedObservedUtc;
+    public int CasualBombPlantedRound;
     public Dictionary<int, int> ViewOwners { get; } = [];
     public System.Collections.Hashtable CustomProperties { get; } = new System.Collections.Hashtable();
 
@@ -98,7 +98,7 @@ internal sealed class UdpCachedEvent
     /// </summary>
     public required Dictionary<byte, object> Parameters { get; init; }
     public int? OwnerActorId { get; init; }
-    public int SliceIndex033 { get; init; }
+    public int SliceIndex { get; init; }
     public int ApproxBytes { get; init; }
 }
 
@@ -106,7 +106,7 @@ internal sealed class UdpCachedEvent
 /// Record equality compares Datagram by reference, not by content, so two copies of the same bytes
 /// are not equal.
 /// </summary>
-internal readonly record struct UdpInboundDatagram033(IPEndPoint Remote, byte[] Datagram);
+internal readonly record struct UdpInboundDatagram(IPEndPoint Remote, byte[] Datagram);
 
 internal readonly record struct RankedRoomTombstone(string Reason, DateTime ExpiresUtc);
 
@@ -138,7 +138,7 @@ internal sealed class PhotonFragmentAssembly
     }
 }
 
-internal readonly record struct UdpMoneyTransactionResult033(
+internal readonly record struct UdpMoneyTransactionResult(
     byte EventCode,
     int TransactionId,
     int RequestedAmount,
@@ -151,6 +151,6 @@ internal readonly record struct UdpMoneyTransactionResult033(
 /// <summary>
 /// A single response can be held as several packets, one byte array each.
 /// </summary>
-internal sealed record CachedOperationResponse033(int ResponseSequence, byte[][] Packets, DateTime CreatedUtc);
+internal sealed record CachedOperationResponse(int ResponseSequence, byte[][] Packets, DateTime CreatedUtc);
 
-internal sealed record DeferredBootstrapEvent033(byte ChannelId, byte EventCode, Dictionary<byte, object> Parameters, bool Reliable);
+internal sealed record DeferredBootstrapEvent(byte ChannelId, byte EventCode, Dictionary<byte, object> Parameters, bool Reliable);

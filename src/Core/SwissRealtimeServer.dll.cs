@@ -15,7 +15,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 {
     private readonly record struct ActorMatchStats(int Kills, int Headshots, int Deaths, int Assists, int Score);
 
-    private readonly record struct PostMatchBonus033(int Gold, int ItemDefinitionId, string Kind);
+    private readonly record struct PostMatchBonus(int Gold, int ItemDefinitionId, string Kind);
 
     /// <summary>
     /// Equality compares the Packets array by reference, so two results holding identical bytes are

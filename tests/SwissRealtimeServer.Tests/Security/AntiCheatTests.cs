@@ -36,7 +36,7 @@ public class AntiCheatTests(MongoStandInFixture fixture) : IClassFixture<MongoSt
     public async Task ViolationsLeadToSanctionThenRemoval()
     {
         var shortcuts = (HashSet<int>)typeof(PhotonUdpHandshakeServer)
-            .GetField("KnifeOwnershipRpcShortcuts033", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+            .GetField("KnifeOwnershipRpcShortcuts", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         var addedShortcut = shortcuts.Add(7);
         using var bolt = StandIn.Bolt();
         try

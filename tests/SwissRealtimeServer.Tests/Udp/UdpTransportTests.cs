@@ -117,16 +117,16 @@ public class UdpTransportTests
     public void ReliableOrderCarriesAcrossSequenceWrapAround()
     {
         var session = new PhotonUdpPeerSession(1, new IPEndPoint(IPAddress.Loopback, 1), 1, default);
-        session.NextIncomingReliableSequenceByChannel033[0] = int.MaxValue - 1;
+        session.NextIncomingReliableSequenceByChannel[0] = int.MaxValue - 1;
         IEnumerable<int> Enqueue(int sequence, int span)
-            => PhotonUdpHandshakeServer.EnqueueIncomingReliable033(session, 0, sequence, span, [1]).Select(p => p.StartSequence);
+            => PhotonUdpHandshakeServer.EnqueueIncomingReliable(session, 0, sequence, span, [1]).Select(p => p.StartSequence);
 
         Assert.Empty(Enqueue(int.MinValue + 1, 1));
         Assert.Empty(Enqueue(int.MaxValue, 2)); // a fragment set occupying int.MaxValue and int.MinValue
         Assert.Equal([int.MaxValue - 1, int.MaxValue, int.MinValue + 1], Enqueue(int.MaxValue - 1, 1));
         Assert.Empty(Enqueue(int.MinValue, 1)); // already delivered
-        Assert.False(session.InboundReliableWindowExceeded033);
-        Assert.Equal(int.MinValue + 2, session.NextIncomingReliableSequenceByChannel033[0]);
+        Assert.False(session.InboundReliableWindowExceeded);
+        Assert.Equal(int.MinValue + 2, session.NextIncomingReliableSequenceByChannel[0]);
     }
 
     [Theory]
@@ -253,7 +253,7 @@ public class UdpTransportTests
             BinaryPrimitives.WriteUInt16BigEndian(datagram, peer);
             datagram[3] = 1;
             BinaryPrimitives.WriteInt32BigEndian(datagram.AsSpan(8), challenge);
-            return PhotonUdpHandshakeServer.SelectIngressShard033(new IPEndPoint(IPAddress.Loopback, port), datagram);
+            return PhotonUdpHandshakeServer.SelectIngressShard(new IPEndPoint(IPAddress.Loopback, port), datagram);
         }
 
         Assert.Equal(Shard(1000, 7, 42), Shard(2000, 7, 42));          // a connected peer keeps its worker when its port changes

@@ -6,10 +6,10 @@ namespace SwissRealtimeServer.Core.Runtime;
 /// The Hashtables and arrays are held by reference, so this record does not stop their contents
 /// from changing after CapturedUtc.
 /// </summary>
-internal sealed record PhotonJoinSnapshot033(
+internal sealed record PhotonJoinSnapshot(
     string RoomName,
     int ActorNumber,
-    UdpJoinLifecycle033 Lifecycle,
+    UdpJoinLifecycle Lifecycle,
     Hashtable GameProperties,
     Hashtable ResponseActorProperties,
     Hashtable SelfActorProperties,

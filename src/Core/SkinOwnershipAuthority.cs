@@ -11,16 +11,16 @@ using System.Threading.Tasks;
 using MongoDB.Bson;
 using MongoDB.Driver;
 
-internal sealed record SkinOwnedItem033(
+internal sealed record SkinOwnedItem(
     int InventoryItemId,
     int ItemDefinitionId,
     int Quantity,
     bool? IsCatalogSkin,
     int? WeaponId);
 
-internal sealed record SkinOwnershipSnapshot033(
+internal sealed record SkinOwnershipSnapshot(
     string PlayerId,
-    IReadOnlyDictionary<int, SkinOwnedItem033> Items,
+    IReadOnlyDictionary<int, SkinOwnedItem> Items,
     DateTime LoadedUtc,
     bool IsStale)
 {
@@ -28,7 +28,7 @@ internal sealed record SkinOwnershipSnapshot033(
     /// A catalogue verdict of null (definition missing or untyped) still counts as owned; only an
     /// explicit false rejects the item.
     /// </summary>
-    public bool OwnsExact(int itemDefinitionId, int inventoryItemId, out SkinOwnedItem033 owned)
+    public bool OwnsExact(int itemDefinitionId, int inventoryItemId, out SkinOwnedItem owned)
     {
         owned = null!;
         if (itemDefinitionId <= 0 || inventoryItemId <= 0)
@@ -46,7 +46,7 @@ internal sealed record SkinOwnershipSnapshot033(
     }
 }
 
-internal sealed class SkinOwnershipAuthority033
+internal sealed class SkinOwnershipAuthority
 {
     private const int DefaultCacheSeconds = 8;
     private const int MaxCacheSeconds = 300;
@@ -58,14 +58,14 @@ internal sealed class SkinOwnershipAuthority033
     private readonly ConcurrentDictionary<string, CacheEntry> _cache = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _refreshLocks = new(StringComparer.Ordinal);
 
-    public SkinOwnershipAuthority033(IMongoDatabase database)
+    public SkinOwnershipAuthority(IMongoDatabase database)
     {
         _playerInventory = database.GetCollection<BsonDocument>("player_inventory");
         _legacyPlayerInventory = database.GetCollection<BsonDocument>("inventory");
         _itemDefinitions = database.GetCollection<BsonDocument>("inventory_items");
     }
 
-    private sealed record CacheEntry(SkinOwnershipSnapshot033 Snapshot, DateTime ExpiresUtc);
+    private sealed record CacheEntry(SkinOwnershipSnapshot Snapshot, DateTime ExpiresUtc);
 
     public int CacheSeconds
     {
@@ -90,7 +90,7 @@ internal sealed class SkinOwnershipAuthority033
             _cache.TryRemove(playerId, out _);
     }
 
-    public async Task<SkinOwnershipSnapshot033?> GetSnapshotAsync(
+    public async Task<SkinOwnershipSnapshot?> GetSnapshotAsync(
         string? playerId,
         bool forceRefresh,
         CancellationToken token = default)
@@ -141,7 +141,7 @@ internal sealed class SkinOwnershipAuthority033
         }
     }
 
-    private async Task<SkinOwnershipSnapshot033> LoadSnapshotAsync(string playerId, CancellationToken token)
+    private async Task<SkinOwnershipSnapshot> LoadSnapshotAsync(string playerId, CancellationToken token)
     {
         var playerFilter = Builders<BsonDocument>.Filter.Eq("playerId", playerId);
         var container = await _playerInventory.Find(playerFilter).FirstOrDefaultAsync(token)
@@ -152,10 +152,10 @@ internal sealed class SkinOwnershipAuthority033
             container = await _legacyPlayerInventory.Find(playerFilter).FirstOrDefaultAsync(token)
                 .ConfigureAwait(false);
 
-        var bindings = new Dictionary<int, SkinOwnedItem033>();
+        var bindings = new Dictionary<int, SkinOwnedItem>();
         // A player with no inventory document gets an empty, non-stale snapshot rather than null.
         if (container is null)
-            return new SkinOwnershipSnapshot033(playerId, bindings, DateTime.UtcNow, false);
+            return new SkinOwnershipSnapshot(playerId, bindings, DateTime.UtcNow, false);
 
         var items = ReadDocument(container, "InventoryItems", "inventoryItems");
         // The cap counts raw elements, including ones skipped below.
@@ -177,7 +177,7 @@ internal sealed class SkinOwnershipAuthority033
             if (definitionId <= 0 || quantity <= 0)
                 continue;
 
-            bindings[inventoryItemId] = new SkinOwnedItem033(
+            bindings[inventoryItemId] = new SkinOwnedItem(
                 inventoryItemId,
                 definitionId,
                 quantity,
@@ -188,11 +188,11 @@ internal sealed class SkinOwnershipAuthority033
         if (bindings.Count > 0)
             await DecorateFromCatalogAsync(bindings, token).ConfigureAwait(false);
 
-        return new SkinOwnershipSnapshot033(playerId, bindings, DateTime.UtcNow, false);
+        return new SkinOwnershipSnapshot(playerId, bindings, DateTime.UtcNow, false);
     }
 
     private async Task DecorateFromCatalogAsync(
-        Dictionary<int, SkinOwnedItem033> bindings,
+        Dictionary<int, SkinOwnedItem> bindings,
         CancellationToken token)
     {
         var keys = bindings.Values
