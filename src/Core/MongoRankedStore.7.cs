@@ -5,7 +5,7 @@ namespace SwissRealtimeServer.Core
 {
     internal sealed partial class MongoRankedStore
     {
-        public async Task<byte[]> GetPlayerAvatarBytes033Async(string identity)
+        public async Task<byte[]> GetPlayerAvatarBytesAsync(string identity)
         {
             if (string.IsNullOrWhiteSpace(identity))
             {
@@ -31,14 +31,14 @@ namespace SwissRealtimeServer.Core
 
                 var playerFilter = Builders<BsonDocument>.Filter.Or(playerIdFilters);
                 var collectionPairs = new List<(IMongoCollection<BsonDocument> PlayersCollection, IMongoCollection<BsonDocument> AvatarsCollection, string Source)>();
-                if (_profilePlayers033 != null && _profileAvatars033 != null)
+                if (_profilePlayers != null && _profileAvatars != null)
                 {
-                    collectionPairs.Add((_profilePlayers033, _profileAvatars033, "main033"));
+                    collectionPairs.Add((_profilePlayers, _profileAvatars, "main033"));
                 }
 
                 // When the legacy players collection is the same object as the profile one, that
                 // pair is left out so the same lookup does not run twice.
-                if (_players != null && _avatars != null && !ReferenceEquals(_players, _profilePlayers033))
+                if (_players != null && _avatars != null && !ReferenceEquals(_players, _profilePlayers))
                 {
                     collectionPairs.Add((_players, _avatars, "legacy-playerdb"));
                 }
@@ -131,7 +131,7 @@ namespace SwissRealtimeServer.Core
 
                     // The default-avatar collection is tried with the same aliases after each
                     // pair's own avatar collection misses. Here there is no _id clause.
-                    if (_profileDefaultAvatars033 != null)
+                    if (_profileDefaultAvatars != null)
                     {
                         var defaultAvatarFilters = new List<FilterDefinition<BsonDocument>>();
                         foreach (var alias in aliases)
@@ -143,7 +143,7 @@ namespace SwissRealtimeServer.Core
 
                         if (defaultAvatarFilters.Count > 0)
                         {
-                            var defaultAvatarDoc = await _profileDefaultAvatars033
+                            var defaultAvatarDoc = await _profileDefaultAvatars
                                 .Find(Builders<BsonDocument>.Filter.Or(defaultAvatarFilters))
                                 .FirstOrDefaultAsync();
                             var avatarBytesFromDefault = defaultAvatarDoc == null ? null : ReadAvatarBinary(defaultAvatarDoc);
@@ -299,7 +299,7 @@ namespace SwissRealtimeServer.Core
             };
         }
 
-        private static int ComputeMatchXp033(int kills, int deaths, int assists, int headshots, int score, bool won)
+        private static int ComputeMatchXp(int kills, int deaths, int assists, int headshots, int score, bool won)
         {
             kills = Math.Clamp(kills, 0, 500);
             deaths = Math.Clamp(deaths, 0, 500);
@@ -323,7 +323,7 @@ namespace SwissRealtimeServer.Core
             return Math.Clamp(baseXp + killXp + assistXp + headshotXp + scoreXp + improvementXp + winXp, 0, 2500);
         }
 
-        private static int ReadSnapshotInt033(UdpRankedPlayerSnapshot player, string key)
+        private static int ReadSnapshotInt(UdpRankedPlayerSnapshot player, string key)
         {
             if (player?.ActorProperties == null || string.IsNullOrWhiteSpace(key))
             {

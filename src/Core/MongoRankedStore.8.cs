@@ -16,7 +16,7 @@ private static BsonDocument ResultToBson(string playerId,RankedPlayerResult resu
             var damage=player?.Damage??0;
             // With no snapshot every stat is zero, but the match result still counts toward XP.
             // The same XP is stored under both "xp" and "xpReward".
-            var xp=ComputeMatchXp033(kills,deaths,assists,ReadSnapshotInt033(player,"headshots"),score,result.Won);
+            var xp=ComputeMatchXp(kills,deaths,assists,ReadSnapshotInt(player,"headshots"),score,result.Won);
             return new BsonDocument{
             {"playerId",playerId},
             {"oldMmr",result.OldMmr},

@@ -19,9 +19,9 @@ internal sealed partial class MongoRankedStore
     private readonly IMongoCollection<BsonDocument>? _game;
     private readonly IMongoCollection<BsonDocument>? _players;
     private readonly IMongoCollection<BsonDocument>? _avatars;
-    private readonly IMongoCollection<BsonDocument>? _profilePlayers033;
-    private readonly IMongoCollection<BsonDocument>? _profileAvatars033;
-    private readonly IMongoCollection<BsonDocument>? _profileDefaultAvatars033;
+    private readonly IMongoCollection<BsonDocument>? _profilePlayers;
+    private readonly IMongoCollection<BsonDocument>? _profileAvatars;
+    private readonly IMongoCollection<BsonDocument>? _profileDefaultAvatars;
     private readonly IMongoCollection<BsonDocument>? _generalStats;
     private readonly IMongoCollection<BsonDocument>? _progressionMarkers;
     private readonly IMongoCollection<BsonDocument>? _progressionSettings;
@@ -31,7 +31,7 @@ internal sealed partial class MongoRankedStore
     /// A new id is generated on every process start, as 32 hex digits without hyphens.
     /// </summary>
     private readonly string _serverInstanceId = Guid.NewGuid().ToString("N");
-    private readonly SkinOwnershipAuthority? _skinOwnership033;
+    private readonly SkinOwnershipAuthority? _skinOwnership;
 
     private int[] _banDurations = new[] { 900, 3600, 43200, 86400 };
     private SwissAntiCheatPolicy _antiCheatPolicy = SwissAntiCheatPolicy.Default;
@@ -95,15 +95,15 @@ internal sealed partial class MongoRankedStore
             // The same collection name as in the main database. These are distinct collections
             // whenever the player database differs.
             _avatars = playerDatabase.GetCollection<BsonDocument>("avatars");
-            _profilePlayers033 = database.GetCollection<BsonDocument>("players");
-            _profileAvatars033 = database.GetCollection<BsonDocument>("avatars");
-            _profileDefaultAvatars033 = database.GetCollection<BsonDocument>("default_avatars");
+            _profilePlayers = database.GetCollection<BsonDocument>("players");
+            _profileAvatars = database.GetCollection<BsonDocument>("avatars");
+            _profileDefaultAvatars = database.GetCollection<BsonDocument>("default_avatars");
             _generalStats = database.GetCollection<BsonDocument>("stats");
             _progressionMarkers = database.GetCollection<BsonDocument>("match_progression");
             _progressionSettings = database.GetCollection<BsonDocument>("progression_settings");
             _inventory = database.GetCollection<BsonDocument>("player_inventory");
             _serverConfig = database.GetCollection<BsonDocument>("server_config");
-            _skinOwnership033 = new SkinOwnershipAuthority(database);
+            _skinOwnership = new SkinOwnershipAuthority(database);
             EnsureIndexes();
             LoadRulesFromGameSettings();
             // Both recovery steps run synchronously inside the try, so a failure in either
@@ -120,30 +120,30 @@ internal sealed partial class MongoRankedStore
             _game = null;
             _players = null;
             _avatars = null;
-            _profilePlayers033 = null;
-            _profileAvatars033 = null;
-            _profileDefaultAvatars033 = null;
+            _profilePlayers = null;
+            _profileAvatars = null;
+            _profileDefaultAvatars = null;
             _generalStats = null;
             _progressionMarkers = null;
             _progressionSettings = null;
             _inventory = null;
             _serverConfig = null;
-            _skinOwnership033 = null;
+            _skinOwnership = null;
         }
     }
 
     /// <summary>
     /// A disabled store or a blank id returns null without calling the authority.
     /// </summary>
-    public Task<SkinOwnershipSnapshot?> GetSkinOwnershipSnapshot033Async(string playerId, bool forceRefresh = false, CancellationToken token = default)
+    public Task<SkinOwnershipSnapshot?> GetSkinOwnershipSnapshotAsync(string playerId, bool forceRefresh = false, CancellationToken token = default)
     {
-        if (_skinOwnership033 is null || string.IsNullOrWhiteSpace(playerId))
+        if (_skinOwnership is null || string.IsNullOrWhiteSpace(playerId))
             return Task.FromResult<SkinOwnershipSnapshot?>(null);
 
-        return _skinOwnership033.GetSnapshotAsync(playerId, forceRefresh, token);
+        return _skinOwnership.GetSnapshotAsync(playerId, forceRefresh, token);
     }
 
-    public void InvalidateSkinOwnershipSnapshot033(string playerId) => _skinOwnership033?.Invalidate(playerId);
+    public void InvalidateSkinOwnershipSnapshot(string playerId) => _skinOwnership?.Invalidate(playerId);
 
     /// <summary>
     /// Only stats and matches are checked. The constructor sets or clears all collections together.

@@ -536,7 +536,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     if ((initialAvatar == null || initialAvatar.Length == 0 || initialAvatar.Length > 2 * 1024 * 1024) &&
                         !string.IsNullOrWhiteSpace(session.UserId))
                     {
-                        var storedAvatar = await _server.RankedStore.GetPlayerAvatarBytes033Async(session.UserId);
+                        var storedAvatar = await _server.RankedStore.GetPlayerAvatarBytesAsync(session.UserId);
                         if (storedAvatar is { Length: > 0 and <= 2 * 1024 * 1024 })
                             incomingActorProperties["avatar"] = storedAvatar;
                     }

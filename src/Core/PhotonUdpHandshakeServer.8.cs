@@ -363,10 +363,10 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return true;
 
         string playerId = sender.UserId;
-        SkinOwnershipSnapshot? snapshot = await _server.RankedStore.GetSkinOwnershipSnapshot033Async(playerId, false, token).ConfigureAwait(false);
+        SkinOwnershipSnapshot? snapshot = await _server.RankedStore.GetSkinOwnershipSnapshotAsync(playerId, false, token).ConfigureAwait(false);
         if (snapshot == null || snapshot.IsStale || !CandidateOwnsClaimedKnives(snapshot, claimedKnifeIds))
         {
-            SkinOwnershipSnapshot? fresh = await _server.RankedStore.GetSkinOwnershipSnapshot033Async(playerId, true, token).ConfigureAwait(false);
+            SkinOwnershipSnapshot? fresh = await _server.RankedStore.GetSkinOwnershipSnapshotAsync(playerId, true, token).ConfigureAwait(false);
             if (fresh != null) snapshot = fresh;
         }
 
