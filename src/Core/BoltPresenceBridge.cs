@@ -11,7 +11,7 @@ namespace SwissRealtimeServer.Core;
 /// </summary>
 internal static class BoltPresenceBridge
 {
-    public readonly record struct StatTrackCandidate033(
+    public readonly record struct StatTrackCandidate(
         int ItemDefinitionId,
         int InventoryItemId,
         int Value);
@@ -147,7 +147,7 @@ internal static class BoltPresenceBridge
     /// Definition ids are reduced to positive, distinct and ascending values, so [5, 0, 3, 5] is
     /// sent as "3,5". An empty result still sends an empty csv field.
     /// </summary>
-    public static async Task<StatTrackCandidate033[]> StatTrackResolveAsync(
+    public static async Task<StatTrackCandidate[]> StatTrackResolveAsync(
         string userId,
         IEnumerable<int> selectedDefinitionIds)
     {
@@ -190,11 +190,11 @@ internal static class BoltPresenceBridge
                     // A bare "OK", a "MISS|" reply and three failed attempts all produce an empty
                     // array.
                     if (string.Equals(ack, "OK", StringComparison.Ordinal))
-                        return Array.Empty<StatTrackCandidate033>();
+                        return Array.Empty<StatTrackCandidate>();
                     if (!string.IsNullOrWhiteSpace(ack)
                         && ack.StartsWith("OK|", StringComparison.Ordinal))
                     {
-                        var result = new List<StatTrackCandidate033>();
+                        var result = new List<StatTrackCandidate>();
                         // The reply body is "def,inv,value" entries separated by ';'. An entry
                         // without exactly three fields, with a non-positive id or with a negative
                         // value is dropped without failing the attempt.
@@ -221,7 +221,7 @@ internal static class BoltPresenceBridge
                                     out var value)
                                 && value >= 0)
                             {
-                                result.Add(new StatTrackCandidate033(
+                                result.Add(new StatTrackCandidate(
                                     definitionId,
                                     inventoryItemId,
                                     value));
@@ -232,7 +232,7 @@ internal static class BoltPresenceBridge
                     if (!string.IsNullOrWhiteSpace(ack)
                         && ack.StartsWith("MISS|", StringComparison.Ordinal))
                     {
-                        return Array.Empty<StatTrackCandidate033>();
+                        return Array.Empty<StatTrackCandidate>();
                     }
                     // Any other reply, including null when the peer closes without answering,
                     // counts as a failed attempt and is retried.
@@ -246,7 +246,7 @@ internal static class BoltPresenceBridge
                     if (attempt < 3) await Task.Delay(100 * attempt);
                 }
             }
-            return Array.Empty<StatTrackCandidate033>();
+            return Array.Empty<StatTrackCandidate>();
         }
         finally
         {

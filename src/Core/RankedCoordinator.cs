@@ -127,7 +127,7 @@ namespace SwissRealtimeServer.Core
                 if(state==23)ApproveMatchStart(room);
                 else if(state==24)ConsumePause(room);
                 else if(state==110)ApproveTeamSwap(room);
-                else if(state==201)ApproveMatchEnd016(room);
+                else if(state==201)ApproveMatchEnd(room);
             }
         }
 
@@ -235,7 +235,7 @@ namespace SwissRealtimeServer.Core
                             inactive.Properties["disconnect_cause"]=(byte)2;
                     TryFinalizeTeamForfeit(room);
                 }
-                else if(st==201)ApproveMatchEnd016(room);
+                else if(st==201)ApproveMatchEnd(room);
             }
             if(roomPatch!=null)
                 await _server.BroadcastRoomPropertiesAsync(room,roomPatch,token);
@@ -348,7 +348,7 @@ namespace SwissRealtimeServer.Core
             if(patch.Count>0)_=_server.BroadcastRoomPropertiesAsync(room,patch,CancellationToken.None);
         }
 
-        private void ApproveMatchEnd016(GameRoom room)
+        private void ApproveMatchEnd(GameRoom room)
         {
             room.Ranked ??= new RankedRoomState();
             if(GetBool(room.Properties,"ranked_finalized") || GetBool(room.Properties,"ranked_finalization_started")) return;

@@ -15,10 +15,10 @@ internal sealed class SwissServer
     private readonly ConcurrentDictionary<Guid, ClientConnection> _connections = new();
     private readonly ConcurrentDictionary<string, SessionToken> _tokens = new(StringComparer.Ordinal);
 
-    // v0.3.3: accepted-socket resource guards for the fallback TCP listener.
+    // Accepted-socket resource guards for the fallback TCP listener.
     // These bound memory usage from half-open clients without changing gameplay
     // behavior. Limits are environment-tunable for real WAN soak tests.
-    private sealed class SwissTcpAdmissionWindow033
+    private sealed class SwissTcpAdmissionWindow
     {
         public long StartSecond;
         public long LastSeenSecond;
@@ -26,14 +26,14 @@ internal sealed class SwissServer
         public int Active;
     }
 
-    private readonly ConcurrentDictionary<string, SwissTcpAdmissionWindow033> _tcpAdmission033 = new(StringComparer.Ordinal);
-    private int _tcpActive033;
+    private readonly ConcurrentDictionary<string, SwissTcpAdmissionWindow> _tcpAdmission = new(StringComparer.Ordinal);
+    private int _tcpActive;
 
     /// <summary>
     /// An unset or unparsable variable gives the fallback. A parsed value is clamped, so an
     /// out-of-range setting still yields a limit.
     /// </summary>
-    private static int EnvInt033(string key, int fallback, int min, int max)
+    private static int EnvInt(string key, int fallback, int min, int max)
     {
         if (!int.TryParse(Environment.GetEnvironmentVariable(key), out var value)) return fallback;
         return Math.Clamp(value, min, max);
@@ -42,26 +42,26 @@ internal sealed class SwissServer
     /// <summary>
     /// Limits are re-read from the environment on every call. Checks run in order: global cap,
     /// per-IP active count, then per-IP new connections in a 10-second window. Counters move only
-    /// on success, so every true result needs exactly one LeaveTcp033. With the default of 80, the
+    /// on success, so every true result needs exactly one LeaveTcp. With the default of 80, the
     /// 81st connection from one address inside a window is refused even if earlier ones have
     /// closed.
     /// </summary>
-    private bool TryEnterTcp033(string ip, out string reason)
+    private bool TryEnterTcp(string ip, out string reason)
     {
         reason = string.Empty;
-        var maxActive = EnvInt033("SWISS_TCP_MAX_ACTIVE", 512, 32, 10000);
-        var maxPerIp = EnvInt033("SWISS_TCP_MAX_ACTIVE_PER_IP", 24, 2, 512);
-        var maxNewPerWindow = EnvInt033("SWISS_TCP_MAX_NEW_PER_IP_10S", 80, 10, 5000);
+        var maxActive = EnvInt("SWISS_TCP_MAX_ACTIVE", 512, 32, 10000);
+        var maxPerIp = EnvInt("SWISS_TCP_MAX_ACTIVE_PER_IP", 24, 2, 512);
+        var maxNewPerWindow = EnvInt("SWISS_TCP_MAX_NEW_PER_IP_10S", 80, 10, 5000);
 
         // This is checked before GetOrAdd, so a refusal at the global cap creates no per-IP entry.
-        if (Volatile.Read(ref _tcpActive033) >= maxActive)
+        if (Volatile.Read(ref _tcpActive) >= maxActive)
         {
             reason = "global-cap";
             return false;
         }
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var state = _tcpAdmission033.GetOrAdd(ip, _ => new SwissTcpAdmissionWindow033 { StartSecond = now, LastSeenSecond = now });
+        var state = _tcpAdmission.GetOrAdd(ip, _ => new SwissTcpAdmissionWindow { StartSecond = now, LastSeenSecond = now });
         lock (state)
         {
             // The window is fixed, not sliding. With StartSecond 100, an attempt at second 110
@@ -88,7 +88,7 @@ internal sealed class SwissServer
 
             state.Active++;
             state.NewCount++;
-            Interlocked.Increment(ref _tcpActive033);
+            Interlocked.Increment(ref _tcpActive);
         }
         return true;
     }
@@ -98,9 +98,9 @@ internal sealed class SwissServer
     /// addresses are tracked. It removes entries with no active sockets that were last seen over
     /// 300 seconds ago.
     /// </summary>
-    private void LeaveTcp033(string ip)
+    private void LeaveTcp(string ip)
     {
-        if (_tcpAdmission033.TryGetValue(ip, out var state))
+        if (_tcpAdmission.TryGetValue(ip, out var state))
         {
             lock (state)
             {
@@ -109,18 +109,18 @@ internal sealed class SwissServer
             }
         }
 
-        if (Volatile.Read(ref _tcpActive033) > 0) Interlocked.Decrement(ref _tcpActive033);
+        if (Volatile.Read(ref _tcpActive) > 0) Interlocked.Decrement(ref _tcpActive);
 
-        if (_tcpAdmission033.Count > 4096)
+        if (_tcpAdmission.Count > 4096)
         {
             var cutoff = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 300;
-            foreach (var pair in _tcpAdmission033)
+            foreach (var pair in _tcpAdmission)
             {
                 var item = pair.Value;
                 lock (item)
                 {
                     if (item.Active == 0 && item.LastSeenSecond < cutoff)
-                        _tcpAdmission033.TryRemove(pair.Key, out _);
+                        _tcpAdmission.TryRemove(pair.Key, out _);
                 }
             }
         }
@@ -192,7 +192,7 @@ internal sealed class SwissServer
             // Endpoints that are not IP share the single "unknown" admission bucket.
             var remoteEndpoint = client.Client.RemoteEndPoint;
             var remoteIp = (remoteEndpoint as IPEndPoint)?.Address.ToString() ?? "unknown";
-            if (!TryEnterTcp033(remoteIp, out _))
+            if (!TryEnterTcp(remoteIp, out _))
             {
                 try { client.Close(); } catch { }
                 continue;
@@ -226,9 +226,9 @@ internal sealed class SwissServer
                 }
                 finally
                 {
-                    // Releases the admission slot taken by TryEnterTcp033 once the connection
+                    // Releases the admission slot taken by TryEnterTcp once the connection
                     // handler finishes, whatever the outcome.
-                    LeaveTcp033(remoteIp);
+                    LeaveTcp(remoteIp);
                 }
             }, CancellationToken.None);
         }
