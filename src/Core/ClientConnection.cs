@@ -577,7 +577,7 @@ namespace SwissRealtimeServer.Core
                 if (cacheOperation == 4 || cacheOperation == 5)
                 {
                     if (Room.EventCache.Count >= 4096) Room.EventCache.RemoveRange(0, Math.Min(256, Room.EventCache.Count));
-                    Room.EventCache.Add(new CachedEvent { EventCode = eventCode, SenderActorId = Player.ActorId, Parameters = Clone(param), OwnerActorId = cacheOperation != 5 ? Player.ActorId : (int?)null });
+                    Room.EventCache.Add(new CachedEvent { EventCode = eventCode, SenderActorId = Player.ActorId, Parameters = Clone(param), OwnerActorId = cacheOperation != 5 ? Player.ActorId : null });
                 }
             }
 

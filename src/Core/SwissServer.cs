@@ -317,8 +317,8 @@ internal sealed class SwissServer
         {
             await BroadcastEventAsync(expired.Recipients, new EventFrame(PhotonEventCode.Leave, expired.ActorId, new Dictionary<byte, object?>
             {
-                [(byte)233] = false,
-                [(byte)203] = expired.MasterActorId
+                [233] = false,
+                [203] = expired.MasterActorId
             }), token);
         }
     }
