@@ -433,7 +433,7 @@ namespace SwissRealtimeServer.Core
                 && currentRoom is not null
                 && _server.Ranked.IsRanked(currentRoom)
                 && _server.Ranked.ShouldKeepInactive(currentRoom)
-                && GetRoomState(currentRoom) < 201;
+                && GetRoomState(currentRoom) < RankedStateRules.RankedGameEndRequest;
             await RemoveFromRoomAsync(requestedInactive || keepRankedActiveUserReservation, token).ConfigureAwait(false);
             await SendOkAsync(op.Code, token).ConfigureAwait(false);
         }

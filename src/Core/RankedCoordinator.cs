@@ -36,7 +36,7 @@ namespace SwissRealtimeServer.Core
                 _=room.Ranked ?? (room.Ranked=new RankedRoomState());
                 var state=GetState(room);
                 var finalized=GetBool(room.Properties,"ranked_finalized");
-                if((state>=202 && state<=205) || state==208 || state==255) finalized=true;
+                if((state>=RankedStateRules.FinalStatistics && state<=RankedStateRules.Reward) || state==RankedStateRules.GameFailed || state==RankedStateRules.GameFinished) finalized=true;
                 if(finalized)
                     return false;
                 if(state==1 || state==2)
@@ -124,10 +124,10 @@ namespace SwissRealtimeServer.Core
             lock(room.SyncRoot)
             {
                 var state=GetState(room);
-                if(state==23)ApproveMatchStart(room);
-                else if(state==24)ConsumePause(room);
-                else if(state==110)ApproveTeamSwap(room);
-                else if(state==201)ApproveMatchEnd(room);
+                if(state==RankedStateRules.RankedGameStartRequest)ApproveMatchStart(room);
+                else if(state==RankedStateRules.RankedPauseStarting)ConsumePause(room);
+                else if(state==RankedStateRules.TeamSwapStartRequest)ApproveTeamSwap(room);
+                else if(state==RankedStateRules.RankedGameEndRequest)ApproveMatchEnd(room);
             }
         }
 
@@ -143,7 +143,7 @@ namespace SwissRealtimeServer.Core
                     player.Properties["disconnect_cause"]=(byte)2;
                     player.LastSeenUtc=DateTime.UtcNow;
                 }
-                else if(room.Ranked.MatchApproved && !RankedStateRules.IsPostMatch(state) && state!=208)
+                else if(room.Ranked.MatchApproved && !RankedStateRules.IsPostMatch(state) && state!=RankedStateRules.GameFailed)
                 {
                     player.Properties["disconnect_cause"]=(byte)3;
                 }
@@ -218,7 +218,7 @@ namespace SwissRealtimeServer.Core
                     if(room.ActivePlayerCount>=expected)
                     {
                         room.Ranked.PreApprovalMissingSinceUtc=null;
-                        if(st==23)ApproveMatchStart(room);
+                        if(st==RankedStateRules.RankedGameStartRequest)ApproveMatchStart(room);
                     }
                     else
                     {
@@ -228,14 +228,14 @@ namespace SwissRealtimeServer.Core
                         if(remaining<=0)CancelBeforeApproval(room,"warmup-rejoin-timeout");
                     }
                 }
-                else if(room.Ranked.MatchApproved && !RankedStateRules.IsPostMatch(st) && st!=208)
+                else if(room.Ranked.MatchApproved && !RankedStateRules.IsPostMatch(st) && st!=RankedStateRules.GameFailed)
                 {
                     foreach(var inactive in room.Players.Values.Where(p=>p.IsInactive))
                         if(DateTime.UtcNow-inactive.LastSeenUtc>=TimeSpan.FromMilliseconds(_options.PlayerTtlMs))
                             inactive.Properties["disconnect_cause"]=(byte)2;
                     TryFinalizeTeamForfeit(room);
                 }
-                else if(st==201)ApproveMatchEnd(room);
+                else if(st==RankedStateRules.RankedGameEndRequest)ApproveMatchEnd(room);
             }
             if(roomPatch!=null)
                 await _server.BroadcastRoomPropertiesAsync(room,roomPatch,token);
@@ -303,7 +303,7 @@ namespace SwissRealtimeServer.Core
                 BroadcastResetToFilling(room,"start-roster-incomplete");
                 return;
             }
-            room.Properties["C2"]=(byte)10;
+            room.Properties["C2"]=(byte)RankedStateRules.WaitingPlayers;
             room.Properties["C6"]=0;
             room.IsOpen=false;
             room.IsVisible=false;
@@ -311,7 +311,7 @@ namespace SwissRealtimeServer.Core
             room.Ranked.MatchApproved=false;
             room.Properties["ranked_approved"]=false;
             SetExternal(room,0,Confirmed(room),0,Array.Empty<string>());
-            _=_server.BroadcastRoomPropertiesAsync(room,new Dictionary<object,object>{["C2"]=(byte)10,["C6"]=0,["ranked_approved"]=false,["RankedRoomExtParam"]=room.Properties["RankedRoomExtParam"]},CancellationToken.None);
+            _=_server.BroadcastRoomPropertiesAsync(room,new Dictionary<object,object>{["C2"]=(byte)RankedStateRules.WaitingPlayers,["C6"]=0,["ranked_approved"]=false,["RankedRoomExtParam"]=room.Properties["RankedRoomExtParam"]},CancellationToken.None);
         }
 
         private void ApproveMatchStart(GameRoom room)
@@ -328,10 +328,10 @@ namespace SwissRealtimeServer.Core
             var patch=new Dictionary<object,object>{
                 ["ranked_approved"]=true,
                 ["ranked_cancelled"]=false,
-                ["RouteToGameStateId"]=(byte)22
+                ["RouteToGameStateId"]=(byte)RankedStateRules.RoundStarting
             };
             room.Properties.Remove("GameFailedErrorMsg");
-            room.Properties["RouteToGameStateId"]=(byte)22;
+            room.Properties["RouteToGameStateId"]=(byte)RankedStateRules.RoundStarting;
             _=_server.BroadcastRoomPropertiesAsync(room,patch,CancellationToken.None);
             _ = _server.RankedStore.UpsertUdpRunningMatchAsync(room);
         }
@@ -367,8 +367,8 @@ namespace SwissRealtimeServer.Core
             room.Properties["ranked_cancelled"]=true;
             SetExternal(room,0,Array.Empty<string>(),4,room.Players.Values.Where(p=>p.IsInactive).Select(p=>p.UserId).ToArray());
             room.Properties["GameFailedErrorMsg"]=NotAllPlayersConnectedErrorJson;
-            room.Properties["RouteToGameStateId"]=(byte)208;
-            _=_server.BroadcastRoomPropertiesAsync(room,new Dictionary<object,object>{["ranked_approved"]=false,["ranked_cancelled"]=true,["RankedRoomExtParam"]=room.Properties["RankedRoomExtParam"],["GameFailedErrorMsg"]=NotAllPlayersConnectedErrorJson,["RouteToGameStateId"]=(byte)208},CancellationToken.None);
+            room.Properties["RouteToGameStateId"]=(byte)RankedStateRules.GameFailed;
+            _=_server.BroadcastRoomPropertiesAsync(room,new Dictionary<object,object>{["ranked_approved"]=false,["ranked_cancelled"]=true,["RankedRoomExtParam"]=room.Properties["RankedRoomExtParam"],["GameFailedErrorMsg"]=NotAllPlayersConnectedErrorJson,["RouteToGameStateId"]=(byte)RankedStateRules.GameFailed},CancellationToken.None);
         }
 
         private void TryFinalizeTeamForfeit(GameRoom room)
@@ -408,8 +408,8 @@ namespace SwissRealtimeServer.Core
 
         private void ApproveTeamSwap(GameRoom room)
         {
-            room.Properties["RouteToGameStateId"]=(byte)112;
-            _=_server.BroadcastRoomPropertiesAsync(room,new Dictionary<object,object>{["RouteToGameStateId"]=(byte)112},CancellationToken.None);
+            room.Properties["RouteToGameStateId"]=(byte)RankedStateRules.TeamSwap;
+            _=_server.BroadcastRoomPropertiesAsync(room,new Dictionary<object,object>{["RouteToGameStateId"]=(byte)RankedStateRules.TeamSwap},CancellationToken.None);
         }
 
 
@@ -465,7 +465,7 @@ namespace SwissRealtimeServer.Core
                 ["ranked_finalized"]=true,
                 ["ranked_approved"]=true,
                 ["ranked_cancelled"]=false,
-               ["RouteToGameStateId"]=(byte)202};
+               ["RouteToGameStateId"]=(byte)RankedStateRules.FinalStatistics};
             _=PublishFinalStateAsync(room,playerPublishTasks,roomPatch,ct,tr,results);
         }
 
@@ -480,7 +480,7 @@ namespace SwissRealtimeServer.Core
                 {
                     room.Properties["ranked_finalized"]=true;
                     room.Properties["ranked_finalization_started"]=false;
-                    room.Properties["RouteToGameStateId"]=(byte)202;
+                    room.Properties["RouteToGameStateId"]=(byte)RankedStateRules.FinalStatistics;
                     // Stats move on only once stored, so a retry after a store failure starts from the same values.
                     foreach(var player in room.Players.Values)
                         if(persistedResults.TryGetValue(player.UserId,out var r))

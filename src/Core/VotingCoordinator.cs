@@ -134,7 +134,7 @@ internal sealed class VotingCoordinator
                 }
                 // A passed give-up keeps its entry while the match is still being finished.
                 var giveUpIsStillGameplay = vote.Type == 2 && vote.Result == 1
-                    && !RankedCoordinator.GetBool(room.Properties, "ranked_finalized") && RankedCoordinator.GetByte(room.Properties, "C2") < 202;
+                    && !RankedCoordinator.GetBool(room.Properties, "ranked_finalized") && RankedCoordinator.GetByte(room.Properties, "C2") < RankedStateRules.FinalStatistics;
                 if (vote.FinishedUtc.HasValue && DateTime.UtcNow - vote.FinishedUtc.Value >= resultWindow
                     && (vote.Result != 1 || vote.ActionExecuted) && !giveUpIsStillGameplay)
                 {
@@ -200,7 +200,7 @@ internal sealed class VotingCoordinator
     private static bool CanStartVoting(GameRoom room)
     {
         var state = RankedCoordinator.GetByte(room.Properties, "C2");
-        if (state is not (22 or 31 or 40 or 101)) return false;
+        if (state is not (RankedStateRules.RoundStarting or RankedStateRules.RoundRunning or RankedStateRules.BombPlanted or RankedStateRules.RoundEnding)) return false;
         var totalRounds = RankedCoordinator.GetInt(room.Properties, "round_count");
         return totalRounds <= 0 || RankedCoordinator.GetInt(room.Properties, "Round") != totalRounds / 2;
     }
