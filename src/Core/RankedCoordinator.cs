@@ -140,7 +140,7 @@ namespace SwissRealtimeServer.Core
                 var state=GetState(room);
                 if(inactive)
                 {
-                    player.Properties["disconnect_cause"]=(byte)2;
+                    player.Properties["disconnect_cause"]=(byte)BoltServerDisconnectCause.RankedLeft;
                     player.LastSeenUtc=DateTime.UtcNow;
                 }
                 else if(room.Ranked.MatchApproved && !RankedStateRules.IsPostMatch(state) && state!=RankedStateRules.GameFailed)
@@ -232,7 +232,7 @@ namespace SwissRealtimeServer.Core
                 {
                     foreach(var inactive in room.Players.Values.Where(p=>p.IsInactive))
                         if(DateTime.UtcNow-inactive.LastSeenUtc>=TimeSpan.FromMilliseconds(_options.PlayerTtlMs))
-                            inactive.Properties["disconnect_cause"]=(byte)2;
+                            inactive.Properties["disconnect_cause"]=(byte)BoltServerDisconnectCause.RankedLeft;
                     TryFinalizeTeamForfeit(room);
                 }
                 else if(st==RankedStateRules.RankedGameEndRequest)ApproveMatchEnd(room);
