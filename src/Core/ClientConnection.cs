@@ -136,7 +136,7 @@ namespace SwissRealtimeServer.Core
             }), token).ConfigureAwait(false);
         }
 
-        private bool IsGameServerOperation(OperationFrame op) => op.Parameters.ContainsKey(249);
+        private bool IsGameServerOperation(OperationFrame op) => op.Parameters.ContainsKey(Param.ActorProperties);
 
         private async Task CreateGameAsync(OperationFrame op, CancellationToken token)
         {
@@ -154,10 +154,10 @@ namespace SwissRealtimeServer.Core
                 }, token).ConfigureAwait(false); return;
             }
             var state = GetMap(op.Parameters, 248);
-            byte maxPlayers = ConvertToByte(GetMapValue(state, (byte)255), 0);
-            bool isOpen = ConvertToBool(GetMapValue(state, (byte)253), true);
-            bool isVisible = ConvertToBool(GetMapValue(state, (byte)254), true);
-            bool cleanup = ConvertToBool(GetMapValue(state, (byte)249), true);
+            byte maxPlayers = ConvertToByte(GetMapValue(state, RoomProperties.MaxPlayers), 0);
+            bool isOpen = ConvertToBool(GetMapValue(state, RoomProperties.IsOpen), true);
+            bool isVisible = ConvertToBool(GetMapValue(state, RoomProperties.IsVisible), true);
+            bool cleanup = ConvertToBool(GetMapValue(state, RoomProperties.CleanupCacheOnLeave), true);
             var playerTtl = GetInt(op.Parameters, 235, 0);
             var emptyTtl = GetInt(op.Parameters, 236, 0);
             var expectedUsers = Get<string[]>(op.Parameters, 238) ?? Array.Empty<string>();
@@ -227,10 +227,10 @@ namespace SwissRealtimeServer.Core
         private bool TryCreateRoomFromOperation(OperationFrame op, string roomName, out GameRoom room)
         {
             var state = GetMap(op.Parameters, 248);
-            byte maxPlayers = ConvertToByte(GetMapValue(state, (byte)255), 0);
-            bool isOpen = ConvertToBool(GetMapValue(state, (byte)253), true);
-            bool isVisible = ConvertToBool(GetMapValue(state, (byte)254), true);
-            bool cleanup = ConvertToBool(GetMapValue(state, (byte)249), true);
+            byte maxPlayers = ConvertToByte(GetMapValue(state, RoomProperties.MaxPlayers), 0);
+            bool isOpen = ConvertToBool(GetMapValue(state, RoomProperties.IsOpen), true);
+            bool isVisible = ConvertToBool(GetMapValue(state, RoomProperties.IsVisible), true);
+            bool cleanup = ConvertToBool(GetMapValue(state, RoomProperties.CleanupCacheOnLeave), true);
             var playerTtl = GetInt(op.Parameters, 235, 0);
             var emptyTtl = GetInt(op.Parameters, 236, 0);
             var expectedUsers = Get<string[]>(op.Parameters, 238) ?? Array.Empty<string>();
@@ -247,7 +247,7 @@ namespace SwissRealtimeServer.Core
             var matchLobbyType = GetByte(op.Parameters, 212, 0);
             var matchSqlFilter = Get<string>(op.Parameters, 245);
             byte filterMaxPlayers = 0;
-            if (GetMap(op.Parameters, 248).TryGetValue((byte)255, out var filterMaxPlayersObj))
+            if (GetMap(op.Parameters, 248).TryGetValue(RoomProperties.MaxPlayers, out var filterMaxPlayersObj))
             {
                 filterMaxPlayers = ConvertToByte(filterMaxPlayersObj, 0);
             }
@@ -267,7 +267,7 @@ namespace SwissRealtimeServer.Core
         private async Task EnterRoomAsync(OperationFrame op, GameRoom room, CancellationToken token)
         {
             RoomPlayer? player = null;
-            var actorProperties = GetMap(op.Parameters, 249);
+            var actorProperties = GetMap(op.Parameters, Param.ActorProperties);
             var existingConnections = new List<ClientConnection>();
             int[] actorList = Array.Empty<int>();
             var playerProperties = new Dictionary<object, object>();
@@ -374,24 +374,24 @@ namespace SwissRealtimeServer.Core
             await SendResponseAsync(op.Code, 0, string.Empty, new()
             {
                 [255] = room.Name,
-                [254] = player.ActorId,
-                [252] = actorList,
-                [249] = playerProperties,
+                [ParameterCode.ActorNr] = player.ActorId,
+                [Param.ActorList] = actorList,
+                [Param.ActorProperties] = playerProperties,
                 [248] = gameProperties,
             }, token).ConfigureAwait(false);
 
             var join = new Dictionary<byte, object?>
             {
-                [254] = player.ActorId,
-                [252] = actorList,
-                [249] = BuildSinglePlayerProperties(player),
+                [ParameterCode.ActorNr] = player.ActorId,
+                [Param.ActorList] = actorList,
+                [Param.ActorProperties] = BuildSinglePlayerProperties(player),
                 [248] = gameProperties,
             };
             await SendEventAsync(new EventFrame(255, player.ActorId, join), token).ConfigureAwait(false);
             var joinBroadcast = new Dictionary<byte, object?>
             {
-                [254] = player.ActorId,
-                [249] = BuildSinglePlayerProperties(player),
+                [ParameterCode.ActorNr] = player.ActorId,
+                [Param.ActorProperties] = BuildSinglePlayerProperties(player),
             };
             await BroadcastAsync(existingConnections, new EventFrame(255, player.ActorId, joinBroadcast), token).ConfigureAwait(false);
             _server.Ranked.OnJoinPublished(room);
@@ -444,9 +444,9 @@ namespace SwissRealtimeServer.Core
             {
                 await SendResponseAsync(op.Code, -3, "Not in room", new(), token).ConfigureAwait(false); return;
             }
-            var properties = GetMap(op.Parameters, 251);
-            var expected = GetMap(op.Parameters, 231);
-            int targetActor = GetInt(op.Parameters, 254, 0);
+            var properties = GetMap(op.Parameters, ParameterCode.Properties);
+            var expected = GetMap(op.Parameters, ParameterCode.ExpectedValues);
+            int targetActor = GetInt(op.Parameters, ParameterCode.ActorNr, 0);
             Dictionary<object, object> changed = new();
             List<ClientConnection> targets = new();
             bool expectedMismatch = false;
@@ -515,10 +515,10 @@ namespace SwissRealtimeServer.Core
             }
             await SendOkAsync(op.Code, token).ConfigureAwait(false);
             if (changed.Count == 0) return;
-            await BroadcastAsync(targets, new EventFrame(253, Player.ActorId, new()
+            await BroadcastAsync(targets, new EventFrame(PhotonEventCode.PropertiesChanged, Player.ActorId, new()
             {
-                [253] = targetActor,
-                [251] = changed,
+                [ParameterCode.TargetActorNr] = targetActor,
+                [ParameterCode.Properties] = changed,
             }), token).ConfigureAwait(false);
         }
 
@@ -530,7 +530,7 @@ namespace SwissRealtimeServer.Core
             var group = GetByte(op.Parameters, 240, 0);
             var target = Get<int[]>(op.Parameters, 252);
             var cacheOperation = GetByte(op.Parameters, 247, 0);
-            var content = op.Parameters.TryGetValue((byte)245, out var dataValue) ? dataValue : null;
+            var content = op.Parameters.TryGetValue(ParameterCode.CustomEventContent, out var dataValue) ? dataValue : null;
             var isVoiceEvent = group is 45 or 46;
             if (isVoiceEvent && !ValidateVoiceEvent(Player, group, content, out var voiceReason, out var voiceBytes))
             {
@@ -542,7 +542,7 @@ namespace SwissRealtimeServer.Core
                 }
                 return;
             }
-            var param = new Dictionary<byte, object?> { [245] = content };
+            var param = new Dictionary<byte, object?> { [ParameterCode.CustomEventContent] = content };
             if (group != 0) param[240] = group;
             // Cache removal operations only edit the room cache and are acknowledged without being relayed.
             if (cacheOperation == 6 || cacheOperation == 7)
@@ -592,7 +592,7 @@ namespace SwissRealtimeServer.Core
         {
             if (eventCode != 0 && cached.EventCode != eventCode) return false;
             if (targetActors is { Length: > 0 } && !(cached.OwnerActorId.HasValue && targetActors.Contains(cached.OwnerActorId.Value))) return false;
-            return content is null || WireValueMatches(cached.Parameters.GetValueOrDefault((byte)245), content);
+            return content is null || WireValueMatches(cached.Parameters.GetValueOrDefault(ParameterCode.CustomEventContent), content);
         }
 
         private static bool ValidateVoiceEvent(RoomPlayer player, byte group, object? content, out string reason, out int binaryBytes)
@@ -796,7 +796,7 @@ namespace SwissRealtimeServer.Core
                 _server.Ranked.OnPlayerLeft(room, player, actuallyInactive);
                 notify = room.Players.Values.Where(p => !p.IsInactive).Select(p => p.Connection).Distinct().ToList();
             }
-            await BroadcastAsync(notify, new EventFrame(254, player.ActorId, new()
+            await BroadcastAsync(notify, new EventFrame(PhotonEventCode.Leave, player.ActorId, new()
             {
                 [233] = actuallyInactive,
                 [203] = masterId,
@@ -808,32 +808,32 @@ namespace SwissRealtimeServer.Core
 
         private static void ApplyWellKnownRoomProperties(GameRoom room, Dictionary<object, object> changed)
         {
-            if (changed.TryGetValue((byte)253, out var open)) room.IsOpen = ConvertToBool(open, room.IsOpen);
-            if (changed.TryGetValue((byte)254, out var visible)) room.IsVisible = ConvertToBool(visible, room.IsVisible);
-            if (changed.TryGetValue((byte)255, out var max)) room.MaxPlayers = ConvertToByte(max, room.MaxPlayers);
-            if (changed.TryGetValue((byte)249, out var cleanup)) room.CleanupCacheOnLeave = ConvertToBool(cleanup, room.CleanupCacheOnLeave);
-            if (changed.TryGetValue((byte)246, out var playerTtl) && playerTtl is not null) room.PlayerTtl = Convert.ToInt32(playerTtl);
-            if (changed.TryGetValue((byte)245, out var emptyTtl) && emptyTtl is not null) room.EmptyRoomTtl = Convert.ToInt32(emptyTtl);
-            if (changed.TryGetValue((byte)248, out var master) && master is not null)
+            if (changed.TryGetValue(RoomProperties.IsOpen, out var open)) room.IsOpen = ConvertToBool(open, room.IsOpen);
+            if (changed.TryGetValue(RoomProperties.IsVisible, out var visible)) room.IsVisible = ConvertToBool(visible, room.IsVisible);
+            if (changed.TryGetValue(RoomProperties.MaxPlayers, out var max)) room.MaxPlayers = ConvertToByte(max, room.MaxPlayers);
+            if (changed.TryGetValue(RoomProperties.CleanupCacheOnLeave, out var cleanup)) room.CleanupCacheOnLeave = ConvertToBool(cleanup, room.CleanupCacheOnLeave);
+            if (changed.TryGetValue(RoomProperties.PlayerTtl, out var playerTtl) && playerTtl is not null) room.PlayerTtl = Convert.ToInt32(playerTtl);
+            if (changed.TryGetValue(RoomProperties.EmptyRoomTtl, out var emptyTtl) && emptyTtl is not null) room.EmptyRoomTtl = Convert.ToInt32(emptyTtl);
+            if (changed.TryGetValue(RoomProperties.MasterClientId, out var master) && master is not null)
             {
                 var actorId = Convert.ToInt32(master);
                 if (room.Players.TryGetValue(actorId, out var player) && !player.IsInactive) room.MasterClientId = actorId;
             }
-            if (changed.TryGetValue((byte)247, out var expectedUsers)) room.ExpectedUsers = expectedUsers as string[] ?? Array.Empty<string>();
+            if (changed.TryGetValue(RoomProperties.ExpectedUsers, out var expectedUsers)) room.ExpectedUsers = expectedUsers as string[] ?? Array.Empty<string>();
             if (changed.TryGetValue((byte)250, out var lobbyProps)) room.PropertiesListedInLobby = lobbyProps as string[] ?? Array.Empty<string>();
         }
 
         private static void ApplyWellKnownActorProperties(RoomPlayer player, Dictionary<object, object> changed)
         {
-            if (changed.TryGetValue((byte)255, out var name) && name is string nick) player.NickName = nick;
-            if (changed.TryGetValue((byte)254, out var inactive) && inactive is not null) player.IsInactive = ConvertToBool(inactive, player.IsInactive);
+            if (changed.TryGetValue(ActorProperties.NickName, out var name) && name is string nick) player.NickName = nick;
+            if (changed.TryGetValue(ActorProperties.IsInactive, out var inactive) && inactive is not null) player.IsInactive = ConvertToBool(inactive, player.IsInactive);
         }
 
         private static Dictionary<object, object> BuildSinglePlayerProperties(RoomPlayer p) => new(p.Properties)
         {
-            [(byte)255] = p.NickName,
-            [(byte)253] = p.UserId,
-            [(byte)254] = p.IsInactive,
+            [ActorProperties.NickName] = p.NickName,
+            [ActorProperties.UserId] = p.UserId,
+            [ActorProperties.IsInactive] = p.IsInactive,
         };
 
         private Task SendOkAsync(byte code, CancellationToken token) => SendResponseAsync(code, 0, string.Empty, new(), token);

@@ -115,16 +115,16 @@ internal sealed class GameRoom
         // to fit the byte cast.
         Dictionary<object, object> props = new(Properties)
         {
-            [(byte)255] = MaxPlayers,
-            [(byte)253] = IsOpen,
-            [(byte)254] = IsVisible,
-            [(byte)249] = CleanupCacheOnLeave,
+            [RoomProperties.MaxPlayers] = MaxPlayers,
+            [RoomProperties.IsOpen] = IsOpen,
+            [RoomProperties.IsVisible] = IsVisible,
+            [RoomProperties.CleanupCacheOnLeave] = CleanupCacheOnLeave,
             [(byte)250] = PropertiesListedInLobby,
-            [(byte)252] = (byte)Math.Min(byte.MaxValue, OccupiedPlayerCount),
-            [(byte)248] = MasterClientId,
-            [(byte)247] = ExpectedUsers,
-            [(byte)246] = PlayerTtl,
-            [(byte)245] = EmptyRoomTtl
+            [RoomProperties.PlayerCount] = (byte)Math.Min(byte.MaxValue, OccupiedPlayerCount),
+            [RoomProperties.MasterClientId] = MasterClientId,
+            [RoomProperties.ExpectedUsers] = ExpectedUsers,
+            [RoomProperties.PlayerTtl] = PlayerTtl,
+            [RoomProperties.EmptyRoomTtl] = EmptyRoomTtl
         };
 
         // Update C6 only if it exists — free slots = MaxPlayers - occupied
@@ -147,9 +147,9 @@ internal sealed class GameRoom
             // Fixed keys override any same keys in the player's own properties.
             Dictionary<object, object> actor = new(player.Properties)
             {
-                [(byte)255] = player.NickName,
-                [(byte)253] = player.UserId,
-                [(byte)254] = player.IsInactive
+                [ActorProperties.NickName] = player.NickName,
+                [ActorProperties.UserId] = player.UserId,
+                [ActorProperties.IsInactive] = player.IsInactive
             };
 
             actorProperties[player.ActorId] = actor;

@@ -409,8 +409,8 @@ internal sealed class SwissServer
 
         await BroadcastEventAsync(recipients, new EventFrame(PhotonEventCode.PropertiesChanged, masterActorId, new Dictionary<byte, object?>
         {
-            [(byte)253] = 0,
-            [(byte)251] = changed
+            [ParameterCode.TargetActorNr] = 0,
+            [ParameterCode.Properties] = changed
         }), token);
     }
 
@@ -424,8 +424,8 @@ internal sealed class SwissServer
 
         await BroadcastEventAsync(recipients, new EventFrame(PhotonEventCode.PropertiesChanged, actorId, new Dictionary<byte, object?>
         {
-            [(byte)253] = actorId,
-            [(byte)251] = changed
+            [ParameterCode.TargetActorNr] = actorId,
+            [ParameterCode.Properties] = changed
         }), token);
     }
 
