@@ -39,7 +39,7 @@ internal static class PhotonUdpDatagramClassifier
                 "13-byte repeated-prefix probe; not a legacy Photon packet", marker, tail);
 
         // A 12-byte packet header plus at least one 12-byte command header.
-        const int minimum = 12 + 12;
+        const int minimum = PhotonUdpProtocol.PacketHeaderSize + PhotonUdpProtocol.CommandHeaderSize;
         if (data.Length < minimum)
             return new(PhotonUdpDatagramKind.UnknownShort,
                 $"too short for legacy packet+command headers: {data.Length} < {minimum}");
@@ -58,7 +58,7 @@ internal static class PhotonUdpDatagramClassifier
             return new(PhotonUdpDatagramKind.MalformedLegacyCandidate,
                 $"command headers require at least {minimumForCommands} bytes, packet has {data.Length}");
 
-        var offset = 12;
+        var offset = PhotonUdpProtocol.PacketHeaderSize;
         for (var i = 0; i < commandCount; i++)
         {
             if (!PhotonUdpProtocol.TryReadCommandHeader(data, offset, out var command, out var reason))

@@ -188,7 +188,7 @@ internal static class PhotonUdpProtocol
         var offset = PacketHeaderSize;
         WriteCommandHeader(
             destination[offset..],
-            1,
+            PhotonUdpCommandType.Acknowledge,
             ControlChannel,
             PhotonUdpCommandFlags.None,
             AckCommandSize,
@@ -263,7 +263,7 @@ internal static class PhotonUdpProtocol
             challenge);
         WriteCommandHeader(
             destination[PacketHeaderSize..],
-            1,
+            PhotonUdpCommandType.Acknowledge,
             channelId,
             PhotonUdpCommandFlags.None,
             AckCommandSize,
