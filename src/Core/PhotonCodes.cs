@@ -16,7 +16,6 @@ internal static class ParameterCode
 {
     public const byte ActorNr = 254;
     public const byte TargetActorNr = 253;
-    public const byte TargetActorNumber = TargetActorNr;
     public const byte Properties = 251;
     public const byte CustomEventContent = 245;
     public const byte ExpectedValues = 231;
@@ -24,7 +23,6 @@ internal static class ParameterCode
 
 internal static class Param
 {
-    public const byte ActorNr = 254;
     public const byte ActorList = 252;
     public const byte ActorProperties = 249;
 }

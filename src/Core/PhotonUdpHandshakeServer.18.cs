@@ -349,7 +349,7 @@ namespace SwissRealtimeServer.Core
             var broadcast = new Dictionary<byte, object?>
             {
                 [ParameterCode.ActorNr] = sender.ActorNumber,
-                [ParameterCode.TargetActorNumber] = target,
+                [ParameterCode.TargetActorNr] = target,
                 [ParameterCode.Properties] = announcements
             };
 
