@@ -214,8 +214,7 @@ namespace SwissRealtimeServer.Core
                 }
                 else if(!room.Ranked.MatchApproved && IsPreApprovalRunningState(st))
                 {
-                    var expected=RequiredPlayers(room);
-                    if(room.ActivePlayerCount>=expected)
+                    if(room.ActivePlayerCount>=RequiredPlayers(room))
                     {
                         room.Ranked.PreApprovalMissingSinceUtc=null;
                         if(st==RankedStateRules.RankedGameStartRequest)ApproveMatchStart(room);
@@ -522,8 +521,7 @@ namespace SwissRealtimeServer.Core
 
         private void BroadcastResetToFilling(GameRoom room,string reason)
         {
-            var patch=BuildFillingPatch(room);
-            _=_server.BroadcastRoomPropertiesAsync(room,patch,CancellationToken.None);
+            _=_server.BroadcastRoomPropertiesAsync(room,BuildFillingPatch(room),CancellationToken.None);
         }
 
         private static Dictionary<object,object> BuildFillingPatch(GameRoom room)=>new()

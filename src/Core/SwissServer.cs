@@ -210,8 +210,7 @@ internal sealed class SwissServer
             {
             }
 
-            var connectionId = Guid.NewGuid();
-            var connection = new ClientConnection(connectionId, client, this);
+            var connection = new ClientConnection(Guid.NewGuid(), client, this);
             if (!_connections.TryAdd(connection.Id, connection))
             {
                 connection.Dispose();
@@ -252,8 +251,7 @@ internal sealed class SwissServer
             {
                 while (await timer.WaitForNextTickAsync(token))
                 {
-                    var rooms = Rooms.Rooms.ToArray();
-                    foreach (var room in rooms)
+                    foreach (var room in Rooms.Rooms.ToArray())
                     {
                         try
                         {
