@@ -61,9 +61,9 @@ internal static class WireMessageCodec
         {
             var code = reader.ReadByte();
             var requireAck = reader.ReadBoolean();
-            var sequence = reader.ReadByte();
+            var channel = reader.ReadByte();
             var parameters = ValueCodec.ReadByteDictionary(reader);
-            return (kind, new OperationFrame(code, requireAck, sequence, parameters), 0);
+            return (kind, new OperationFrame(code, requireAck, channel, parameters), 0);
         }
         if (kind == FrameKind.Ping)
             return (kind, null, reader.ReadInt64());
