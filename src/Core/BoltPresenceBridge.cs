@@ -238,9 +238,8 @@ internal static class BoltPresenceBridge
                     // counts as a failed attempt and is retried.
                     throw new IOException($"bridge ACK invalid: '{(ack ?? "<null>")}'");
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    _ = ex;
                     // Every exception, timeout cancellation included, is absorbed here. There is
                     // no delay after the last attempt.
                     if (attempt < 3) await Task.Delay(100 * attempt);
@@ -313,9 +312,8 @@ internal static class BoltPresenceBridge
                     }
                     throw new IOException($"bridge ACK invalid: '{(ack ?? "<null>")}'");
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    _ = ex;
                     if (attempt < 3) await Task.Delay(100 * attempt);
                 }
             }
@@ -496,9 +494,8 @@ internal static class BoltPresenceBridge
                     if (string.Equals(ack, "OK", StringComparison.Ordinal)) return 1;
                     throw new IOException($"bridge ACK invalid: '{(ack ?? "<null>")}'");
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    _ = ex;
                     if (attempt < 3) await Task.Delay(100 * attempt);
                 }
             }
@@ -580,9 +577,8 @@ internal static class BoltPresenceBridge
 
                     throw new IOException($"bridge ACK invalid: '{acknowledgement ?? "<null>"}'");
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    _ = ex;
                     if (attempt < 3) await Task.Delay(100 * attempt);
                 }
             }

@@ -92,9 +92,8 @@ namespace SwissRealtimeServer.Core
                 }
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await SendResponseAsync(op.Code, -1, "Internal server error", new(), token).ConfigureAwait(false);
             }
         }
