@@ -488,7 +488,7 @@ namespace SwissRealtimeServer.Core
                     SwissServer.EnsureMaster(room);
                     newMaster=room.MasterClientId;
                     if(newMaster!=oldMaster && newMaster!=0)
-                        finalRoomPatch[(byte)248]=newMaster;
+                        finalRoomPatch[RoomProperties.MasterClientId]=newMaster;
                 }
                 await _server.BroadcastRoomPropertiesAsync(room,finalRoomPatch,CancellationToken.None);
             }
