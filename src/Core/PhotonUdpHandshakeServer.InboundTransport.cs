@@ -46,7 +46,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         session.JoinCacheSliceIndex = 0;
         session.BootstrapReplayInProgress = false;
         session.PendingJoinSnapshot = null;
-        session.BootstrapStartedUtcV2 = null;
+        session.BootstrapStartedUtc = null;
         session.DeferredBootstrapEvents.Clear();
         session.BootstrapBarrierOverflow = false;
         session.BootstrapDroppedUnreliable = 0;
@@ -70,13 +70,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         session.SeenIncomingReliableNoResponseOrder.Clear();
         Array.Fill(session.HighestIncomingUnreliableSequence, int.MinValue);
         Array.Clear(session.IncomingUnreliableBitmap, 0, session.IncomingUnreliableBitmap.Length);
-        Array.Clear(session.IncomingUnreliableEpochInitializedV2, 0, session.IncomingUnreliableEpochInitializedV2.Length);
-        Array.Clear(session.IncomingUnreliableReliableReferenceV2, 0, session.IncomingUnreliableReliableReferenceV2.Length);
-        Array.Fill(session.HighestIncomingUnreliableSequenceV2, int.MinValue);
-        Array.Clear(session.IncomingUnreliableBitmapV2, 0, session.IncomingUnreliableBitmapV2.Length);
-        Array.Clear(session.LastDispatchedIncomingReliableSequenceByChannelV2, 0,
-            session.LastDispatchedIncomingReliableSequenceByChannelV2.Length);
-        foreach (var buffer in session.IncomingUnreliableBuffersV2) buffer.Clear();
+        Array.Clear(session.IncomingUnreliableEpochInitialized, 0, session.IncomingUnreliableEpochInitialized.Length);
+        Array.Clear(session.IncomingUnreliableReliableReference, 0, session.IncomingUnreliableReliableReference.Length);
+        Array.Fill(session.HighestIncomingUnreliableEpochSequence, int.MinValue);
+        Array.Clear(session.IncomingUnreliableEpochBitmap, 0, session.IncomingUnreliableEpochBitmap.Length);
+        Array.Clear(session.LastDispatchedIncomingReliableSequenceByChannel, 0,
+            session.LastDispatchedIncomingReliableSequenceByChannel.Length);
+        foreach (var buffer in session.IncomingUnreliableBuffers) buffer.Clear();
         session.InboundReliableWindowExceeded = false;
         for (var channel = 0; channel < session.NextOutgoingReliableSequenceByChannel.Length; channel++)
         {
@@ -128,9 +128,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // Type 19 only refreshes liveness.
         if (command.Type == 19)
         {
-            if (_sessions.TryGetValue(EndpointKey(remote), out var sessionV2) &&
-                packet.PeerId == sessionV2.PeerId && packet.Challenge == sessionV2.Challenge)
-                lock (sessionV2.SyncRoot) sessionV2.LastSeenUtc = DateTime.UtcNow;
+            if (_sessions.TryGetValue(EndpointKey(remote), out var keepAliveSession) &&
+                packet.PeerId == keepAliveSession.PeerId && packet.Challenge == keepAliveSession.Challenge)
+                lock (keepAliveSession.SyncRoot) keepAliveSession.LastSeenUtc = DateTime.UtcNow;
             return;
         }
         if (commandBytes.Length < 20 || !_sessions.TryGetValue(EndpointKey(remote), out var session))
@@ -277,7 +277,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // payload.
             var unreliableSequence = BinaryPrimitives.ReadInt32BigEndian(commandPayloadBytes.AsSpan(0, 4));
             var unreliablePayload = commandPayloadBytes[4..];
-            if (!TryQueueOrAcceptIncomingUnreliableV2(
+            if (!TryQueueOrAcceptIncomingUnreliable(
                     session, command.ChannelId, command.ReliableSequenceNumber, unreliableSequence,
                     unreliablePayload, out var acceptedUnreliable))
                 return;
@@ -312,7 +312,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // message at 10 with span 3 marks through 12. Only then are unreliable commands that
             // referenced those sequences released, so they never run before the reliable command
             // they follow.
-            var drainedUnreliable = MarkReliableDeliveredAndDrainUnreliableV2(
+            var drainedUnreliable = MarkReliableDeliveredAndDrainUnreliable(
                 session, item.ChannelId, SerialAdd(item.StartSequence, Math.Max(1, item.SequenceSpan) - 1));
             foreach (var drained in drainedUnreliable)
                 await ProcessPhotonPayloadAsync(session, remote, drained.ChannelId,
@@ -407,7 +407,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         return result;
     }
 
-    private static bool TryQueueOrAcceptIncomingUnreliableV2(
+    private static bool TryQueueOrAcceptIncomingUnreliable(
         PhotonUdpPeerSession session,
         byte channelId,
         int reliableReference,
@@ -418,12 +418,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         immediate = null;
         lock (session.SyncRoot)
         {
-            var deliveredThrough = session.LastDispatchedIncomingReliableSequenceByChannelV2[channelId];
+            var deliveredThrough = session.LastDispatchedIncomingReliableSequenceByChannel[channelId];
             // An unreliable command referencing a reliable sequence not yet dispatched is held
             // back. Returning false with a null immediate means it was queued or dropped.
             if (SerialGreaterThan(reliableReference, deliveredThrough))
             {
-                var buffer = session.IncomingUnreliableBuffersV2[channelId];
+                var buffer = session.IncomingUnreliableBuffers[channelId];
                 if (buffer.Count >= IngressShardCapacity)
                 {
                     // A flood cannot make the server retain unbounded state.
@@ -440,7 +440,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 return false;
             }
 
-            if (!TryAcceptIncomingUnreliableEpochV2(session, channelId, reliableReference, unreliableSequence))
+            if (!TryAcceptIncomingUnreliableEpoch(session, channelId, reliableReference, unreliableSequence))
                 return false;
             immediate = new InboundUnreliablePayload(channelId, reliableReference,
                 unreliableSequence, payload.ToArray());
@@ -448,21 +448,21 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
     }
 
-    private static InboundUnreliablePayload[] MarkReliableDeliveredAndDrainUnreliableV2(
+    private static InboundUnreliablePayload[] MarkReliableDeliveredAndDrainUnreliable(
         PhotonUdpPeerSession session, byte channelId, int deliveredThrough)
     {
         lock (session.SyncRoot)
         {
-            var previous = session.LastDispatchedIncomingReliableSequenceByChannelV2[channelId];
+            var previous = session.LastDispatchedIncomingReliableSequenceByChannel[channelId];
             // The dispatched mark only moves forward. A stale call cannot reopen earlier
             // references.
             if (SerialGreaterThan(deliveredThrough, previous) || deliveredThrough == previous)
-                session.LastDispatchedIncomingReliableSequenceByChannelV2[channelId] = deliveredThrough;
-            var buffer = session.IncomingUnreliableBuffersV2[channelId];
+                session.LastDispatchedIncomingReliableSequenceByChannel[channelId] = deliveredThrough;
+            var buffer = session.IncomingUnreliableBuffers[channelId];
             if (buffer.Count == 0)
                 return Array.Empty<InboundUnreliablePayload>();
 
-            var nowDelivered = session.LastDispatchedIncomingReliableSequenceByChannelV2[channelId];
+            var nowDelivered = session.LastDispatchedIncomingReliableSequenceByChannel[channelId];
 
             // Released commands are ordered by how far their reference lies past the previous
             // mark, then by unsigned unreliable sequence. This keeps them in order across
@@ -478,7 +478,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // Every ready entry leaves the buffer even when the epoch check rejects it, so
                 // rejected entries are not retried.
                 buffer.Remove(compoundKey);
-                if (TryAcceptIncomingUnreliableEpochV2(
+                if (TryAcceptIncomingUnreliableEpoch(
                         session, channelId, item.ReliableReference, item.UnreliableSequence))
                     accepted.Add(item);
             }

@@ -37,7 +37,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         lock (session.SyncRoot)
         {
             session.BootstrapReplayInProgress = true;
-            session.BootstrapStartedUtcV2 = DateTime.UtcNow;
+            session.BootstrapStartedUtc = DateTime.UtcNow;
             session.DeferredBootstrapEvents.Clear();
             session.BootstrapBarrierOverflow = false;
             session.BootstrapDroppedUnreliable = 0;

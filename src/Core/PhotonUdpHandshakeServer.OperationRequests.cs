@@ -362,7 +362,7 @@ namespace SwissRealtimeServer.Core
         /// </summary>
         private static long OperationRequestCacheKey(byte channelId, int sequence, byte operationCode) =>
             ((long)channelId << 56) ^ ((long)(uint)sequence << 8) ^ operationCode;
-        private static bool TryAcceptIncomingUnreliableEpochV2(
+        private static bool TryAcceptIncomingUnreliableEpoch(
             PhotonUdpPeerSession session,
             byte channelId,
             int reliableReference,
@@ -372,13 +372,13 @@ namespace SwissRealtimeServer.Core
             {
                 // Per-channel window keyed by the reliable reference as an epoch. Bit 0 of the
                 // bitmap is the highest sequence seen, and bit n is n below it.
-                var epoch = session.IncomingUnreliableReliableReferenceV2[channelId];
-                var highest = session.HighestIncomingUnreliableSequenceV2[channelId];
-                var bitmap = session.IncomingUnreliableBitmapV2[channelId];
+                var epoch = session.IncomingUnreliableReliableReference[channelId];
+                var highest = session.HighestIncomingUnreliableEpochSequence[channelId];
+                var bitmap = session.IncomingUnreliableEpochBitmap[channelId];
 
-                if (!session.IncomingUnreliableEpochInitializedV2[channelId])
+                if (!session.IncomingUnreliableEpochInitialized[channelId])
                 {
-                    session.IncomingUnreliableEpochInitializedV2[channelId] = true;
+                    session.IncomingUnreliableEpochInitialized[channelId] = true;
                     epoch = reliableReference;
                 }
                 else if (SerialGreaterThan(reliableReference, epoch))
@@ -394,9 +394,9 @@ namespace SwissRealtimeServer.Core
 
                 if (highest == int.MinValue)
                 {
-                    session.IncomingUnreliableReliableReferenceV2[channelId] = epoch;
-                    session.HighestIncomingUnreliableSequenceV2[channelId] = unreliableSequence;
-                    session.IncomingUnreliableBitmapV2[channelId] = 1UL;
+                    session.IncomingUnreliableReliableReference[channelId] = epoch;
+                    session.HighestIncomingUnreliableEpochSequence[channelId] = unreliableSequence;
+                    session.IncomingUnreliableEpochBitmap[channelId] = 1UL;
                     return true;
                 }
 
@@ -407,9 +407,9 @@ namespace SwissRealtimeServer.Core
                     // shift of 64 or more would not push the old bits out.
                     var shift = distance >= 64 ? 64 : (int)distance;
                     bitmap = shift >= IngressShardCount ? 1UL : ((bitmap << shift) | 1UL);
-                    session.IncomingUnreliableReliableReferenceV2[channelId] = epoch;
-                    session.HighestIncomingUnreliableSequenceV2[channelId] = unreliableSequence;
-                    session.IncomingUnreliableBitmapV2[channelId] = bitmap;
+                    session.IncomingUnreliableReliableReference[channelId] = epoch;
+                    session.HighestIncomingUnreliableEpochSequence[channelId] = unreliableSequence;
+                    session.IncomingUnreliableEpochBitmap[channelId] = bitmap;
                     return true;
                 }
 
@@ -421,7 +421,7 @@ namespace SwissRealtimeServer.Core
                 if ((bitmap & flag) != 0UL)
                     return false;
 
-                session.IncomingUnreliableBitmapV2[channelId] = bitmap | flag;
+                session.IncomingUnreliableEpochBitmap[channelId] = bitmap | flag;
                 return false;
             }
         }

@@ -633,7 +633,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 {
                     session.DeferredBootstrapEvents.Clear();
                     session.BootstrapReplayInProgress = false;
-                    session.BootstrapStartedUtcV2 = null;
+                    session.BootstrapStartedUtc = null;
                     session.BootstrapBarrierOverflow = false;
                     session.BootstrapDroppedUnreliable = 0;
                     pending = Array.Empty<DeferredBootstrapEvent>();
@@ -641,7 +641,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 else if (session.DeferredBootstrapEvents.Count == 0)
                 {
                     session.BootstrapReplayInProgress = false;
-                    session.BootstrapStartedUtcV2 = null;
+                    session.BootstrapStartedUtc = null;
                     session.BootstrapDroppedUnreliable = 0;
                     pending = Array.Empty<DeferredBootstrapEvent>();
                 }

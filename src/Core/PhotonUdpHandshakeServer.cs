@@ -280,7 +280,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         }
                         if (!disconnect && session.BootstrapReplayInProgress && !session.RejoinAwaitingClientReady)
                         {
-                            var bootstrap = session.BootstrapStartedUtcV2;
+                            var bootstrap = session.BootstrapStartedUtc;
                             if (bootstrap.HasValue && now - bootstrap.Value > TimeSpan.FromSeconds(20))
                             {
                                 disconnect = true;

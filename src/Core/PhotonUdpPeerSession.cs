@@ -78,7 +78,7 @@ sealed class PhotonUdpPeerSession
     public int JoinCacheSliceIndex { get; set; }
     public bool BootstrapReplayInProgress { get; set; }
     public PhotonJoinSnapshot PendingJoinSnapshot { get; set; }
-    public DateTime? BootstrapStartedUtcV2 { get; set; }
+    public DateTime? BootstrapStartedUtc { get; set; }
     public bool BootstrapBarrierOverflow { get; set; }
     public int BootstrapDroppedUnreliable { get; set; }
     public bool RejoinAwaitingClientReady { get; set; }
@@ -139,14 +139,14 @@ sealed class PhotonUdpPeerSession
     public int[] NextOutgoingUnreliableSequenceByChannel { get; } = new int[256];
     /// <summary>
     /// int.MinValue marks a channel where no unreliable packet has arrived yet, so any real
-    /// sequence is higher. The V2 array below uses the same sentinel.
+    /// sequence is higher. The epoch array below uses the same sentinel.
     /// </summary>
     public int[] HighestIncomingUnreliableSequence { get; } = Enumerable.Repeat(int.MinValue, 256).ToArray();
     public ulong[] IncomingUnreliableBitmap { get; } = new ulong[256];
-    public bool[] IncomingUnreliableEpochInitializedV2 { get; } = new bool[256];
-    public int[] IncomingUnreliableReliableReferenceV2 { get; } = new int[256];
-    public int[] HighestIncomingUnreliableSequenceV2 { get; } = Enumerable.Repeat(int.MinValue, 256).ToArray();
-    public ulong[] IncomingUnreliableBitmapV2 { get; } = new ulong[256];
+    public bool[] IncomingUnreliableEpochInitialized { get; } = new bool[256];
+    public int[] IncomingUnreliableReliableReference { get; } = new int[256];
+    public int[] HighestIncomingUnreliableEpochSequence { get; } = Enumerable.Repeat(int.MinValue, 256).ToArray();
+    public ulong[] IncomingUnreliableEpochBitmap { get; } = new ulong[256];
     public Dictionary<long, PendingReliablePacket> PendingReliable { get; } = new();
     /// <summary>
     /// Initial and maximum count are both one, so only one holder passes the gate at a time.
@@ -167,8 +167,8 @@ sealed class PhotonUdpPeerSession
     public int[] NextIncomingReliableSequenceByChannel { get; } = Enumerable.Range(0, 256).Select(_ => 1).ToArray();
     public Dictionary<int, InboundReliablePayload>[] IncomingReliableBuffers { get; } = Enumerable.Range(0, 256).Select(_ => new Dictionary<int, InboundReliablePayload>()).ToArray();
     public DateTime?[] IncomingReliableGapSinceUtc { get; } = new DateTime?[256];
-    public int[] LastDispatchedIncomingReliableSequenceByChannelV2 { get; } = new int[256];
-    public Dictionary<ulong, InboundUnreliablePayload>[] IncomingUnreliableBuffersV2 { get; } = Enumerable.Range(0, 256).Select(_ => new Dictionary<ulong, InboundUnreliablePayload>()).ToArray();
+    public int[] LastDispatchedIncomingReliableSequenceByChannel { get; } = new int[256];
+    public Dictionary<ulong, InboundUnreliablePayload>[] IncomingUnreliableBuffers { get; } = Enumerable.Range(0, 256).Select(_ => new Dictionary<ulong, InboundUnreliablePayload>()).ToArray();
     /// <summary>
     /// Ordinal comparer, so fragment keys must match exactly, case included.
     /// </summary>
