@@ -141,7 +141,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         var completeSequence = BinaryPrimitives.ReadInt32BigEndian(commandBytes.Slice(12, 4));
         var _ = BinaryPrimitives.ReadInt32BigEndian(commandBytes.Slice(16, 4));
         var receivedMask = (uint)command.ReliableSequenceNumber;
-        var sentTimeDelta = commandBytes[2];
+        var maskBlock = commandBytes[2];
         // Type 18 carries an unsequenced acknowledgement and removes nothing from the pending
         // reliable set.
         var isUnsequencedAcknowledgement = command.Type == 18;
@@ -164,7 +164,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // Selective acks start one past the cumulative point, and commandBytes[2] picks
                 // the 32-sequence block. With completeSequence 100 and block 1, the base is 133,
                 // so bit 0 acks 133 and bit 31 acks 164.
-                var selectiveBase = SerialAdd(completeSequence, 1 + sentTimeDelta * 32);
+                var selectiveBase = SerialAdd(completeSequence, 1 + maskBlock * 32);
                 for (var bit = 0; bit < 32; bit++)
                 {
                     if ((receivedMask & (1u << bit)) == 0)

@@ -218,8 +218,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 current = !recipient.IsInactive &&
                     room.Players.TryGetValue(
                         recipient.ActorNumber,
-                        out var current0) &&
-                    ReferenceEquals(current0, recipient);
+                        out var seated) &&
+                    ReferenceEquals(seated, recipient);
             }
 
             if (!current)

@@ -184,7 +184,7 @@ namespace SwissRealtimeServer.Core
             }
             else if (returnCode == 0 && request.OperationCode == 252)
             {
-                await HandleZeroTargetPropertiesAsync(session, request, channelId, token);
+                await HandleSetPropertiesAsync(session, request, channelId, token);
                 await MaybeCompleteRejoinSceneBarrierFromClientActivityAsync(session, channelId, request, token).ConfigureAwait(false);
             }
         }

@@ -242,9 +242,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         }
 
                         UdpGameRoom? liveRoom = null;
-                        var liveMode = string.Empty;
+                        var liveReason = string.Empty;
                         if (IsRecognizedRankedRoomName(roomName) &&
-                            TryAuthorizeLiveRankedRejoin(roomName, session.UserId, out liveRoom, out liveMode) &&
+                            TryAuthorizeLiveRankedRejoin(roomName, session.UserId, out liveRoom, out liveReason) &&
                             liveRoom != null)
                         {
                             var requestedRoomName = roomName;
@@ -373,13 +373,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     }
 
                     var liveRankedRoom = default(UdpGameRoom);
-                    var liveRankedMode = string.Empty;
+                    var liveRankedReason = string.Empty;
                     var liveRankedRejoin = looksRankedRoom &&
                                            TryAuthorizeLiveRankedRejoin(
                                                sourceRoomName,
                                                session.UserId,
                                                out liveRankedRoom,
-                                               out liveRankedMode);
+                                               out liveRankedReason);
                     if (liveRankedRejoin && liveRankedRoom != null)
                     {
                         dispatchRoomName = liveRankedRoom.Name;
@@ -433,7 +433,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         }
                     }
 
-                    var expectedMaxPlayers = GetByte(request.Parameters, 215);
+                    var joinMode = GetByte(request.Parameters, 215);
                     // Join cache slice requested by the client; invalid values fall back to 0.
                     var joinCacheSliceIndex = 0;
                     if (request.Parameters.TryGetValue(205, out var joinCacheSliceObject) && joinCacheSliceObject != null)
@@ -487,10 +487,10 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     {
                         var createsRankedHandoffRoom = !createOnly &&
                                                        explicitLobbyType &&
-                                                       expectedMaxPlayers != 3 &&
+                                                       joinMode != 3 &&
                                                        looksRankedRoom &&
                                                        (ConvertToStringArray(request.Parameters.GetValueOrDefault((byte)238)).Length != 0 || explicitMatchmakeType);
-                        if (!(createOnly || expectedMaxPlayers == 1 || createsRankedHandoffRoom))
+                        if (!(createOnly || joinMode == 1 || createsRankedHandoffRoom))
                         {
                             SetOperationError(session, 32758, "Game does not exist");
                             return response;
@@ -585,7 +585,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             !ReferenceEquals(s, session) &&
                             !s.IsInactive &&
                             string.Equals(s.UserId, session.UserId, StringComparison.Ordinal));
-                        var isReconnectingExpected = expectedMaxPlayers is 2 or 3;
+                        var isReconnectingExpected = joinMode is 2 or 3;
                         var isRankedReconnectFallback =
                             room.IsRanked &&
                             existingInactive != null &&
@@ -690,12 +690,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             }
                             else
                             {
-                                if (expectedMaxPlayers == 3)
+                                if (joinMode == 3)
                                 {
                                     SetOperationError(session, 32748, "Rejoiner not found");
                                     return response;
                                 }
-                                if (expectedMaxPlayers == 0 && existingInactive != null)
+                                if (joinMode == 0 && existingInactive != null)
                                 {
                                     SetOperationError(
                                         session,
@@ -848,13 +848,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             room, session, replacedTransport), CancellationToken.None);
                     }
 
-                    var appliesActive = IsPhotonVersion(room.AppVersion);
+                    var isPhotonClient = IsPhotonVersion(room.AppVersion);
                     var joinSnapshot = GetPendingPhotonJoinSnapshot(session);
                     var actorsInJoinResponse = joinSnapshot?.ResponseActorProperties
-                        ?? BuildAllActorProperties(room, appliesActive);
+                        ?? BuildAllActorProperties(room, isPhotonClient);
                     var gameProperties = joinSnapshot?.GameProperties
                         ?? BuildGameProperties(room);
-                    if (appliesActive)
+                    if (isPhotonClient)
                         LogRoomProperties("outgoing-join", room.Name, gameProperties);
 
                     int[] currentActors;

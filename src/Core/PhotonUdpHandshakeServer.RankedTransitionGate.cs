@@ -188,7 +188,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (requestedState == 201)
         {
-            bool queueIterMaintenance = false;
+            bool finalizationQueued = false;
             lock (room.SyncRoot)
             {
                 room.RankedRuntime ??= new UdpRankedRuntime { Mode = RankedModeRules.Detect(Convert.ToString(room.CustomProperties["C0"]), room.Name) };
@@ -204,11 +204,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     room.RankedRuntime.PostMatchStartedUtc ??= DateTime.UtcNow;
                     // Retention is at least 1000 ms, e.g. a configured 0 or 500 gives 1000.
                     room.RankedRuntime.PostMatchKeepUntilUtc = DateTime.UtcNow.AddMilliseconds(Math.Max(1000, this._server.RankedOptions.PostMatchRetentionMs));
-                    queueIterMaintenance = true;
+                    finalizationQueued = true;
                 }
             }
 
-            if (queueIterMaintenance)
+            if (finalizationQueued)
             {
                 bool isGiveUp;
                 byte? winningTeamOverride;

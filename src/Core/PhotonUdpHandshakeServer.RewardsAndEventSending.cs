@@ -216,11 +216,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     {
         ActorMatchStats stats = ReadActorMatchStats(player);
         bool didWin = IsUdpWinner(room, player);
-        int base_ = 50;
+        int baseSilver = 50;
         int kills = Math.Clamp(stats.Kills * 2, 0, 100);
         int assists = Math.Clamp(stats.Assists, 0, 30);
         int winBonus = didWin ? 25 : 0;
-        return Math.Clamp(base_ + kills + assists + winBonus, 50, 200);
+        return Math.Clamp(baseSilver + kills + assists + winBonus, 50, 200);
     }
 
     // ------------------------------------------------------------------

@@ -572,22 +572,22 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             return false;
         }
-        var shardStart = 1;
+        var headerCount = 1;
         if (dictionary.Contains((byte)1))
         {
             try { Convert.ToInt16(dictionary[(byte)1]); }
             catch { return false; }
-            shardStart = 2;
+            headerCount = 2;
         }
-        var shardCount = dictionary.Count - shardStart;
-        if (shardCount is < 0 or > IngressShardCount)
+        var viewCount = dictionary.Count - headerCount;
+        if (viewCount is < 0 or > IngressShardCount)
         {
             return false;
         }
 
-        for (var shard = 0; shard < shardCount; shard++)
+        for (var view = 0; view < viewCount; view++)
         {
-            var key = checked((byte)(10 + shard));
+            var key = checked((byte)(10 + view));
             if (!dictionary.Contains(key) || dictionary[key] is not object[] payload || payload.Length > IngressShardCount)
             {
                 return false;

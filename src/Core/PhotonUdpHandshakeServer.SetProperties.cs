@@ -18,7 +18,7 @@ namespace SwissRealtimeServer.Core
 {
     internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     {
-        private async Task HandleZeroTargetPropertiesAsync(
+        private async Task HandleSetPropertiesAsync(
             PhotonUdpPeerSession sender,
             PhotonOperationRequest request,
             byte channelId,
@@ -93,9 +93,9 @@ namespace SwissRealtimeServer.Core
                             {
                                 if (clientKey == 255)
                                 {
-                                    if (e.Value is not string readyState
-                                        || readyState.Length == 0
-                                        || readyState.Length > IngressShardCount)
+                                    if (e.Value is not string candidateName
+                                        || candidateName.Length == 0
+                                        || candidateName.Length > IngressShardCount)
                                     {
                                         continue;
                                     }
@@ -273,11 +273,11 @@ namespace SwissRealtimeServer.Core
                                 string? ck = e.Key as string;
                                 if (ck != null && string.Equals(ck, "C2", StringComparison.Ordinal) && value != null)
                                 {
-                                    int oldC2Suspicion = 0;
-                                    int newC2Suspicion = 0;
-                                    try { if (previous != null) oldC2Suspicion = Convert.ToInt32(previous); } catch { }
-                                    try { newC2Suspicion = Convert.ToInt32(value); } catch { }
-                                    if (newC2Suspicion == 40 && oldC2Suspicion != 40)
+                                    int oldC2State = 0;
+                                    int newC2State = 0;
+                                    try { if (previous != null) oldC2State = Convert.ToInt32(previous); } catch { }
+                                    try { newC2State = Convert.ToInt32(value); } catch { }
+                                    if (newC2State == 40 && oldC2State != 40)
                                     {
                                         room.CasualBombPlantedObservedUtc = DateTime.UtcNow;
                                         room.CasualBombPlantedRound = GetUdpRoomInt(room, "Round", 0);

@@ -38,20 +38,20 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     // The snapshot lets RemoveSession change _sessions while this loop runs.
                     foreach (var entry in _sessions.ToArray())
                     {
-                        var kv = entry.Value;
+                        var session = entry.Value;
                         bool timedOut;
                         IPEndPoint endpoint;
                         // Timeout and endpoint are read under the session lock. RemoveSession is
                         // then called outside it.
-                        lock (kv.SyncRoot)
+                        lock (session.SyncRoot)
                         {
-                            timedOut = kv.LastSeenUtc < sessionCutoff;
-                            endpoint = CloneEndpoint(kv.EndPoint);
+                            timedOut = session.LastSeenUtc < sessionCutoff;
+                            endpoint = CloneEndpoint(session.EndPoint);
                         }
 
                         if (timedOut)
                         {
-                            RemoveSession(endpoint, "timeout", kv);
+                            RemoveSession(endpoint, "timeout", session);
                         }
                     }
 
