@@ -195,7 +195,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         var selfEvent = new Dictionary<byte, object?>
         {
-            [Param.ActorNr] = snapshot.ActorNumber,
+            [ParameterCode.ActorNr] = snapshot.ActorNumber,
             [Param.ActorProperties] = snapshot.SelfActorProperties,
             [Param.ActorList] = snapshot.ActiveActors
         };
@@ -238,7 +238,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
             var joinEvent = new Dictionary<byte, object?>
             {
-                [Param.ActorNr] = snapshot.ActorNumber,
+                [ParameterCode.ActorNr] = snapshot.ActorNumber,
                 [Param.ActorProperties] = joinProperties,
                 [Param.ActorList] = snapshot.ActiveActors
             };

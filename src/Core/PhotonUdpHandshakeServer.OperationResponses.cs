@@ -62,7 +62,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     if (request.Parameters.TryGetValue(248, out var expectedProps) &&
                         expectedProps is IDictionary expectedPropsDict)
                     {
-                        var rawMaxCount = FindMapValue(expectedPropsDict, (byte)255);
+                        var rawMaxCount = FindMapValue(expectedPropsDict, RoomProperties.MaxPlayers);
                         if (rawMaxCount != null)
                         {
                             expectedMaxPlayers = Convert.ToByte(rawMaxCount);
@@ -507,7 +507,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     }
 
                     var incomingActorProperties = new Hashtable();
-                    if (request.Parameters.TryGetValue(249, out var actorProperties) &&
+                    if (request.Parameters.TryGetValue(Param.ActorProperties, out var actorProperties) &&
                         actorProperties is IDictionary actorDict)
                     {
                         if (actorDict.Count > 2048 ||
@@ -521,7 +521,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             if (IsServerOwnedActorProperty(entry.Key))
                                 continue;
                             // A missing, empty or oversized name under key 255 is not forwarded.
-                            if (entry.Key is byte b && b == 255 &&
+                            if (entry.Key is byte b && b == ActorProperties.NickName &&
                                 (entry.Value is not string candidateName ||
                                  candidateName.Length == 0 || candidateName.Length > IngressShardCount))
                                 continue;
@@ -865,11 +865,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         lock (room.SyncRoot) currentActors = room.Players.Keys.OrderBy(id => id).ToArray();
                     }
 
-                    response[254] = actor;
+                    response[ParameterCode.ActorNr] = actor;
                     response[255] = room.Name;
-                    response[252] = currentActors;
+                    response[Param.ActorList] = currentActors;
                     response[248] = gameProperties;
-                    response[249] = actorsInJoinResponse;
+                    response[Param.ActorProperties] = actorsInJoinResponse;
                     string? roomGameVersionForPresence = null;
                     lock (room.SyncRoot)
                         roomGameVersionForPresence = Convert.ToString(room.CustomProperties["GameVersion"]);
@@ -940,11 +940,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             session.AppVersion ?? string.Empty,
             GetString(request.Parameters, 213) ?? string.Empty,
             GetByte(request.Parameters, 212),
-            (byte)Math.Clamp(GetMapInt(properties, (byte)255, GetDefaultMaxPlayers(mode)), 0, byte.MaxValue))
+            (byte)Math.Clamp(GetMapInt(properties, RoomProperties.MaxPlayers, GetDefaultMaxPlayers(mode)), 0, byte.MaxValue))
         {
-            IsOpen = GetMapBool(properties, (byte)253, true),
-            IsVisible = GetMapBool(properties, (byte)254, true),
-            CleanupCacheOnLeave = GetMapBool(properties, (byte)249, true),
+            IsOpen = GetMapBool(properties, RoomProperties.IsOpen, true),
+            IsVisible = GetMapBool(properties, RoomProperties.IsVisible, true),
+            CleanupCacheOnLeave = GetMapBool(properties, RoomProperties.CleanupCacheOnLeave, true),
             EmptyRoomTtl = GetParameterInt(request.Parameters, 236, 0),
             IsRanked = IsRecognizedRankedRoomName(roomName) || IsRankedRoomDefinition(roomName, mode, properties) || handoff?.Found == true
         };

@@ -599,7 +599,7 @@ namespace SwissRealtimeServer.Core
                     propertyRecipients = room.Players.Values.Where(x => !x.IsInactive).ToArray();
                 }
                 foreach (var recipient in propertyRecipients)
-                    await SendEventAsync(recipient, channelId, (byte)253, propertyEvent, reliable: true, token);
+                    await SendEventAsync(recipient, channelId, PhotonEventCode.PropertiesChanged, propertyEvent, reliable: true, token);
             }
 
             object?[] content = { success, oldTeam, success ? requestedTeam : oldTeam, sender.ActorNumber };

@@ -21,12 +21,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             {
                 if (entry.Key is byte b)
                 {
-                    if (b == 253)
+                    if (b == RoomProperties.IsOpen)
                     {
                         room.IsOpen = Convert.ToBoolean(entry.Value);
                         continue;
                     }
-                    if (b == 254)
+                    if (b == RoomProperties.IsVisible)
                     {
                         room.IsVisible = Convert.ToBoolean(entry.Value);
                         continue;
@@ -52,13 +52,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // Zero here marks a room-level change.
         Dictionary<byte, object?> eventParams = new()
         {
-            [254] = 0,
-            [253] = 0,
-            [251] = gameProperties
+            [ParameterCode.ActorNr] = 0,
+            [ParameterCode.TargetActorNr] = 0,
+            [ParameterCode.Properties] = gameProperties
         };
 
         foreach (PhotonUdpPeerSession recipient in recipients)
-            await SendEventAsync(recipient, channelId, (byte)253, eventParams, true, token);
+            await SendEventAsync(recipient, channelId, PhotonEventCode.PropertiesChanged, eventParams, true, token);
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
             foreach (DictionaryEntry entry in changed)
             {
-                if (entry.Key is byte code && code == 253)
+                if (entry.Key is byte code && code == RoomProperties.IsOpen)
                 {
                     room.IsOpen = Convert.ToBoolean(entry.Value);
                     // Unlike BroadcastUdpRoomPropertiesAsync, this sends the coerced bool rather
@@ -86,7 +86,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     continue;
                 }
 
-                if (entry.Key is byte visibleCode && visibleCode == 254)
+                if (entry.Key is byte visibleCode && visibleCode == RoomProperties.IsVisible)
                 {
                     room.IsVisible = Convert.ToBoolean(entry.Value);
                     gameProperties[entry.Key] = room.IsVisible;
@@ -106,12 +106,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         Dictionary<byte, object?> eventParams = new()
         {
-            [254] = 0,
-            [253] = 0,
-            [251] = gameProperties
+            [ParameterCode.ActorNr] = 0,
+            [ParameterCode.TargetActorNr] = 0,
+            [ParameterCode.Properties] = gameProperties
         };
         foreach (PhotonUdpPeerSession recipient in recipients)
-            await SendEventAsync(recipient, channelId, (byte)253, eventParams, true, token);
+            await SendEventAsync(recipient, channelId, PhotonEventCode.PropertiesChanged, eventParams, true, token);
 
         return true;
     }
@@ -128,13 +128,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         Dictionary<byte, object?> eventParams = new()
         {
-            [254] = 0,
-            [253] = actorNumber,
-            [251] = actorProperties
+            [ParameterCode.ActorNr] = 0,
+            [ParameterCode.TargetActorNr] = actorNumber,
+            [ParameterCode.Properties] = actorProperties
         };
 
         foreach (PhotonUdpPeerSession recipient in recipients)
-            await SendEventAsync(recipient, channelId, (byte)253, eventParams, true, token);
+            await SendEventAsync(recipient, channelId, PhotonEventCode.PropertiesChanged, eventParams, true, token);
     }
 
     /// <summary>
@@ -322,8 +322,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
             Dictionary<byte, object?> swapEvent = new()
             {
-                [254] = actor,
-                [245] = new object[] { true, oldTeam, newTeam, actor }
+                [ParameterCode.ActorNr] = actor,
+                [ParameterCode.CustomEventContent] = new object[] { true, oldTeam, newTeam, actor }
             };
             // The player may have left or gone inactive during the awaits, so the session is
             // looked up again.
@@ -496,41 +496,41 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             {
                 switch (b)
                 {
-                    case 248:
+                    case RoomProperties.MasterClientId:
                         actualValue = room.MasterClientId;
                         actualContains = true;
                         break;
-                    case 252:
+                    case RoomProperties.PlayerCount:
                         // This compares the live count of active players, not a stored property
                         // value.
                         actualValue = GetActivePlayerCount(room);
                         actualContains = true;
                         break;
-                    case 255:
+                    case RoomProperties.MaxPlayers:
                         actualValue = room.MaxPlayers;
                         actualContains = true;
                         break;
-                    case 253:
+                    case RoomProperties.IsOpen:
                         actualValue = room.IsOpen;
                         actualContains = true;
                         break;
-                    case 254:
+                    case RoomProperties.IsVisible:
                         actualValue = room.IsVisible;
                         actualContains = true;
                         break;
-                    case 249:
+                    case RoomProperties.CleanupCacheOnLeave:
                         actualValue = room.CleanupCacheOnLeave;
                         actualContains = true;
                         break;
-                    case 246:
+                    case RoomProperties.PlayerTtl:
                         actualValue = room.PlayerTtl;
                         actualContains = true;
                         break;
-                    case 245:
+                    case RoomProperties.EmptyRoomTtl:
                         actualValue = room.EmptyRoomTtl;
                         actualContains = true;
                         break;
-                    case 247:
+                    case RoomProperties.ExpectedUsers:
                         // Copied to an array so PhotonValueEquals compares it element by element
                         // against an expected array.
                         actualValue = room.ExpectedUsers.ToArray();

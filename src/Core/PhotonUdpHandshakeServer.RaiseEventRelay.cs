@@ -23,14 +23,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         var interestGroup = request.Parameters.TryGetValue((byte)240, out var groupObj) ? Convert.ToByte(groupObj) : (byte)0;
         var cacheOperation = request.Parameters.TryGetValue((byte)247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
         var targetActors = TryGetActorArray(request.Parameters, 252);
-        request.Parameters.TryGetValue((byte)245, out var content);
+        request.Parameters.TryGetValue(ParameterCode.CustomEventContent, out var content);
 
         if (!ClientWireValueWithinLimits(content) ||
             (targetActors is not null && targetActors.Length > 1024) ||
             IsBlockedClientManagementEvent(code))
             return;
 
-        var relay = new Dictionary<byte, object?> { [(byte)254] = sender.ActorNumber, [(byte)245] = CloneWireValue(content) };
+        var relay = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [ParameterCode.CustomEventContent] = CloneWireValue(content) };
         if (interestGroup != 0)
             relay[(byte)240] = interestGroup;
 
@@ -82,8 +82,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // count.
                 var settled = new Dictionary<byte, object?>
                 {
-                    [(byte)254] = sender.ActorNumber,
-                    [(byte)245] = new object?[] { true, priorUpdateTeam, priorUpdateTeam, 0 }
+                    [ParameterCode.ActorNr] = sender.ActorNumber,
+                    [ParameterCode.CustomEventContent] = new object?[] { true, priorUpdateTeam, priorUpdateTeam, 0 }
                 };
                 await SendEventAsync(sender, channelId, 20, settled, true, token).ConfigureAwait(false);
                 return;
@@ -229,7 +229,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // params holds only currency amounts. Item definitions travel in
             // their own array.
             object[] rewards = new object[] { itemList.ToArray(), paramList.ToArray(), paramKeys.ToArray(), 0 };
-            var rwMsg = new Dictionary<byte, object?> { [(byte)254] = sender.ActorNumber, [(byte)245] = rewards };
+            var rwMsg = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [ParameterCode.CustomEventContent] = rewards };
             await SendEventAsync(sender, channelId, 77, rwMsg, true, token).ConfigureAwait(false);
 
             if (!string.IsNullOrWhiteSpace(sender.UserId))
@@ -247,7 +247,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             {
                 if (cacheOperation == 6)
                     room.EventCache.RemoveAll(cached => cached.SenderActorId == sender.ActorNumber && (code == 0 || cached.EventCode == code) &&
-                        PhotonCacheRemovalContentMatches(content, cached.Parameters.GetValueOrDefault((byte)245)));
+                        PhotonCacheRemovalContentMatches(content, cached.Parameters.GetValueOrDefault(ParameterCode.CustomEventContent)));
                 else if (cacheOperation == 7)
                 {
                     // Cache code 7 removes events of actors that are no longer
@@ -286,7 +286,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // Code 250 carrying the current slice index.
             if (respondWithCacheSlice)
             {
-                var cached = new Dictionary<byte, object?> { [(byte)254] = sender.ActorNumber, [(byte)205] = responseSlice };
+                var cached = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [205] = responseSlice };
                 PhotonUdpPeerSession[] recipients;
                 lock (room.SyncRoot)
                     recipients = room.Players.Values.Where(p => p is not null).ToArray();

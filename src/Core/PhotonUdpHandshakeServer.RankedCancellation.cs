@@ -96,9 +96,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     ["ranked_approved"] = false,
                     ["ranked_cancelled"] = true,
                     ["ranked_cancel_reason"] = reason,
-                    [(byte)253] = false,
-                    [(byte)254] = false,
-                    [(byte)245] = 0,
+                    [RoomProperties.IsOpen] = false,
+                    [RoomProperties.IsVisible] = false,
+                    [RoomProperties.EmptyRoomTtl] = 0,
                 };
                 if (!alreadyFailed)
                 {

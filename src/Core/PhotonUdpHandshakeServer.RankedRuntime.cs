@@ -64,7 +64,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 var properties = BuildActorProperties(peer, photon);
                 // Key 254 is forced to false in every actor table sent here, whatever the peer's
                 // own value.
-                properties[(byte)254] = false;
+                properties[ActorProperties.IsInactive] = false;
                 await SendUdpActorPropertiesToPeerAsync(
                     session,
                     channelId,
@@ -144,9 +144,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 if (room.CustomProperties.Contains(key)) result[key] = CloneWireValue(room.CustomProperties[key]);
             }
 
-            result[(byte)248] = room.MasterClientId;
-            result[(byte)246] = room.PlayerTtl;
-            result[(byte)245] = room.EmptyRoomTtl;
+            result[RoomProperties.MasterClientId] = room.MasterClientId;
+            result[RoomProperties.PlayerTtl] = room.PlayerTtl;
+            result[RoomProperties.EmptyRoomTtl] = room.EmptyRoomTtl;
         }
 
         return result;
@@ -160,9 +160,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // number for an actor.
         var parameters = new Dictionary<byte, object?>
         {
-            [(byte)254] = 0,
-            [(byte)253] = 0,
-            [(byte)251] = clone
+            [ParameterCode.ActorNr] = 0,
+            [ParameterCode.TargetActorNr] = 0,
+            [ParameterCode.Properties] = clone
         };
 
         await SendEventAsync(
@@ -181,9 +181,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         foreach (DictionaryEntry entry in changed) clone[entry.Key] = CloneWireValue(entry.Value);
         var parameters = new Dictionary<byte, object?>
         {
-            [(byte)254] = 0,
-            [(byte)253] = actorNumber,
-            [(byte)251] = clone
+            [ParameterCode.ActorNr] = 0,
+            [ParameterCode.TargetActorNr] = actorNumber,
+            [ParameterCode.Properties] = clone
         };
 
         await SendEventAsync(
@@ -216,7 +216,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     if (room.MasterClientId != newMaster) break;
                     changed = new Hashtable
                     {
-                        [(byte)248] = newMaster,
+                        [RoomProperties.MasterClientId] = newMaster,
                         ["master_epoch"] = room.RankedRuntime?.MasterEpoch ?? 0,
                         ["C2"] = room.CustomProperties["C2"]
                     };

@@ -78,7 +78,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             }
             // These three entries are written after the copy, so they replace any client-set
             // values under the same keys.
-            actorProperties[(byte)253] = participant.PlayerId;
+            actorProperties[ActorProperties.UserId] = participant.PlayerId;
             actorProperties["team"] = participant.CurrentTeam;
             actorProperties["match_team"] = participant.MatchTeam;
             players.Add(new UdpRankedPlayerSnapshot
@@ -196,7 +196,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 var properties = new Hashtable();
                 foreach (DictionaryEntry entry in participant.ActorProperties)
                     properties[entry.Key] = CloneWireValue(entry.Value);
-                properties[(byte)253] = participant.PlayerId;
+                properties[ActorProperties.UserId] = participant.PlayerId;
                 result[participant.ActorNumber] = properties;
             }
         }

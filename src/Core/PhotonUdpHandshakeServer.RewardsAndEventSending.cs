@@ -47,7 +47,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             await _server.RankedStore.ApplyCasualProgressionAsync(room.Name, recipient.UserId, stats.Kills, stats.Deaths, stats.Assists, stats.Score, earnedXp);
                         }
                         object[] customData = [earnedXp, 0];
-                        Dictionary<byte, object> p = new() { [254] = recipient.ActorNumber, [245] = customData };
+                        Dictionary<byte, object> p = new() { [ParameterCode.ActorNr] = recipient.ActorNumber, [ParameterCode.CustomEventContent] = customData };
                         await SendEventAsync(recipient, channelId, 76, p, reliable: true, CancellationToken.None, bootstrapBypass: false);
                     }
                     catch (Exception ex)
@@ -448,7 +448,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         foreach (UdpCachedEvent e in cached)
         {
             Dictionary<byte, object> parameters = CloneEventParameters(e.Parameters);
-            parameters[254] = e.SenderActorId;
+            parameters[ParameterCode.ActorNr] = e.SenderActorId;
             await SendEventAsync(joined, e.ChannelId == 255 ? fallbackChannelId : e.ChannelId, e.EventCode, parameters, token, true);
             replayed++;
             // Yield briefly every 64 replayed events.

@@ -91,7 +91,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
                         if (!string.IsNullOrWhiteSpace(player.UserId))
                         {
-                            values[(byte)253] = player.UserId;
+                            values[ActorProperties.UserId] = player.UserId;
                         }
                     }
                 }
@@ -215,7 +215,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
     private static bool IsMasterOwnedRoomKey(object key) =>
         key is byte b
-            ? b == 248
+            ? b == RoomProperties.MasterClientId
             : key as string is string s and
                 (
                     "C2" or "Tr" or "Ct" or "Time" or "Timed" or "Score" or "Round" or "RouteToGameStateId" or "GameFailedErrorMsg" or
@@ -227,14 +227,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
     private static bool IsServerOwnedActorProperty(object key) =>
         key is byte b
-            ? b is 253 or 254
+            ? b is ActorProperties.UserId or ActorProperties.IsInactive
             : IsProtectedRankedActorProperty(key);
 
     private static bool IsRankedServerOwnedRoomKey(object key)
     {
         if (key is byte b)
         {
-            return b is 252 or 255 or 246 or 245 or 247 or 249;
+            return b is RoomProperties.PlayerCount or RoomProperties.MaxPlayers or RoomProperties.PlayerTtl or RoomProperties.EmptyRoomTtl or RoomProperties.ExpectedUsers or RoomProperties.CleanupCacheOnLeave;
         }
 
         return key as string is "ranked_approved" or "ranked_cancelled" or "ranked_finalized" or "ranked_persisted" or "ranked_match_id" or "ranked_roster_hash";

@@ -705,8 +705,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         var parameters = new Dictionary<byte, object?>
         {
-            [254] = actorNumber,
-            [252] = isInactive ? Array.Empty<int>() : activeActorNumbers,
+            [ParameterCode.ActorNr] = actorNumber,
+            [Param.ActorList] = isInactive ? Array.Empty<int>() : activeActorNumbers,
             [233] = isInactive
         };
 
@@ -717,7 +717,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         foreach (var peer in peers)
         {
-            await SendEventAsync(peer, 0, 254, parameters, true, token, false);
+            await SendEventAsync(peer, 0, PhotonEventCode.Leave, parameters, true, token, false);
         }
     }
 
@@ -766,7 +766,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
 
         int actorNumber = 0;
-        if (request.Parameters.TryGetValue(254, out var actorRaw))
+        if (request.Parameters.TryGetValue(ParameterCode.ActorNr, out var actorRaw))
         {
             try { actorNumber = Convert.ToInt32(actorRaw); } catch { return false; }
         }
@@ -776,7 +776,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return false;
         }
 
-        if (!request.Parameters.TryGetValue(251, out var propsRaw) || propsRaw is not IDictionary props)
+        if (!request.Parameters.TryGetValue(ParameterCode.Properties, out var propsRaw) || propsRaw is not IDictionary props)
         {
             return false;
         }

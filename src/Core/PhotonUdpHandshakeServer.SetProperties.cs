@@ -91,7 +91,7 @@ namespace SwissRealtimeServer.Core
                             }
                             if (e.Key is byte clientKey)
                             {
-                                if (clientKey == 255)
+                                if (clientKey == ActorProperties.NickName)
                                 {
                                     if (e.Value is not string candidateName
                                         || candidateName.Length == 0
@@ -215,7 +215,7 @@ namespace SwissRealtimeServer.Core
 
                             if (e.Key is byte roomByteKey)
                             {
-                                if (roomByteKey == 248)
+                                if (roomByteKey == RoomProperties.MasterClientId)
                                 {
                                     int requestedMaster = -1;
                                     try { requestedMaster = e.Value == null ? -1 : Convert.ToInt32(e.Value); } catch { }
@@ -241,25 +241,25 @@ namespace SwissRealtimeServer.Core
                                     RegisterSecurityViolation(room, sender, "master-assignment", 5);
                                     continue;
                                 }
-                                if ((roomByteKey == 253 || roomByteKey == 254) && !senderIsMaster) continue;
-                                if (roomByteKey == 249 || roomByteKey == 246 || roomByteKey == 245 || roomByteKey == 247)
+                                if ((roomByteKey == RoomProperties.IsOpen || roomByteKey == RoomProperties.IsVisible) && !senderIsMaster) continue;
+                                if (roomByteKey == RoomProperties.CleanupCacheOnLeave || roomByteKey == RoomProperties.PlayerTtl || roomByteKey == RoomProperties.EmptyRoomTtl || roomByteKey == RoomProperties.ExpectedUsers)
                                 {
                                     RegisterSecurityViolation(room, sender, "server-room-property", 3);
                                     continue;
                                 }
-                                if (roomByteKey == 253)
+                                if (roomByteKey == RoomProperties.IsOpen)
                                 {
                                     room.IsOpen = e.Value != null && Convert.ToBoolean(e.Value);
                                     announcements[e.Key] = room.IsOpen;
                                     continue;
                                 }
-                                if (roomByteKey == 254)
+                                if (roomByteKey == RoomProperties.IsVisible)
                                 {
                                     room.IsVisible = e.Value != null && Convert.ToBoolean(e.Value);
                                     announcements[e.Key] = room.IsVisible;
                                     continue;
                                 }
-                                if (roomByteKey == 255 || roomByteKey == 252) continue;
+                                if (roomByteKey == RoomProperties.MaxPlayers || roomByteKey == RoomProperties.PlayerCount) continue;
                             }
 
                             object? previous = room.CustomProperties.Contains(e.Key) ? room.CustomProperties[e.Key] : null;
@@ -349,7 +349,7 @@ namespace SwissRealtimeServer.Core
             var broadcast = new Dictionary<byte, object?>
             {
                 [ParameterCode.ActorNr] = sender.ActorNumber,
-                [ParameterCode.TargetActorNumber] = target,
+                [ParameterCode.TargetActorNr] = target,
                 [ParameterCode.Properties] = announcements
             };
 
@@ -365,7 +365,7 @@ namespace SwissRealtimeServer.Core
                 await SendEventAsync(
                     recipient,
                     channelId,
-                    253,
+                    PhotonEventCode.PropertiesChanged,
                     broadcast,
                     token);
 

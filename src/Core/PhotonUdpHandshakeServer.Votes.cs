@@ -345,7 +345,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
         await BroadcastUdpActorPropertiesAsync(room, 0, actor, new Hashtable { ["disconnect_cause"] = (byte)3, ["RankedAbandon"] = false }, token);
         // Sent while the target is still listed in room.Players.
-        await SendEventAsync(target, 0, 199, new Dictionary<byte, object> { [254] = 0, [245] = actor }, true, token, false);
+        await SendEventAsync(target, 0, 199, new Dictionary<byte, object> { [ParameterCode.ActorNr] = 0, [ParameterCode.CustomEventContent] = actor }, true, token, false);
         lock (room.SyncRoot)
         {
             room.Players.Remove(actor);
