@@ -42,7 +42,7 @@ namespace SwissRealtimeServer.Core
                     var c2 = GetUdpRoomState(candidate);
                     // State 208 and any state of 255 or more count as closed, the same as a
                     // deleting or cancelled room.
-                    if (candidate.IsDeleting || GetUdpRoomBool(candidate, "ranked_cancelled") || c2 >= 255 || c2 == 208)
+                    if (candidate.IsDeleting || GetUdpRoomBool(candidate, "ranked_cancelled") || c2 >= RankedStateRules.GameFinished || c2 == RankedStateRules.GameFailed)
                     {
                         if (hasRequestedRoom) reason = $"terminal-or-closing:C2={c2}";
                         continue;
@@ -85,7 +85,7 @@ namespace SwissRealtimeServer.Core
                             // The repair applies only while the room state is below 201. It runs
                             // under the room lock and stays in place even if this call later fails
                             // as ambiguous.
-                            if (c2 < 201 && repairableTerminal)
+                            if (c2 < RankedStateRules.RankedGameEndRequest && repairableTerminal)
                             {
                                 participant.TerminalExit = false;
                                 participant.Abandoned = false;

@@ -129,9 +129,9 @@ namespace SwissRealtimeServer.Core
                 return;
             }
 
-            bool supportedState = state == 23
-                || state == 110
-                || state == 201;
+            bool supportedState = state == RankedStateRules.RankedGameStartRequest
+                || state == RankedStateRules.TeamSwapStartRequest
+                || state == RankedStateRules.RankedGameEndRequest;
             if (!supportedState)
             {
                 return;
@@ -295,8 +295,8 @@ namespace SwissRealtimeServer.Core
                 player.CustomActorProperties["disconnect_cause"] = (byte)0;
                 int currentState = GetUdpRoomState(room);
                 bool moneyInitializationState = currentState is 1 or 2
-                    or 10 or 11 or 13
-                    or 21 or 23;
+                    or RankedStateRules.WaitingPlayers or RankedStateRules.Warmup or RankedStateRules.WaitingWarmup
+                    or RankedStateRules.Starting or RankedStateRules.RankedGameStartRequest;
                 if (moneyInitializationState && !player.CustomActorProperties.Contains("money"))
                 {
                     // Initialize the player's money from their team's cap only when the

@@ -384,7 +384,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                           room.RankedRuntime != null &&
                           room.RankedRuntime.TeamSwapCycleId == cycle &&
                           room.RankedRuntime.TeamSwapRouteSent &&
-                          (state == 110 || state == 112 || state == 113);
+                          (state == RankedStateRules.TeamSwapStartRequest || state == RankedStateRules.TeamSwap || state == RankedStateRules.TeamSwapEnd);
                 }
                 if (!due)
                     return;

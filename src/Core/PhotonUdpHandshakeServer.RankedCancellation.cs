@@ -34,12 +34,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             room.CustomProperties["ranked_approved"] = false;
             room.CustomProperties["ranked_cancelled"] = true;
             room.CustomProperties["ranked_cancel_reason"] = reason;
-            alreadyFailed = GetUdpRoomState(room) == 208;
+            alreadyFailed = GetUdpRoomState(room) == RankedStateRules.GameFailed;
             // A room already in state 208 keeps its existing failure message and route.
             if (!alreadyFailed)
             {
                 room.CustomProperties["GameFailedErrorMsg"] = NotAllPlayersConnectedErrorJson;
-                room.CustomProperties["RouteToGameStateId"] = (byte)208;
+                room.CustomProperties["RouteToGameStateId"] = (byte)RankedStateRules.GameFailed;
             }
 
             GetActivePlayerCount(room);
@@ -103,7 +103,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 if (!alreadyFailed)
                 {
                     properties["GameFailedErrorMsg"] = NotAllPlayersConnectedErrorJson;
-                    properties["RouteToGameStateId"] = (byte)208;
+                    properties["RouteToGameStateId"] = (byte)RankedStateRules.GameFailed;
                 }
 
                 await BroadcastUdpRoomPropertiesAsync(room, 0, properties, token);

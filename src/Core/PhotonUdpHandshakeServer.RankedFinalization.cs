@@ -217,8 +217,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             ["ranked_persisted"] = outcome.Persisted,
             ["ranked_approved"] = true,
             ["ranked_cancelled"] = false,
-            ["C2"] = (byte)202,
-            ["RouteToGameStateId"] = (byte)202
+            ["C2"] = (byte)RankedStateRules.FinalStatistics,
+            ["RouteToGameStateId"] = (byte)RankedStateRules.FinalStatistics
         };
 
         lock (room.SyncRoot)

@@ -268,7 +268,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 return;
             var state = GetUdpRoomState(room);
             // FinalizationScheduled makes the watchdog fire once rather than every tick.
-            if (state == 201 && !runtime.FinalizationInProgress && !runtime.FinalizationScheduled)
+            if (state == RankedStateRules.RankedGameEndRequest && !runtime.FinalizationInProgress && !runtime.FinalizationScheduled)
             {
                 runtime.FinalizationScheduled = true;
                 runtime.PostMatchStartedUtc ??= DateTime.UtcNow;

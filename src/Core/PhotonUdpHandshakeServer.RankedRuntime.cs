@@ -331,7 +331,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // Only known participants of a ranked room can be denied. Check order decides the reason:
         // finished, then kicked, then terminal exit, then expired window.
         if (!room.RankedRuntime.Participants.TryGetValue(playerId, out var participant)) return false;
-        if (GetUdpRoomState(room) >= 202 || GetUdpRoomBool(room, "ranked_cancelled", false))
+        if (GetUdpRoomState(room) >= RankedStateRules.FinalStatistics || GetUdpRoomBool(room, "ranked_cancelled", false))
         {
             reason = "ranked-match-already-finished";
             return true;
@@ -485,7 +485,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         }
 
         // Roster readiness latches; the first ready time is kept.
-        if (state >= 10 &&
+        if (state >= RankedStateRules.WaitingPlayers &&
             room.RankedAllowedUsers.Count > 0 &&
             GetActivePlayerCount(room) >= GetRankedRequiredPlayers(room))
         {
@@ -493,7 +493,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             runtime.RosterReadyUtc ??= DateTime.UtcNow;
         }
 
-        if (state is 22 or 24 or 31 or 40 or 101)
+        if (state is RankedStateRules.RoundStarting or RankedStateRules.RankedPauseStarting or RankedStateRules.RoundRunning or RankedStateRules.BombPlanted or RankedStateRules.RoundEnding)
         {
             runtime.StartApprovedUtc ??= DateTime.UtcNow;
             runtime.StartedUtc ??= DateTime.UtcNow;
@@ -511,7 +511,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             runtime.AddEvent("PostMatchState", "", state.ToString());
         }
 
-        if (state == 111)
+        if (state == RankedStateRules.TeamSwapStart)
         {
             if (!runtime.TeamSwapCycleActive)
             {
@@ -521,7 +521,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 runtime.AddEvent("TeamSwapCycleStarted", "", $"cycle={runtime.TeamSwapCycleId};source=111");
             }
         }
-        else if (state == 110)
+        else if (state == RankedStateRules.TeamSwapStartRequest)
         {
             // State 110 opens a cycle only if 111 has not already opened one.
             if (!runtime.TeamSwapCycleActive)
@@ -533,17 +533,17 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             }
             runtime.AddEvent("TeamSwapRequested", "", $"cycle={runtime.TeamSwapCycleId}");
         }
-        else if (state == 112 ||
-                 state == 113)
+        else if (state == RankedStateRules.TeamSwap ||
+                 state == RankedStateRules.TeamSwapEnd)
         {
-            if (state == 112)
+            if (state == RankedStateRules.TeamSwap)
             {
                 CommitUdpRankedSideSwapLocked(room, "state-112-observed");
                 runtime.AddEvent("TeamSwapStarted", "", $"cycle={runtime.TeamSwapCycleId}");
             }
             else runtime.AddEvent("TeamSwapEnded", "", $"cycle={runtime.TeamSwapCycleId}");
         }
-        else if (runtime.TeamSwapCycleActive && state is 22 or 24 or 31 or 101)
+        else if (runtime.TeamSwapCycleActive && state is RankedStateRules.RoundStarting or RankedStateRules.RankedPauseStarting or RankedStateRules.RoundRunning or RankedStateRules.RoundEnding)
         {
             runtime.TeamSwapCycleActive = false;
             runtime.TeamSwapRouteSent = false;

@@ -509,7 +509,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     {
         var state = GetUdpRoomState(room);
         // Voting is allowed only in room states 22, 31, 40 and 101.
-        if (state is not (22 or 31 or 40 or 101))
+        if (state is not (RankedStateRules.RoundStarting or RankedStateRules.RoundRunning or RankedStateRules.BombPlanted or RankedStateRules.RoundEnding))
         {
             reason = $"state-{state}";
             return false;

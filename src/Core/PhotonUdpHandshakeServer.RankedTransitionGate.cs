@@ -21,9 +21,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// </summary>
     private async Task RunRankedTransitionGateAsync(UdpGameRoom room, byte channelId, int requestedState, int senderActor, CancellationToken token)
     {
-        if (requestedState == 22 || requestedState == 23 || requestedState == 24
-            || requestedState == 110 || requestedState == 113
-            || requestedState == 201 || requestedState == 202)
+        if (requestedState == RankedStateRules.RoundStarting || requestedState == RankedStateRules.RankedGameStartRequest || requestedState == RankedStateRules.RankedPauseStarting
+            || requestedState == RankedStateRules.TeamSwapStartRequest || requestedState == RankedStateRules.TeamSwapEnd
+            || requestedState == RankedStateRules.RankedGameEndRequest || requestedState == RankedStateRules.FinalStatistics)
         {
             bool actorMatchesMaster;
             lock (room.SyncRoot)
@@ -36,7 +36,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 return;
         }
 
-        if (requestedState == 23)
+        if (requestedState == RankedStateRules.RankedGameStartRequest)
         {
             lock (room.SyncRoot)
             {
@@ -73,7 +73,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     return;
 
                 await ResetUdpRankedWarmupCombatStatsAsync(room, channelId, token);
-                await BroadcastUdpRoomPropertiesAsync(room, channelId, new Hashtable { { "ranked_approved", true }, { "ranked_cancelled", false }, { "RouteToGameStateId", (byte)22 } }, token);
+                await BroadcastUdpRoomPropertiesAsync(room, channelId, new Hashtable { { "ranked_approved", true }, { "ranked_cancelled", false }, { "RouteToGameStateId", (byte)RankedStateRules.RoundStarting } }, token);
 
                 // Cancellation is checked again because it can be set while the awaits above run;
                 // in that case the approval just sent is reversed and clients are routed to 208.
@@ -90,7 +90,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         { "ranked_approved", false },
                         { "ranked_cancelled", true },
                         { "GameFailedErrorMsg", NotAllPlayersConnectedErrorJson },
-                        { "RouteToGameStateId", (byte)208 }
+                        { "RouteToGameStateId", (byte)RankedStateRules.GameFailed }
                     }, token);
                 }
             }
@@ -102,7 +102,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return;
         }
 
-        if (requestedState == 22 || requestedState == 24)
+        if (requestedState == RankedStateRules.RoundStarting || requestedState == RankedStateRules.RankedPauseStarting)
         {
             int currentActiveCount;
             int currentRequired;
@@ -120,13 +120,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             {
                 await EnsureUdpRankedRunningPersistedAsync(room);
                 // The pause is consumed only for 24 and only when enough players are present.
-                if (requestedState == 24)
+                if (requestedState == RankedStateRules.RankedPauseStarting)
                     await ConsumeUdpPauseAsync(room, channelId, token);
             }
             return;
         }
 
-        if (requestedState == 110)
+        if (requestedState == RankedStateRules.TeamSwapStartRequest)
         {
             // Votes are stopped even when the request then returns early because the match is
             // cancelled or the swap was already sent.
@@ -141,7 +141,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 int required = GetRankedRequiredPlayers(room);
 
                 room.RankedRuntime ??= new UdpRankedRuntime { Mode = RankedModeRules.Detect(Convert.ToString(room.CustomProperties["C0"]), room.Name) };
-                ObserveUdpRankedStateLocked(room, 110);
+                ObserveUdpRankedStateLocked(room, RankedStateRules.TeamSwapStartRequest);
 
                 // TeamSwapRouteSent makes the half-time swap one-shot; scores are captured and
                 // sides committed before the route is broadcast.
@@ -160,7 +160,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             {
                 await BroadcastUdpRoomPropertiesAsync(room, channelId, new Hashtable
                 {
-                    { "RouteToGameStateId", (byte)112 }
+                    { "RouteToGameStateId", (byte)RankedStateRules.TeamSwap }
                 }, token);
                 // Set only after the broadcast completes, so a throwing broadcast clears
                 // TeamSwapRouteSent below and a later 110 can start the swap again.
@@ -180,13 +180,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return;
         }
 
-        if (requestedState == 113)
+        if (requestedState == RankedStateRules.TeamSwapEnd)
         {
             await ApplyUdpRankedPhysicalTeamSwapAsync(room, channelId, token);
             return;
         }
 
-        if (requestedState == 201)
+        if (requestedState == RankedStateRules.RankedGameEndRequest)
         {
             bool finalizationQueued = false;
             lock (room.SyncRoot)
@@ -251,7 +251,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return;
         }
 
-        if (requestedState == 202)
+        if (requestedState == RankedStateRules.FinalStatistics)
         {
             lock (room.SyncRoot)
             {
@@ -265,7 +265,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
                 if (room.RankedRuntime != null)
                 {
-                    room.RankedRuntime.LastPostMatchState = 202;
+                    room.RankedRuntime.LastPostMatchState = RankedStateRules.FinalStatistics;
                     // Seeing 202 clears any pending give-up so it can't be reused.
                     room.RankedRuntime.PendingGiveUp = false;
                     room.RankedRuntime.PendingWinningTeam = 0;
@@ -276,7 +276,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return;
         }
 
-        if (requestedState == 112)
+        if (requestedState == RankedStateRules.TeamSwap)
         {
             lock (room.SyncRoot)
             {

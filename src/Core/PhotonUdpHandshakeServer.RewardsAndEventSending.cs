@@ -29,7 +29,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 PhotonUdpPeerSession[] recipients;
                 lock (room.SyncRoot)
                 {
-                    if (room.IsDeleting || GetUdpRoomState(room) != 204)
+                    if (room.IsDeleting || GetUdpRoomState(room) != RankedStateRules.LevelUp)
                         return;
                     recipients = room.Players.Values.Where(p => !p.IsInactive).ToArray();
                 }

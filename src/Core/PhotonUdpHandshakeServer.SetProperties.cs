@@ -277,7 +277,7 @@ namespace SwissRealtimeServer.Core
                                     int newC2State = 0;
                                     try { if (previous != null) oldC2State = Convert.ToInt32(previous); } catch { }
                                     try { newC2State = Convert.ToInt32(value); } catch { }
-                                    if (newC2State == 40 && oldC2State != 40)
+                                    if (newC2State == RankedStateRules.BombPlanted && oldC2State != RankedStateRules.BombPlanted)
                                     {
                                         room.CasualBombPlantedObservedUtc = DateTime.UtcNow;
                                         room.CasualBombPlantedRound = GetUdpRoomInt(room, "Round", 0);
@@ -304,7 +304,7 @@ namespace SwissRealtimeServer.Core
                         room.Players.TryGetValue(target, out var abandonPeer);
                         var participant = room.RankedRuntime?.Participants.Values.FirstOrDefault(p => p.ActorNumber == target);
                         rankedMasterBefore = room.MasterClientId;
-                        bool rankedClosed = state >= 201 || GetUdpRoomBool(room, "ranked_cancelled", false);
+                        bool rankedClosed = state >= RankedStateRules.RankedGameEndRequest || GetUdpRoomBool(room, "ranked_cancelled", false);
                         if (!rankedClosed && abandonPeer != null && participant != null
                             && !participant.TerminalExit && !participant.Kicked && !participant.PenaltyApplied)
                         {
@@ -340,7 +340,7 @@ namespace SwissRealtimeServer.Core
             {
                 int observedState = 0;
                 try { observedState = Convert.ToInt32(announcements["C2"]); } catch { }
-                if (observedState == 202)
+                if (observedState == RankedStateRules.FinalStatistics)
                 {
                     lock (room.SyncRoot) ObserveNativeRankedFinalStatisticsEventLocked(room, announcements);
                 }
@@ -427,9 +427,9 @@ namespace SwissRealtimeServer.Core
             {
                 int casualState = 0;
                 try { casualState = Convert.ToInt32(announcements["C2"]); } catch { casualState = 0; }
-                if (casualState >= 204 && casualState <= 206)
+                if (casualState >= RankedStateRules.LevelUp && casualState <= RankedStateRules.NextLevelVoting)
                 {
-                    if (casualState == 204)
+                    if (casualState == RankedStateRules.LevelUp)
                         ScheduleXpEvent(room, channelId);
                     SchedulePostMatchRecovery(room, channelId, casualState);
                 }
@@ -455,9 +455,9 @@ namespace SwissRealtimeServer.Core
                 {
                     try { cancelled = Convert.ToBoolean(announcements["ranked_cancelled"]); } catch { }
                 }
-                if (cancelled || state == 208)
+                if (cancelled || state == RankedStateRules.GameFailed)
                 {
-                    string reason = state == 208
+                    string reason = state == RankedStateRules.GameFailed
                         ? "client-entered-GameFailed-208"
                         : "client-cancel-request";
                     await StopUdpVotesAsync(room, reason, token);
@@ -466,15 +466,15 @@ namespace SwissRealtimeServer.Core
                 }
                 if (!announcements.Contains("C2")) return;
 
-                if ((state >= 110 && state <= 112) || state == 201 || state == 202)
+                if ((state >= RankedStateRules.TeamSwapStartRequest && state <= RankedStateRules.TeamSwap) || state == RankedStateRules.RankedGameEndRequest || state == RankedStateRules.FinalStatistics)
                 {
                     await StopUdpVotesAsync(room, $"state-{state}", token);
                 }
                 await RunRankedTransitionGateAsync(room, channelId, state, sender.ActorNumber, token);
 
-                if (state >= 202 && state <= 207)
+                if (state >= RankedStateRules.FinalStatistics && state <= RankedStateRules.WaitForNextGame)
                 {
-                    if (state == 204)
+                    if (state == RankedStateRules.LevelUp)
                         ScheduleXpEvent(room, channelId);
                     SchedulePostMatchRecovery(room, channelId, state);
                 }

@@ -113,7 +113,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // A passed give-up keeps its vote entry while the room is still below state 202
                 // and the give-up is pending.
                 var giveUpIsStillGameplay = vote.Type == 2 && vote.Result == 1 && runtime.PendingGiveUp
-                    && GetUdpRoomState(room) < 202;
+                    && GetUdpRoomState(room) < RankedStateRules.FinalStatistics;
                 // Entries are removed only after the result display window and, for passed votes,
                 // only after the action has run.
                 if (vote.FinishedUtc.HasValue && DateTime.UtcNow - vote.FinishedUtc.Value >= TimeSpan.FromSeconds(Math.Max(1, _server.RankedOptions.VoteResultSeconds))
@@ -161,7 +161,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     room.RankedRuntime.PendingFinishReason = finishReason;
                     room.RankedRuntime.AddEvent("GiveUpApproved", vote.InitPlayer, $"matchTeam={vote.MatchTeam};winnerMatchTeam={winningTeam};winnerTeam={resolvedWinningTeam}");
                 }
-                await BroadcastUdpRoomPropertiesAsync(room, 0, new Hashtable { ["RouteToGameStateId"] = (byte)201 }, token);
+                await BroadcastUdpRoomPropertiesAsync(room, 0, new Hashtable { ["RouteToGameStateId"] = (byte)RankedStateRules.RankedGameEndRequest }, token);
                 ScheduleUdpGiveUpEndRequestRouteRetry(room);
             }
             else if (vote.Type == 3) await ExecutePendingVotePauseAsync(room, vote, token);
@@ -195,7 +195,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             return;
                         state = GetUdpRoomState(room);
                         // Stops once the room has reached 201 or any post-match state.
-                        if (state == 201 || RankedStateRules.IsPostMatch(state))
+                        if (state == RankedStateRules.RankedGameEndRequest || RankedStateRules.IsPostMatch(state))
                             return;
                         runtime.AddEvent(
                             "GiveUp201RouteRetry", "",
@@ -204,7 +204,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     // Runs detached from the tick, so it uses no caller token.
                     await BroadcastUdpRoomPropertiesAsync(
                         room, 0,
-                        new Hashtable { ["RouteToGameStateId"] = (byte)201 },
+                        new Hashtable { ["RouteToGameStateId"] = (byte)RankedStateRules.RankedGameEndRequest },
                         CancellationToken.None);
                 }
                 // Only records that the route was never observed after every retry; it does not
@@ -212,7 +212,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 lock (room.SyncRoot)
                 {
                     if (room.RankedRuntime?.PendingGiveUp == true
-                        && GetUdpRoomState(room) != 201
+                        && GetUdpRoomState(room) != RankedStateRules.RankedGameEndRequest
                         && !RankedStateRules.IsPostMatch(GetUdpRoomState(room)))
                         room.RankedRuntime.AddEvent("GiveUp201NativeHold", "", $"state={GetUdpRoomState(room)}");
                 }
