@@ -96,7 +96,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         PhotonUdpCommandHeader command,
         ReadOnlySpan<byte> commandBytes)
     {
-        if (commandBytes.Length < 20)
+        if (commandBytes.Length < PhotonUdpProtocol.AckCommandSize)
         {
             return;
         }
@@ -214,7 +214,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         session.PendingReliable.Remove(key);
         // Verify is tracked on channel 255 and init on channel 0. The encryption response matches
         // on any channel.
-        if (channelId == 255 && sequence == session.VerifyReliableSequence)
+        if (channelId == PhotonUdpProtocol.ControlChannel && sequence == session.VerifyReliableSequence)
             session.VerifyAcknowledged = true;
         if (channelId == 0 &&
             sequence == session.InitResponseReliableSequence)
@@ -263,7 +263,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         await SendAckIfRequestedAsync(remote, packet, command, token);
 
         // Bytes 0–11 are the command header. The payload follows them.
-        var payloadOffset       = 12;
+        var payloadOffset       = PhotonUdpProtocol.CommandHeaderSize;
         var commandPayloadBytes = commandBytes.AsSpan(payloadOffset).ToArray();
 
         var commandCode            = command.Type;

@@ -480,7 +480,7 @@ namespace SwissRealtimeServer.Core
             UdpMoneyTransactionResult result;
             lock (sender.SyncRoot)
             {
-                if ((code == 30 || code == 31) && sender.MoneyTransactions.TryGetValue(key, out result))
+                if ((code == SpendMoneyEvent || code == AddMoneyEvent) && sender.MoneyTransactions.TryGetValue(key, out result))
                 {
                     cachedReplay = true;
                 }
@@ -494,13 +494,13 @@ namespace SwissRealtimeServer.Core
                     int finalMoney = currentMoney;
                     int effectiveAmount = requestedAmount;
 
-                    if (code == 30)
+                    if (code == SpendMoneyEvent)
                     {
                         // Purchase: succeeds only when the current money covers it.
                         success = requestedAmount <= currentMoney;
                         if (success) finalMoney = currentMoney - requestedAmount;
                     }
-                    else if (code == 31)
+                    else if (code == AddMoneyEvent)
                     {
                         // Refund: capped at the team's money limit.
                         finalMoney = Math.Min(moneyCap, currentMoney + requestedAmount);
@@ -534,7 +534,7 @@ namespace SwissRealtimeServer.Core
                         finalMoney,
                         DateTime.UtcNow);
 
-                    if (code == 30 || code == 31)
+                    if (code == SpendMoneyEvent || code == AddMoneyEvent)
                     {
                         sender.MoneyTransactions[key] = result;
                         if (sender.MoneyTransactions.Count > MoneyTransactionCacheLimit)
@@ -560,7 +560,7 @@ namespace SwissRealtimeServer.Core
                     token);
             }
 
-            if (code == 30 || code == 31)
+            if (code == SpendMoneyEvent || code == AddMoneyEvent)
             {
                 var response = new object?[] { result.Success, result.TransactionId, result.AcknowledgedAmount };
                 var resultEvent = new Dictionary<byte, object?>

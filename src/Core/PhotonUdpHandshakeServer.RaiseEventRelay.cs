@@ -40,7 +40,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // Complete HP/armor purchase and regeneration UDP events here. A failure
         // also responds with Success=false; otherwise a native PopUp market item
         // leaves the purchase spinner visible for the full reliable resend cycle.
-        if (code is 30 or 31 or 32)
+        if (code is SpendMoneyEvent or AddMoneyEvent or SetMoneyEvent)
         {
             await HandleUdpMoneyEventAsync(room, sender, code, content, channelId, token).ConfigureAwait(false);
             return;
@@ -152,7 +152,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
             await SendUdpTeamChangeResultAsync(room, sender, oldTeam, team, ok, 24, channelId, reason, "auto-23", token).ConfigureAwait(false);
         }
-        else if (code == 66)
+        else if (code == PostMatchRewardRequestEvent)
         {
             if (!string.IsNullOrWhiteSpace(sender.UserId))
             {
@@ -230,7 +230,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // their own array.
             object[] rewards = new object[] { itemList.ToArray(), paramList.ToArray(), paramKeys.ToArray(), 0 };
             var rwMsg = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [ParameterCode.CustomEventContent] = rewards };
-            await SendEventAsync(sender, channelId, 77, rwMsg, true, token).ConfigureAwait(false);
+            await SendEventAsync(sender, channelId, PostMatchRewardResponseEvent, rwMsg, true, token).ConfigureAwait(false);
 
             if (!string.IsNullOrWhiteSpace(sender.UserId))
                 await BoltPresenceBridge.XpSyncAsync(sender.UserId).ConfigureAwait(false);

@@ -332,7 +332,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // Only an unassigned peer id (0xFFFF) with a parsable connect command is answered.
         // Anything else is dropped without a reply.
         if (
-            packet.PeerId != 0xFFFF
+            packet.PeerId != PhotonUdpProtocol.UnassignedPeerId
             || !PhotonUdpProtocol.TryReadConnect(commandBytes, out var connect, out _)
         )
         {
@@ -414,7 +414,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 session.VerifyReliableSequence = reliableSequence;
                 session.LastVerifyPacket = packetBytes;
                 session.LastVerifySentUtc = DateTime.UtcNow;
-                TrackReliablePacketLocked(session, 255, reliableSequence, packetBytes, "verify-connect");
+                TrackReliablePacketLocked(session, PhotonUdpProtocol.ControlChannel, reliableSequence, packetBytes, "verify-connect");
             }
         }
 

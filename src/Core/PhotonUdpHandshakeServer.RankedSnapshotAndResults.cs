@@ -461,7 +461,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // Only vote types 1 to 3 may be started. Type 0 is reserved for answers below.
             var voteType = GetMapByteValue(data, (byte)0, 0);
             var voteTopic = GetMapStringValue(data, (byte)1);
-            if (voteType is not (1 or 2 or 3))
+            if (voteType is not (VoteTypeKick or VoteTypeGiveUp or VoteTypePause))
                 return;
 
             var request = new Hashtable
@@ -488,7 +488,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // team's vote is still running (Result 0) and the voting id matches.
                 senderOwnsCurrentVote = participant.MatchTeam <= 1
                     && room.RankedRuntime.Votes.TryGetValue(participant.MatchTeam, out var senderVote)
-                    && senderVote.Result == 0
+                    && senderVote.Result == VoteResultNotStated
                     && senderVote.VotingId == votingId;
             }
             if (!senderOwnsCurrentVote)
@@ -496,7 +496,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
             var answerRequest = new Hashtable
             {
-                [(byte)1] = (byte)0,
+                [(byte)1] = VoteTypeNone,
                 [(byte)2] = acceptedVote,
                 [(byte)3] = string.Empty,
                 [(byte)4] = Interlocked.Increment(ref _nextVoteRequestSequence)
@@ -545,8 +545,8 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             foreach (var vote in runtime.Votes.Values)
             {
                 // Only running votes are stopped. They get Result 3 and are flagged as executed.
-                if (vote.Result != 0) continue;
-                vote.Result = 3;
+                if (vote.Result != VoteResultNotStated) continue;
+                vote.Result = VoteResultStopped;
                 vote.FinishedUtc = DateTime.UtcNow;
                 vote.ActionExecuted = true;
                 runtime.AddEvent("VoteStopped", vote.InitPlayer, $"type={vote.Type};reason={reason}");
@@ -583,7 +583,7 @@ sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         break;
                     // Republishing stops once the room is deleting, the runtime is gone, the
                     // team's vote was replaced by another id, or the vote has finished.
-                    if (!room.RankedRuntime.Votes.TryGetValue(matchTeam, out var vote) || vote.VotingId != votingId || vote.Result != 0)
+                    if (!room.RankedRuntime.Votes.TryGetValue(matchTeam, out var vote) || vote.VotingId != votingId || vote.Result != VoteResultNotStated)
                         break;
                     patch = BuildUdpVotePatchLocked(room, vote);
                     room.RankedRuntime.AddEvent("VoteRunningRepublish", vote.InitPlayer, $"id={votingId};republish={i + 1}");

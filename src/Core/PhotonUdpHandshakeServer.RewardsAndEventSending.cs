@@ -48,7 +48,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         }
                         object[] customData = [earnedXp, 0];
                         Dictionary<byte, object> p = new() { [ParameterCode.ActorNr] = recipient.ActorNumber, [ParameterCode.CustomEventContent] = customData };
-                        await SendEventAsync(recipient, channelId, 76, p, reliable: true, CancellationToken.None, bootstrapBypass: false);
+                        await SendEventAsync(recipient, channelId, PostMatchXpEvent, p, reliable: true, CancellationToken.None, bootstrapBypass: false);
                     }
                     catch (Exception ex)
                     {

@@ -43,15 +43,15 @@ internal sealed partial class PhotonUdpHandshakeServer
             if (matchTeam > 1)
                 return;
 
-            if (voteType != 0)
+            if (voteType != VoteTypeNone)
             {
                 if (!CanStartUdpVotingLocked(room, out _))
                     return;
-                if (voteType is < 1 or > 3)
+                if (voteType is < VoteTypeKick or > VoteTypePause)
                     return;
-                if (voteType == 1 && string.IsNullOrWhiteSpace(voteSubject))
+                if (voteType == VoteTypeKick && string.IsNullOrWhiteSpace(voteSubject))
                     return;
-                if (voteType != 1)
+                if (voteType != VoteTypeKick)
                     voteSubject = string.Empty;
                 // Any stored vote for this team, decided or not, blocks a new one.
                 if (room.RankedRuntime.Votes.TryGetValue(matchTeam, out var existing))
@@ -60,7 +60,7 @@ internal sealed partial class PhotonUdpHandshakeServer
                 if (DateTime.UtcNow - participantRuntime.LastVoteStartedUtc < TimeSpan.FromSeconds(Math.Max(1, _server.RankedOptions.VoteCooldownSeconds)))
                     return;
                 PhotonUdpPeerSession? subjectPeer = null;
-                if (voteType == 1)
+                if (voteType == VoteTypeKick)
                 {
                     subjectPeer = room.Players.Values.FirstOrDefault(x => !x.IsInactive && string.Equals(x.UserId, voteSubject, StringComparison.Ordinal));
                     var activeTeamSize = room.Players.Values.Count(x => !x.IsInactive && GetUdpActorByte(x, "match_team", byte.MaxValue) == matchTeam);
@@ -76,7 +76,7 @@ internal sealed partial class PhotonUdpHandshakeServer
                 var voteTeam = senderCurrentTeam is 1 or 2 ? senderCurrentTeam : currentTeam;
                 var stockPropertyKey = voteTeam == 1 ? "Tr" : "Ct";
                 var pausePropertyKey = GetUdpPausePropertyName(voteTeam);
-                if (voteType == 3 && GetUdpRoomInt(room, pausePropertyKey, 0) != 0)
+                if (voteType == VoteTypePause && GetUdpRoomInt(room, pausePropertyKey, 0) != 0)
                     return;
                 // This is stamped only after every check passes, so a rejected start does not use
                 // up the cooldown.
@@ -106,9 +106,9 @@ internal sealed partial class PhotonUdpHandshakeServer
                 room.RankedRuntime.AddEvent("VoteStarted", sender.UserId, $"type={voteType};subject={vote.ElectedSubject};need={vote.RequiredFor}/{vote.EligibleCount}");
                 patch = BuildUdpVotePatchLocked(room, vote);
             }
-            else if (room.RankedRuntime.Votes.TryGetValue(matchTeam, out var vote) && vote.Result == 0)
+            else if (room.RankedRuntime.Votes.TryGetValue(matchTeam, out var vote) && vote.Result == VoteResultNotStated)
             {
-                if (vote.Type == 1 && string.Equals(vote.ElectedSubject, sender.UserId, StringComparison.Ordinal))
+                if (vote.Type == VoteTypeKick && string.Equals(vote.ElectedSubject, sender.UserId, StringComparison.Ordinal))
                     return;
                 // Each user gets one ballot, and it cannot be changed.
                 if (vote.VotedFor.Contains(sender.UserId) || vote.VotedAgainst.Contains(sender.UserId))

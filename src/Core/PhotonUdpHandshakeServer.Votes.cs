@@ -81,7 +81,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             if (runtime is null) return;
             foreach (var vote in runtime.Votes.Values.ToArray())
             {
-                if (vote.Result == 0)
+                if (vote.Result == VoteResultNotStated)
                 {
                     // Recounted on every tick, so players who left or switched team stop counting
                     // toward the threshold.
@@ -95,7 +95,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     {
                         // With no early decision this is the timeout path: 1 means passed, 2 means
                         // failed.
-                        vote.Result = earlyDecision ?? (vote.VotedFor.Count >= vote.RequiredFor ? (byte)1 : (byte)2);
+                        vote.Result = earlyDecision ?? (vote.VotedFor.Count >= vote.RequiredFor ? VoteResultSucceeded : VoteResultFailed);
                         vote.FinishedUtc = DateTime.UtcNow;
                         // The action waits at least 1 second after the result, even when
                         // VoteResultSeconds is 0 or negative, so the result patch goes out first.
@@ -112,12 +112,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 }
                 // A passed give-up keeps its vote entry while the room is still below state 202
                 // and the give-up is pending.
-                var giveUpIsStillGameplay = vote.Type == 2 && vote.Result == 1 && runtime.PendingGiveUp
+                var giveUpIsStillGameplay = vote.Type == VoteTypeGiveUp && vote.Result == VoteResultSucceeded && runtime.PendingGiveUp
                     && GetUdpRoomState(room) < RankedStateRules.FinalStatistics;
                 // Entries are removed only after the result display window and, for passed votes,
                 // only after the action has run.
                 if (vote.FinishedUtc.HasValue && DateTime.UtcNow - vote.FinishedUtc.Value >= TimeSpan.FromSeconds(Math.Max(1, _server.RankedOptions.VoteResultSeconds))
-                    && (vote.Result != 1 || vote.ActionExecuted) && !giveUpIsStillGameplay)
+                    && (vote.Result != VoteResultSucceeded || vote.ActionExecuted) && !giveUpIsStillGameplay)
                 {
                     // Same key rule as BuildUdpVotePatchLocked, so the cleared property is the one
                     // that was set.
@@ -140,9 +140,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 if (shouldExecute) vote.ActionExecuted = true;
             }
             // Failed votes are marked executed too, but they trigger no action.
-            if (!shouldExecute || vote.Result != 1) continue;
-            if (vote.Type == 1) await ExecuteUdpKickAsync(room, vote, token);
-            else if (vote.Type == 2)
+            if (!shouldExecute || vote.Result != VoteResultSucceeded) continue;
+            if (vote.Type == VoteTypeKick) await ExecuteUdpKickAsync(room, vote, token);
+            else if (vote.Type == VoteTypeGiveUp)
             {
                 // Match teams are 0 and 1, so the winner is the other one: team 0 giving up makes
                 // match team 1 the winner.
@@ -164,7 +164,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 await BroadcastUdpRoomPropertiesAsync(room, 0, new Hashtable { ["RouteToGameStateId"] = (byte)RankedStateRules.RankedGameEndRequest }, token);
                 ScheduleUdpGiveUpEndRequestRouteRetry(room);
             }
-            else if (vote.Type == 3) await ExecutePendingVotePauseAsync(room, vote, token);
+            else if (vote.Type == VoteTypePause) await ExecutePendingVotePauseAsync(room, vote, token);
         }
     }
 
@@ -232,7 +232,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // own victim pool.  The native clients block that self-vote; keeping the
         // accused in EligibleCount makes a one-actor vote impossible and leaves the
         // ranked counterpart endlessly waiting for a human ballot.
-        if (vote.Type == 1)
+        if (vote.Type == VoteTypeKick)
             eligible.RemoveAll(x => string.Equals(x.UserId, vote.ElectedSubject, StringComparison.Ordinal));
         // Players with a null or empty user id cannot vote. Ballots from players who left, went
         // inactive or changed team are dropped.
@@ -242,9 +242,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         vote.EligibleCount = ids.Count;
         // Example: 5 eligible at 0.6 gives ceil(3.0) = 3. With 0 eligible, RequiredFor is still 1,
         // so a vote with no eligible voters can never pass early.
-        var fraction = vote.Type == 1 ? Math.Clamp(_server.RankedOptions.KickRequiredFraction, 0.50, 1) : Math.Clamp(_server.RankedOptions.GiveUpRequiredFraction, 0.50, 1);
+        var fraction = vote.Type == VoteTypeKick ? Math.Clamp(_server.RankedOptions.KickRequiredFraction, 0.50, 1) : Math.Clamp(_server.RankedOptions.GiveUpRequiredFraction, 0.50, 1);
         vote.RequiredFor = Math.Max(1, (int)Math.Ceiling(ids.Count * fraction));
-        if (vote.Type == 1) vote.RequiredFor = Math.Max(1, vote.RequiredFor);
+        if (vote.Type == VoteTypeKick) vote.RequiredFor = Math.Max(1, vote.RequiredFor);
     }
 
     /// <summary>
@@ -254,10 +254,10 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     /// </summary>
     internal static byte? DetermineUdpVoteResult(VoteRuntime vote)
     {
-        if (vote.VotedFor.Count >= vote.RequiredFor) return 1;
+        if (vote.VotedFor.Count >= vote.RequiredFor) return VoteResultSucceeded;
         // Clamped at zero so a stale EligibleCount can never make pending ballots negative.
         var pendingBallots = Math.Max(0, vote.EligibleCount - vote.VotedFor.Count - vote.VotedAgainst.Count);
-        if (vote.VotedFor.Count + pendingBallots < vote.RequiredFor) return 2;
+        if (vote.VotedFor.Count + pendingBallots < vote.RequiredFor) return VoteResultFailed;
         return null;
     }
 

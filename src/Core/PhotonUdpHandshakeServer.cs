@@ -213,7 +213,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     // one receive loop. The per-datagram AEAD envelope remains the authority.
     internal static int SelectIngressShard(IPEndPoint remote, ReadOnlySpan<byte> datagram)
     {
-        if (PhotonUdpProtocol.TryReadPacketHeader(datagram, out var packet, out _) && packet.PeerId != 0xffff)
+        if (PhotonUdpProtocol.TryReadPacketHeader(datagram, out var packet, out _) && packet.PeerId != PhotonUdpProtocol.UnassignedPeerId)
         {
             // FNV-1a over the peer id and then the challenge. Shard choice depends only on those
             // header fields, so a session whose port changes keeps feeding the same worker.
@@ -616,13 +616,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // session's last-seen time and may rebind its endpoint; only a matched session can be
         // disconnected by it.
         PhotonUdpPeerSession? matchedSession = null;
-        if (packet.PeerId != 0xffff)
+        if (packet.PeerId != PhotonUdpProtocol.UnassignedPeerId)
         {
             TryResolveSessionForPacket(remote, packet, allowEndpointRebind: true, out matchedSession);
         }
 
         // The first command header is read at byte 12, right after the packet header.
-        var offset = 12;
+        var offset = PhotonUdpProtocol.PacketHeaderSize;
         for (var i = 0; i < packet.CommandCount; i++)
         {
             // A command that cannot be read stops the rest of the datagram. Commands already
@@ -684,7 +684,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             session = exact;
             return true;
         }
-        if (!allowEndpointRebind || packet.PeerId == 0xffff) return false;
+        if (!allowEndpointRebind || packet.PeerId == PhotonUdpProtocol.UnassignedPeerId) return false;
         if (!_sessionsByTransport.TryGetValue(TransportKey(packet.PeerId, packet.Challenge), out var owner)) return false;
 
         lock (owner.SyncRoot)
