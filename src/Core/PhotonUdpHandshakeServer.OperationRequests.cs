@@ -519,8 +519,8 @@ namespace SwissRealtimeServer.Core
         {
             if (session.RoomName == null || !_udpRooms.TryGetValue(session.RoomName, out var room) || !ConsumeSecurityBudget(session, true))
                 return;
-            var code = request.Parameters.TryGetValue((byte)244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
-            var cache = request.Parameters.TryGetValue((byte)247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
+            var code = request.Parameters.TryGetValue(244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
+            var cache = request.Parameters.TryGetValue(247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
             request.Parameters.TryGetValue(ParameterCode.CustomEventContent, out var content);
             // A cache removal or slice operation carries a filter, not an event payload.
             switch (cache is 6 or 7 or (>= 10 and <= 13) ? (byte)0 : code)

@@ -24,12 +24,12 @@ namespace SwissRealtimeServer.Core
         {
             var properties = new Hashtable
             {
-                [(byte)ActorProperties.NickName] = player.UserId ?? $"Player{player.ActorNumber}",
-                [(byte)ActorProperties.UserId] = player.UserId ?? $"user-{player.ActorNumber}"
+                [ActorProperties.NickName] = player.UserId ?? $"Player{player.ActorNumber}",
+                [ActorProperties.UserId] = player.UserId ?? $"user-{player.ActorNumber}"
             };
             if (player.IsInactive)
             {
-                properties[(byte)ActorProperties.IsInactive] = true;
+                properties[ActorProperties.IsInactive] = true;
             }
 
             lock (player.SyncRoot)
@@ -37,7 +37,7 @@ namespace SwissRealtimeServer.Core
                 foreach (DictionaryEntry entry in player.CustomActorProperties)
                 {
                     if (entry.Key is byte reservedKey
-                        && (reservedKey == (byte)ActorProperties.UserId || reservedKey == (byte)ActorProperties.IsInactive))
+                        && (reservedKey == ActorProperties.UserId || reservedKey == ActorProperties.IsInactive))
                     {
                         continue;
                     }
@@ -77,18 +77,18 @@ namespace SwissRealtimeServer.Core
 
             lock (room.SyncRoot)
             {
-                properties[(byte)RoomProperties.MaxPlayers] = room.MaxPlayers;
-                properties[(byte)RoomProperties.IsOpen] = room.IsOpen;
-                properties[(byte)RoomProperties.IsVisible] = room.IsVisible;
-                properties[(byte)RoomProperties.PlayerCount] = (byte)Math.Min(byte.MaxValue, GetActivePlayerCount(room));
-                properties[(byte)RoomProperties.MasterClientId] = room.MasterClientId;
-                properties[(byte)RoomProperties.CleanupCacheOnLeave] = room.CleanupCacheOnLeave;
-                properties[(byte)RoomProperties.PlayerTtl] = room.PlayerTtl;
-                properties[(byte)RoomProperties.EmptyRoomTtl] = room.EmptyRoomTtl;
+                properties[RoomProperties.MaxPlayers] = room.MaxPlayers;
+                properties[RoomProperties.IsOpen] = room.IsOpen;
+                properties[RoomProperties.IsVisible] = room.IsVisible;
+                properties[RoomProperties.PlayerCount] = (byte)Math.Min(byte.MaxValue, GetActivePlayerCount(room));
+                properties[RoomProperties.MasterClientId] = room.MasterClientId;
+                properties[RoomProperties.CleanupCacheOnLeave] = room.CleanupCacheOnLeave;
+                properties[RoomProperties.PlayerTtl] = room.PlayerTtl;
+                properties[RoomProperties.EmptyRoomTtl] = room.EmptyRoomTtl;
 
                 if (room.ExpectedUsers.Count > 0)
                 {
-                    properties[(byte)RoomProperties.ExpectedUsers] = room.ExpectedUsers.ToArray();
+                    properties[RoomProperties.ExpectedUsers] = room.ExpectedUsers.ToArray();
                 }
 
                 foreach (DictionaryEntry entry in room.CustomProperties)
@@ -189,8 +189,8 @@ namespace SwissRealtimeServer.Core
                         ["ranked_approved"] = false,
                         ["ranked_cancelled"] = false,
                         ["ranked_match_id"] = matchId,
-                        [(byte)RoomProperties.IsOpen] = false,
-                        [(byte)RoomProperties.IsVisible] = false
+                        [RoomProperties.IsOpen] = false,
+                        [RoomProperties.IsVisible] = false
                     };
                     await BroadcastUdpRoomPropertiesAsync(room, channelId, properties, serverToken);
                 }
@@ -565,8 +565,8 @@ namespace SwissRealtimeServer.Core
                 var response = new object?[] { result.Success, result.TransactionId, result.AcknowledgedAmount };
                 var resultEvent = new Dictionary<byte, object?>
                 {
-                    [(byte)ParameterCode.ActorNr] = sender.ActorNumber,
-                    [(byte)ParameterCode.CustomEventContent] = response
+                    [ParameterCode.ActorNr] = sender.ActorNumber,
+                    [ParameterCode.CustomEventContent] = response
                 };
                 await SendEventAsync(sender, channelId, code, resultEvent, reliable: true, token);
             }
@@ -589,9 +589,9 @@ namespace SwissRealtimeServer.Core
                 // Send the actor's new team to every active player in the room.
                 var propertyEvent = new Dictionary<byte, object?>
                 {
-                    [(byte)ParameterCode.ActorNr] = sender.ActorNumber,
-                    [(byte)ParameterCode.TargetActorNr] = sender.ActorNumber,
-                    [(byte)ParameterCode.Properties] = teamProperty
+                    [ParameterCode.ActorNr] = sender.ActorNumber,
+                    [ParameterCode.TargetActorNr] = sender.ActorNumber,
+                    [ParameterCode.Properties] = teamProperty
                 };
                 PhotonUdpPeerSession[] propertyRecipients;
                 lock (room.SyncRoot)
@@ -605,8 +605,8 @@ namespace SwissRealtimeServer.Core
             object?[] content = { success, oldTeam, success ? requestedTeam : oldTeam, sender.ActorNumber };
             var changeTeamEvent = new Dictionary<byte, object?>
             {
-                [(byte)ParameterCode.ActorNr] = sender.ActorNumber,
-                [(byte)ParameterCode.CustomEventContent] = content
+                [ParameterCode.ActorNr] = sender.ActorNumber,
+                [ParameterCode.CustomEventContent] = content
             };
 
             // The ack remains private to the sender.

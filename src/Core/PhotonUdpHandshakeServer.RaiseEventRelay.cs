@@ -18,10 +18,10 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return;
         }
 
-        var code = request.Parameters.TryGetValue((byte)244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
-        var receiverGroup = request.Parameters.TryGetValue((byte)246, out var rgObj) ? Convert.ToByte(rgObj) : (byte)0;
-        var interestGroup = request.Parameters.TryGetValue((byte)240, out var groupObj) ? Convert.ToByte(groupObj) : (byte)0;
-        var cacheOperation = request.Parameters.TryGetValue((byte)247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
+        var code = request.Parameters.TryGetValue(244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
+        var receiverGroup = request.Parameters.TryGetValue(246, out var rgObj) ? Convert.ToByte(rgObj) : (byte)0;
+        var interestGroup = request.Parameters.TryGetValue(240, out var groupObj) ? Convert.ToByte(groupObj) : (byte)0;
+        var cacheOperation = request.Parameters.TryGetValue(247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
         var targetActors = TryGetActorArray(request.Parameters, 252);
         request.Parameters.TryGetValue(ParameterCode.CustomEventContent, out var content);
 
@@ -32,7 +32,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         var relay = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [ParameterCode.CustomEventContent] = CloneWireValue(content) };
         if (interestGroup != 0)
-            relay[(byte)240] = interestGroup;
+            relay[240] = interestGroup;
 
 
         // Native money requests must be answered by the server. A zero result
@@ -257,7 +257,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 }
                 else
                 {
-                    var requestedSlice = request.Parameters.TryGetValue((byte)205, out var sliceObj) && sliceObj is not null
+                    var requestedSlice = request.Parameters.TryGetValue(205, out var sliceObj) && sliceObj is not null
                         ? Convert.ToInt32(sliceObj)
                         : room.EventCacheSliceIndex;
                     switch (cacheOperation)

@@ -406,7 +406,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // tick.
         if (forfeitWinner.HasValue || allPlayersAbsentTimeout)
         {
-            await FinalizeRankedMatchAsync(room, forfeitReason, false, allPlayersAbsentTimeout ? (byte)0 : forfeitWinner, 0, CancellationToken.None);
+            await FinalizeRankedMatchAsync(room, forfeitReason, false, allPlayersAbsentTimeout ? 0 : forfeitWinner, 0, CancellationToken.None);
             return;
         }
         UdpRankedMatchSnapshot? heartbeatSnapshot = null;

@@ -168,7 +168,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         await SendEventAsync(
             recipient,
             channelId,
-            (byte)PhotonEventCode.PropertiesChanged,
+            PhotonEventCode.PropertiesChanged,
             parameters,
             reliable: true,
             token,
@@ -189,7 +189,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         await SendEventAsync(
             recipient,
             channelId,
-            (byte)PhotonEventCode.PropertiesChanged,
+            PhotonEventCode.PropertiesChanged,
             parameters,
             reliable: true,
             token,

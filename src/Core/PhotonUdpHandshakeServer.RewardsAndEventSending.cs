@@ -183,7 +183,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         uint seed = StableRewardHash($"{room.Name}|{player.UserId}|{stats.Kills}|{stats.Assists}|{stats.Headshots}|{stats.Score}");
         int gemChancePercent = Math.Clamp(12 + Math.Min(20, Math.Max(0, stats.Kills) / 2) + (didWin ? 8 : 0), 12, 40);
         int gems = 0;
-        if ((uint)(seed % 100U) < (uint)gemChancePercent)
+        if (seed % 100U < (uint)gemChancePercent)
         {
             int performance = Math.Max(0, stats.Kills) / 2 + Math.Max(0, stats.Assists) / 2 + (didWin ? 10 : 0);
             gems = Math.Clamp(5 + performance + (int)((seed >> 8) % 11U), 5, 50);

@@ -12,7 +12,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     private void CompleteNativeRankedFinalStatisticsLocked(UdpGameRoom room, Hashtable accepted)
     {
         var runtime = room.RankedRuntime;
-        var winningTeam = runtime?.PendingWinningTeam ?? (byte)0;
+        var winningTeam = runtime?.PendingWinningTeam ?? 0;
         if (winningTeam is not 1 and not 2)
         {
             try

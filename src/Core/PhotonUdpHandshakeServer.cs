@@ -217,7 +217,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             // FNV-1a over the peer id and then the challenge. Shard choice depends only on those
             // header fields, so a session whose port changes keeps feeding the same worker.
-            var key = unchecked(((2166136261u ^ (uint)packet.PeerId) * 16777619u) ^ (uint)packet.Challenge);
+            var key = unchecked(((2166136261u ^ packet.PeerId) * 16777619u) ^ (uint)packet.Challenge);
             // The hash is unsigned, so the modulo always falls in 0..IngressShardCount-1.
             return (int)(unchecked(key * 16777619u) % IngressShardCount);
         }
