@@ -121,10 +121,9 @@ namespace SwissRealtimeServer.Core
                         return false;
                     }
                     authorizedRoom = candidate;
-                    var retainedSession = retainedSessionCandidate;
                     // A participant with a recorded disconnect counts as inactive even if its
                     // transport still looks live.
-                    var wasInactive = retainedSession?.IsInactive == true || participant?.DisconnectedUtc != null;
+                    var wasInactive = retainedSessionCandidate?.IsInactive == true || participant?.DisconnectedUtc != null;
                     authorizationReason = hasRequestedRoom
                         ? (wasInactive ? "retained-inactive-actor" : "same-user-live-transport")
                         : (wasInactive ? "alias-recovered-retained-actor" : "alias-recovered-live-transport");

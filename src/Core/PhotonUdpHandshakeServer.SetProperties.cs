@@ -34,8 +34,7 @@ namespace SwissRealtimeServer.Core
             }
             if (rawProperties.Count > 2048) return;
             if (!ClientWireValueWithinLimits(rawProperties, 0)) return;
-            var rawExpected = request.Parameters.TryGetValue(ParameterCode.ExpectedValues, out object? expectedObject) ? expectedObject as System.Collections.IDictionary : null;
-            var expected = rawExpected;
+            var expected = request.Parameters.TryGetValue(ParameterCode.ExpectedValues, out object? expectedObject) ? expectedObject as System.Collections.IDictionary : null;
             var raw = rawProperties;
             if (target > 0)
             {
@@ -106,8 +105,7 @@ namespace SwissRealtimeServer.Core
                                 if (e.Value is byte[] rawAvatar && rawAvatar.Length > 0 &&
                                     rawAvatar.Length <= 2 * 1024 * 1024)
                                 {
-                                    var avatar = rawAvatar.ToArray();
-                                    targetPeer.CustomActorProperties["avatar"] = avatar;
+                                    targetPeer.CustomActorProperties["avatar"] = rawAvatar.ToArray();
                                     announcements["avatar"] = rawAvatar.ToArray();
                                 }
                                 else if (targetPeer.CustomActorProperties["avatar"] is byte[] stored && stored.Length > 0)
