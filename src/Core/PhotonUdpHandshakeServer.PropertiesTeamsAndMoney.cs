@@ -360,9 +360,9 @@ namespace SwissRealtimeServer.Core
                     if (t == 1) tr++;
                     else if (t == 2) ct++;
                 }
-                int defaultCapacity = Math.Clamp((room.MaxPlayers + 1) / 2, 1, 5);
-                int trCap = Math.Clamp(GetUdpRoomInt(room, "TrTeamCount", defaultCapacity), 1, 5);
-                int ctCap = Math.Clamp(GetUdpRoomInt(room, "CtTeamCount", defaultCapacity), 1, 5);
+                int defaultCapacity = Math.Clamp((room.MaxPlayers + 1) / 2, 1, ActiveTeamHardCap);
+                int trCap = Math.Clamp(GetUdpRoomInt(room, "TrTeamCount", defaultCapacity), 1, ActiveTeamHardCap);
+                int ctCap = Math.Clamp(GetUdpRoomInt(room, "CtTeamCount", defaultCapacity), 1, ActiveTeamHardCap);
                 int nextTr = tr, nextCt = ct;
                 if (senderOldTeam == 1) nextTr--; else if (senderOldTeam == 2) nextCt--;
                 if (requestedTeam == 1) nextTr++; else if (requestedTeam == 2) nextCt++;
