@@ -229,8 +229,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // params holds only currency amounts. Item definitions travel in
             // their own array.
             object[] rewards = new object[] { itemList.ToArray(), paramList.ToArray(), paramKeys.ToArray(), 0 };
-            var rwMsg = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [ParameterCode.CustomEventContent] = rewards };
-            await SendEventAsync(sender, channelId, PostMatchRewardResponseEvent, rwMsg, true, token).ConfigureAwait(false);
+            var rewardEvent = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [ParameterCode.CustomEventContent] = rewards };
+            await SendEventAsync(sender, channelId, PostMatchRewardResponseEvent, rewardEvent, true, token).ConfigureAwait(false);
 
             if (!string.IsNullOrWhiteSpace(sender.UserId))
                 await BoltPresenceBridge.XpSyncAsync(sender.UserId).ConfigureAwait(false);

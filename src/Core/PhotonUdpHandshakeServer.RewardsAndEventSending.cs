@@ -47,8 +47,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             await _server.RankedStore.ApplyCasualProgressionAsync(room.Name, recipient.UserId, stats.Kills, stats.Deaths, stats.Assists, stats.Score, earnedXp);
                         }
                         object[] customData = [earnedXp, 0];
-                        Dictionary<byte, object> p = new() { [ParameterCode.ActorNr] = recipient.ActorNumber, [ParameterCode.CustomEventContent] = customData };
-                        await SendEventAsync(recipient, channelId, PostMatchXpEvent, p, reliable: true, CancellationToken.None, bootstrapBypass: false);
+                        Dictionary<byte, object> xpEvent = new() { [ParameterCode.ActorNr] = recipient.ActorNumber, [ParameterCode.CustomEventContent] = customData };
+                        await SendEventAsync(recipient, channelId, PostMatchXpEvent, xpEvent, reliable: true, CancellationToken.None, bootstrapBypass: false);
                     }
                     catch (Exception ex)
                     {
