@@ -424,7 +424,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             if (SerialGreaterThan(reliableReference, deliveredThrough))
             {
                 var buffer = session.IncomingUnreliableBuffers[channelId];
-                if (buffer.Count >= IngressShardCapacity)
+                if (buffer.Count >= 4096)
                 {
                     // A flood cannot make the server retain unbounded state.
                     session.InboundReliableWindowExceeded = true;

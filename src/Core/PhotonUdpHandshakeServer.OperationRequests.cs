@@ -295,7 +295,7 @@ namespace SwissRealtimeServer.Core
                     // time are dropped first.
                     if (session.OperationResponseCache.Count > 512)
                     {
-                        var toRemove = session.OperationResponseCache.OrderBy(kv => kv.Value.CreatedUtc).Take(IngressShardCount).Select(kv => kv.Key).ToArray();
+                        var toRemove = session.OperationResponseCache.OrderBy(kv => kv.Value.CreatedUtc).Take(64).Select(kv => kv.Key).ToArray();
                         foreach (var evictedKey in toRemove)
                             session.OperationResponseCache.Remove(evictedKey);
                     }
@@ -405,7 +405,7 @@ namespace SwissRealtimeServer.Core
                     // Clamped because a ulong shift uses only the low six bits of its count, so a
                     // shift of 64 or more would not push the old bits out.
                     var shift = distance >= 64 ? 64 : (int)distance;
-                    bitmap = shift >= IngressShardCount ? 1UL : ((bitmap << shift) | 1UL);
+                    bitmap = shift >= 64 ? 1UL : ((bitmap << shift) | 1UL);
                     session.IncomingUnreliableReliableReference[channelId] = epoch;
                     session.HighestIncomingUnreliableEpochSequence[channelId] = unreliableSequence;
                     session.IncomingUnreliableEpochBitmap[channelId] = bitmap;
@@ -442,7 +442,7 @@ namespace SwissRealtimeServer.Core
                     var distance = SerialForwardDistance(highest, sequence);
                     // The clamp keeps the cast to int from overflowing on very large distances.
                     var shift = distance > int.MaxValue ? 64 : (int)distance;
-                    bitmap = shift >= IngressShardCount ? 1UL : ((bitmap << shift) | 1UL);
+                    bitmap = shift >= 64 ? 1UL : ((bitmap << shift) | 1UL);
                     session.HighestIncomingUnreliableSequence[channelId] = sequence;
                     session.IncomingUnreliableBitmap[channelId] = bitmap;
                     return true;
@@ -498,7 +498,7 @@ namespace SwissRealtimeServer.Core
                 session.SeenIncomingReliableNoResponseOrder.Enqueue(key);
                 // The FIFO bounds the seen-set. Once the oldest key is evicted, an old resend with
                 // that key would be accepted again.
-                while (session.SeenIncomingReliableNoResponseOrder.Count > IngressShardCapacity)
+                while (session.SeenIncomingReliableNoResponseOrder.Count > 4096)
                 {
                     var oldest = session.SeenIncomingReliableNoResponseOrder.Dequeue();
                     session.SeenIncomingReliableNoResponse.Remove(oldest);

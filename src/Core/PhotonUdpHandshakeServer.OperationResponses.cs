@@ -523,7 +523,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             // A missing, empty or oversized name under key 255 is not forwarded.
                             if (entry.Key is byte b && b == ActorProperties.NickName &&
                                 (entry.Value is not string candidateName ||
-                                 candidateName.Length == 0 || candidateName.Length > IngressShardCount))
+                                 candidateName.Length == 0 || candidateName.Length > 64))
                                 continue;
                             incomingActorProperties[entry.Key] = CloneWireValue(entry.Value);
                         }

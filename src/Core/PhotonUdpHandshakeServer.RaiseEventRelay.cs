@@ -316,7 +316,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         var senderCachedCount = room.EventCache.Count(cached => cached.SenderActorId == senderCacheIdentity);
                         var cachedRoomBytes = room.EventCache.Sum(cached => (long)cached.ApproxBytes);
                         var estimatedBytes = EstimateCachedEventBytes(relay);
-                        if (senderCachedCount < IngressShardCapacity &&
+                        if (senderCachedCount < 4096 &&
                             room.EventCache.Count < 16384 &&
                             cachedRoomBytes + estimatedBytes <= 16777216L)
                         {

@@ -234,9 +234,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         var now = DateTime.UtcNow;
         var hasActive0 = runtime.Participants.Values.Any(x => x.MatchTeam == 0 && x.TerminalExit == false && x.Kicked == false && x.DisconnectedUtc == null);
         var hasActive1 = runtime.Participants.Values.Any(x => x.MatchTeam == 1 && x.TerminalExit == false && x.Kicked == false && x.DisconnectedUtc == null);
-        // Both graces are floored at MoneyHardMax.
-        var forfeitGrace = TimeSpan.FromMilliseconds(Math.Max(MoneyHardMax, _server.RankedOptions.TeamForfeitGraceMs));
-        var allPlayersGrace = TimeSpan.FromMilliseconds(Math.Max(MoneyHardMax, _server.RankedOptions.AllPlayersMissingGraceMs));
+        // Both graces are floored at 10000 ms.
+        var forfeitGrace = TimeSpan.FromMilliseconds(Math.Max(10000, _server.RankedOptions.TeamForfeitGraceMs));
+        var allPlayersGrace = TimeSpan.FromMilliseconds(Math.Max(10000, _server.RankedOptions.AllPlayersMissingGraceMs));
         if (!hasActive0 && hasActive1)
             runtime.MatchTeam0MissingSinceUtc = now.Subtract(forfeitGrace);
         else if (!hasActive1 && hasActive0)
@@ -351,7 +351,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     runtime.MatchTeam0MissingSinceUtc ??= now;
                     runtime.MatchTeam1MissingSinceUtc ??= now;
                     runtime.AllPlayersMissingSinceUtc ??= now;
-                    var allPlayersGraceMs = Math.Max(MoneyHardMax, _server.RankedOptions.AllPlayersMissingGraceMs);
+                    var allPlayersGraceMs = Math.Max(10000, _server.RankedOptions.AllPlayersMissingGraceMs);
                     if (now - runtime.AllPlayersMissingSinceUtc.Value >= TimeSpan.FromMilliseconds(allPlayersGraceMs))
                     {
                         allPlayersAbsentTimeout = true;
@@ -367,7 +367,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     {
                         runtime.MatchTeam0MissingSinceUtc ??= now;
                         runtime.MatchTeam1MissingSinceUtc = null;
-                        if (now - runtime.MatchTeam0MissingSinceUtc.Value >= TimeSpan.FromMilliseconds(Math.Max(MoneyHardMax, _server.RankedOptions.TeamForfeitGraceMs)))
+                        if (now - runtime.MatchTeam0MissingSinceUtc.Value >= TimeSpan.FromMilliseconds(Math.Max(10000, _server.RankedOptions.TeamForfeitGraceMs)))
                         {
                             // The winner is given as the current side of the remaining match team,
                             // not as the match team itself.
@@ -379,7 +379,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     {
                         runtime.MatchTeam1MissingSinceUtc ??= now;
                         runtime.MatchTeam0MissingSinceUtc = null;
-                        if (now - runtime.MatchTeam1MissingSinceUtc.Value >= TimeSpan.FromMilliseconds(Math.Max(MoneyHardMax, _server.RankedOptions.TeamForfeitGraceMs)))
+                        if (now - runtime.MatchTeam1MissingSinceUtc.Value >= TimeSpan.FromMilliseconds(Math.Max(10000, _server.RankedOptions.TeamForfeitGraceMs)))
                         {
                             forfeitWinner = ResolveCurrentTeamForMatchTeamLocked(room, 0);
                             forfeitReason = "technical-forfeit-match-team-1";

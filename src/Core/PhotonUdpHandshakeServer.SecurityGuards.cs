@@ -269,7 +269,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (value is Array array)
         {
-            if (array.Length > IngressShardCapacity) return false;
+            if (array.Length > 4096) return false;
             foreach (var item in array)
             {
                 if (!ClientWireValueWithinLimits(item, depth + 1)) return false;
@@ -290,7 +290,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (value is System.Collections.ICollection collection)
         {
-            if (collection.Count > IngressShardCapacity) return false;
+            if (collection.Count > 4096) return false;
             foreach (var item in collection)
             {
                 if (!ClientWireValueWithinLimits(item, depth + 1)) return false;
@@ -558,7 +558,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
     private static bool IsValidSerializePayload(object content)
     {
-        if (content is not IDictionary dictionary || dictionary.Count is < 1 or > 2 + IngressShardCount)
+        if (content is not IDictionary dictionary || dictionary.Count is < 1 or > 2 + 64)
         {
             return false;
         }
@@ -580,7 +580,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             headerCount = 2;
         }
         var viewCount = dictionary.Count - headerCount;
-        if (viewCount is < 0 or > IngressShardCount)
+        if (viewCount is < 0 or > 64)
         {
             return false;
         }
@@ -588,7 +588,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         for (var view = 0; view < viewCount; view++)
         {
             var key = checked((byte)(10 + view));
-            if (!dictionary.Contains(key) || dictionary[key] is not object[] payload || payload.Length > IngressShardCount)
+            if (!dictionary.Contains(key) || dictionary[key] is not object[] payload || payload.Length > 64)
             {
                 return false;
             }
@@ -667,7 +667,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (dictionary.Contains((byte)5)
             && dictionary[(byte)5] is System.Collections.ICollection data
-            && data.Count > IngressShardCount)
+            && data.Count > 64)
         {
             return false;
         }

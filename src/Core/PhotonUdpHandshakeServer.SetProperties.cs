@@ -94,7 +94,7 @@ namespace SwissRealtimeServer.Core
                                 {
                                     if (e.Value is not string candidateName
                                         || candidateName.Length == 0
-                                        || candidateName.Length > IngressShardCount)
+                                        || candidateName.Length > 64)
                                     {
                                         continue;
                                     }
