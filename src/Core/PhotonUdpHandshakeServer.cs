@@ -38,20 +38,20 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     // The snapshot lets RemoveSession change _sessions while this loop runs.
                     foreach (var entry in _sessions.ToArray())
                     {
-                        var kv = entry.Value;
+                        var session = entry.Value;
                         bool timedOut;
                         IPEndPoint endpoint;
                         // Timeout and endpoint are read under the session lock. RemoveSession is
                         // then called outside it.
-                        lock (kv.SyncRoot)
+                        lock (session.SyncRoot)
                         {
-                            timedOut = kv.LastSeenUtc < sessionCutoff;
-                            endpoint = CloneEndpoint(kv.EndPoint);
+                            timedOut = session.LastSeenUtc < sessionCutoff;
+                            endpoint = CloneEndpoint(session.EndPoint);
                         }
 
                         if (timedOut)
                         {
-                            RemoveSession(endpoint, "timeout", kv);
+                            RemoveSession(endpoint, "timeout", session);
                         }
                     }
 
@@ -213,11 +213,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     // one receive loop. The per-datagram AEAD envelope remains the authority.
     internal static int SelectIngressShard(IPEndPoint remote, ReadOnlySpan<byte> datagram)
     {
-        if (PhotonUdpProtocol.TryReadPacketHeader(datagram, out var packet, out _) && packet.PeerId != 0xffff)
+        if (PhotonUdpProtocol.TryReadPacketHeader(datagram, out var packet, out _) && packet.PeerId != PhotonUdpProtocol.UnassignedPeerId)
         {
             // FNV-1a over the peer id and then the challenge. Shard choice depends only on those
             // header fields, so a session whose port changes keeps feeding the same worker.
-            var key = unchecked(((2166136261u ^ (uint)packet.PeerId) * 16777619u) ^ (uint)packet.Challenge);
+            var key = unchecked(((2166136261u ^ packet.PeerId) * 16777619u) ^ (uint)packet.Challenge);
             // The hash is unsigned, so the modulo always falls in 0..IngressShardCount-1.
             return (int)(unchecked(key * 16777619u) % IngressShardCount);
         }
@@ -280,7 +280,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         }
                         if (!disconnect && session.BootstrapReplayInProgress && !session.RejoinAwaitingClientReady)
                         {
-                            var bootstrap = session.BootstrapStartedUtcV2;
+                            var bootstrap = session.BootstrapStartedUtc;
                             if (bootstrap.HasValue && now - bootstrap.Value > TimeSpan.FromSeconds(20))
                             {
                                 disconnect = true;
@@ -616,13 +616,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // session's last-seen time and may rebind its endpoint; only a matched session can be
         // disconnected by it.
         PhotonUdpPeerSession? matchedSession = null;
-        if (packet.PeerId != 0xffff)
+        if (packet.PeerId != PhotonUdpProtocol.UnassignedPeerId)
         {
             TryResolveSessionForPacket(remote, packet, allowEndpointRebind: true, out matchedSession);
         }
 
         // The first command header is read at byte 12, right after the packet header.
-        var offset = 12;
+        var offset = PhotonUdpProtocol.PacketHeaderSize;
         for (var i = 0; i < packet.CommandCount; i++)
         {
             // A command that cannot be read stops the rest of the datagram. Commands already
@@ -684,7 +684,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             session = exact;
             return true;
         }
-        if (!allowEndpointRebind || packet.PeerId == 0xffff) return false;
+        if (!allowEndpointRebind || packet.PeerId == PhotonUdpProtocol.UnassignedPeerId) return false;
         if (!_sessionsByTransport.TryGetValue(TransportKey(packet.PeerId, packet.Challenge), out var owner)) return false;
 
         lock (owner.SyncRoot)

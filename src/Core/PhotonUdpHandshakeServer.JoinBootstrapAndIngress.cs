@@ -37,7 +37,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         lock (session.SyncRoot)
         {
             session.BootstrapReplayInProgress = true;
-            session.BootstrapStartedUtcV2 = DateTime.UtcNow;
+            session.BootstrapStartedUtc = DateTime.UtcNow;
             session.DeferredBootstrapEvents.Clear();
             session.BootstrapBarrierOverflow = false;
             session.BootstrapDroppedUnreliable = 0;
@@ -218,8 +218,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 current = !recipient.IsInactive &&
                     room.Players.TryGetValue(
                         recipient.ActorNumber,
-                        out var current0) &&
-                    ReferenceEquals(current0, recipient);
+                        out var seated) &&
+                    ReferenceEquals(seated, recipient);
             }
 
             if (!current)

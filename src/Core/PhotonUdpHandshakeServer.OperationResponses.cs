@@ -62,7 +62,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     if (request.Parameters.TryGetValue(248, out var expectedProps) &&
                         expectedProps is IDictionary expectedPropsDict)
                     {
-                        var rawMaxCount = FindMapValue(expectedPropsDict, (byte)255);
+                        var rawMaxCount = FindMapValue(expectedPropsDict, RoomProperties.MaxPlayers);
                         if (rawMaxCount != null)
                         {
                             expectedMaxPlayers = Convert.ToByte(rawMaxCount);
@@ -242,9 +242,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         }
 
                         UdpGameRoom? liveRoom = null;
-                        var liveMode = string.Empty;
+                        var liveReason = string.Empty;
                         if (IsRecognizedRankedRoomName(roomName) &&
-                            TryAuthorizeLiveRankedRejoin(roomName, session.UserId, out liveRoom, out liveMode) &&
+                            TryAuthorizeLiveRankedRejoin(roomName, session.UserId, out liveRoom, out liveReason) &&
                             liveRoom != null)
                         {
                             var requestedRoomName = roomName;
@@ -373,13 +373,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     }
 
                     var liveRankedRoom = default(UdpGameRoom);
-                    var liveRankedMode = string.Empty;
+                    var liveRankedReason = string.Empty;
                     var liveRankedRejoin = looksRankedRoom &&
                                            TryAuthorizeLiveRankedRejoin(
                                                sourceRoomName,
                                                session.UserId,
                                                out liveRankedRoom,
-                                               out liveRankedMode);
+                                               out liveRankedReason);
                     if (liveRankedRejoin && liveRankedRoom != null)
                     {
                         dispatchRoomName = liveRankedRoom.Name;
@@ -433,7 +433,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         }
                     }
 
-                    var expectedMaxPlayers = GetByte(request.Parameters, 215);
+                    var joinMode = GetByte(request.Parameters, 215);
                     // Join cache slice requested by the client; invalid values fall back to 0.
                     var joinCacheSliceIndex = 0;
                     if (request.Parameters.TryGetValue(205, out var joinCacheSliceObject) && joinCacheSliceObject != null)
@@ -487,10 +487,10 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     {
                         var createsRankedHandoffRoom = !createOnly &&
                                                        explicitLobbyType &&
-                                                       expectedMaxPlayers != 3 &&
+                                                       joinMode != 3 &&
                                                        looksRankedRoom &&
                                                        (ConvertToStringArray(request.Parameters.GetValueOrDefault((byte)238)).Length != 0 || explicitMatchmakeType);
-                        if (!(createOnly || expectedMaxPlayers == 1 || createsRankedHandoffRoom))
+                        if (!(createOnly || joinMode == 1 || createsRankedHandoffRoom))
                         {
                             SetOperationError(session, 32758, "Game does not exist");
                             return response;
@@ -507,7 +507,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                     }
 
                     var incomingActorProperties = new Hashtable();
-                    if (request.Parameters.TryGetValue(249, out var actorProperties) &&
+                    if (request.Parameters.TryGetValue(Param.ActorProperties, out var actorProperties) &&
                         actorProperties is IDictionary actorDict)
                     {
                         if (actorDict.Count > 2048 ||
@@ -521,9 +521,9 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             if (IsServerOwnedActorProperty(entry.Key))
                                 continue;
                             // A missing, empty or oversized name under key 255 is not forwarded.
-                            if (entry.Key is byte b && b == 255 &&
+                            if (entry.Key is byte b && b == ActorProperties.NickName &&
                                 (entry.Value is not string candidateName ||
-                                 candidateName.Length == 0 || candidateName.Length > IngressShardCount))
+                                 candidateName.Length == 0 || candidateName.Length > 64))
                                 continue;
                             incomingActorProperties[entry.Key] = CloneWireValue(entry.Value);
                         }
@@ -585,7 +585,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             !ReferenceEquals(s, session) &&
                             !s.IsInactive &&
                             string.Equals(s.UserId, session.UserId, StringComparison.Ordinal));
-                        var isReconnectingExpected = expectedMaxPlayers is 2 or 3;
+                        var isReconnectingExpected = joinMode is 2 or 3;
                         var isRankedReconnectFallback =
                             room.IsRanked &&
                             existingInactive != null &&
@@ -690,12 +690,12 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             }
                             else
                             {
-                                if (expectedMaxPlayers == 3)
+                                if (joinMode == 3)
                                 {
                                     SetOperationError(session, 32748, "Rejoiner not found");
                                     return response;
                                 }
-                                if (expectedMaxPlayers == 0 && existingInactive != null)
+                                if (joinMode == 0 && existingInactive != null)
                                 {
                                     SetOperationError(
                                         session,
@@ -848,13 +848,13 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             room, session, replacedTransport), CancellationToken.None);
                     }
 
-                    var appliesActive = IsPhotonVersion(room.AppVersion);
+                    var isPhotonClient = IsPhotonVersion(room.AppVersion);
                     var joinSnapshot = GetPendingPhotonJoinSnapshot(session);
                     var actorsInJoinResponse = joinSnapshot?.ResponseActorProperties
-                        ?? BuildAllActorProperties(room, appliesActive);
+                        ?? BuildAllActorProperties(room, isPhotonClient);
                     var gameProperties = joinSnapshot?.GameProperties
                         ?? BuildGameProperties(room);
-                    if (appliesActive)
+                    if (isPhotonClient)
                         LogRoomProperties("outgoing-join", room.Name, gameProperties);
 
                     int[] currentActors;
@@ -865,11 +865,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         lock (room.SyncRoot) currentActors = room.Players.Keys.OrderBy(id => id).ToArray();
                     }
 
-                    response[254] = actor;
+                    response[ParameterCode.ActorNr] = actor;
                     response[255] = room.Name;
-                    response[252] = currentActors;
+                    response[Param.ActorList] = currentActors;
                     response[248] = gameProperties;
-                    response[249] = actorsInJoinResponse;
+                    response[Param.ActorProperties] = actorsInJoinResponse;
                     string? roomGameVersionForPresence = null;
                     lock (room.SyncRoot)
                         roomGameVersionForPresence = Convert.ToString(room.CustomProperties["GameVersion"]);
@@ -940,11 +940,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             session.AppVersion ?? string.Empty,
             GetString(request.Parameters, 213) ?? string.Empty,
             GetByte(request.Parameters, 212),
-            (byte)Math.Clamp(GetMapInt(properties, (byte)255, GetDefaultMaxPlayers(mode)), 0, byte.MaxValue))
+            (byte)Math.Clamp(GetMapInt(properties, RoomProperties.MaxPlayers, GetDefaultMaxPlayers(mode)), 0, byte.MaxValue))
         {
-            IsOpen = GetMapBool(properties, (byte)253, true),
-            IsVisible = GetMapBool(properties, (byte)254, true),
-            CleanupCacheOnLeave = GetMapBool(properties, (byte)249, true),
+            IsOpen = GetMapBool(properties, RoomProperties.IsOpen, true),
+            IsVisible = GetMapBool(properties, RoomProperties.IsVisible, true),
+            CleanupCacheOnLeave = GetMapBool(properties, RoomProperties.CleanupCacheOnLeave, true),
             EmptyRoomTtl = GetParameterInt(request.Parameters, 236, 0),
             IsRanked = IsRecognizedRankedRoomName(roomName) || IsRankedRoomDefinition(roomName, mode, properties) || handoff?.Found == true
         };

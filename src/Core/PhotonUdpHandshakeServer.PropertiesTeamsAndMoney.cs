@@ -24,12 +24,12 @@ namespace SwissRealtimeServer.Core
         {
             var properties = new Hashtable
             {
-                [(byte)ActorProperties.NickName] = player.UserId ?? $"Player{player.ActorNumber}",
-                [(byte)ActorProperties.UserId] = player.UserId ?? $"user-{player.ActorNumber}"
+                [ActorProperties.NickName] = player.UserId ?? $"Player{player.ActorNumber}",
+                [ActorProperties.UserId] = player.UserId ?? $"user-{player.ActorNumber}"
             };
             if (player.IsInactive)
             {
-                properties[(byte)ActorProperties.IsInactive] = true;
+                properties[ActorProperties.IsInactive] = true;
             }
 
             lock (player.SyncRoot)
@@ -37,7 +37,7 @@ namespace SwissRealtimeServer.Core
                 foreach (DictionaryEntry entry in player.CustomActorProperties)
                 {
                     if (entry.Key is byte reservedKey
-                        && (reservedKey == (byte)ActorProperties.UserId || reservedKey == (byte)ActorProperties.IsInactive))
+                        && (reservedKey == ActorProperties.UserId || reservedKey == ActorProperties.IsInactive))
                     {
                         continue;
                     }
@@ -77,18 +77,18 @@ namespace SwissRealtimeServer.Core
 
             lock (room.SyncRoot)
             {
-                properties[(byte)RoomProperties.MaxPlayers] = room.MaxPlayers;
-                properties[(byte)RoomProperties.IsOpen] = room.IsOpen;
-                properties[(byte)RoomProperties.IsVisible] = room.IsVisible;
-                properties[(byte)RoomProperties.PlayerCount] = (byte)Math.Min(byte.MaxValue, GetActivePlayerCount(room));
-                properties[(byte)RoomProperties.MasterClientId] = room.MasterClientId;
-                properties[(byte)RoomProperties.CleanupCacheOnLeave] = room.CleanupCacheOnLeave;
-                properties[(byte)RoomProperties.PlayerTtl] = room.PlayerTtl;
-                properties[(byte)RoomProperties.EmptyRoomTtl] = room.EmptyRoomTtl;
+                properties[RoomProperties.MaxPlayers] = room.MaxPlayers;
+                properties[RoomProperties.IsOpen] = room.IsOpen;
+                properties[RoomProperties.IsVisible] = room.IsVisible;
+                properties[RoomProperties.PlayerCount] = (byte)Math.Min(byte.MaxValue, GetActivePlayerCount(room));
+                properties[RoomProperties.MasterClientId] = room.MasterClientId;
+                properties[RoomProperties.CleanupCacheOnLeave] = room.CleanupCacheOnLeave;
+                properties[RoomProperties.PlayerTtl] = room.PlayerTtl;
+                properties[RoomProperties.EmptyRoomTtl] = room.EmptyRoomTtl;
 
                 if (room.ExpectedUsers.Count > 0)
                 {
-                    properties[(byte)RoomProperties.ExpectedUsers] = room.ExpectedUsers.ToArray();
+                    properties[RoomProperties.ExpectedUsers] = room.ExpectedUsers.ToArray();
                 }
 
                 foreach (DictionaryEntry entry in room.CustomProperties)
@@ -129,9 +129,9 @@ namespace SwissRealtimeServer.Core
                 return;
             }
 
-            bool supportedState = state == 23
-                || state == 110
-                || state == 201;
+            bool supportedState = state == RankedStateRules.RankedGameStartRequest
+                || state == RankedStateRules.TeamSwapStartRequest
+                || state == RankedStateRules.RankedGameEndRequest;
             if (!supportedState)
             {
                 return;
@@ -189,8 +189,8 @@ namespace SwissRealtimeServer.Core
                         ["ranked_approved"] = false,
                         ["ranked_cancelled"] = false,
                         ["ranked_match_id"] = matchId,
-                        [(byte)RoomProperties.IsOpen] = false,
-                        [(byte)RoomProperties.IsVisible] = false
+                        [RoomProperties.IsOpen] = false,
+                        [RoomProperties.IsVisible] = false
                     };
                     await BroadcastUdpRoomPropertiesAsync(room, channelId, properties, serverToken);
                 }
@@ -295,8 +295,8 @@ namespace SwissRealtimeServer.Core
                 player.CustomActorProperties["disconnect_cause"] = (byte)0;
                 int currentState = GetUdpRoomState(room);
                 bool moneyInitializationState = currentState is 1 or 2
-                    or 10 or 11 or 13
-                    or 21 or 23;
+                    or RankedStateRules.WaitingPlayers or RankedStateRules.Warmup or RankedStateRules.WaitingWarmup
+                    or RankedStateRules.Starting or RankedStateRules.RankedGameStartRequest;
                 if (moneyInitializationState && !player.CustomActorProperties.Contains("money"))
                 {
                     // Initialize the player's money from their team's cap only when the
@@ -360,9 +360,9 @@ namespace SwissRealtimeServer.Core
                     if (t == 1) tr++;
                     else if (t == 2) ct++;
                 }
-                int defaultCapacity = Math.Clamp((room.MaxPlayers + 1) / 2, 1, 5);
-                int trCap = Math.Clamp(GetUdpRoomInt(room, "TrTeamCount", defaultCapacity), 1, 5);
-                int ctCap = Math.Clamp(GetUdpRoomInt(room, "CtTeamCount", defaultCapacity), 1, 5);
+                int defaultCapacity = Math.Clamp((room.MaxPlayers + 1) / 2, 1, ActiveTeamHardCap);
+                int trCap = Math.Clamp(GetUdpRoomInt(room, "TrTeamCount", defaultCapacity), 1, ActiveTeamHardCap);
+                int ctCap = Math.Clamp(GetUdpRoomInt(room, "CtTeamCount", defaultCapacity), 1, ActiveTeamHardCap);
                 int nextTr = tr, nextCt = ct;
                 if (senderOldTeam == 1) nextTr--; else if (senderOldTeam == 2) nextCt--;
                 if (requestedTeam == 1) nextTr++; else if (requestedTeam == 2) nextCt++;
@@ -480,7 +480,7 @@ namespace SwissRealtimeServer.Core
             UdpMoneyTransactionResult result;
             lock (sender.SyncRoot)
             {
-                if ((code == 30 || code == 31) && sender.MoneyTransactions.TryGetValue(key, out result))
+                if ((code == SpendMoneyEvent || code == AddMoneyEvent) && sender.MoneyTransactions.TryGetValue(key, out result))
                 {
                     cachedReplay = true;
                 }
@@ -494,13 +494,13 @@ namespace SwissRealtimeServer.Core
                     int finalMoney = currentMoney;
                     int effectiveAmount = requestedAmount;
 
-                    if (code == 30)
+                    if (code == SpendMoneyEvent)
                     {
                         // Purchase: succeeds only when the current money covers it.
                         success = requestedAmount <= currentMoney;
                         if (success) finalMoney = currentMoney - requestedAmount;
                     }
-                    else if (code == 31)
+                    else if (code == AddMoneyEvent)
                     {
                         // Refund: capped at the team's money limit.
                         finalMoney = Math.Min(moneyCap, currentMoney + requestedAmount);
@@ -534,7 +534,7 @@ namespace SwissRealtimeServer.Core
                         finalMoney,
                         DateTime.UtcNow);
 
-                    if (code == 30 || code == 31)
+                    if (code == SpendMoneyEvent || code == AddMoneyEvent)
                     {
                         sender.MoneyTransactions[key] = result;
                         if (sender.MoneyTransactions.Count > MoneyTransactionCacheLimit)
@@ -560,13 +560,13 @@ namespace SwissRealtimeServer.Core
                     token);
             }
 
-            if (code == 30 || code == 31)
+            if (code == SpendMoneyEvent || code == AddMoneyEvent)
             {
                 var response = new object?[] { result.Success, result.TransactionId, result.AcknowledgedAmount };
                 var resultEvent = new Dictionary<byte, object?>
                 {
-                    [(byte)ParameterCode.ActorNr] = sender.ActorNumber,
-                    [(byte)ParameterCode.CustomEventContent] = response
+                    [ParameterCode.ActorNr] = sender.ActorNumber,
+                    [ParameterCode.CustomEventContent] = response
                 };
                 await SendEventAsync(sender, channelId, code, resultEvent, reliable: true, token);
             }
@@ -589,9 +589,9 @@ namespace SwissRealtimeServer.Core
                 // Send the actor's new team to every active player in the room.
                 var propertyEvent = new Dictionary<byte, object?>
                 {
-                    [(byte)ParameterCode.ActorNr] = sender.ActorNumber,
-                    [(byte)ParameterCode.TargetActorNr] = sender.ActorNumber,
-                    [(byte)ParameterCode.Properties] = teamProperty
+                    [ParameterCode.ActorNr] = sender.ActorNumber,
+                    [ParameterCode.TargetActorNr] = sender.ActorNumber,
+                    [ParameterCode.Properties] = teamProperty
                 };
                 PhotonUdpPeerSession[] propertyRecipients;
                 lock (room.SyncRoot)
@@ -599,14 +599,14 @@ namespace SwissRealtimeServer.Core
                     propertyRecipients = room.Players.Values.Where(x => !x.IsInactive).ToArray();
                 }
                 foreach (var recipient in propertyRecipients)
-                    await SendEventAsync(recipient, channelId, (byte)253, propertyEvent, reliable: true, token);
+                    await SendEventAsync(recipient, channelId, PhotonEventCode.PropertiesChanged, propertyEvent, reliable: true, token);
             }
 
             object?[] content = { success, oldTeam, success ? requestedTeam : oldTeam, sender.ActorNumber };
             var changeTeamEvent = new Dictionary<byte, object?>
             {
-                [(byte)ParameterCode.ActorNr] = sender.ActorNumber,
-                [(byte)ParameterCode.CustomEventContent] = content
+                [ParameterCode.ActorNr] = sender.ActorNumber,
+                [ParameterCode.CustomEventContent] = content
             };
 
             // The ack remains private to the sender.

@@ -18,21 +18,21 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             return;
         }
 
-        var code = request.Parameters.TryGetValue((byte)244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
-        var receiverGroup = request.Parameters.TryGetValue((byte)246, out var rgObj) ? Convert.ToByte(rgObj) : (byte)0;
-        var interestGroup = request.Parameters.TryGetValue((byte)240, out var groupObj) ? Convert.ToByte(groupObj) : (byte)0;
-        var cacheOperation = request.Parameters.TryGetValue((byte)247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
+        var code = request.Parameters.TryGetValue(244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
+        var receiverGroup = request.Parameters.TryGetValue(246, out var rgObj) ? Convert.ToByte(rgObj) : (byte)0;
+        var interestGroup = request.Parameters.TryGetValue(240, out var groupObj) ? Convert.ToByte(groupObj) : (byte)0;
+        var cacheOperation = request.Parameters.TryGetValue(247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
         var targetActors = TryGetActorArray(request.Parameters, 252);
-        request.Parameters.TryGetValue((byte)245, out var content);
+        request.Parameters.TryGetValue(ParameterCode.CustomEventContent, out var content);
 
         if (!ClientWireValueWithinLimits(content) ||
             (targetActors is not null && targetActors.Length > 1024) ||
             IsBlockedClientManagementEvent(code))
             return;
 
-        var relay = new Dictionary<byte, object?> { [(byte)254] = sender.ActorNumber, [(byte)245] = CloneWireValue(content) };
+        var relay = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [ParameterCode.CustomEventContent] = CloneWireValue(content) };
         if (interestGroup != 0)
-            relay[(byte)240] = interestGroup;
+            relay[240] = interestGroup;
 
 
         // Native money requests must be answered by the server. A zero result
@@ -40,7 +40,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         // Complete HP/armor purchase and regeneration UDP events here. A failure
         // also responds with Success=false; otherwise a native PopUp market item
         // leaves the purchase spinner visible for the full reliable resend cycle.
-        if (code is 30 or 31 or 32)
+        if (code is SpendMoneyEvent or AddMoneyEvent or SetMoneyEvent)
         {
             await HandleUdpMoneyEventAsync(room, sender, code, content, channelId, token).ConfigureAwait(false);
             return;
@@ -82,8 +82,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 // count.
                 var settled = new Dictionary<byte, object?>
                 {
-                    [(byte)254] = sender.ActorNumber,
-                    [(byte)245] = new object?[] { true, priorUpdateTeam, priorUpdateTeam, 0 }
+                    [ParameterCode.ActorNr] = sender.ActorNumber,
+                    [ParameterCode.CustomEventContent] = new object?[] { true, priorUpdateTeam, priorUpdateTeam, 0 }
                 };
                 await SendEventAsync(sender, channelId, 20, settled, true, token).ConfigureAwait(false);
                 return;
@@ -152,7 +152,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
             await SendUdpTeamChangeResultAsync(room, sender, oldTeam, team, ok, 24, channelId, reason, "auto-23", token).ConfigureAwait(false);
         }
-        else if (code == 66)
+        else if (code == PostMatchRewardRequestEvent)
         {
             if (!string.IsNullOrWhiteSpace(sender.UserId))
             {
@@ -229,8 +229,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // params holds only currency amounts. Item definitions travel in
             // their own array.
             object[] rewards = new object[] { itemList.ToArray(), paramList.ToArray(), paramKeys.ToArray(), 0 };
-            var rwMsg = new Dictionary<byte, object?> { [(byte)254] = sender.ActorNumber, [(byte)245] = rewards };
-            await SendEventAsync(sender, channelId, 77, rwMsg, true, token).ConfigureAwait(false);
+            var rewardEvent = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [ParameterCode.CustomEventContent] = rewards };
+            await SendEventAsync(sender, channelId, PostMatchRewardResponseEvent, rewardEvent, true, token).ConfigureAwait(false);
 
             if (!string.IsNullOrWhiteSpace(sender.UserId))
                 await BoltPresenceBridge.XpSyncAsync(sender.UserId).ConfigureAwait(false);
@@ -247,7 +247,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             {
                 if (cacheOperation == 6)
                     room.EventCache.RemoveAll(cached => cached.SenderActorId == sender.ActorNumber && (code == 0 || cached.EventCode == code) &&
-                        PhotonCacheRemovalContentMatches(content, cached.Parameters.GetValueOrDefault((byte)245)));
+                        PhotonCacheRemovalContentMatches(content, cached.Parameters.GetValueOrDefault(ParameterCode.CustomEventContent)));
                 else if (cacheOperation == 7)
                 {
                     // Cache code 7 removes events of actors that are no longer
@@ -257,7 +257,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 }
                 else
                 {
-                    var requestedSlice = request.Parameters.TryGetValue((byte)205, out var sliceObj) && sliceObj is not null
+                    var requestedSlice = request.Parameters.TryGetValue(205, out var sliceObj) && sliceObj is not null
                         ? Convert.ToInt32(sliceObj)
                         : room.EventCacheSliceIndex;
                     switch (cacheOperation)
@@ -286,7 +286,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
             // Code 250 carrying the current slice index.
             if (respondWithCacheSlice)
             {
-                var cached = new Dictionary<byte, object?> { [(byte)254] = sender.ActorNumber, [(byte)205] = responseSlice };
+                var cached = new Dictionary<byte, object?> { [ParameterCode.ActorNr] = sender.ActorNumber, [205] = responseSlice };
                 PhotonUdpPeerSession[] recipients;
                 lock (room.SyncRoot)
                     recipients = room.Players.Values.Where(p => p is not null).ToArray();
@@ -316,7 +316,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                         var senderCachedCount = room.EventCache.Count(cached => cached.SenderActorId == senderCacheIdentity);
                         var cachedRoomBytes = room.EventCache.Sum(cached => (long)cached.ApproxBytes);
                         var estimatedBytes = EstimateCachedEventBytes(relay);
-                        if (senderCachedCount < IngressShardCapacity &&
+                        if (senderCachedCount < 4096 &&
                             room.EventCache.Count < 16384 &&
                             cachedRoomBytes + estimatedBytes <= 16777216L)
                         {

@@ -12,7 +12,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     private void CompleteNativeRankedFinalStatisticsLocked(UdpGameRoom room, Hashtable accepted)
     {
         var runtime = room.RankedRuntime;
-        var winningTeam = runtime?.PendingWinningTeam ?? (byte)0;
+        var winningTeam = runtime?.PendingWinningTeam ?? 0;
         if (winningTeam is not 1 and not 2)
         {
             try
@@ -91,7 +91,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
                         if (!string.IsNullOrWhiteSpace(player.UserId))
                         {
-                            values[(byte)253] = player.UserId;
+                            values[ActorProperties.UserId] = player.UserId;
                         }
                     }
                 }
@@ -215,7 +215,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
     private static bool IsMasterOwnedRoomKey(object key) =>
         key is byte b
-            ? b == 248
+            ? b == RoomProperties.MasterClientId
             : key as string is string s and
                 (
                     "C2" or "Tr" or "Ct" or "Time" or "Timed" or "Score" or "Round" or "RouteToGameStateId" or "GameFailedErrorMsg" or
@@ -227,14 +227,14 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
     private static bool IsServerOwnedActorProperty(object key) =>
         key is byte b
-            ? b is 253 or 254
+            ? b is ActorProperties.UserId or ActorProperties.IsInactive
             : IsProtectedRankedActorProperty(key);
 
     private static bool IsRankedServerOwnedRoomKey(object key)
     {
         if (key is byte b)
         {
-            return b is 252 or 255 or 246 or 245 or 247 or 249;
+            return b is RoomProperties.PlayerCount or RoomProperties.MaxPlayers or RoomProperties.PlayerTtl or RoomProperties.EmptyRoomTtl or RoomProperties.ExpectedUsers or RoomProperties.CleanupCacheOnLeave;
         }
 
         return key as string is "ranked_approved" or "ranked_cancelled" or "ranked_finalized" or "ranked_persisted" or "ranked_match_id" or "ranked_roster_hash";
@@ -269,7 +269,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (value is Array array)
         {
-            if (array.Length > IngressShardCapacity) return false;
+            if (array.Length > 4096) return false;
             foreach (var item in array)
             {
                 if (!ClientWireValueWithinLimits(item, depth + 1)) return false;
@@ -290,7 +290,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (value is System.Collections.ICollection collection)
         {
-            if (collection.Count > IngressShardCapacity) return false;
+            if (collection.Count > 4096) return false;
             foreach (var item in collection)
             {
                 if (!ClientWireValueWithinLimits(item, depth + 1)) return false;
@@ -558,7 +558,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
     private static bool IsValidSerializePayload(object content)
     {
-        if (content is not IDictionary dictionary || dictionary.Count is < 1 or > 2 + IngressShardCount)
+        if (content is not IDictionary dictionary || dictionary.Count is < 1 or > 2 + 64)
         {
             return false;
         }
@@ -572,23 +572,23 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         {
             return false;
         }
-        var shardStart = 1;
+        var headerCount = 1;
         if (dictionary.Contains((byte)1))
         {
             try { Convert.ToInt16(dictionary[(byte)1]); }
             catch { return false; }
-            shardStart = 2;
+            headerCount = 2;
         }
-        var shardCount = dictionary.Count - shardStart;
-        if (shardCount is < 0 or > IngressShardCount)
+        var viewCount = dictionary.Count - headerCount;
+        if (viewCount is < 0 or > 64)
         {
             return false;
         }
 
-        for (var shard = 0; shard < shardCount; shard++)
+        for (var view = 0; view < viewCount; view++)
         {
-            var key = checked((byte)(10 + shard));
-            if (!dictionary.Contains(key) || dictionary[key] is not object[] payload || payload.Length > IngressShardCount)
+            var key = checked((byte)(10 + view));
+            if (!dictionary.Contains(key) || dictionary[key] is not object[] payload || payload.Length > 64)
             {
                 return false;
             }
@@ -667,7 +667,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
 
         if (dictionary.Contains((byte)5)
             && dictionary[(byte)5] is System.Collections.ICollection data
-            && data.Count > IngressShardCount)
+            && data.Count > 64)
         {
             return false;
         }

@@ -42,7 +42,7 @@ namespace SwissRealtimeServer.Core
                     var c2 = GetUdpRoomState(candidate);
                     // State 208 and any state of 255 or more count as closed, the same as a
                     // deleting or cancelled room.
-                    if (candidate.IsDeleting || GetUdpRoomBool(candidate, "ranked_cancelled") || c2 >= 255 || c2 == 208)
+                    if (candidate.IsDeleting || GetUdpRoomBool(candidate, "ranked_cancelled") || c2 >= RankedStateRules.GameFinished || c2 == RankedStateRules.GameFailed)
                     {
                         if (hasRequestedRoom) reason = $"terminal-or-closing:C2={c2}";
                         continue;
@@ -85,7 +85,7 @@ namespace SwissRealtimeServer.Core
                             // The repair applies only while the room state is below 201. It runs
                             // under the room lock and stays in place even if this call later fails
                             // as ambiguous.
-                            if (c2 < 201 && repairableTerminal)
+                            if (c2 < RankedStateRules.RankedGameEndRequest && repairableTerminal)
                             {
                                 participant.TerminalExit = false;
                                 participant.Abandoned = false;
@@ -121,10 +121,9 @@ namespace SwissRealtimeServer.Core
                         return false;
                     }
                     authorizedRoom = candidate;
-                    var retainedSession = retainedSessionCandidate;
                     // A participant with a recorded disconnect counts as inactive even if its
                     // transport still looks live.
-                    var wasInactive = retainedSession?.IsInactive == true || participant?.DisconnectedUtc != null;
+                    var wasInactive = retainedSessionCandidate?.IsInactive == true || participant?.DisconnectedUtc != null;
                     authorizationReason = hasRequestedRoom
                         ? (wasInactive ? "retained-inactive-actor" : "same-user-live-transport")
                         : (wasInactive ? "alias-recovered-retained-actor" : "alias-recovered-live-transport");
@@ -184,7 +183,7 @@ namespace SwissRealtimeServer.Core
             }
             else if (returnCode == 0 && request.OperationCode == 252)
             {
-                await HandleZeroTargetPropertiesAsync(session, request, channelId, token);
+                await HandleSetPropertiesAsync(session, request, channelId, token);
                 await MaybeCompleteRejoinSceneBarrierFromClientActivityAsync(session, channelId, request, token).ConfigureAwait(false);
             }
         }
@@ -296,7 +295,7 @@ namespace SwissRealtimeServer.Core
                     // time are dropped first.
                     if (session.OperationResponseCache.Count > 512)
                     {
-                        var toRemove = session.OperationResponseCache.OrderBy(kv => kv.Value.CreatedUtc).Take(IngressShardCount).Select(kv => kv.Key).ToArray();
+                        var toRemove = session.OperationResponseCache.OrderBy(kv => kv.Value.CreatedUtc).Take(64).Select(kv => kv.Key).ToArray();
                         foreach (var evictedKey in toRemove)
                             session.OperationResponseCache.Remove(evictedKey);
                     }
@@ -362,7 +361,7 @@ namespace SwissRealtimeServer.Core
         /// </summary>
         private static long OperationRequestCacheKey(byte channelId, int sequence, byte operationCode) =>
             ((long)channelId << 56) ^ ((long)(uint)sequence << 8) ^ operationCode;
-        private static bool TryAcceptIncomingUnreliableEpochV2(
+        private static bool TryAcceptIncomingUnreliableEpoch(
             PhotonUdpPeerSession session,
             byte channelId,
             int reliableReference,
@@ -372,13 +371,13 @@ namespace SwissRealtimeServer.Core
             {
                 // Per-channel window keyed by the reliable reference as an epoch. Bit 0 of the
                 // bitmap is the highest sequence seen, and bit n is n below it.
-                var epoch = session.IncomingUnreliableReliableReferenceV2[channelId];
-                var highest = session.HighestIncomingUnreliableSequenceV2[channelId];
-                var bitmap = session.IncomingUnreliableBitmapV2[channelId];
+                var epoch = session.IncomingUnreliableReliableReference[channelId];
+                var highest = session.HighestIncomingUnreliableEpochSequence[channelId];
+                var bitmap = session.IncomingUnreliableEpochBitmap[channelId];
 
-                if (!session.IncomingUnreliableEpochInitializedV2[channelId])
+                if (!session.IncomingUnreliableEpochInitialized[channelId])
                 {
-                    session.IncomingUnreliableEpochInitializedV2[channelId] = true;
+                    session.IncomingUnreliableEpochInitialized[channelId] = true;
                     epoch = reliableReference;
                 }
                 else if (SerialGreaterThan(reliableReference, epoch))
@@ -394,9 +393,9 @@ namespace SwissRealtimeServer.Core
 
                 if (highest == int.MinValue)
                 {
-                    session.IncomingUnreliableReliableReferenceV2[channelId] = epoch;
-                    session.HighestIncomingUnreliableSequenceV2[channelId] = unreliableSequence;
-                    session.IncomingUnreliableBitmapV2[channelId] = 1UL;
+                    session.IncomingUnreliableReliableReference[channelId] = epoch;
+                    session.HighestIncomingUnreliableEpochSequence[channelId] = unreliableSequence;
+                    session.IncomingUnreliableEpochBitmap[channelId] = 1UL;
                     return true;
                 }
 
@@ -406,10 +405,10 @@ namespace SwissRealtimeServer.Core
                     // Clamped because a ulong shift uses only the low six bits of its count, so a
                     // shift of 64 or more would not push the old bits out.
                     var shift = distance >= 64 ? 64 : (int)distance;
-                    bitmap = shift >= IngressShardCount ? 1UL : ((bitmap << shift) | 1UL);
-                    session.IncomingUnreliableReliableReferenceV2[channelId] = epoch;
-                    session.HighestIncomingUnreliableSequenceV2[channelId] = unreliableSequence;
-                    session.IncomingUnreliableBitmapV2[channelId] = bitmap;
+                    bitmap = shift >= 64 ? 1UL : ((bitmap << shift) | 1UL);
+                    session.IncomingUnreliableReliableReference[channelId] = epoch;
+                    session.HighestIncomingUnreliableEpochSequence[channelId] = unreliableSequence;
+                    session.IncomingUnreliableEpochBitmap[channelId] = bitmap;
                     return true;
                 }
 
@@ -421,7 +420,7 @@ namespace SwissRealtimeServer.Core
                 if ((bitmap & flag) != 0UL)
                     return false;
 
-                session.IncomingUnreliableBitmapV2[channelId] = bitmap | flag;
+                session.IncomingUnreliableEpochBitmap[channelId] = bitmap | flag;
                 return false;
             }
         }
@@ -443,7 +442,7 @@ namespace SwissRealtimeServer.Core
                     var distance = SerialForwardDistance(highest, sequence);
                     // The clamp keeps the cast to int from overflowing on very large distances.
                     var shift = distance > int.MaxValue ? 64 : (int)distance;
-                    bitmap = shift >= IngressShardCount ? 1UL : ((bitmap << shift) | 1UL);
+                    bitmap = shift >= 64 ? 1UL : ((bitmap << shift) | 1UL);
                     session.HighestIncomingUnreliableSequence[channelId] = sequence;
                     session.IncomingUnreliableBitmap[channelId] = bitmap;
                     return true;
@@ -499,7 +498,7 @@ namespace SwissRealtimeServer.Core
                 session.SeenIncomingReliableNoResponseOrder.Enqueue(key);
                 // The FIFO bounds the seen-set. Once the oldest key is evicted, an old resend with
                 // that key would be accepted again.
-                while (session.SeenIncomingReliableNoResponseOrder.Count > IngressShardCapacity)
+                while (session.SeenIncomingReliableNoResponseOrder.Count > 4096)
                 {
                     var oldest = session.SeenIncomingReliableNoResponseOrder.Dequeue();
                     session.SeenIncomingReliableNoResponse.Remove(oldest);
@@ -519,9 +518,9 @@ namespace SwissRealtimeServer.Core
         {
             if (session.RoomName == null || !_udpRooms.TryGetValue(session.RoomName, out var room) || !ConsumeSecurityBudget(session, true))
                 return;
-            var code = request.Parameters.TryGetValue((byte)244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
-            var cache = request.Parameters.TryGetValue((byte)247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
-            request.Parameters.TryGetValue((byte)245, out var content);
+            var code = request.Parameters.TryGetValue(244, out var codeObj) ? Convert.ToByte(codeObj) : (byte)0;
+            var cache = request.Parameters.TryGetValue(247, out var cacheObj) ? Convert.ToByte(cacheObj) : (byte)0;
+            request.Parameters.TryGetValue(ParameterCode.CustomEventContent, out var content);
             // A cache removal or slice operation carries a filter, not an event payload.
             switch (cache is 6 or 7 or (>= 10 and <= 13) ? (byte)0 : code)
             {

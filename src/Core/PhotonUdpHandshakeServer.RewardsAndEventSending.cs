@@ -29,7 +29,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 PhotonUdpPeerSession[] recipients;
                 lock (room.SyncRoot)
                 {
-                    if (room.IsDeleting || GetUdpRoomState(room) != 204)
+                    if (room.IsDeleting || GetUdpRoomState(room) != RankedStateRules.LevelUp)
                         return;
                     recipients = room.Players.Values.Where(p => !p.IsInactive).ToArray();
                 }
@@ -47,8 +47,8 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             await _server.RankedStore.ApplyCasualProgressionAsync(room.Name, recipient.UserId, stats.Kills, stats.Deaths, stats.Assists, stats.Score, earnedXp);
                         }
                         object[] customData = [earnedXp, 0];
-                        Dictionary<byte, object> p = new() { [254] = recipient.ActorNumber, [245] = customData };
-                        await SendEventAsync(recipient, channelId, 76, p, reliable: true, CancellationToken.None, bootstrapBypass: false);
+                        Dictionary<byte, object> xpEvent = new() { [ParameterCode.ActorNr] = recipient.ActorNumber, [ParameterCode.CustomEventContent] = customData };
+                        await SendEventAsync(recipient, channelId, PostMatchXpEvent, xpEvent, reliable: true, CancellationToken.None, bootstrapBypass: false);
                     }
                     catch (Exception ex)
                     {
@@ -183,7 +183,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         uint seed = StableRewardHash($"{room.Name}|{player.UserId}|{stats.Kills}|{stats.Assists}|{stats.Headshots}|{stats.Score}");
         int gemChancePercent = Math.Clamp(12 + Math.Min(20, Math.Max(0, stats.Kills) / 2) + (didWin ? 8 : 0), 12, 40);
         int gems = 0;
-        if ((uint)(seed % 100U) < (uint)gemChancePercent)
+        if (seed % 100U < (uint)gemChancePercent)
         {
             int performance = Math.Max(0, stats.Kills) / 2 + Math.Max(0, stats.Assists) / 2 + (didWin ? 10 : 0);
             gems = Math.Clamp(5 + performance + (int)((seed >> 8) % 11U), 5, 50);
@@ -216,11 +216,11 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     {
         ActorMatchStats stats = ReadActorMatchStats(player);
         bool didWin = IsUdpWinner(room, player);
-        int base_ = 50;
+        int baseSilver = 50;
         int kills = Math.Clamp(stats.Kills * 2, 0, 100);
         int assists = Math.Clamp(stats.Assists, 0, 30);
         int winBonus = didWin ? 25 : 0;
-        return Math.Clamp(base_ + kills + assists + winBonus, 50, 200);
+        return Math.Clamp(baseSilver + kills + assists + winBonus, 50, 200);
     }
 
     // ------------------------------------------------------------------
@@ -448,7 +448,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
         foreach (UdpCachedEvent e in cached)
         {
             Dictionary<byte, object> parameters = CloneEventParameters(e.Parameters);
-            parameters[254] = e.SenderActorId;
+            parameters[ParameterCode.ActorNr] = e.SenderActorId;
             await SendEventAsync(joined, e.ChannelId == 255 ? fallbackChannelId : e.ChannelId, e.EventCode, parameters, token, true);
             replayed++;
             // Yield briefly every 64 replayed events.
@@ -633,7 +633,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 {
                     session.DeferredBootstrapEvents.Clear();
                     session.BootstrapReplayInProgress = false;
-                    session.BootstrapStartedUtcV2 = null;
+                    session.BootstrapStartedUtc = null;
                     session.BootstrapBarrierOverflow = false;
                     session.BootstrapDroppedUnreliable = 0;
                     pending = Array.Empty<DeferredBootstrapEvent>();
@@ -641,7 +641,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 else if (session.DeferredBootstrapEvents.Count == 0)
                 {
                     session.BootstrapReplayInProgress = false;
-                    session.BootstrapStartedUtcV2 = null;
+                    session.BootstrapStartedUtc = null;
                     session.BootstrapDroppedUnreliable = 0;
                     pending = Array.Empty<DeferredBootstrapEvent>();
                 }

@@ -18,7 +18,7 @@ namespace SwissRealtimeServer.Core
 {
     internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
     {
-        private async Task HandleZeroTargetPropertiesAsync(
+        private async Task HandleSetPropertiesAsync(
             PhotonUdpPeerSession sender,
             PhotonOperationRequest request,
             byte channelId,
@@ -34,8 +34,7 @@ namespace SwissRealtimeServer.Core
             }
             if (rawProperties.Count > 2048) return;
             if (!ClientWireValueWithinLimits(rawProperties, 0)) return;
-            var rawExpected = request.Parameters.TryGetValue(ParameterCode.ExpectedValues, out object? expectedObject) ? expectedObject as System.Collections.IDictionary : null;
-            var expected = rawExpected;
+            var expected = request.Parameters.TryGetValue(ParameterCode.ExpectedValues, out object? expectedObject) ? expectedObject as System.Collections.IDictionary : null;
             var raw = rawProperties;
             if (target > 0)
             {
@@ -91,11 +90,11 @@ namespace SwissRealtimeServer.Core
                             }
                             if (e.Key is byte clientKey)
                             {
-                                if (clientKey == 255)
+                                if (clientKey == ActorProperties.NickName)
                                 {
-                                    if (e.Value is not string readyState
-                                        || readyState.Length == 0
-                                        || readyState.Length > IngressShardCount)
+                                    if (e.Value is not string candidateName
+                                        || candidateName.Length == 0
+                                        || candidateName.Length > 64)
                                     {
                                         continue;
                                     }
@@ -106,8 +105,7 @@ namespace SwissRealtimeServer.Core
                                 if (e.Value is byte[] rawAvatar && rawAvatar.Length > 0 &&
                                     rawAvatar.Length <= 2 * 1024 * 1024)
                                 {
-                                    var avatar = rawAvatar.ToArray();
-                                    targetPeer.CustomActorProperties["avatar"] = avatar;
+                                    targetPeer.CustomActorProperties["avatar"] = rawAvatar.ToArray();
                                     announcements["avatar"] = rawAvatar.ToArray();
                                 }
                                 else if (targetPeer.CustomActorProperties["avatar"] is byte[] stored && stored.Length > 0)
@@ -215,7 +213,7 @@ namespace SwissRealtimeServer.Core
 
                             if (e.Key is byte roomByteKey)
                             {
-                                if (roomByteKey == 248)
+                                if (roomByteKey == RoomProperties.MasterClientId)
                                 {
                                     int requestedMaster = -1;
                                     try { requestedMaster = e.Value == null ? -1 : Convert.ToInt32(e.Value); } catch { }
@@ -241,25 +239,25 @@ namespace SwissRealtimeServer.Core
                                     RegisterSecurityViolation(room, sender, "master-assignment", 5);
                                     continue;
                                 }
-                                if ((roomByteKey == 253 || roomByteKey == 254) && !senderIsMaster) continue;
-                                if (roomByteKey == 249 || roomByteKey == 246 || roomByteKey == 245 || roomByteKey == 247)
+                                if ((roomByteKey == RoomProperties.IsOpen || roomByteKey == RoomProperties.IsVisible) && !senderIsMaster) continue;
+                                if (roomByteKey == RoomProperties.CleanupCacheOnLeave || roomByteKey == RoomProperties.PlayerTtl || roomByteKey == RoomProperties.EmptyRoomTtl || roomByteKey == RoomProperties.ExpectedUsers)
                                 {
                                     RegisterSecurityViolation(room, sender, "server-room-property", 3);
                                     continue;
                                 }
-                                if (roomByteKey == 253)
+                                if (roomByteKey == RoomProperties.IsOpen)
                                 {
                                     room.IsOpen = e.Value != null && Convert.ToBoolean(e.Value);
                                     announcements[e.Key] = room.IsOpen;
                                     continue;
                                 }
-                                if (roomByteKey == 254)
+                                if (roomByteKey == RoomProperties.IsVisible)
                                 {
                                     room.IsVisible = e.Value != null && Convert.ToBoolean(e.Value);
                                     announcements[e.Key] = room.IsVisible;
                                     continue;
                                 }
-                                if (roomByteKey == 255 || roomByteKey == 252) continue;
+                                if (roomByteKey == RoomProperties.MaxPlayers || roomByteKey == RoomProperties.PlayerCount) continue;
                             }
 
                             object? previous = room.CustomProperties.Contains(e.Key) ? room.CustomProperties[e.Key] : null;
@@ -273,11 +271,11 @@ namespace SwissRealtimeServer.Core
                                 string? ck = e.Key as string;
                                 if (ck != null && string.Equals(ck, "C2", StringComparison.Ordinal) && value != null)
                                 {
-                                    int oldC2Suspicion = 0;
-                                    int newC2Suspicion = 0;
-                                    try { if (previous != null) oldC2Suspicion = Convert.ToInt32(previous); } catch { }
-                                    try { newC2Suspicion = Convert.ToInt32(value); } catch { }
-                                    if (newC2Suspicion == 40 && oldC2Suspicion != 40)
+                                    int oldC2State = 0;
+                                    int newC2State = 0;
+                                    try { if (previous != null) oldC2State = Convert.ToInt32(previous); } catch { }
+                                    try { newC2State = Convert.ToInt32(value); } catch { }
+                                    if (newC2State == RankedStateRules.BombPlanted && oldC2State != RankedStateRules.BombPlanted)
                                     {
                                         room.CasualBombPlantedObservedUtc = DateTime.UtcNow;
                                         room.CasualBombPlantedRound = GetUdpRoomInt(room, "Round", 0);
@@ -304,7 +302,7 @@ namespace SwissRealtimeServer.Core
                         room.Players.TryGetValue(target, out var abandonPeer);
                         var participant = room.RankedRuntime?.Participants.Values.FirstOrDefault(p => p.ActorNumber == target);
                         rankedMasterBefore = room.MasterClientId;
-                        bool rankedClosed = state >= 201 || GetUdpRoomBool(room, "ranked_cancelled", false);
+                        bool rankedClosed = state >= RankedStateRules.RankedGameEndRequest || GetUdpRoomBool(room, "ranked_cancelled", false);
                         if (!rankedClosed && abandonPeer != null && participant != null
                             && !participant.TerminalExit && !participant.Kicked && !participant.PenaltyApplied)
                         {
@@ -340,7 +338,7 @@ namespace SwissRealtimeServer.Core
             {
                 int observedState = 0;
                 try { observedState = Convert.ToInt32(announcements["C2"]); } catch { }
-                if (observedState == 202)
+                if (observedState == RankedStateRules.FinalStatistics)
                 {
                     lock (room.SyncRoot) ObserveNativeRankedFinalStatisticsEventLocked(room, announcements);
                 }
@@ -365,7 +363,7 @@ namespace SwissRealtimeServer.Core
                 await SendEventAsync(
                     recipient,
                     channelId,
-                    253,
+                    PhotonEventCode.PropertiesChanged,
                     broadcast,
                     token);
 
@@ -427,9 +425,9 @@ namespace SwissRealtimeServer.Core
             {
                 int casualState = 0;
                 try { casualState = Convert.ToInt32(announcements["C2"]); } catch { casualState = 0; }
-                if (casualState >= 204 && casualState <= 206)
+                if (casualState >= RankedStateRules.LevelUp && casualState <= RankedStateRules.NextLevelVoting)
                 {
-                    if (casualState == 204)
+                    if (casualState == RankedStateRules.LevelUp)
                         ScheduleXpEvent(room, channelId);
                     SchedulePostMatchRecovery(room, channelId, casualState);
                 }
@@ -455,9 +453,9 @@ namespace SwissRealtimeServer.Core
                 {
                     try { cancelled = Convert.ToBoolean(announcements["ranked_cancelled"]); } catch { }
                 }
-                if (cancelled || state == 208)
+                if (cancelled || state == RankedStateRules.GameFailed)
                 {
-                    string reason = state == 208
+                    string reason = state == RankedStateRules.GameFailed
                         ? "client-entered-GameFailed-208"
                         : "client-cancel-request";
                     await StopUdpVotesAsync(room, reason, token);
@@ -466,15 +464,15 @@ namespace SwissRealtimeServer.Core
                 }
                 if (!announcements.Contains("C2")) return;
 
-                if ((state >= 110 && state <= 112) || state == 201 || state == 202)
+                if ((state >= RankedStateRules.TeamSwapStartRequest && state <= RankedStateRules.TeamSwap) || state == RankedStateRules.RankedGameEndRequest || state == RankedStateRules.FinalStatistics)
                 {
                     await StopUdpVotesAsync(room, $"state-{state}", token);
                 }
                 await RunRankedTransitionGateAsync(room, channelId, state, sender.ActorNumber, token);
 
-                if (state >= 202 && state <= 207)
+                if (state >= RankedStateRules.FinalStatistics && state <= RankedStateRules.WaitForNextGame)
                 {
-                    if (state == 204)
+                    if (state == RankedStateRules.LevelUp)
                         ScheduleXpEvent(room, channelId);
                     SchedulePostMatchRecovery(room, channelId, state);
                 }
