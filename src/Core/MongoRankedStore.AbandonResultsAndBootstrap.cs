@@ -130,7 +130,7 @@ internal sealed partial class MongoRankedStore
         if (oldDoc is not null)
             await SetStatsAsync(playerId, oldDoc.Names.ToDictionary(name => name, name => oldDoc.GetValue(name)));
         var current = (await _stats.Find(Builders<BsonDocument>.Filter.Eq("playerId", playerId)).FirstOrDefaultAsync())?.GetValue("stats", new BsonDocument()) as BsonDocument ?? new BsonDocument();
-        var mmr = (int)GetInt(current, "current_mmr", RankedStats.Default.Mmr);
+        var mmr = GetInt(current, "current_mmr", RankedStats.Default.Mmr);
         // Missing old fields fall back to the new-player MMR and rank defaults.
         await _stats.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("playerId", playerId), Builders<BsonDocument>.Update.SetOnInsert("playerId", playerId).Set("currentMmr", mmr).Set("bestMmr", GetInt(current, "best_mmr", mmr)).Set("rank", GetInt(current, "rank", RankedStats.Default.Rank)).Set("bestRank", GetInt(current, "best_rank", RankedStats.Default.Rank)).Set("bootstrappedAt", DateTime.UtcNow).Set("updatedAt", DateTime.UtcNow).Set("loginCount", GetInt(current, "login_count", 0)), new UpdateOptions { IsUpsert = true });
         foreach (RankedModeKind mode in new[] { RankedModeKind.Ranked5v5, RankedModeKind.Ranked2v2, RankedModeKind.RankedDuel })
@@ -151,7 +151,7 @@ internal sealed partial class MongoRankedStore
                 // idx+1. With StatOffset 0, slot 0 uses 1 and 2, and slot 2 uses 7 and 8.
                 int idx = 1 + s + checked(slot * 3);
                 string oldPid = current.GetValue("ranked_place_" + (idx + 1), string.Empty).ToString();
-                int place = (int)GetInt(current, "ranked_place_" + idx, 0);
+                int place = GetInt(current, "ranked_place_" + idx, 0);
                 // Slots with no placement or no player id are skipped.
                 if (place <= 0 || string.IsNullOrWhiteSpace(oldPid)) continue;
                 // Only slots held by this player, under the profile id or the identity it came from.
@@ -205,7 +205,7 @@ internal sealed partial class MongoRankedStore
             ["roster"] = new BsonArray(players.Select(player => new BsonDocument
             {
                 ["playerId"] = player.PlayerId,
-                ["matchTeam"] = (int)player.MatchTeam,
+                ["matchTeam"] = player.MatchTeam,
                 ["confirmed"] = true
             })),
             ["players"] = new BsonArray(players.Select(PlayerToBson))

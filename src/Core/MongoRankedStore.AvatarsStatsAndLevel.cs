@@ -282,8 +282,8 @@ namespace SwissRealtimeServer.Core
             {
                 ["playerId"] = player.PlayerId,
                 ["actorId"] = player.ActorNumber,
-                ["matchTeam"] = (int)player.MatchTeam,
-                ["team"] = (int)player.CurrentTeam,
+                ["matchTeam"] = player.MatchTeam,
+                ["team"] = player.CurrentTeam,
                 ["inactive"] = player.IsInactive,
                 ["kicked"] = player.Kicked,
                 ["abandoned"] = player.Abandoned,

@@ -226,7 +226,7 @@ internal sealed partial class MongoRankedStore
             }
 
             player["actorNumber"] = snapshot.ActorNumber;
-            player["currentTeam"] = (int)snapshot.CurrentTeam;
+            player["currentTeam"] = snapshot.CurrentTeam;
             player["inactive"] = snapshot.IsInactive;
             player["kicked"] = snapshot.Kicked;
             // Every merged player has any abandon state cleared.
