@@ -58,7 +58,7 @@ internal sealed partial class MongoRankedStore
         {
             ["ranked_ban_code"] = 1,
             ["ranked_ban_duration"] = banSeconds,
-            ["ranked_last_match_status"] = 4,
+            ["ranked_last_match_status"] = RankedStatisticsFlags.Abandon,
             ["ranked_banned_match_no"] = reason,
             ["ranked_banned_until"] = checked((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds() + banSeconds),
             ["ranked_last_match_running"] = 0

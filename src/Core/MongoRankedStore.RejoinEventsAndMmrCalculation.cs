@@ -251,7 +251,7 @@ internal sealed partial class MongoRankedStore
             var bestRank = Math.Max(playerStats.BestRank, newRank);
             // Codes: kicked 5, abandoned 4, draw 3, win 1, loss 2. A kick takes precedence over an
             // abandon.
-            var resultCode = player.Kicked ? 5 : player.Abandoned ? 4 : snapshot.IsDraw ? 3 : (win ? 1 : 2);
+            var resultCode = player.Kicked ? RankedStatisticsFlags.Kick : player.Abandoned ? RankedStatisticsFlags.Abandon : snapshot.IsDraw ? 3 : (win ? 1 : 2);
 
             results[player.PlayerId!] = new RankedPlayerResult(
                 NewMmr: newMmr,
