@@ -129,11 +129,11 @@ private static BsonDocument ResultToBson(string playerId,RankedPlayerResult resu
         }
 
         /// <summary>
-        /// The remainder goes in High and the quotient in Low, so time equals
-        /// Low*int.MaxValue+High; for example int.MaxValue+5 splits to (5,1), and a negative time
+        /// The remainder goes in Low and the quotient in High, so time equals
+        /// High*int.MaxValue+Low; for example int.MaxValue+5 splits to (5,1), and a negative time
         /// gives negative parts.
         /// </summary>
-        private static (int High,int Low) SplitTime(long time)=>((int)(time%int.MaxValue),(int)(time/int.MaxValue));
+        private static (int Low,int High) SplitTime(long time)=>((int)(time%int.MaxValue),(int)(time/int.MaxValue));
 
         /// <summary>
         /// Negative counts are clamped to zero before weighting, but deaths subtract, so the result
@@ -245,12 +245,12 @@ private static BsonDocument ResultToBson(string playerId,RankedPlayerResult resu
             // This constant is what the formula gives at level 300, so the cap adds no jump;
             // levels above 300 need no more XP.
             if(level>=300)return 4813795;
-            const double delta=246.9810441965388;
-            const double expo=53.0189558034612;
+            const double linear=246.9810441965388;
+            const double quadratic=53.0189558034612;
             var n=level-1d;
             // Level 2 needs exactly 300 (53.019+246.981), and level 3 needs 706.04, which rounds
             // to 706.
-            return (int)Math.Round(expo*n*n+delta*n,MidpointRounding.AwayFromZero);
+            return (int)Math.Round(quadratic*n*n+linear*n,MidpointRounding.AwayFromZero);
         }
 
         public readonly record struct CasualCurrencyRewardResult(bool Applied,double Amount,double OldValue,double NewValue);
