@@ -33,14 +33,14 @@ internal sealed partial class MongoRankedStore
         // The ban is the first configured duration, and a kick doubles it, for example 900
         // seconds becomes 1800.
         long banSeconds = kicked ? _banDurations[0] * 2L : _banDurations[0];
-        long kickFlag = kicked ? RankedStatisticsFlags.Kick : RankedStatisticsFlags.Abandon;
+        long lastMatchStatus = kicked ? RankedStatisticsFlags.Kick : RankedStatisticsFlags.Abandon;
         long nowSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // The same values MarkAbandonAsync writes, under the mode's own keys.
         await SetStatsAsync(playerId, new Dictionary<string, BsonValue>
         {
             [rules.Key("ban_code")] = 1,
             [rules.Key("ban_duration")] = (int)banSeconds,
-            [rules.Key("last_match_status")] = kickFlag,
+            [rules.Key("last_match_status")] = lastMatchStatus,
             [rules.Key("banned_match_no")] = reason,
             [rules.Key("banned_until")] = checked((int)nowSeconds + banSeconds),
             [rules.Key("last_match_running")] = 0
@@ -142,14 +142,14 @@ internal sealed partial class MongoRankedStore
             var progress = "modes." + rules.Name + ".";
             await _stats.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("playerId", playerId),
                 Builders<BsonDocument>.Update.Set(progress + "currentMmr", GetInt(current, rules.Key("current_mmr"), RankedStats.Default.Mmr)).Set(progress + "bestMmr", GetInt(current, rules.Key("best_mmr"), RankedStats.Default.Mmr)).Set(progress + "rank", GetInt(current, rules.Key("rank"), RankedStats.Default.Rank)).Set(progress + "bestRank", GetInt(current, rules.Key("best_rank"), RankedStats.Default.Rank)).Set(progress + "playedMatches", playedMatches).Set(progress + "wonMatches", GetInt(current, rules.Key("won_matches"), 0)).Set(progress + "drawMatches", GetInt(current, rules.Key("draw_matches"), 0)).Set(progress + "calibrationMatchCount", GetInt(current, rules.CalibrationMatchCountKey, 0)).Set(progress + "calibrationWonMatches", GetInt(current, rules.Key("calibration_won_match_count"), 0)).Set(progress + "calibrationStatus", playedMatches >= rules.CalibrationMatches ? 2 : 1).Set(progress + "lastMatchId", current.GetValue(rules.Key("ranked_match_id"), string.Empty).ToString()).Set(progress + "lastMatchEndedAt", GetInt(current, rules.Key("last_match_finish_time_seconds"), 0)).Set("updatedAt", DateTime.UtcNow));
-            int s = rules.StatOffset;
+            int statOffset = rules.StatOffset;
             var updates = new List<UpdateDefinition<BsonDocument>>();
             // At most 16 slots are read, however large MaxPlayers is.
             for (var slot = 0; slot < Math.Min(rules.MaxPlayers, 16); slot++)
             {
                 // Each slot spans three stat indices, with the place at idx and the player id at
                 // idx+1. With StatOffset 0, slot 0 uses 1 and 2, and slot 2 uses 7 and 8.
-                int idx = 1 + s + checked(slot * 3);
+                int idx = 1 + statOffset + checked(slot * 3);
                 string oldPid = current.GetValue("ranked_place_" + (idx + 1), string.Empty).ToString();
                 int place = GetInt(current, "ranked_place_" + idx, 0);
                 // Slots with no placement or no player id are skipped.

@@ -98,18 +98,18 @@ internal sealed partial class MongoRankedStore
             // Limit(1) means only the newest match per tier is tried, by readyAt and then
             // createdAt. If that match isn't joinable, older ones in the same tier are skipped and
             // the next tier is tried.
-            var candidates = _matches
+            var candidateMatch = _matches
                 .Find(Builders<BsonDocument>.Filter.And(filters))
                 .Sort(Builders<BsonDocument>.Sort.Descending("readyAt").Descending("createdAt"))
                 .Limit(1)
                 .FirstOrDefault();
 
-            if (candidates is null)
+            if (candidateMatch is null)
             {
                 continue;
             }
 
-            var candidateId = candidates.GetValue("matchId", string.Empty).ToString();
+            var candidateId = candidateMatch.GetValue("matchId", string.Empty).ToString();
             if (string.IsNullOrWhiteSpace(candidateId))
             {
                 continue;
