@@ -112,7 +112,6 @@ internal sealed partial class MongoRankedStore
 
         bool hasVersion = match.Contains("version");
         long expectedVersion = GetLong(match, "version", 0L);
-        _ = match.GetValue("cancelReason", string.Empty).ToString();
 
         // The write repeats the read-time checks, so if the document changed after it was read,
         // nothing matches and the repair reports false.
