@@ -33,14 +33,14 @@ internal sealed partial class MongoRankedStore
         // The ban is the first configured duration, and a kick doubles it, for example 900
         // seconds becomes 1800.
         long banSeconds = kicked ? _banDurations[0] * 2L : _banDurations[0];
-        long kickFlag = kicked ? RankedStatisticsFlags.Kick : RankedStatisticsFlags.Abandon;
+        long lastMatchStatus = kicked ? RankedStatisticsFlags.Kick : RankedStatisticsFlags.Abandon;
         long nowSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // The same values MarkAbandonAsync writes, under the mode's own keys.
         await SetStatsAsync(playerId, new Dictionary<string, BsonValue>
         {
             [rules.Key("ban_code")] = 1,
             [rules.Key("ban_duration")] = (int)banSeconds,
-            [rules.Key("last_match_status")] = kickFlag,
+            [rules.Key("last_match_status")] = lastMatchStatus,
             [rules.Key("banned_match_no")] = reason,
             [rules.Key("banned_until")] = checked((int)nowSeconds + banSeconds),
             [rules.Key("last_match_running")] = 0
@@ -58,7 +58,7 @@ internal sealed partial class MongoRankedStore
         {
             ["ranked_ban_code"] = 1,
             ["ranked_ban_duration"] = banSeconds,
-            ["ranked_last_match_status"] = 4,
+            ["ranked_last_match_status"] = RankedStatisticsFlags.Abandon,
             ["ranked_banned_match_no"] = reason,
             ["ranked_banned_until"] = checked((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds() + banSeconds),
             ["ranked_last_match_running"] = 0
@@ -130,7 +130,7 @@ internal sealed partial class MongoRankedStore
         if (oldDoc is not null)
             await SetStatsAsync(playerId, oldDoc.Names.ToDictionary(name => name, name => oldDoc.GetValue(name)));
         var current = (await _stats.Find(Builders<BsonDocument>.Filter.Eq("playerId", playerId)).FirstOrDefaultAsync())?.GetValue("stats", new BsonDocument()) as BsonDocument ?? new BsonDocument();
-        var mmr = (int)GetInt(current, "current_mmr", RankedStats.Default.Mmr);
+        var mmr = GetInt(current, "current_mmr", RankedStats.Default.Mmr);
         // Missing old fields fall back to the new-player MMR and rank defaults.
         await _stats.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("playerId", playerId), Builders<BsonDocument>.Update.SetOnInsert("playerId", playerId).Set("currentMmr", mmr).Set("bestMmr", GetInt(current, "best_mmr", mmr)).Set("rank", GetInt(current, "rank", RankedStats.Default.Rank)).Set("bestRank", GetInt(current, "best_rank", RankedStats.Default.Rank)).Set("bootstrappedAt", DateTime.UtcNow).Set("updatedAt", DateTime.UtcNow).Set("loginCount", GetInt(current, "login_count", 0)), new UpdateOptions { IsUpsert = true });
         foreach (RankedModeKind mode in new[] { RankedModeKind.Ranked5v5, RankedModeKind.Ranked2v2, RankedModeKind.RankedDuel })
@@ -142,16 +142,16 @@ internal sealed partial class MongoRankedStore
             var progress = "modes." + rules.Name + ".";
             await _stats.UpdateOneAsync(Builders<BsonDocument>.Filter.Eq("playerId", playerId),
                 Builders<BsonDocument>.Update.Set(progress + "currentMmr", GetInt(current, rules.Key("current_mmr"), RankedStats.Default.Mmr)).Set(progress + "bestMmr", GetInt(current, rules.Key("best_mmr"), RankedStats.Default.Mmr)).Set(progress + "rank", GetInt(current, rules.Key("rank"), RankedStats.Default.Rank)).Set(progress + "bestRank", GetInt(current, rules.Key("best_rank"), RankedStats.Default.Rank)).Set(progress + "playedMatches", playedMatches).Set(progress + "wonMatches", GetInt(current, rules.Key("won_matches"), 0)).Set(progress + "drawMatches", GetInt(current, rules.Key("draw_matches"), 0)).Set(progress + "calibrationMatchCount", GetInt(current, rules.CalibrationMatchCountKey, 0)).Set(progress + "calibrationWonMatches", GetInt(current, rules.Key("calibration_won_match_count"), 0)).Set(progress + "calibrationStatus", playedMatches >= rules.CalibrationMatches ? 2 : 1).Set(progress + "lastMatchId", current.GetValue(rules.Key("ranked_match_id"), string.Empty).ToString()).Set(progress + "lastMatchEndedAt", GetInt(current, rules.Key("last_match_finish_time_seconds"), 0)).Set("updatedAt", DateTime.UtcNow));
-            int s = rules.StatOffset;
+            int statOffset = rules.StatOffset;
             var updates = new List<UpdateDefinition<BsonDocument>>();
             // At most 16 slots are read, however large MaxPlayers is.
             for (var slot = 0; slot < Math.Min(rules.MaxPlayers, 16); slot++)
             {
                 // Each slot spans three stat indices, with the place at idx and the player id at
                 // idx+1. With StatOffset 0, slot 0 uses 1 and 2, and slot 2 uses 7 and 8.
-                int idx = 1 + s + checked(slot * 3);
+                int idx = 1 + statOffset + checked(slot * 3);
                 string oldPid = current.GetValue("ranked_place_" + (idx + 1), string.Empty).ToString();
-                int place = (int)GetInt(current, "ranked_place_" + idx, 0);
+                int place = GetInt(current, "ranked_place_" + idx, 0);
                 // Slots with no placement or no player id are skipped.
                 if (place <= 0 || string.IsNullOrWhiteSpace(oldPid)) continue;
                 // Only slots held by this player, under the profile id or the identity it came from.
@@ -205,7 +205,7 @@ internal sealed partial class MongoRankedStore
             ["roster"] = new BsonArray(players.Select(player => new BsonDocument
             {
                 ["playerId"] = player.PlayerId,
-                ["matchTeam"] = (int)player.MatchTeam,
+                ["matchTeam"] = player.MatchTeam,
                 ["confirmed"] = true
             })),
             ["players"] = new BsonArray(players.Select(PlayerToBson))
