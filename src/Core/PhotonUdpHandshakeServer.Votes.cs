@@ -195,7 +195,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                             return;
                         state = GetUdpRoomState(room);
                         // Stops once the room has reached 201 or any post-match state.
-                        if (state == RankedStateRules.RankedGameEndRequest || RankedStateRules.IsPostMatch(state))
+                        if (state == RankedStateRules.RankedGameEndRequest || RankedStateRules.IsNativePostMatch(state))
                             return;
                         runtime.AddEvent(
                             "GiveUp201RouteRetry", "",
@@ -213,7 +213,7 @@ internal sealed partial class PhotonUdpHandshakeServer : IAsyncDisposable
                 {
                     if (room.RankedRuntime?.PendingGiveUp == true
                         && GetUdpRoomState(room) != RankedStateRules.RankedGameEndRequest
-                        && !RankedStateRules.IsPostMatch(GetUdpRoomState(room)))
+                        && !RankedStateRules.IsNativePostMatch(GetUdpRoomState(room)))
                         room.RankedRuntime.AddEvent("GiveUp201NativeHold", "", $"state={GetUdpRoomState(room)}");
                 }
             }

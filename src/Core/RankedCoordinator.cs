@@ -143,7 +143,7 @@ namespace SwissRealtimeServer.Core
                     player.Properties["disconnect_cause"]=(byte)BoltServerDisconnectCause.RankedLeft;
                     player.LastSeenUtc=DateTime.UtcNow;
                 }
-                else if(room.Ranked.MatchApproved && !RankedStateRules.IsPostMatch(state) && state!=RankedStateRules.GameFailed)
+                else if(room.Ranked.MatchApproved && !RankedStateRules.IsNativePostMatch(state) && state!=RankedStateRules.GameFailed)
                 {
                     player.Properties["disconnect_cause"]=(byte)3;
                 }
@@ -227,7 +227,7 @@ namespace SwissRealtimeServer.Core
                         if(remaining<=0)CancelBeforeApproval(room,"warmup-rejoin-timeout");
                     }
                 }
-                else if(room.Ranked.MatchApproved && !RankedStateRules.IsPostMatch(st) && st!=RankedStateRules.GameFailed)
+                else if(room.Ranked.MatchApproved && !RankedStateRules.IsNativePostMatch(st) && st!=RankedStateRules.GameFailed)
                 {
                     foreach(var inactive in room.Players.Values.Where(p=>p.IsInactive))
                         if(DateTime.UtcNow-inactive.LastSeenUtc>=TimeSpan.FromMilliseconds(_options.PlayerTtlMs))

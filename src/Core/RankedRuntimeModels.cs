@@ -499,8 +499,6 @@ internal static class RankedStateRules
     /// GameFinished counts as post-match but GameFailed does not.
     /// </summary>
     public static bool IsNativePostMatch(int state) => state is RankedGameEndRequest or FinalStatistics or RankAssignment or LevelUp or Reward or NextLevelVoting or WaitForNextGame or GameFinished;
-    // Обратная совместимость для вызовов из других файлов сервера.
-    public static bool IsPostMatch(int state) => IsNativePostMatch(state);
 }
 
 /// <summary>
